@@ -46,7 +46,7 @@ public sealed class RarVerifyResult
                 case RarVerifyKind.OldViaHelper:
                 case RarVerifyKind.MixedViaHelper:
                     return HelperOk ? 0 : 2;
-                case RarVerifyKind.Stopped:
+                case RarVerifyKind.StartBroken:
                 case RarVerifyKind.Broken:
                     return 1;
                 default:
@@ -120,7 +120,7 @@ public static class RarVerify
         }
         catch (InvalidDataException ex)
         {
-            result.Kind = RarVerifyKind.Stopped;
+            result.Kind = RarVerifyKind.StartBroken;
             result.Error = ex.Message;
             return result;
         }
