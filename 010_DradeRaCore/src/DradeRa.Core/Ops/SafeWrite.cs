@@ -70,7 +70,7 @@ namespace DradeRa.Core.Ops
 
         private static string Put(ExtractResult r, ExtractRequest request, string entryName, string full, Action<string> write, byte[] ready, string readyFile)
         {
-            if (r.Overwrite == OverwriteMode.Always && !r.WrittenPaths.Contains(full) && IsArchiveItself(r, request, full))
+            if (r.Overwrite == ExtractOverwrite.Always && !r.WrittenPaths.Contains(full) && IsArchiveItself(r, request, full))
             {
                 throw new IOException(SelfOverwriteText);
             }

@@ -301,10 +301,10 @@ public static class ArchiveConvert
     private static void AddTarNames(string path, List<ConvertSourceName> names, int forcedCodePage)
     {
         using Stream src = ExtractOperation.IsStreamableBigTar(path) ? ExtractOperation.OpenBigTarStream(path)
-            : PackedStream.PackingOf(path) == PackedStream.Container.None && !ArchiveBytes.LooksSplitApart(path)
+            : PackedStream.PackingOf(path) == PackedStream.Packing.None && !ArchiveBytes.LooksSplitApart(path)
                 ? ArchiveBytes.OpenRead(path) // never materialized — tar reads sequentially from any Stream
                 : new MemoryStream(PackedStream.Unpack(path), writable: false);
-        foreach (var entry in DradeRa.Core.Formats.Tar.TarArchive.ReadEntries(src, forcedCodePage, out _))
+        foreach (var entry in DradeRa.Core.Formats.Tar.TarArchive.ReadEntries(src, forcedCodePage, out bool _))
             names.Add(new ConvertSourceName { Original = entry.Name, Name = entry.Name });
     }
 
