@@ -5,7 +5,6 @@ using System.Reflection;
 using DradeRa.Core.Formats;
 using DradeRa.Core.Ops;
 using DradeRa.Core.Text;
-using DradeRa.Core.Zip;
 
 namespace DradeRa.Ui;
 

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 using DradeRa.Contracts;
-using DradeRa.Contracts.Models;
 
 namespace DradeRa.Core.Formats.SevenZip
 {

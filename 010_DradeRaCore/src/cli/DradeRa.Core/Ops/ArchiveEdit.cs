@@ -1,16 +1,10 @@
 using DradeRa.Core.Formats;
-using DradeRa.Core.Formats.Ace;
 using DradeRa.Core.Formats.Alz;
-using DradeRa.Core.Formats.Arj;
-using DradeRa.Core.Formats.BZip2;
-using DradeRa.Core.Formats.GZip;
 using DradeRa.Core.Formats.SevenZip;
 using DradeRa.Core.Formats.Tar;
-using DradeRa.Core.Formats.Xz;
 using DradeRa.Core.Formats.Zip;
 using DradeRa.Core.Formats.Zstd;
 using DradeRa.Core.Io;
-using DradeRa.Core.Native;
 using DradeRa.Core.Safety;
 using DradeRa.Core.Text;
 using System.Collections.Generic;
