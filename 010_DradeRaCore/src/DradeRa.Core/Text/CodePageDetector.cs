@@ -10,6 +10,7 @@ public static class CodePageDetector
 {
     private const int Utf8 = 65001;
     private const int Korean = 949;
+    private const int Chinese = 936;
 
     /// <summary>짐작할 때 견주어 보는 옛 글자표. 점수가 같으면 앞의 것을 고릅니다.</summary>
     private static readonly int[] Legacy = [949, 932, 936];
@@ -25,6 +26,17 @@ public static class CodePageDetector
         "아안알암압애액야약양어억언업없에여역연열영예오온올완왕외요용우운울원월위유육으은을음응의이익인일임입있" +
         "자작잔장재저적전절점정제조족존종좌주준중즈증지직진질집차착참창채책처천철청체초총최추축출충취측치친" +
         "카커코크키타탄태터테토통투트특파판패퍼편평포표품프피필하학한할함합항해했행향허험현협형호화확환활회효후휴희히";
+
+    /// <summary>
+    /// 중국어 이름에 흔히 나오는 한자(간체). CP949 이름을 CP936 으로 풀어도 한자가 나오지만
+    /// 자주 쓰는 글자는 드물어, 이 표로 중국어로 제대로 풀렸는지를 가립니다.
+    /// </summary>
+    private const string CommonHanzi =
+        "的一是不了人我在有他这中大来上个国到说们为子和你地出道也时年得就那要下以生会自着去之过家学对可她里后小么心多天而能好都然没日于起还发成事只作当想看文无开手十用主行方又如前所本见经头面公同三已老从动两长知民样现分将外但身些与高意进把法此实回二理美点月明其种声全工己话儿者向情部正名定女问力机给等几很业最间新什打便位因重被走电四第门相次东政海口使教西再平真听世气信北少关并内加化由却代军产入先山五太水万市眼体别处总才场师书比住员九笑性通目华报立马命张活难神数件安表原车白应路期叫死常提感金何更反合放做系计或司利受光王果亲界及今京务制解各任至清物台象记边共风战干接它许八特觉望直服毛林题建南度统色字请交爱让认算论百吃义科怎元社术结六功指思非流每青管夫连远资队跟带花快条院变联言权往展该领传近留红治决周保达办运武半候七必城父强步完革深区即求品士转量空甚众技轻程告江语英基派满式李息写呢识极令黄德收脸钱党倒未持取设始版双历越史商千片容研像找友孩站广改议形委早房音火际则首单据导影失拿网香似斯专石若兵弟谁校读志飞观争究包组造落视济喜离虽坏兴" +
+        "档案图照料频乐软游戏夹载装置具份课习录会议旧复制备注册账号码库存档测试项目客户销售财务合同简历申请证明附件讲义视频音乐歌曲电影图片文档资料表格说明下载安装";
+
+    /// <summary>옛 글자표로 이만큼은 말이 되어야 두 바이트짜리 UTF-8 보다 믿습니다.</summary>
+    private const double Plausible = 2;
 
     static CodePageDetector() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
@@ -48,6 +60,7 @@ public static class CodePageDetector
 
         var high = new List<byte[]>();
         bool allUtf8 = true;
+        bool wide = false;
         foreach (byte[] name in names)
         {
             if (Utf8Validator.IsPureAscii(name))
@@ -57,6 +70,7 @@ public static class CodePageDetector
 
             high.Add(name);
             allUtf8 = allUtf8 && Utf8Validator.IsValid(name);
+            wide = wide || name.Any(b => b >= 0xE0);
         }
 
         if (high.Count == 0)
@@ -64,20 +78,20 @@ public static class CodePageDetector
             return new CodePageDecision { CodePage = Utf8, Source = CodePageSource.AllAscii };
         }
 
-        if (allUtf8 && (declaredUtf8 || utf8Likely))
+        (int best, double bestScore) = Best(high, Legacy);
+        // 두 바이트짜리 UTF-8 은 옛 글자표의 두 바이트 글자와 겹칠 수 있어("图片" 이 "ͼƬ" 로 읽히는 따위),
+        // 세 바이트 글자가 있거나 옛 글자표로는 말이 잘 되지 않을 때만 UTF-8 로 봅니다.
+        if (allUtf8 && (declaredUtf8 || (utf8Likely && (wide || bestScore < Plausible))))
         {
             return new CodePageDecision { CodePage = Utf8, Source = declaredUtf8 ? CodePageSource.Utf8Flag : CodePageSource.Utf8Decoded };
         }
 
-        int best = 0;
-        double bestScore = double.MinValue;
-        foreach (int codePage in allUtf8 ? [Utf8, .. Legacy] : Legacy)
+        if (allUtf8)
         {
-            double score = Score(high, codePage);
-            if (score > bestScore)
+            double utf8Score = Score(high, Utf8);
+            if (utf8Score >= bestScore)
             {
-                best = codePage;
-                bestScore = score;
+                (best, bestScore) = (Utf8, utf8Score);
             }
         }
 
@@ -88,6 +102,22 @@ public static class CodePageDetector
         }
 
         return new CodePageDecision { CodePage = best, Source = CodePageSource.Scored, Score = bestScore };
+    }
+
+    /// <summary>점수가 가장 높은 글자표. 같으면 앞의 것입니다.</summary>
+    private static (int CodePage, double Score) Best(List<byte[]> names, int[] codePages)
+    {
+        (int CodePage, double Score) best = (0, double.MinValue);
+        foreach (int codePage in codePages)
+        {
+            double score = Score(names, codePage);
+            if (score > best.Score)
+            {
+                best = (codePage, score);
+            }
+        }
+
+        return best;
     }
 
     /// <summary>이름들을 그 글자표로 풀었을 때 영문 밖 글자 하나당 평균 점수.</summary>
@@ -114,7 +144,8 @@ public static class CodePageDetector
     }
 
     /// <summary>
-    /// 글자 하나가 그 글자표로 제대로 풀린 이름에 얼마나 그럴듯한지.
+    /// 글자 하나가 그 글자표로 제대로 풀린 이름에 얼마나 그럴듯한지. 한 나라의 바이트를 다른 나라 글자표로 풀어도
+    /// 글자는 나오지만 자주 쓰는 글자는 드물게 나오므로, 자주 쓰는 한글·한자에 큰 점수를 줍니다.
     /// 풀리지 않은 바이트·사용자 정의 영역·반각 가타카나(CP949 바이트를 CP932 로 풀면 나옵니다)는 깎습니다.
     /// </summary>
     private static double Weight(char c, int codePage)
@@ -129,20 +160,20 @@ public static class CodePageDetector
             return CommonHangul.Contains(c) ? 3 : 0.5;
         }
 
-        if (c >= '\u3041' && c <= '\u30FF')
-        {
-            return 3;
-        }
-
         if (c >= '\u3131' && c <= '\u318E')
         {
             return 0.5;
         }
 
+        if (c >= '\u3041' && c <= '\u30FF')
+        {
+            // CP949·CP936 에도 가나 자리가 있어, 한글 자모나 기호의 바이트가 그리 풀리곤 합니다.
+            return codePage is Korean or Chinese ? 0 : 3;
+        }
+
         if ((c >= '\u4E00' && c <= '\u9FFF') || (c >= '\u3400' && c <= '\u4DBF') || (c >= '\uF900' && c <= '\uFAFF'))
         {
-            // 한국어 이름에 한자는 드뭅니다 — 중국어 이름을 CP949 로 풀면 한자가 많이 섞여 나옵니다.
-            return codePage == Korean ? 0.5 : 1;
+            return CommonHanzi.Contains(c) ? 3 : 0.5;
         }
 
         if ((c >= '\uFF61' && c <= '\uFF9F') || (c >= '\uE000' && c <= '\uF8FF'))
