@@ -485,8 +485,8 @@ public static class PeekOperation
         }
 
         Formats.Zip.ZipEndOfCentralDirectory eocd = Formats.Zip.ZipEocd.ParseWithZip64(all, eocdAt);
-        long dirStart = eocd.CentralDirectoryOffset;
-        long dirSize = eocd.CentralDirectorySize;
+        long dirStart = (long)eocd.CentralDirectoryOffset;
+        long dirSize = (long)eocd.CentralDirectorySize;
         if (dirStart < 0 || dirSize < 0 || dirStart > all.Length || dirSize > all.Length - dirStart)
         {
             return null;

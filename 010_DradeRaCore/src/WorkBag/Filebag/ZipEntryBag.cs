@@ -92,7 +92,7 @@ namespace DradeRa.Core.Documents
                         }
 
                         string itempath = ZipNames.Resolve(entry, 65001);
-                        byte[] plain = ZipEntryReader.ReadEntryBytes(file, entry, verify: false, password: null);
+                        byte[] plain = ZipEntryReader.ReadEntryBytes(file, entry, verifyCrc: false, password: null);
                         r.Entries[itempath] = plain;
                     }
                 }

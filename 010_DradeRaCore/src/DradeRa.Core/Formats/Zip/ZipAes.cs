@@ -60,7 +60,7 @@ public static class ZipAes
         var storedAuth = stored[^AuthCodeLength..].ToArray();
 
         var verifyMatched = false;
-        foreach (var candidate in ZipPassword.Candidates(password, includeCp437: false))
+        foreach (var candidate in ZipPassword.Candidates(password, includeLowByte: false))
         {
             using var kdf = new Rfc2898DeriveBytes(candidate, saltBytes, Iterations, HashAlgorithmName.SHA1);
             var keys = kdf.GetBytes(keyLength * 2 + PasswordVerifyLength);
@@ -181,7 +181,7 @@ public static class ZipAes
     public static Keys? DeriveKeysMatching(string password, byte[] salt, byte strength, ReadOnlySpan<byte> storedVerify)
     {
         if (string.IsNullOrEmpty(password)) throw new ArgumentException("Password is required.");
-        foreach (var candidate in ZipPassword.Candidates(password, includeCp437: false))
+        foreach (var candidate in ZipPassword.Candidates(password, includeLowByte: false))
         {
             var keys = DeriveKeys(candidate, salt, strength);
             if (CryptographicOperations.FixedTimeEquals(storedVerify, keys.Verify)) return keys;

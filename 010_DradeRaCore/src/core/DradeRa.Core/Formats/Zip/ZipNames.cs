@@ -12,6 +12,7 @@ public static class ZipNames
 {
     private const int HostUnix = 3;
     private const int HostDarwin = 19;
+    public const int Utf8CodePage = 65001;
 
     /// <summary>
     /// Resolves the final name (Unicode-path data / UTF-8 flag first, otherwise the decided codepage).
