@@ -19,7 +19,7 @@ using DradeRa.Core.Safety;
 using DradeRa.Core.Share;
 using DradeRa.Contracts;
 using DradeRa.Core.Tray;
-using DradeRa.Core.Updates;
+using DradeRa.Core.Update;
 using DradeRa.Core.Ops;
 using DradeRa.Ui;
 

@@ -8,7 +8,7 @@ public static class VideoStreamPick
 
     public static void AddMaps(List<string> args, EncodeProfile p, bool hasFilterComplex)
     {
-        if (p.VideoCodec == VideoCodec.None || p.VideoStreams == VideoStreamKind.None) return;
+        if (p.VideoCodec == VideoCodecKind.None || p.VideoStreams == VideoStreamKind.None) return;
         if (p.VideoStreams == VideoStreamKind.Pick)
         {
             if (!hasFilterComplex)

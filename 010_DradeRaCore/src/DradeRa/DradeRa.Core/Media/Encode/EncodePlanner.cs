@@ -155,7 +155,7 @@ public static class EncodePlanner
 
         if (isTwoPass && isPassOne)
         {
-            a.Add("-f"); a.Add(ContainerArgs.Muxer(p.Container)); a.Add("NUL");
+            a.Add("-f"); a.Add(ContainerArgs.Muxer(p.Container)); a.Add(OutputGuard.NullDevice);
         }
         else
         {

@@ -157,7 +157,7 @@ namespace DradeRa.Core.Media
             string output,
             string format,
             int quality,
-            IEnumerable<string>? listedEncoders)
+            IEnumerable<string>? listedEncoders = null)
         {
             var r = new StillEncodeResult();
 

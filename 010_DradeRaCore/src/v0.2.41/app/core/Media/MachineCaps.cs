@@ -31,6 +31,7 @@ namespace DradeRa.Core.Media
         /// 실패하면 빈 목록.</summary>
         public static List<CodecProbe> ReadImageProbes(string workerPath)
         {
+            if (!OperatingSystem.IsWindows()) return new List<CodecProbe>();
             try
             {
                 const int probeTimeoutMs = 60_000;

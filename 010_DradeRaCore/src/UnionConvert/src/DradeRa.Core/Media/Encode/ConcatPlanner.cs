@@ -48,8 +48,8 @@ public static class ConcatPlanner
         a.AddRange(VideoArgs.Build(p));
         a.AddRange(AudioArgs.Build(p));
 
-        VideoStreamPick.AddMaps(a, p, withAudio: false);
-        StreamMaps.Complete(a, p, withAudio: false);
+        VideoStreamPick.AddMaps(a, p, false);
+        StreamMaps.Complete(a, p, false);
 
         a.AddRange(ContainerArgs.BuildContainer(p));
         a.AddRange(ContainerArgs.BuildMetadata(p));

@@ -49,7 +49,7 @@ public static class EncodeRunner
         }
 
         p = p.Clone(); // 풀 때만 손본다 — 호출한 쪽 값은 그대로다
-        if (p.ToneMap != ToneMapKind.Paper || p.Rate == RateMode.TargetSize
+        if (p.ToneMap != ToneMapKind.None || p.Rate == RateMode.TargetSize
             || p.KeyframeSeconds > 0 || !DecoderPick.IsAllSoftware(p.Decoders))
         {
             ConcatFacts probe = ConcatProbeRunner.Probe(found.Path, source, 20);
@@ -81,7 +81,7 @@ public static class EncodeRunner
             if (fit.Length > 0) r.Note = r.Note.Length > 0 ? r.Note + " · " + fit : fit;
         }
         string finalDest = output;
-        bool guard = !string.IsNullOrEmpty(output) && output != "NUL" && output.IndexOf('%') < 0;
+        bool guard = !string.IsNullOrEmpty(output) && output != OutputGuard.NullDevice && output.IndexOf('%') < 0;
         if (guard)
         {
             // 풀리는 중에도 닫히기 전에는 MP4 가 못 여는 파일이 된다 — 적힐 곳만은 다른 이름으로 적는다.
@@ -183,7 +183,7 @@ public static class EncodeRunner
                 r.Ok = false; r.Error = verify; return r;
             }
             r.Ok = true;
-            if (output != "NUL" && !string.IsNullOrEmpty(output))
+            if (output != OutputGuard.NullDevice && !string.IsNullOrEmpty(output))
             {
                 try { r.OutputBytes = new FileInfo(finalDest).Length; }
                 catch { /* 크기가 없어도 인코더는 끝났다 */ }
@@ -201,7 +201,7 @@ public static class EncodeRunner
     /// <summary>실패한 출력 파일을 지운다 — 잠겨 있으면 잠깐 기다렸다 다시 해 본다.</summary>
     private static void DropPartialOutput(string output, bool existedBefore)
     {
-        if (existedBefore || output == "NUL" || string.IsNullOrEmpty(output)) return;
+        if (existedBefore || output == OutputGuard.NullDevice || string.IsNullOrEmpty(output)) return;
         for (int attempt = 0; attempt < 15; attempt++)
         {
             try
