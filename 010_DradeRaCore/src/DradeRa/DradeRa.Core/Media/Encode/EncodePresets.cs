@@ -41,7 +41,7 @@ public static class EncodePresets
     {
         if (name == null) return null;
         var hit = _all.FirstOrDefault(p => string.Equals(p.Name, name, System.StringComparison.OrdinalIgnoreCase));
-        if (hit != null) return hit;
+        if (hit != null) return hit.Clone();
         if (name.StartsWith(UserMark, System.StringComparison.Ordinal))
             return UserPresetStore.Find(name[UserMark.Length..]);
         return null;
