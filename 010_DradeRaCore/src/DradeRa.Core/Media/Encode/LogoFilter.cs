@@ -25,7 +25,8 @@ public static class LogoFilter
         string mx = Num(logo.MarginX), my = Num(logo.MarginY);
         string x = col == 0 ? mx : col == 1 ? "(W-w)/2" : "W-w-" + mx;
         string y = row == 2 ? my : row == 1 ? "(H-h)/2" : "H-h-" + my;
-        string overlay = "overlay=x=" + x + ":y=" + y;
+        // 되풀이(-loop 1)로 받은 로고는 끝이 없다 — 영상이 끝나면 함께 끝낸다.
+        string overlay = "overlay=x=" + x + ":y=" + y + ":shortest=1";
         if (logo.EndSeconds > 0) overlay += ":enable='between(t," + Num(logo.StartSeconds) + "," + Num(logo.EndSeconds) + ")'";
         else if (logo.StartSeconds > 0) overlay += ":enable='gte(t," + Num(logo.StartSeconds) + ")'";
 

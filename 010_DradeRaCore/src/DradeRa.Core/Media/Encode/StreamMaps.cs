@@ -2,7 +2,7 @@ namespace DradeRa.Core.Media.Encode;
 
 /// <summary>
 /// -map 을 하나라도 적으면 ffmpeg 는 스스로 고르기를 멈춘다 — 그러면 적지 않은 영상·오디오가 빠진다.
-/// 그럴 때 빠진 갈래(첫 영상·첫 오디오)를 앞에 채워, 영상 → 오디오 → 나머지 차례가 되게 한다.
+/// 그럴 때 빠진 갈래(첫 영상·첫 오디오)를 채우고, 낸 파일의 갈래가 영상 → 오디오 → 나머지 차례가 되게 -map 을 늘어놓는다.
 /// </summary>
 public static class StreamMaps
 {
@@ -11,17 +11,17 @@ public static class StreamMaps
     {
         int first = args.IndexOf("-map");
         if (first < 0) return;
-        bool video = false, audio = false;
-        for (int i = 0; i < args.Count - 1; i++)
+        var maps = new List<string>();
+        for (int i = args.Count - 2; i >= first; i--)
         {
             if (args[i] != "-map") continue;
-            string m = args[i + 1];
-            if (m.StartsWith('[') || m.StartsWith("0:v", StringComparison.OrdinalIgnoreCase)) video = true;
-            if (m.StartsWith("0:a", StringComparison.Ordinal)) audio = true;
+            maps.Insert(0, args[i + 1]);
+            args.RemoveRange(i, 2);
         }
-        var add = new List<string>();
-        if (!video && p.VideoCodec != VideoCodecKind.None) { add.Add("-map"); add.Add("0:V:0?"); }
-        if (!audio && !withoutAudio && p.AudioCodec != AudioCodecKind.None) { add.Add("-map"); add.Add("0:a:0?"); }
-        args.InsertRange(first, add);
+        static int Rank(string m) =>
+            m.StartsWith('[') || m.StartsWith("0:v", StringComparison.OrdinalIgnoreCase) ? 0 : m.StartsWith("0:a", StringComparison.Ordinal) ? 1 : 2;
+        if (!maps.Any(m => Rank(m) == 0) && p.VideoCodec != VideoCodecKind.None) maps.Add("0:V:0?");
+        if (!maps.Any(m => Rank(m) == 1) && !withoutAudio && p.AudioCodec != AudioCodecKind.None) maps.Add("0:a:0?");
+        args.InsertRange(first, maps.OrderBy(Rank).SelectMany(m => new[] { "-map", m }));
     }
 }
