@@ -10,7 +10,7 @@ namespace DradeRa.Core.Update;
 public sealed class UpdateService : IDisposable
 {
     /// <summary>알림표의 자리 — 설치 파일과 같은 봉우리에 있다.</summary>
-    public const string ManifestUrl = UpdateDownloader.AllowedPrefix + "latest.json";
+    private const string ManifestUrl = UpdateDownloader.AllowedPrefix + "latest.json";
 
     private readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
