@@ -2,6 +2,9 @@ using DradeRa.Core.Formats;
 using DradeRa.Core.Formats.Rar;
 using DradeRa.Core.Io;
 using DradeRa.Core.Safety;
+// 반디집에 딸린 7z.exe 는 SevenZipLocator 가 함께 찾는다 (Program Files\Bandizip\7z.exe).
+using BandizipLocator = DradeRa.Core.Ops.SevenZipLocator;
+using BandizipTool = DradeRa.Core.Ops.SevenZipTool;
 
 namespace DradeRa.Core.Ops;
 
