@@ -251,7 +251,7 @@ public static class PdfWriter
             }
             else
             {
-                Put(PdfValueWriter.Write(obj));
+                Put(PdfValueWriter.Write(obj, crypt?.FileKey));
                 Put("\n");
                 if (obj.Kind == PdfKind.Stream)
                 {
