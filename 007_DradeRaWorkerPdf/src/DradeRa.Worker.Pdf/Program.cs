@@ -5,6 +5,7 @@ using DradeRa.Contracts;
 using DradeRa.Core.Formats.Pdf;
 using DradeRa.Core.Ops;
 using DradeRa.Media;
+using PdfWriter = DradeRa.Media.PdfWriter;
 
 namespace DradeRa.Worker.Pdf;
 
@@ -101,7 +102,7 @@ public static class Program
         var fails = new JobFailure?[pdfs.Count];
         int done = 0;
         // PDF 한 통을 여는 일은 서로 매이지 않는다.
-        _ = ParallelRunner.ForEach(pdfs, 0, CancellationToken.None, (i, path) =>
+        ParallelRunner.ForEach(pdfs, 0, CancellationToken.None, (i, path) =>
         {
             try
             {

@@ -137,8 +137,8 @@ public static class ComicCommands
                 return 7;
             }
             Console.WriteLine($"{fold.OkCount}개를 풀었습니다. PDF 로 엮습니다...");
-            return ImageCommands.Run("img-topdf", [temp], output, transform: null, imgW: 0, imgH: 0, imgX: 0, imgY: 0,
-                autoSplit: false, better: false, pdfPath: null);
+            return ImageCommands.Run("img-topdf", [temp], output, null, 0, 0, 0, 0,
+                false, false, null);
         }
         catch (Exception ex) { Console.WriteLine("엮지 못했습니다: " + DradeRa.Ui.Labels.ErrorText(ex.Message)); return 7; }
         finally { try { if (Directory.Exists(temp)) Directory.Delete(temp, true); } catch (Exception) { } }

@@ -82,7 +82,7 @@ public static class DocText
                     parts.Add(ProcessPart(map[k]));
                 break;
             case DocKind.Hangul:
-                foreach (var k in map.Keys.Where(k => k.StartsWith("Contents/section")).OrderBy(k => k, StringComparer.Ordinal).ToList())
+                foreach (var k in map.Keys.Where(k => k.StartsWith("Contents/section", StringComparison.OrdinalIgnoreCase)).OrderBy(k => k, StringComparer.Ordinal).ToList())
                     parts.Add(ProcessPart(map[k]));
                 break;
             case DocKind.OpenDocument:

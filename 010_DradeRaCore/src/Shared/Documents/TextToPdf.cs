@@ -48,7 +48,7 @@ namespace DradeRa.Core.Documents
                 return r;
             }
 
-            Dictionary<int, double> widths = WidthTable(opts.FontBytes, font, fontSize);
+            Dictionary<int, double> widths = WidthTable(TrueTypeCollection.Unwrap(opts.FontBytes), font, fontSize);
             double ascent = fontSize; // 글자 머리 높이의 약한 근사
             List<string> wrapped = TextWrap.Wrap(text, widths, ascent, textW);
             if (wrapped.Count == 0) { r.Error = "찍을 글이 없습니다"; return r; }
@@ -97,7 +97,7 @@ namespace DradeRa.Core.Documents
             double top = opts.PageHeight - opts.Margin;
             double first = top - fontSize;
             content.Append(Num(opts.Margin)).Append(' ').Append(Num(first)).Append(" Td ");
-            content.Append(Num(-step)).Append(" TL ");
+            content.Append(Num(step)).Append(" TL ");
             for (int i = 0; i < lines.Count; i++)
             {
                 if (i > 0) content.Append("T* ");
