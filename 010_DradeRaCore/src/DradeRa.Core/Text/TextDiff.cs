@@ -36,7 +36,7 @@ public static class TextDiff
             while (x < n || y < m)
             {
                 if (x < n && y < m && a[head + x] == b[head + y]) { Add(report, DiffKind.Same, a[head + x]); x++; y++; }
-                else if (y < m && (x == n || lcs[x, y + 1] >= lcs[x + 1, y])) { Add(report, DiffKind.Added, b[head + y]); y++; }
+                else if (y < m && (x == n || lcs[x, y + 1] > lcs[x + 1, y])) { Add(report, DiffKind.Added, b[head + y]); y++; }
                 else { Add(report, DiffKind.Removed, a[head + x]); x++; }
             }
         }
