@@ -33,31 +33,23 @@ public class ZstdTests
                 }
 
                 frames.Add(File.ReadAllBytes(packed));
-                Assert.True(Unpack(frames[^1]).AsSpan().SequenceEqual(data), v);
+                Assert.True(ZstdDecoder.Decode(frames[^1]).AsSpan().SequenceEqual(data), v);
             }
 
             // two frames in a row with a skippable frame between
             byte[] joined = [.. frames[0], 0x5A, 0x2A, 0x4D, 0x18, 3, 0, 0, 0, 1, 2, 3, .. frames[4]];
-            Assert.True(Unpack(joined).AsSpan().SequenceEqual([.. data, .. data]));
+            Assert.True(ZstdDecoder.Decode(joined).AsSpan().SequenceEqual([.. data, .. data]));
 
             // damaged: cut short, one byte changed (checksum or structure), not zstd at all
             byte[] bent = (byte[])frames[1].Clone();
             bent[bent.Length / 2] ^= 0x10;
-            Assert.Throws<InvalidDataException>(() => Unpack(frames[1][..(frames[1].Length / 2)]));
-            Assert.Throws<InvalidDataException>(() => Unpack(bent));
-            Assert.Throws<InvalidDataException>(() => Unpack(text[..100]));
+            Assert.Throws<InvalidDataException>(() => ZstdDecoder.Decode(frames[1][..(frames[1].Length / 2)]));
+            Assert.Throws<InvalidDataException>(() => ZstdDecoder.Decode(bent));
+            Assert.Throws<InvalidDataException>(() => ZstdDecoder.Decode(text[..100]));
         }
         finally
         {
             Directory.Delete(dir, true);
         }
-    }
-
-    private static byte[] Unpack(byte[] packed)
-    {
-        using var zs = new ZstdReadStream(packed);
-        var output = new MemoryStream();
-        zs.CopyTo(output);
-        return output.ToArray();
     }
 }
