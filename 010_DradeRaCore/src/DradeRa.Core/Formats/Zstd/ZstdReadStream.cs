@@ -14,6 +14,7 @@ public sealed class ZstdReadStream : Stream
 {
     private const int BlockMaxSize = 128 * 1024;
 
+    // 창과 블록 하나가 배열 하나(Array.MaxLength)에 들어가야 합니다.
     private const int MaxWindow = 0x7FFFFFC7 - BlockMaxSize;
 
     private const int RoleLiteral = 0;
