@@ -40,4 +40,23 @@ public class LzmaXzTests
         }
         finally { dir.Delete(true); }
     }
+
+    [Fact]
+    public void LzmaFromXzUtilsIsReadAndDamageFailsWithOurError()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            var data = Sample();
+            var plain = Path.Combine(dir.FullName, "a");
+            File.WriteAllBytes(plain, data);
+            var lzma = Xz("-c --format=lzma", plain); // size unknown: ends with the end marker
+            var props = LzmaDecoder.ParseProperties(lzma[0], BitConverter.ToInt32(lzma, 1));
+            Assert.Equal(data, LzmaDecoder.Decode(lzma, 13, props, -1));
+
+            Assert.Throws<InvalidDataException>(() => LzmaDecoder.Decode(lzma, 13, props, data.Length + 1));
+            Assert.Throws<InvalidDataException>(() => LzmaDecoder.Decode(lzma[..^100], 13, props, -1));
+        }
+        finally { dir.Delete(true); }
+    }
 }
