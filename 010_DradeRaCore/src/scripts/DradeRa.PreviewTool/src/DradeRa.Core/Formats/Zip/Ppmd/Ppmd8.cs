@@ -29,6 +29,7 @@ internal sealed class Ppmd8
     private const uint Top = 1 << 24;
     private const uint Bot = 1 << 15;
     private const int DummySee = 24 * 32;
+    private const int CutOffBound = 9;
 
     private static readonly byte[] ExpEscape = { 25, 14, 9, 7, 5, 5, 4, 4, 4, 3, 3, 3, 2, 2, 2, 2 };
     private static readonly ushort[] InitBinEsc = { 0x3CDD, 0x1F3F, 0x59BF, 0x48F3, 0x64A1, 0x5ABC, 0x6632, 0x6051 };
@@ -45,6 +46,7 @@ internal sealed class Ppmd8
     private readonly ushort[] _binSumm = new ushort[25 * 64];
     private readonly sbyte[] _charMask = new sbyte[256];
     private readonly uint[] _ps = new uint[256];
+    private readonly uint[] _upStates = new uint[MaxOrderLimit + 1];
     private readonly byte[] _tmp = new byte[6];
 
     private byte[] _heap = Array.Empty<byte>();
@@ -239,7 +241,8 @@ internal sealed class Ppmd8
 
     // ── 범위 복호기 (올림 없는 방식) ──
 
-    private uint GetThreshold(uint total) => _code / (_range /= total);
+    /// <summary>합계 안에서 지금 값의 자리. 범위가 합계보다 작아지면 자료가 깨진 것이라 어느 기호에도 들지 않는 값을 준다.</summary>
+    private uint GetThreshold(uint total) => (_range /= total) == 0 ? uint.MaxValue : _code / _range;
 
     private void RangeDecode(uint start, uint size)
     {
@@ -360,7 +363,10 @@ internal sealed class Ppmd8
                 uint nu = U32(node + 8);
                 if (nu != 0)
                 {
-                    if (prev == 0) head = node; else SetU32(prev + 4, node);
+                    if (prev == 0)
+                        head = node;
+                    else
+                        SetU32(prev + 4, node);
                     prev = node;
                     uint node2;
                     while (U32(node2 = node + nu * UnitSize) == EmptyNode)
@@ -375,7 +381,10 @@ internal sealed class Ppmd8
             }
         }
 
-        if (prev == 0) head = 0; else SetU32(prev + 4, 0);
+        if (prev == 0)
+            head = 0;
+        else
+            SetU32(prev + 4, 0);
 
         while (head != 0)
         {
@@ -504,7 +513,10 @@ internal sealed class Ppmd8
                 while (U32(cur) == 0)
                 {
                     cur = U32(cur + 4);
-                    if (link == 0) _freeList[i] = cur; else SetU32(link + 4, cur);
+                    if (link == 0)
+                        _freeList[i] = cur;
+                    else
+                        SetU32(link + 4, cur);
                     _stamps[i]--;
                     if (--count[i] == 0)
                         break;
@@ -665,7 +677,9 @@ internal sealed class Ppmd8
             if (Successor(one) >= _unitsStart)
             {
                 SetSuccessor(one, order < _maxOrder ? CutOff(Successor(one), order + 1) : 0);
-                return ctx;
+                // 깊은 차수에서 이어지는 곳이 없어진 한 기호 문맥은 지운다
+                if (Successor(one) != 0 || order <= CutOffBound)
+                    return ctx;
             }
 
             SpecialFreeUnit(ctx);
@@ -721,7 +735,7 @@ internal sealed class Ppmd8
     {
         uint upBranch = Successor(_foundState);
         byte fSymbol = _heap[_foundState];
-        var ps = new uint[MaxOrderLimit + 1];
+        uint[] ps = _upStates;
         int numPs = 0;
         if (!skip)
             ps[numPs++] = _foundState;
