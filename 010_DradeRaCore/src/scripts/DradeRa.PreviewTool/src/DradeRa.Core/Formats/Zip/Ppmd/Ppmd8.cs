@@ -136,7 +136,7 @@ internal sealed class Ppmd8
                 RangeDecode(0, hiCnt);
                 _foundState = s;
                 byte symbol = _heap[s];
-                Update1_0();
+                UpdateFirst();
                 return symbol;
             }
 
@@ -150,7 +150,7 @@ internal sealed class Ppmd8
                     RangeDecode(hiCnt - _heap[s + 1], _heap[s + 1]);
                     _foundState = s;
                     byte symbol = _heap[s];
-                    Update1();
+                    UpdateFound();
                     return symbol;
                 }
             }
@@ -174,7 +174,7 @@ internal sealed class Ppmd8
                 _binSumm[bin] = (ushort)(prob + (1 << 7) - GetMean(prob));
                 _foundState = OneState(mc);
                 byte symbol = _heap[_foundState];
-                UpdateBin();
+                UpdateBinary();
                 return symbol;
             }
 
@@ -227,7 +227,7 @@ internal sealed class Ppmd8
                 SeeUpdate(see);
                 _foundState = s;
                 byte symbol = _heap[s];
-                Update2();
+                UpdateMasked();
                 return symbol;
             }
 
@@ -342,6 +342,7 @@ internal sealed class Ppmd8
         InsertNode(ptr, i);
     }
 
+    // 이웃한 빈 블록들을 이어 붙여 크기별 목록에 다시 나눠 넣는다.
     private void GlueFreeBlocks()
     {
         uint head = 0;
@@ -489,6 +490,7 @@ internal sealed class Ppmd8
         return ptr;
     }
 
+    // 글자 영역 바로 위의 빈 블록들을 글자 영역으로 돌린다.
     private void ExpandTextArea()
     {
         var count = new uint[NumIndexes];
@@ -527,6 +529,7 @@ internal sealed class Ppmd8
         }
     }
 
+    // 문맥과 상태가 차지한 바이트 수.
     private uint GetUsedMemory()
     {
         uint v = 0;
@@ -649,6 +652,7 @@ internal sealed class Ppmd8
         }
     }
 
+    // 기호를 뺀 뒤 상태 목록을 줄이고 빈도 합과 표시를 다시 센다.
     private void Refresh(uint ctx, uint oldNU, int scale)
     {
         int i = _heap[ctx];
@@ -669,6 +673,7 @@ internal sealed class Ppmd8
         _heap[ctx + 1] = (byte)flags;
     }
 
+    // 글자 자리만 가리키는 가지를 잘라 낸다. 문맥이 통째로 없어지면 0.
     private uint CutOff(uint ctx, int order)
     {
         if (_heap[ctx] == 0)
@@ -731,6 +736,7 @@ internal sealed class Ppmd8
         return ctx;
     }
 
+    // 지나온 글자를 따라 아직 없는 높은 차수 문맥들을 만든다. 메모리가 없으면 0.
     private uint CreateSuccessors(bool skip, uint s1, uint c)
     {
         uint upBranch = Successor(_foundState);
@@ -825,6 +831,7 @@ internal sealed class Ppmd8
         return c;
     }
 
+    // 찾은 상태에 다음 문맥이 없을 때, 글자 자리를 걸어 두고 낮은 차수에서 이어 갈 곳을 찾는다.
     private uint ReduceOrder(uint s1, uint c)
     {
         uint s;
@@ -887,6 +894,7 @@ internal sealed class Ppmd8
         return Successor(s);
     }
 
+    // 찾은 기호를 지나온 높은 차수 문맥들에 더하고, 다음 문맥을 정한다.
     private void UpdateModel()
     {
         uint fSuccessor = Successor(_foundState);
@@ -1042,6 +1050,7 @@ internal sealed class Ppmd8
         _maxContext = _minContext = fSuccessor;
     }
 
+    // 빈도가 너무 커지면 반으로 줄이고, 0 이 된 기호는 뺀다.
     private void Rescale()
     {
         uint mc = _minContext;
@@ -1114,6 +1123,7 @@ internal sealed class Ppmd8
         _foundState = Stats(mc);
     }
 
+    // 가려진 기호가 있는 문맥의 빠져나감 빈도를 SEE 로 어림한다.
     private int MakeEscFreq(int numMasked, out uint escFreq)
     {
         uint mc = _minContext;
@@ -1134,6 +1144,7 @@ internal sealed class Ppmd8
         return see;
     }
 
+    // SEE 칸이 맞혔을 때 적응 속도를 차츰 늦춘다.
     private void SeeUpdate(int see)
     {
         if (_seeShift[see] < PeriodBits && --_seeCount[see] == 0)
@@ -1143,6 +1154,7 @@ internal sealed class Ppmd8
         }
     }
 
+    // 찾은 상태가 이미 다음 문맥을 가리키면 그리로 가고, 아니면 모형을 늘린다.
     private void NextContext()
     {
         uint c = Successor(_foundState);
@@ -1157,7 +1169,8 @@ internal sealed class Ppmd8
         }
     }
 
-    private void Update1()
+    // 문맥의 첫 자리가 아닌 기호를 찾았을 때: 빈도를 올리고 앞 기호보다 커지면 자리를 바꾼다.
+    private void UpdateFound()
     {
         uint s = _foundState;
         _heap[s + 1] += 4;
@@ -1173,7 +1186,8 @@ internal sealed class Ppmd8
         NextContext();
     }
 
-    private void Update1_0()
+    // 문맥의 첫 기호를 찾았을 때.
+    private void UpdateFirst()
     {
         _prevSuccess = 2 * _heap[_foundState + 1] >= SummFreq(_minContext) ? 1 : 0;
         _runLength += _prevSuccess;
@@ -1183,7 +1197,8 @@ internal sealed class Ppmd8
         NextContext();
     }
 
-    private void UpdateBin()
+    // 한 기호 문맥에서 맞혔을 때.
+    private void UpdateBinary()
     {
         if (_heap[_foundState + 1] < 196)
             _heap[_foundState + 1]++;
@@ -1192,7 +1207,8 @@ internal sealed class Ppmd8
         NextContext();
     }
 
-    private void Update2()
+    // 높은 차수를 빠져나와 낮은 차수에서 찾았을 때.
+    private void UpdateMasked()
     {
         SetSummFreq(_minContext, SummFreq(_minContext) + 4);
         if ((_heap[_foundState + 1] += 4) > MaxFreq)
