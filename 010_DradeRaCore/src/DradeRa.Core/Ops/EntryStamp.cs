@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using DradeRa.Core.Formats.SevenZip;
 using DradeRa.Core.Formats.Tar;
 using DradeRa.Core.Formats.Zip;
 
@@ -15,6 +16,9 @@ public static class EntryStamp
 
     /// <summary>압축파일에 벽시계 그대로 적힌 때(ALZ·EGG·RAR 의 DOS 시각 따위)를 UTC 로. UTC 로 온 것은 그대로 둡니다.</summary>
     public static DateTime? FromClock(DateTime? clock) => clock?.Kind == DateTimeKind.Utc ? clock : clock?.ToUniversalTime();
+
+    /// <summary>7z 항목의 때(UTC 로 적힌 FILETIME)와 Win32 속성. 속성의 위 16비트는 유닉스 권한이라 뺍니다.</summary>
+    public static EntryMeta FromSevenZip(SevenZipEntry entry) => new EntryMeta(entry.Modified, (FileAttributes)(entry.Attributes & 0xFFFF));
 
     /// <summary>tar 항목의 때 — 확장 머리의 정밀한 때가 있으면 그것을, 없으면 유닉스 초를 씁니다.</summary>
     public static EntryMeta FromTar(TarEntry entry) =>
