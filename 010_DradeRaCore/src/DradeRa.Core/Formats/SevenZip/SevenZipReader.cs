@@ -10,7 +10,8 @@ namespace DradeRa.Core.Formats.SevenZip;
 
 /// <summary>
 /// 7z 를 읽는다. 시작 머리에서 머리(목록)를 찾아 — 눌러 두었거나 암호를 건 머리는 먼저 풀어 — <see cref="SevenZipHeader"/> 로 읽고,
-/// 묶음마다 풀이기를 결합대로 엮어 자료를 푼다. 풀이기는 복사·LZMA·LZMA2·PPMd·BZip2·Deflate·Deflate64·7zAES·BCJ·BCJ2 를 안다.
+/// 묶음마다 풀이기를 결합대로 엮어 자료를 푼다. 풀이기는 복사·LZMA·LZMA2·PPMd·BZip2·Deflate·Deflate64·7zAES 와
+/// 거름기 BCJ·BCJ2·Delta·ARM64(7-Zip 이 실행 파일과 소리 자료에 스스로 거는 것)를 안다.
 /// </summary>
 public static class SevenZipReader
 {
@@ -28,6 +29,7 @@ public static class SevenZipReader
     {
         ["00"] = "복사", ["030101"] = "LZMA", ["21"] = "LZMA2", ["030401"] = "PPMd", ["040202"] = "BZip2",
         ["040108"] = "Deflate", ["040109"] = "Deflate64", ["06F10701"] = "7zAES", ["03030103"] = "BCJ", ["0303011B"] = "BCJ2",
+        ["03"] = "Delta", ["0A"] = "ARM64",
     };
 
     /// <summary>7z 표식(37 7A BC AF 27 1C)으로 시작하는가.</summary>
@@ -324,6 +326,8 @@ public static class SevenZipReader
             "Deflate64" => new Deflate64ReadStream(PackedSource.FromStream(inputs[0])),
             "7zAES" => SevenZipAes.OpenDecryptStream(inputs[0], lengths[0], props, password),
             "BCJ" => new SevenZipFilterReadStream(inputs[0], new SevenZipBcj().Decode),
+            "Delta" => new SevenZipFilterReadStream(inputs[0], new SevenZipDelta(props).Decode),
+            "ARM64" => new SevenZipFilterReadStream(inputs[0], new SevenZipArm64(props).Decode),
             _ => inputs.Length == 4
                 ? new Bcj2ReadStream(inputs[0], inputs[1], inputs[2], inputs[3], size)
                 : throw new InvalidDataException("7z 묶음이 이상합니다 (BCJ2 의 입력이 넷이 아닙니다)"),
