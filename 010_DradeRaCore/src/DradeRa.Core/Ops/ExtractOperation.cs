@@ -22,19 +22,19 @@ namespace DradeRa.Core.Ops;
 public static class ExtractOperation
 {
     /// <summary>이보다 큰 항목·묶음은 메모리에 올리지 않고 흘려 읽습니다.</summary>
-    public const long HugeEntryBytes = 256L * 1024 * 1024;
+    internal const long HugeEntryBytes = 256L * 1024 * 1024;
 
     /// <summary>이보다 큰 압축파일은 통째로 읽는 우리 읽개가 다루지 못합니다(2GB).</summary>
     private const long TooBigBytes = int.MaxValue;
 
     /// <summary>풀 압축파일이 없을 때.</summary>
-    public const string MissingText = "파일을 찾을 수 없습니다";
+    internal const string MissingText = "파일을 찾을 수 없습니다";
 
     /// <summary>ZIP 목록을 끝까지 읽지 못했을 때의 두루 쓰는 말.</summary>
-    public const string ReadFailText = "압축파일을 읽지 못했습니다";
+    internal const string ReadFailText = "압축파일을 읽지 못했습니다";
 
     /// <summary>ZIP 의 끝 표시가 없을 때.</summary>
-    public const string NotZipText = "끝 표시를 찾지 못했습니다 — ZIP 압축파일이 아닙니다";
+    internal const string NotZipText = "끝 표시를 찾지 못했습니다 — ZIP 압축파일이 아닙니다";
 
     /// <summary>넣은 암호가 맞지 않아 멈췄을 때.</summary>
     public const string WrongPasswordText = "암호가 틀립니다";
@@ -178,7 +178,7 @@ public static class ExtractOperation
     }
 
     /// <summary>항목 하나가 다 풀렸습니다 — 열린 표를 결과에 옮깁니다.</summary>
-    public static void EntryLanded(ExtractResult r)
+    internal static void EntryLanded(ExtractResult r)
     {
         EntryTicket? ticket = r.OpenTicket;
         if (ticket?.Target is not { } target)
@@ -210,7 +210,7 @@ public static class ExtractOperation
     /// 고른 항목만 풀 때 이 이름이 드는지. 새 항목이 왔으니 앞 항목의 표가 아직 열려 있으면 버립니다.
     /// 고르지 않은 항목은 모두의 수에서도 뺍니다.
     /// </summary>
-    public static bool Wanted(ExtractRequest request, ExtractResult r, string name)
+    internal static bool Wanted(ExtractRequest request, ExtractResult r, string name)
     {
         RetireTicket(r);
         if (request.Selector == null || request.Selector.Matches(name))
@@ -223,17 +223,17 @@ public static class ExtractOperation
     }
 
     /// <summary>폴더 없이 한데 풀 때 건너뛸 항목 — 폴더와 빈 이름.</summary>
-    public static bool FlatSkips(string name, bool isDir) => isDir || string.IsNullOrEmpty(name);
+    internal static bool FlatSkips(string name, bool isDir) => isDir || string.IsNullOrEmpty(name);
 
     /// <summary>풀 곳 그 자체를 가리키는 이름(tar 의 ./ 같은 것).</summary>
     public static bool IsDestinationItself(string name) =>
         (name ?? string.Empty).Replace('\\', '/').Split('/').All(part => part.Length == 0 || part == ".");
 
     /// <summary>풀 곳 그 자체인 폴더 항목은 풀 것이 없으니 모두의 수에서 뺍니다.</summary>
-    public static void SkipDestinationItself(ExtractResult r) => r.TotalCount--;
+    internal static void SkipDestinationItself(ExtractResult r) => r.TotalCount--;
 
     /// <summary>경로 지킴이가 이름을 고쳤으면 적어 둡니다 — 검사만 할 때도 「풀 때 바꿀 이름」으로 알립니다.</summary>
-    public static void NoteFixedName(ExtractResult r, string name, PathGuardResult guard)
+    internal static void NoteFixedName(ExtractResult r, string name, PathGuardResult guard)
     {
         if (!guard.Changed)
         {
@@ -256,7 +256,7 @@ public static class ExtractOperation
     /// 건너뛰기로 했고 그 자리에 이미 파일이 있으면, 항목을 읽기 전에 건너뜁니다(읽고 나서 버리지 않도록).
     /// 건너뛴 것은 예외로 빠져나가고, 풀기를 마칠 때 실패에서 빠집니다.
     /// </summary>
-    public static void SkipExistingBeforeRead(ExtractResult r, ExtractRequest request, string name, string target)
+    internal static void SkipExistingBeforeRead(ExtractResult r, ExtractRequest request, string name, string target)
     {
         if (request.VerifyOnly || r.Overwrite != ExtractOverwrite.Skip)
         {
@@ -274,7 +274,7 @@ public static class ExtractOperation
     /// 항목을 쓸 자리를 정합니다. 이번에 이미 쓴 자리(압축파일 속 같은 이름)나, 둘 다 두기로 한 있는 파일이면
     /// 번호를 붙인 새 이름을, 덮어쓰기면 그 자리를 냅니다. 건너뛰기면 여기서 멈춥니다.
     /// </summary>
-    public static string ReserveTarget(ExtractResult r, string entry, string full)
+    internal static string ReserveTarget(ExtractResult r, string entry, string full)
     {
         full = Path.GetFullPath(full);
         EntryTicket ticket = r.OpenTicket is { Target: null } open && open.Entry == entry ? open : new EntryTicket(entry);
@@ -327,7 +327,7 @@ public static class ExtractOperation
     }
 
     /// <summary>경로를 견줄 때 쓰는 열쇠 — 온전한 경로를 모아 쓴 꼴로, 끝의 구분자는 뗍니다.</summary>
-    public static string PathKey(string path)
+    internal static string PathKey(string path)
     {
         try
         {
@@ -441,7 +441,7 @@ public static class ExtractOperation
     /// gzip 끝에 적힌 CRC·크기가 풀린 내용과 맞는지. 마디가 여럿이거나 뒤에 군더더기가 붙은 것은 마디마다 다시 봅니다.
     /// 맞으면 null, 아니면 그 까닭.
     /// </summary>
-    public static string? GzipTrailerProblem(string path, long total, uint crc)
+    internal static string? GzipTrailerProblem(string path, long total, uint crc)
     {
         var tail = new byte[8];
         using (Stream file = ArchiveBytes.OpenRead(path))
@@ -472,14 +472,14 @@ public static class ExtractOperation
     }
 
     /// <summary>tar 이름의 견줄 꼴 — 모아 쓴 글자, / 구분, 빈 마디와 ./ 는 뺍니다.</summary>
-    public static string NormalizeTarName(string name) =>
+    internal static string NormalizeTarName(string name) =>
         string.Join('/', PathGuard.Nfc(name ?? string.Empty).Replace('\\', '/').Split('/').Where(p => p.Length > 0 && p != "."));
 
     /// <summary>
     /// tar 링크가 가리키는 항목의 견줄 이름. 하드링크는 압축파일 맨 위에서, 심볼릭 링크는 제 폴더에서 셉니다.
     /// 압축파일 밖(절대 경로, 맨 위보다 위)을 가리키면 null.
     /// </summary>
-    public static string? TarLinkKey(TarEntry entry)
+    internal static string? TarLinkKey(TarEntry entry)
     {
         if (string.IsNullOrEmpty(entry.LinkName))
         {
