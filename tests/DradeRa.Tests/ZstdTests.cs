@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using DradeRa.Core.Formats;
 using DradeRa.Core.Formats.Zstd;
+using DradeRa.Core.Ops;
 
 namespace DradeRa.Tests;
 
@@ -46,6 +48,30 @@ public class ZstdTests
             Assert.Throws<InvalidDataException>(() => ZstdDecoder.Decode(frames[1][..(frames[1].Length / 2)]));
             Assert.Throws<InvalidDataException>(() => ZstdDecoder.Decode(bent));
             Assert.Throws<InvalidDataException>(() => ZstdDecoder.Decode(text[..100]));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void StreamingUnpackNotesUncheckedContentAndTrailingBytes()
+    {
+        string dir = Directory.CreateTempSubdirectory("zst").FullName;
+        try
+        {
+            string path = Path.Combine(dir, "a.txt");
+            File.WriteAllText(path, string.Concat(Enumerable.Repeat("zstd 창 넘어 읽기 ", 200_000)));
+            using (var zstd = Process.Start("zstd", $"-q --no-check -1 \"{path}\" -o \"{path}.zst\"")!)
+            {
+                zstd.WaitForExit();
+            }
+
+            File.AppendAllText(path + ".zst", "tail!");
+            Assert.Equal(new FileInfo(path).Length, PackedStream.CopyStreaming(path + ".zst", null, null, CancellationToken.None));
+            Assert.True(PackedTail.IsUnverified(path + ".zst"));
+            Assert.Equal(5, PackedTail.TrailingOf(path + ".zst"));
         }
         finally
         {

@@ -54,6 +54,7 @@ public sealed class ZstdReadStream : Stream
         1, 1, 1, 1, 1, 1, 2, 2, 2, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, -1, -1, -1, -1, -1,
     }, 5, RoleOffset);
 
+    private readonly PackedSource _source;
     private byte[] _in;
     private int _at;
     private bool _inFrame;
@@ -85,9 +86,26 @@ public sealed class ZstdReadStream : Stream
     private readonly int[] _huffEnd = new int[4];
 
     public ZstdReadStream(byte[] data)
+        : this(PackedSource.FromArray(data))
     {
-        _in = data ?? throw new ArgumentNullException(nameof(data));
+    }
+
+    /// <summary>원본에서 창 하나씩 읽어 가며 풉니다. 스트림을 닫으면 원본도 닫습니다.</summary>
+    public ZstdReadStream(PackedSource source)
+    {
+        _source = source ?? throw new ArgumentNullException(nameof(source));
+        _in = source.Buffer;
         CheckMagic();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _source.Dispose();
+        }
+
+        base.Dispose(disposing);
     }
 
     private void CheckMagic()
@@ -108,9 +126,11 @@ public sealed class ZstdReadStream : Stream
         return new InvalidDataException("zstd: 내용이 손상됐습니다 (" + why + ")");
     }
 
-    /// <summary>지금 자리에서 count 바이트를 읽을 수 있는지</summary>
+    /// <summary>지금 자리에서 count 바이트를 읽을 수 있는지. 모자라면 원본의 창을 다시 채워 봅니다.</summary>
     private bool Have(int count)
     {
+        _at = _source.Need(_at, count);
+        _in = _source.Buffer;
         return _in.Length - _at >= count;
     }
 
@@ -167,13 +187,12 @@ public sealed class ZstdReadStream : Stream
             {
                 Need(8);
                 uint size = BinaryPrimitives.ReadUInt32LittleEndian(_in.AsSpan(_at + 4));
-                _at += 8;
-                if (size > (uint)(_in.Length - _at))
+                _at = _source.Skip(_at + 8, size);
+                _in = _source.Buffer;
+                if (_at < 0)
                 {
                     throw new InvalidDataException("zstd: 자료가 중간에 끊겼습니다");
                 }
-
-                _at += (int)size;
             }
             else
             {
@@ -186,10 +205,23 @@ public sealed class ZstdReadStream : Stream
         return true;
     }
 
-    /// <summary>마지막 프레임 뒤에 남은 것.</summary>
+    /// <summary>마지막 프레임 뒤에 남은 것. 모두 0 이 아니면 적어 둡니다 (bzip2 와 같이).</summary>
     private void NoteTrailing()
     {
         _done = true;
+        long total = 0;
+        bool clean = true;
+        while (Have(1))
+        {
+            clean &= _in.AsSpan(_at).IndexOfAnyExcept((byte)0) < 0;
+            total += _in.Length - _at;
+            _at = _in.Length;
+        }
+
+        if (!clean)
+        {
+            PackedTail.NoteTrailing(_source.Path, total);
+        }
     }
 
     private void StartFrame()
@@ -227,6 +259,10 @@ public sealed class ZstdReadStream : Stream
         _outEnd = 0;
         _outAt = 0;
         _inFrame = true;
+        if (!frame.HasChecksum)
+        {
+            PackedTail.NoteUnverified(_source.Path);
+        }
     }
 
     private void DecodeBlock()
