@@ -169,7 +169,7 @@ public static class BulkRename
         int ok = 0;
         foreach (var it in plan.Items)
         {
-            if (it.Problem == null && !string.Equals(Path.GetFileName(it.From), it.To, StringComparison.Ordinal))
+            if (it.Problem == null && !string.Equals(Path.GetFileName(it.From), Path.GetFileName(it.To), StringComparison.Ordinal))
             {
                 var dest = Path.Combine(Path.GetDirectoryName(it.From) ?? "", it.To);
                 try { System.IO.File.Move(it.From, dest); ok++; batch.Items.Add(new RenameRecord { From = it.From, To = dest }); }

@@ -341,7 +341,7 @@ public static class ToolCommands
         // 바꾸고, 되돌리기 기록을 남긴다
         List<string> failures = new List<string>();
         RenameBatch? batch = null;
-        int changed = BulkRename.ApplyWithJournal(resolved, failures, ref batch);
+        int changed = BulkRename.ApplyWithJournal(resolved, failures, out batch);
         if (changed > 0)
         {
             string journalPath = RenameJournal.DefaultPath();
