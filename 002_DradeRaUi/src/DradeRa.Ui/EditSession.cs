@@ -286,7 +286,7 @@ public sealed class EditSession
 
         // When the edited entry's OWN name is among the reported failures, the
         // file did NOT get in even if a different one did.
-        foreach (ArchiveEditFailure failure in r.Failures)
+        foreach (ExtractFailure failure in r.Failures)
         {
             if (string.Equals(failure.Name, entryName, StringComparison.OrdinalIgnoreCase))
             { return false; }
@@ -402,7 +402,7 @@ public sealed class EditSession
             string why = "맞는 항목이 없었습니다";
             if (r is not null)
             {
-                foreach (ArchiveEditFailure failure in r.Failures)
+                foreach (ExtractFailure failure in r.Failures)
                 {
                     if (string.Equals(failure.Name, EntryName, StringComparison.OrdinalIgnoreCase))
                     { why = Labels.ErrorText(failure.Reason); break; }

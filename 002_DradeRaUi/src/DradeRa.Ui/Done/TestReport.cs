@@ -36,25 +36,13 @@ public static class TestReport
         {
             Ok = r.OkCount - Math.Min(r.VerifiedFolders, r.OkCount),
         };
-        for (int i = 0; i < r.Failures.Count; i++)
+        TestTally sorted = TestTally.Of(r, Labels.ErrorText);
+        t.Archive.AddRange(sorted.Archive);
+        t.Locked.AddRange(sorted.Locked);
+        t.Unwritable.AddRange(sorted.Unwritable);
+        foreach (ExtractFailure f in sorted.Damaged)
         {
-            ExtractFailure f = r.Failures[i];
-            if (f.AboutArchive)
-            {
-                t.Archive.Add(Labels.ErrorText(f.Reason));
-            }
-            else if (ZipVerify.IsLockedReason(f.Reason))
-            {
-                t.Locked.Add(f.Name);
-            }
-            else if (NameRefused(f))
-            {
-                t.Unwritable.Add(f.Name + ": " + Labels.ErrorText(f.Reason));
-            }
-            else
-            {
-                t.Damaged.Add(new KeyValuePair<string, string>(f.Name, Labels.ErrorText(f.Reason)));
-            }
+            t.Damaged.Add(new KeyValuePair<string, string>(f.Name, Labels.ErrorText(f.Reason)));
         }
 
         t.UnnamedDamaged = Math.Max(0, r.FailCount - r.Failures.Count);

@@ -136,7 +136,7 @@ public static partial class CompressOperation
                 var report = ZipArchiveWriter.Create(output, items, new ZipWriterOptions
                 {
                     Level = req.Level, FastArchiving = req.FastArchiving, Threads = req.Threads, Cancel = cancellation,
-                    Password = req.Password, Bytes = req.Bytes,
+                    Password = req.Password ?? string.Empty, Bytes = req.Bytes!,
                 });
                 (failedNames, failedReasons) = (report.FailedPaths, report.FailedReasons);
                 result.Written = report.Written;
