@@ -71,7 +71,7 @@ internal static class TarCommands
 
         Console.WriteLine("만들었습니다: " + archivePath);
         Console.WriteLine($"담은 항목: {result.Written}개");
-        return CreateSay.Tail(result, toStdout: false);
+        return CreateSay.Tail(result, false);
     }
 
     /// <summary>tar 목록을 적는다 — 항목마다 크기·날짜·이름을 한 줄씩, 끝에 합계를 적는다. 머리가

@@ -52,7 +52,7 @@ public static class PackedCommands
             {
                 PackedStream.Packing.Bzip2 => "BZIP2",
                 PackedStream.Packing.Xz => "XZ",
-                PackedStream.Packing.Lzma => "LZMA", // .lzma — 7z 계열
+                PackedStream.Packing.LzmaAlone => "LZMA", // .lzma — 7z 계열
                 PackedStream.Packing.Zstd => "ZSTD",
                 _ => "GZIP"
             };
@@ -192,6 +192,6 @@ public static class PackedCommands
         Console.WriteLine("{0}바이트 → {1}바이트",
             result.TotalUncompressed.ToString("N0", CultureInfo.InvariantCulture),
             result.TotalCompressed.ToString("N0", CultureInfo.InvariantCulture));
-        return CreateSay.Tail(result, simulate: false);
+        return CreateSay.Tail(result, false);
     }
 }
