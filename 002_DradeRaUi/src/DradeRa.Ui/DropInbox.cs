@@ -72,7 +72,7 @@ namespace DradeRa.Ui
         public static DropResult SettleSingle(DropResult drop, bool opensAsArchive)
         {
             if (drop == null || drop.Files.Count != 1 || drop.Folders.Count != 0) return drop ?? new DropResult();
-            if (!opensAsArchive && drop.DominantKind == FileKind.ArchiveBare
+            if (!opensAsArchive && drop.DominantKind == FileKind.Archive
                 && ArchiveBytes.LooksLikeZipPartName(drop.Files[0]))
             {
                 drop.DominantKind = FileKind.Other;

@@ -299,7 +299,7 @@ public sealed class ArchiveSession
             PackedStream.Packing.Gzip => " (gzip 으로 눌림)",
             PackedStream.Packing.Bzip2 => " (bzip2 로 눌림)",
             PackedStream.Packing.Xz => " (xz 로 눌림)",
-            PackedStream.Packing.Lzma => " (lzma 로 눌림)",
+            PackedStream.Packing.LzmaAlone => " (lzma 로 눌림)",
             PackedStream.Packing.Zstd => " (zstd 로 눌림)",
             _ => " (안 눌림 · 알맹이 검사값 없음)"
         };
@@ -812,7 +812,7 @@ public sealed class ArchiveSession
                 s.KindLabel = packing switch
                 {
                     PackedStream.Packing.Zstd => "ZSTD",
-                    PackedStream.Packing.Lzma => "LZMA",
+                    PackedStream.Packing.LzmaAlone => "LZMA",
                     PackedStream.Packing.Xz => "XZ",
                     PackedStream.Packing.Gzip => "GZIP",
                     _ => "BZIP2",

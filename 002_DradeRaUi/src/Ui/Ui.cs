@@ -9,6 +9,7 @@ namespace DradeRa.Ui
         SevenZip = 4,
         Rar = 5,
         Korean = 6,
+        None = Unknown,
     }
 
     public enum CloseStep
@@ -22,6 +23,7 @@ namespace DradeRa.Ui
         Offer = 0,
         Hide = 1,
         Unknown = 2,
+        Withdraw = Hide,
     }
 
     public enum ExePayload
@@ -41,6 +43,8 @@ namespace DradeRa.Ui
         Document = 4,
         Pdf = 5,
         Other = 6,
+        VideoMedia = Video,
+        AudioMedia = Audio,
     }
 
     public enum FillTool
@@ -61,6 +65,18 @@ namespace DradeRa.Ui
         Cpu = 0,
         Disk = 1,
         Gpu = 2,
+
+        // 앱이 일에 다는 이름 — JobQueue 의 세 칸(CPU · 디스크 · 그 밖)에 얹힌다.
+        /// <summary>CPU 를 오래 쓰는 일(풀기 · 지문 · 겹친 파일 찾기) — CPU 칸.</summary>
+        Heavyweight = Cpu,
+        /// <summary>압축파일을 읽고 쓰는 일 — 디스크 칸.</summary>
+        Archive = Disk,
+        /// <summary>결과 파일을 써 내는 일 — 디스크 칸.</summary>
+        Output = Disk,
+        /// <summary>가벼운 일(견주기 · 자르기 · 잇기) — 무거운 일 뒤에 서지 않게 셋째 칸.</summary>
+        LightCpu = Gpu,
+        /// <summary>따로 매인 자원이 없는 일 — 셋째 칸.</summary>
+        None = Gpu,
     }
 
     public enum JobState
@@ -70,6 +86,9 @@ namespace DradeRa.Ui
         Done = 2,
         Failed = 3,
         Cancelled = 4,
+        Queued = Waiting,
+        Succeeded = Done,
+        Canceled = Cancelled,
     }
 
     public enum MediaWorkMode
@@ -77,6 +96,7 @@ namespace DradeRa.Ui
         Same = 0,
         PerFile = 1,
         Join = 2,
+        PerFilter = PerFile,
     }
 
     public enum PasswordVerdict
@@ -84,6 +104,7 @@ namespace DradeRa.Ui
         Unknown = 0,
         Worked = 1,
         Wrong = 2,
+        Reads = Worked,
     }
 
     public enum PdfWorkMode
@@ -91,6 +112,7 @@ namespace DradeRa.Ui
         Organize = 0,
         Fill = 1,
         Text = 2,
+        Pages = Organize,
     }
 
     public enum PreviewKind
@@ -112,16 +134,16 @@ namespace DradeRa.Ui
         Compress = 4,
         Test = 5,
         CompressAs = 6,
-        ConvertImage = 7,
-        ResizeImage = 8,
+        ImageConvert = 7,
+        ImageResize = 8,
         ImagesToPdf = 9,
-        EncodeMedia = 10,
-        ExtractAudio = 11,
-        ExtractSubtitle = 12,
-        EditPdfPages = 13,
-        MergePdf = 14,
+        MediaTools = 10,
+        MediaConvert = 11,
+        MediaSubtitle = 12,
+        PageEditor = 13,
+        PdfMerge = 14,
         PdfToImage = 15,
-        DocText = 16,
+        DocToText = 16,
     }
 
     public enum StatusTone
@@ -129,6 +151,9 @@ namespace DradeRa.Ui
         Plain = 0,
         Ok = 1,
         Bad = 2,
+        Null = Plain,
+        Good = Ok,
+        Fail = Bad,
     }
 
     public enum TestRoute
@@ -150,6 +175,7 @@ namespace DradeRa.Ui
         Names = 3,
         Unchecked = 4,
         Stopped = 5,
+        Unknown = Names,
     }
 
     public enum ThreadPreset
@@ -157,5 +183,7 @@ namespace DradeRa.Ui
         Recommended = 0,
         One = 1,
         AllCores = 2,
+        OneThread = One,
+        AllCpu = AllCores,
     }
 }

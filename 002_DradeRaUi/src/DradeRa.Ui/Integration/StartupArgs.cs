@@ -27,15 +27,15 @@ namespace DradeRa.Ui
                 else if (a == "--zip") plan.Action = StartupAction.Compress;
                 else if (a == "--test") plan.Action = StartupAction.Test;
                 else if (a == "--open") plan.Action = StartupAction.Open;
-                else if (a == "--img-resize") plan.Action = StartupAction.ResizeImage;
+                else if (a == "--img-resize") plan.Action = StartupAction.ImageResize;
                 else if (a == "--img-pdf") plan.Action = StartupAction.ImagesToPdf;
-                else if (a == "--encode") plan.Action = StartupAction.EncodeMedia;
-                else if (a == "--audio") plan.Action = StartupAction.ExtractAudio;
-                else if (a == "--subtitle") plan.Action = StartupAction.ExtractSubtitle;
-                else if (a == "--pdf-edit") plan.Action = StartupAction.EditPdfPages;
-                else if (a == "--pdf-merge") plan.Action = StartupAction.MergePdf;
+                else if (a == "--encode") plan.Action = StartupAction.MediaTools;
+                else if (a == "--audio") plan.Action = StartupAction.MediaConvert;
+                else if (a == "--subtitle") plan.Action = StartupAction.MediaSubtitle;
+                else if (a == "--pdf-edit") plan.Action = StartupAction.PageEditor;
+                else if (a == "--pdf-merge") plan.Action = StartupAction.PdfMerge;
                 else if (a == "--pdf-image") plan.Action = StartupAction.PdfToImage;
-                else if (a == "--doc-text") plan.Action = StartupAction.DocText;
+                else if (a == "--doc-text") plan.Action = StartupAction.DocToText;
                 else if (a.StartsWith("--pack:", StringComparison.Ordinal))
                 {
                     string f = a.Substring("--pack:".Length);
@@ -45,7 +45,7 @@ namespace DradeRa.Ui
                 else if (a.StartsWith("--img:", StringComparison.Ordinal))
                 {
                     string f2 = a.Substring("--img:".Length);
-                    if (f2.Length > 0) { plan.Action = StartupAction.ConvertImage; plan.Format = f2.ToLowerInvariant(); }
+                    if (f2.Length > 0) { plan.Action = StartupAction.ImageConvert; plan.Format = f2.ToLowerInvariant(); }
                     else plan.Unknown.Add(a);
                 }
                 else if (a.Length > 1 && a[0] == '-')
