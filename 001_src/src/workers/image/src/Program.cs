@@ -419,7 +419,7 @@ public static class Program
             }
 
             // 90도 돌림 — 가로와 세로가 뒤집힌다
-            var rotated = ImageOps.Rotate(loaded.Bitmap, 90);
+            var rotated = ImageOps.Rotate(loaded.Bitmap, 90, false, false);
             if (rotated.PixelWidth != 20 || rotated.PixelHeight != 40)
             {
                 Console.Error.WriteLine($"자기검사 실패: 돌린 크기가 {rotated.PixelWidth}x{rotated.PixelHeight} 입니다");
