@@ -15,7 +15,6 @@ public static class FileTypes
     private static readonly string[] VideoExt = { ".mp4", ".mkv", ".avi", ".mov", ".webm", ".wmv", ".flv", ".m4v", ".ts" };
     private static readonly string[] AudioExt = { ".mp3", ".m4a", ".wav", ".flac", ".aac", ".ogg" };
     private static readonly string[] DocumentExt = { ".hwpx", ".docx", ".xlsx", ".pptx", ".odt", ".ods", ".odp", ".epub", ".txt", ".md", ".csv", ".log" };
-    private static readonly string[] ComicExt = { ".cbz", ".cbr", ".cb7" };
 
     /// <summary>압축 형식인 줄은 알지만 럭스집이 열지 못하는 것 — 확장자, 이름, 7-Zip 으로 열리는지.</summary>
     private static readonly (string Ext, string Name, bool SevenZipOpens)[] Unopenable =
@@ -36,14 +35,14 @@ public static class FileTypes
         ["file.duplicates"] = "겹친 파일 찾기", ["file.fixdate"] = "찍은 날짜로 시각 맞추기",
         ["image.jpg"] = "JPG 로 바꾸기", ["image.png"] = "PNG 로 바꾸기", ["image.webp"] = "WebP 로 바꾸기",
         ["image.resize"] = "크기 바꾸기", ["image.shrink"] = "용량 줄이기", ["image.rotate"] = "돌리기",
-        ["image.topdf"] = "PDF 로 묶기", ["image.toepub"] = "EPUB 으로 묶기", ["comic.make"] = "만화책(CBZ) 만들기",
-        ["comic.topdf"] = "PDF 로 바꾸기",
+        ["image.avif"] = "AVIF 로 바꾸기", ["image.topdf"] = "PDF 로 묶기", ["image.toepub"] = "EPUB 으로 묶기",
         ["pdf.pages"] = "쪽 손질", ["pdf.merge"] = "합치기", ["pdf.split"] = "나누기", ["pdf.toimage"] = "그림으로 바꾸기",
         ["pdf.images"] = "그림 뽑기", ["pdf.shrink"] = "용량 줄이기", ["pdf.pick"] = "쪽 골라 뽑기", ["pdf.rotate"] = "돌리기",
+        ["pdf.reverse"] = "쪽 차례 뒤집기", ["pdf.removefirst"] = "첫 쪽 지우기", ["pdf.removelast"] = "끝 쪽 지우기",
         ["pdf.numbers"] = "쪽 번호 넣기", ["pdf.mark"] = "워터마크 넣기", ["pdf.redact"] = "가리기",
-        ["pdf.lock"] = "암호 걸기", ["pdf.unlock"] = "암호 풀기", ["pdf.compare"] = "두 PDF 견주기", ["pdf.info"] = "PDF 정보",
+        ["pdf.compare"] = "두 PDF 견주기", ["pdf.info"] = "PDF 정보",
         ["media.detail"] = "빠른 설정", ["video.mp4"] = "MP4 로 바꾸기", ["video.audio"] = "오디오만 뽑기 (MP3)",
-        ["video.cut"] = "구간 자르기", ["video.join"] = "이어 붙이기", ["video.frames"] = "장면 그림 뽑기",
+        ["video.frames"] = "장면 그림 뽑기",
         ["video.subtitle"] = "자막 뽑기", ["audio.convert"] = "MP3 로 바꾸기", ["media.up"] = "위로", ["media.down"] = "아래로",
         ["doc.totxt"] = "글자만 뽑기", ["doc.topdf"] = "PDF 로 바꾸기",
         ["epub.meta"] = "책 정보 고치기", ["epub.cover"] = "표지 바꾸기", ["epub.replace"] = "글 바꾸기", ["epub.tocbz"] = "만화책(CBZ)으로",
@@ -88,7 +87,7 @@ public static class FileTypes
     public static List<SuggestedAction> ActionsFor(FileKind kind) => Make(IdsFor(kind));
 
     /// <summary>
-    /// 끌어다 놓은 것에 제안할 일 — 한 종류의 파일이면 그 종류의 일(EPUB · 만화책이면 그 일을 더해),
+    /// 끌어다 놓은 것에 제안할 일 — 한 종류의 파일이면 그 종류의 일(EPUB 이면 책의 일을 더해),
     /// 폴더가 있거나 여러 종류가 섞였으면 묶고 가리는 일.
     /// </summary>
     public static List<SuggestedAction> SuggestForDrop(List<string> files, List<string> folders)
@@ -97,7 +96,7 @@ public static class FileTypes
         if (folders.Count > 0)
         {
             return files.Count == 0
-                ? Make("archive.create", "comic.make", "file.duplicates", "file.rename")
+                ? Make("archive.create", "file.duplicates", "file.rename")
                 : Make("archive.create", "file.duplicates", "file.rename");
         }
 
@@ -105,7 +104,6 @@ public static class FileTypes
         if (files.Exists(f => KindOf(f) != kind)) return Make("archive.create", "file.hash", "file.rename", "file.duplicates");
         var ids = new List<string>(IdsFor(kind));
         if (files.TrueForAll(f => Extension(f.ToLowerInvariant()) == ".epub")) ids.AddRange(new[] { "epub.meta", "epub.cover", "epub.replace", "epub.tocbz" });
-        if (files.TrueForAll(f => Array.IndexOf(ComicExt, Extension(f.ToLowerInvariant())) >= 0)) ids.Add("comic.topdf");
         if (files.Count > 1) ids.Add("file.duplicates");
         return Make(ids.ToArray());
     }
@@ -120,13 +118,12 @@ public static class FileTypes
     private static string[] IdsFor(FileKind kind) => kind switch
     {
         FileKind.Archive => new[] { "extract.here", "extract.folder", "archive.test", "archive.info", "archive.tozip", "archive.to7z", "file.hash" },
-        FileKind.Image => new[] { "image.jpg", "image.png", "image.webp", "image.resize", "image.shrink", "image.rotate", "image.topdf",
+        FileKind.Image => new[] { "image.jpg", "image.png", "image.webp", "image.avif", "image.resize", "image.shrink", "image.rotate", "image.topdf",
             "image.toepub", "file.fixdate", "file.rename", "archive.create", "file.info" },
         FileKind.Pdf => new[] { "pdf.pages", "pdf.merge", "pdf.split", "pdf.toimage", "pdf.images", "pdf.shrink", "pdf.pick", "pdf.rotate",
-            "pdf.numbers", "pdf.mark", "pdf.redact", "pdf.lock", "pdf.unlock", "pdf.compare", "pdf.info", "archive.create" },
-        FileKind.Video => new[] { "media.detail", "video.mp4", "video.audio", "video.cut", "video.join", "video.frames", "video.subtitle",
-            "media.up", "media.down", "file.info" },
-        FileKind.Audio => new[] { "media.detail", "audio.convert", "video.cut", "video.join", "media.up", "media.down", "file.info" },
+            "pdf.reverse", "pdf.removefirst", "pdf.removelast", "pdf.numbers", "pdf.mark", "pdf.redact", "pdf.compare", "pdf.info", "archive.create" },
+        FileKind.Video => new[] { "media.detail", "video.mp4", "video.audio", "video.frames", "video.subtitle", "media.up", "media.down", "file.info" },
+        FileKind.Audio => new[] { "media.detail", "audio.convert", "media.up", "media.down", "file.info" },
         FileKind.Document => new[] { "doc.totxt", "doc.topdf", "archive.create", "file.info" },
         _ => new[] { "archive.create", "file.hash", "file.rename", "file.info" },
     };
