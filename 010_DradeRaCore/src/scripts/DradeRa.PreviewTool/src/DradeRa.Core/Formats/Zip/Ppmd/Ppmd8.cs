@@ -29,6 +29,7 @@ internal sealed class Ppmd8
     private const uint Top = 1 << 24;
     private const uint Bot = 1 << 15;
     private const int DummySee = 24 * 32;
+    private const int CutOffBound = 9;
 
     private static readonly byte[] ExpEscape = { 25, 14, 9, 7, 5, 5, 4, 4, 4, 3, 3, 3, 2, 2, 2, 2 };
     private static readonly ushort[] InitBinEsc = { 0x3CDD, 0x1F3F, 0x59BF, 0x48F3, 0x64A1, 0x5ABC, 0x6632, 0x6051 };
@@ -45,6 +46,7 @@ internal sealed class Ppmd8
     private readonly ushort[] _binSumm = new ushort[25 * 64];
     private readonly sbyte[] _charMask = new sbyte[256];
     private readonly uint[] _ps = new uint[256];
+    private readonly uint[] _upStates = new uint[MaxOrderLimit + 1];
     private readonly byte[] _tmp = new byte[6];
 
     private byte[] _heap = Array.Empty<byte>();
@@ -134,7 +136,7 @@ internal sealed class Ppmd8
                 RangeDecode(0, hiCnt);
                 _foundState = s;
                 byte symbol = _heap[s];
-                Update1_0();
+                UpdateFirst();
                 return symbol;
             }
 
@@ -148,7 +150,7 @@ internal sealed class Ppmd8
                     RangeDecode(hiCnt - _heap[s + 1], _heap[s + 1]);
                     _foundState = s;
                     byte symbol = _heap[s];
-                    Update1();
+                    UpdateFound();
                     return symbol;
                 }
             }
@@ -172,7 +174,7 @@ internal sealed class Ppmd8
                 _binSumm[bin] = (ushort)(prob + (1 << 7) - GetMean(prob));
                 _foundState = OneState(mc);
                 byte symbol = _heap[_foundState];
-                UpdateBin();
+                UpdateBinary();
                 return symbol;
             }
 
@@ -225,7 +227,7 @@ internal sealed class Ppmd8
                 SeeUpdate(see);
                 _foundState = s;
                 byte symbol = _heap[s];
-                Update2();
+                UpdateMasked();
                 return symbol;
             }
 
@@ -239,7 +241,8 @@ internal sealed class Ppmd8
 
     // ── 범위 복호기 (올림 없는 방식) ──
 
-    private uint GetThreshold(uint total) => _code / (_range /= total);
+    /// <summary>합계 안에서 지금 값의 자리. 범위가 합계보다 작아지면 자료가 깨진 것이라 어느 기호에도 들지 않는 값을 준다.</summary>
+    private uint GetThreshold(uint total) => (_range /= total) == 0 ? uint.MaxValue : _code / _range;
 
     private void RangeDecode(uint start, uint size)
     {
@@ -339,6 +342,7 @@ internal sealed class Ppmd8
         InsertNode(ptr, i);
     }
 
+    // 이웃한 빈 블록들을 이어 붙여 크기별 목록에 다시 나눠 넣는다.
     private void GlueFreeBlocks()
     {
         uint head = 0;
@@ -360,7 +364,10 @@ internal sealed class Ppmd8
                 uint nu = U32(node + 8);
                 if (nu != 0)
                 {
-                    if (prev == 0) head = node; else SetU32(prev + 4, node);
+                    if (prev == 0)
+                        head = node;
+                    else
+                        SetU32(prev + 4, node);
                     prev = node;
                     uint node2;
                     while (U32(node2 = node + nu * UnitSize) == EmptyNode)
@@ -375,7 +382,10 @@ internal sealed class Ppmd8
             }
         }
 
-        if (prev == 0) head = 0; else SetU32(prev + 4, 0);
+        if (prev == 0)
+            head = 0;
+        else
+            SetU32(prev + 4, 0);
 
         while (head != 0)
         {
@@ -480,6 +490,7 @@ internal sealed class Ppmd8
         return ptr;
     }
 
+    // 글자 영역 바로 위의 빈 블록들을 글자 영역으로 돌린다.
     private void ExpandTextArea()
     {
         var count = new uint[NumIndexes];
@@ -504,7 +515,10 @@ internal sealed class Ppmd8
                 while (U32(cur) == 0)
                 {
                     cur = U32(cur + 4);
-                    if (link == 0) _freeList[i] = cur; else SetU32(link + 4, cur);
+                    if (link == 0)
+                        _freeList[i] = cur;
+                    else
+                        SetU32(link + 4, cur);
                     _stamps[i]--;
                     if (--count[i] == 0)
                         break;
@@ -515,6 +529,7 @@ internal sealed class Ppmd8
         }
     }
 
+    // 문맥과 상태가 차지한 바이트 수.
     private uint GetUsedMemory()
     {
         uint v = 0;
@@ -637,6 +652,7 @@ internal sealed class Ppmd8
         }
     }
 
+    // 기호를 뺀 뒤 상태 목록을 줄이고 빈도 합과 표시를 다시 센다.
     private void Refresh(uint ctx, uint oldNU, int scale)
     {
         int i = _heap[ctx];
@@ -657,6 +673,7 @@ internal sealed class Ppmd8
         _heap[ctx + 1] = (byte)flags;
     }
 
+    // 글자 자리만 가리키는 가지를 잘라 낸다. 문맥이 통째로 없어지면 0.
     private uint CutOff(uint ctx, int order)
     {
         if (_heap[ctx] == 0)
@@ -665,7 +682,9 @@ internal sealed class Ppmd8
             if (Successor(one) >= _unitsStart)
             {
                 SetSuccessor(one, order < _maxOrder ? CutOff(Successor(one), order + 1) : 0);
-                return ctx;
+                // 깊은 차수에서 이어지는 곳이 없어진 한 기호 문맥은 지운다
+                if (Successor(one) != 0 || order <= CutOffBound)
+                    return ctx;
             }
 
             SpecialFreeUnit(ctx);
@@ -717,11 +736,12 @@ internal sealed class Ppmd8
         return ctx;
     }
 
+    // 지나온 글자를 따라 아직 없는 높은 차수 문맥들을 만든다. 메모리가 없으면 0.
     private uint CreateSuccessors(bool skip, uint s1, uint c)
     {
         uint upBranch = Successor(_foundState);
         byte fSymbol = _heap[_foundState];
-        var ps = new uint[MaxOrderLimit + 1];
+        uint[] ps = _upStates;
         int numPs = 0;
         if (!skip)
             ps[numPs++] = _foundState;
@@ -811,6 +831,7 @@ internal sealed class Ppmd8
         return c;
     }
 
+    // 찾은 상태에 다음 문맥이 없을 때, 글자 자리를 걸어 두고 낮은 차수에서 이어 갈 곳을 찾는다.
     private uint ReduceOrder(uint s1, uint c)
     {
         uint s;
@@ -873,6 +894,7 @@ internal sealed class Ppmd8
         return Successor(s);
     }
 
+    // 찾은 기호를 지나온 높은 차수 문맥들에 더하고, 다음 문맥을 정한다.
     private void UpdateModel()
     {
         uint fSuccessor = Successor(_foundState);
@@ -1028,6 +1050,7 @@ internal sealed class Ppmd8
         _maxContext = _minContext = fSuccessor;
     }
 
+    // 빈도가 너무 커지면 반으로 줄이고, 0 이 된 기호는 뺀다.
     private void Rescale()
     {
         uint mc = _minContext;
@@ -1100,6 +1123,7 @@ internal sealed class Ppmd8
         _foundState = Stats(mc);
     }
 
+    // 가려진 기호가 있는 문맥의 빠져나감 빈도를 SEE 로 어림한다.
     private int MakeEscFreq(int numMasked, out uint escFreq)
     {
         uint mc = _minContext;
@@ -1120,6 +1144,7 @@ internal sealed class Ppmd8
         return see;
     }
 
+    // SEE 칸이 맞혔을 때 적응 속도를 차츰 늦춘다.
     private void SeeUpdate(int see)
     {
         if (_seeShift[see] < PeriodBits && --_seeCount[see] == 0)
@@ -1129,6 +1154,7 @@ internal sealed class Ppmd8
         }
     }
 
+    // 찾은 상태가 이미 다음 문맥을 가리키면 그리로 가고, 아니면 모형을 늘린다.
     private void NextContext()
     {
         uint c = Successor(_foundState);
@@ -1143,7 +1169,8 @@ internal sealed class Ppmd8
         }
     }
 
-    private void Update1()
+    // 문맥의 첫 자리가 아닌 기호를 찾았을 때: 빈도를 올리고 앞 기호보다 커지면 자리를 바꾼다.
+    private void UpdateFound()
     {
         uint s = _foundState;
         _heap[s + 1] += 4;
@@ -1159,7 +1186,8 @@ internal sealed class Ppmd8
         NextContext();
     }
 
-    private void Update1_0()
+    // 문맥의 첫 기호를 찾았을 때.
+    private void UpdateFirst()
     {
         _prevSuccess = 2 * _heap[_foundState + 1] >= SummFreq(_minContext) ? 1 : 0;
         _runLength += _prevSuccess;
@@ -1169,7 +1197,8 @@ internal sealed class Ppmd8
         NextContext();
     }
 
-    private void UpdateBin()
+    // 한 기호 문맥에서 맞혔을 때.
+    private void UpdateBinary()
     {
         if (_heap[_foundState + 1] < 196)
             _heap[_foundState + 1]++;
@@ -1178,7 +1207,8 @@ internal sealed class Ppmd8
         NextContext();
     }
 
-    private void Update2()
+    // 높은 차수를 빠져나와 낮은 차수에서 찾았을 때.
+    private void UpdateMasked()
     {
         SetSummFreq(_minContext, SummFreq(_minContext) + 4);
         if ((_heap[_foundState + 1] += 4) > MaxFreq)
