@@ -42,8 +42,8 @@ public static class FileTypes
         ["pdf.numbers"] = "쪽 번호 넣기", ["pdf.mark"] = "워터마크 넣기", ["pdf.redact"] = "가리기",
         ["pdf.compare"] = "두 PDF 견주기", ["pdf.info"] = "PDF 정보",
         ["media.detail"] = "빠른 설정", ["video.mp4"] = "MP4 로 바꾸기", ["video.audio"] = "오디오만 뽑기 (MP3)",
-        ["video.frames"] = "장면 그림 뽑기",
-        ["video.subtitle"] = "자막 뽑기", ["audio.convert"] = "MP3 로 바꾸기", ["media.up"] = "위로", ["media.down"] = "아래로",
+        ["video.frames"] = "장면 그림 뽑기", ["video.subtitle"] = "자막 뽑기", ["audio.convert"] = "MP3 로 바꾸기",
+        ["media.up"] = "위로", ["media.down"] = "아래로",
         ["doc.totxt"] = "글자만 뽑기", ["doc.topdf"] = "PDF 로 바꾸기",
         ["epub.meta"] = "책 정보 고치기", ["epub.cover"] = "표지 바꾸기", ["epub.replace"] = "글 바꾸기", ["epub.tocbz"] = "만화책(CBZ)으로",
     };
