@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using DradeRa.Core.Config;
 using DradeRa.Core.Formats.Zip;
 using DradeRa.Core.Shell;
 using DradeRa.Ui;
@@ -188,5 +189,35 @@ public class UiTests
         var drop = DropInbox.SettleSingle(DropInbox.Accept(new[] { "\"lonely.z03\"" }, _ => false), opensAsArchive: false);
         Assert.Equal(FileKind.Other, drop.DominantKind);
         Assert.Equal("archive.create", drop.Actions[0].Id);
+    }
+
+    [Fact]
+    public void SettingsLiveInTheIsolatedFolderAndAnOpenArchiveKeepsItsCodePage()
+    {
+        string dir = Directory.CreateTempSubdirectory("dradera-settings-").FullName;
+        Environment.SetEnvironmentVariable("DRADERA_SETTINGS", dir);
+        try
+        {
+            Assert.Null(SettingsStore.Save(new AppSettings { ForcedCodePage = 949 }));
+            SettingsStore.AddRecent("가.zip", DateTime.UtcNow);
+            SettingsStore.AddRecent("나.zip", DateTime.UtcNow);
+            SettingsStore.AddRecent("가.zip", DateTime.UtcNow);
+            Assert.Equal(Path.Combine(dir, "settings.json"), SettingsStore.Path);
+            var loaded = SettingsStore.Load();
+            Assert.Equal(new[] { "가.zip", "나.zip" }, loaded.Recent.Select(r => r.Path));
+            Assert.Equal((949, "system", 220), (loaded.ForcedCodePage, loaded.Theme, loaded.FolderTreeWidth));
+
+            // 연 동안 설정을 바꿔도 연 파일은 연 때의 글자표로 읽는다
+            Assert.Equal(949, CodePageChoice.Hold("a.zip"));
+            SettingsStore.Current.ForcedCodePage = 932;
+            Assert.Equal((949, 949, 932), (CodePageChoice.Current(), CodePageChoice.For("A.ZIP"), CodePageChoice.For("b.zip")));
+            CodePageChoice.Release();
+            Assert.Equal(932, CodePageChoice.Current());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DRADERA_SETTINGS", null);
+            Directory.Delete(dir, true);
+        }
     }
 }
