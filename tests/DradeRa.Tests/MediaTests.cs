@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using DradeRa.Core.Config;
 using DradeRa.Core.Media;
 using DradeRa.Core.Media.Encode;
 
@@ -70,9 +71,17 @@ public sealed class MediaTests : IDisposable
             ConvertResult r = MediaConvert.Run(new ConvertRequest { Source = clip, Output = Path.Combine(dir, "x.mkv") }, 60);
             Assert.Equal(none.Guide, r.Error);
             Assert.Contains("ffmpeg: 없습니다", CapsText.Render([], [], [], FfmpegCaps.Read(false), true));
+
+            // 설정 창의 「ffmpeg 자리」가 PATH 보다 먼저다
+            Environment.SetEnvironmentVariable("DRADERA_SETTINGS", dir);
+            SettingsStore.Save(new AppSettings { FfmpegPath = found.Path });
+            FfmpegFound chosen = FfmpegLocator.Find();
+            SettingsStore.Save(new AppSettings());
+            Assert.Equal((found.Path, "설정"), (chosen.Path, chosen.Where));
         }
         finally
         {
+            Environment.SetEnvironmentVariable("DRADERA_SETTINGS", null);
             Environment.SetEnvironmentVariable("PATH", path);
         }
     }

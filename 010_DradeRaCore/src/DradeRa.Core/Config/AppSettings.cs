@@ -85,4 +85,7 @@ public sealed class AppSettings
 
     /// <summary>인코딩 일꾼 수 고름.</summary>
     public string MediaThreads { get; set; } = string.Empty;
+
+    /// <summary>쓸 ffmpeg 의 자리. 비면 럭스집 곁과 PATH 에서 찾습니다.</summary>
+    public string FfmpegPath { get; set; } = string.Empty;
 }

@@ -1,8 +1,10 @@
+using DradeRa.Core.Config;
+
 namespace DradeRa.Core.Media;
 
 /// <summary>
 /// 이미 깔려 있는 ffmpeg 를 찾는다. 받아 오지는 않는다 — 없으면 어디서 받는지만 안내한다.
-/// 차례: 환경변수 DRADERA_FFMPEG → 럭스집 곁 → PATH.
+/// 차례: 설정의 ffmpeg 자리(settings.json 의 FfmpegPath — 앱의 설정 창에서 고름) → 럭스집 곁 → PATH.
 /// </summary>
 public static class FfmpegLocator
 {
@@ -14,15 +16,15 @@ public static class FfmpegLocator
         + (OperatingSystem.IsWindows()
             ? "https://ffmpeg.org/download.html 에서 Windows 용을 받아 ffmpeg.exe 를 럭스집 곁에 두거나 PATH 에 넣어 주십시오."
             : "배포판의 꾸러미로 까십시오 (예: sudo apt install ffmpeg).")
-        + "\n찾아본 곳: 환경변수 DRADERA_FFMPEG, 럭스집 곁, PATH. 다른 곳에 깔려 있으면 DRADERA_FFMPEG 에 " + ExeName + " 자리를 적어 주십시오.";
+        + "\n찾아본 곳: 설정의 ffmpeg 자리, 럭스집 곁, PATH. 다른 곳에 깔려 있으면 설정 창의 「ffmpeg 자리」(settings.json 의 FfmpegPath)에 " + ExeName + " 자리를 적어 주십시오.";
 
     public static FfmpegFound Find()
     {
         try
         {
-            string? given = Environment.GetEnvironmentVariable("DRADERA_FFMPEG");
+            string given = SettingsStore.Current.FfmpegPath;
             if (!string.IsNullOrWhiteSpace(given) && File.Exists(given))
-                return new FfmpegFound { Path = given, Where = "환경변수" };
+                return new FfmpegFound { Path = given, Where = "설정" };
 
             string beside = Path.Combine(AppContext.BaseDirectory, ExeName);
             if (File.Exists(beside)) return new FfmpegFound { Path = beside, Where = "곁에 둔 것" };
