@@ -120,7 +120,7 @@ public partial class MainWindow
         MediaStartButton.Click += async (_, _) => { await StartMediaAsync(); };
         // 끝난 뒤 — 저장된 값을 고르게, 고르는 즉시 저장
         var afters = new List<SettingPick<DradeRa.Core.Media.Encode.AfterDoneKind>>();
-        foreach (DradeRa.Core.Media.Encode.AfterDoneKind k in Enum.GetValues<DradeRa.Core.Media.Encode.AfterDoneKind>())
+        foreach (DradeRa.Core.Media.Encode.AfterDoneKind k in Enum.GetValues<DradeRa.Core.Media.Encode.AfterDoneKind>().Distinct())
             afters.Add(new SettingPick<DradeRa.Core.Media.Encode.AfterDoneKind>(k, DradeRa.Core.Media.Encode.AfterDonePlan.Label(k)));
         MediaAfterBox.ItemsSource = afters;
         var savedAfter = DradeRa.Core.Media.Encode.AfterDoneKind.KeepOpen;
@@ -361,12 +361,12 @@ public partial class MainWindow
             new[] { ("", "프리셋대로"), ("Number", "번호 붙이기"), ("Overwrite", "덮어쓰기"), ("Skip", "건너뛰기") },
             v => SaveMediaPref(x => x.MediaExisting = v));
         var afters = new List<(string Value, string Label)>();
-        foreach (DradeRa.Core.Media.Encode.AfterDoneKind k in Enum.GetValues<DradeRa.Core.Media.Encode.AfterDoneKind>())
+        foreach (DradeRa.Core.Media.Encode.AfterDoneKind k in Enum.GetValues<DradeRa.Core.Media.Encode.AfterDoneKind>().Distinct())
             afters.Add((k.ToString(), DradeRa.Core.Media.Encode.AfterDonePlan.Label(k)));
         AddPrefGroup(menu, "인코딩 완료 후", MediaAfterDone.KindFrom(s.MediaAfterDone).ToString(), afters.ToArray(),
             v => { if (Enum.TryParse<DradeRa.Core.Media.Encode.AfterDoneKind>(v, out var k)) { SaveMediaAfter(k); ShowMediaAfter(k); StatusText.Text = "인코딩 완료 후: " + DradeRa.Core.Media.Encode.AfterDonePlan.Label(k); } });
         var awakes = new List<(string Value, string Label)>();
-        foreach (DradeRa.Core.Media.Encode.KeepAwakeKind k in Enum.GetValues<DradeRa.Core.Media.Encode.KeepAwakeKind>())
+        foreach (DradeRa.Core.Media.Encode.KeepAwakeKind k in Enum.GetValues<DradeRa.Core.Media.Encode.KeepAwakeKind>().Distinct())
             awakes.Add((k.ToString(), DradeRa.Core.Media.Encode.AfterDonePlan.Label(k)));
         AddPrefGroup(menu, "화면 및 절전", MediaAfterDone.AwakeFrom(s.MediaKeepAwake).ToString(), awakes.ToArray(),
             v => SaveMediaPref(x => x.MediaKeepAwake = v));

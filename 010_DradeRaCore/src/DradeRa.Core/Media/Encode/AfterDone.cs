@@ -17,6 +17,18 @@ public enum AfterDoneKind
     Sleep,
 
     Shutdown,
+
+    /// <summary>창에서 쓰던 이름 — 아무것도 안 함.</summary>
+    None = Nothing,
+
+    /// <summary>창에서 쓰던 이름 — 럭스집을 열어 둔 채 아무것도 안 함.</summary>
+    KeepOpen = Nothing,
+
+    /// <summary>창에서 쓰던 이름 — 프로그램(절전)을 돌리는 일. 한 번 쓰면 아무것도 안 함으로 돌아갑니다.</summary>
+    Program = Sleep,
+
+    /// <summary>창에서 쓰던 이름 — 프로그램(PC 끄기)을 돌리는 일. 한 번 쓰면 아무것도 안 함으로 돌아갑니다.</summary>
+    ProgramThenBell = Shutdown,
 }
 
 /// <summary>
@@ -27,6 +39,9 @@ public enum KeepAwakeKind
     PreventSleep,
     PreventSleepAndDisplayOff,
     Off,
+
+    /// <summary>창에서 쓰던 이름 — 일하는 동안만 절전을 막습니다.</summary>
+    BusyOnly = PreventSleep,
 }
 
 /// <summary>
