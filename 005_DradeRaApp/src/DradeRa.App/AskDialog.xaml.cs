@@ -53,17 +53,17 @@ public partial class AskDialog : Window
     private static string Probe(Button b)
     {
         TextBlock? t = FindText(b);
-        string fg = t?.Foreground is Media.SolidColorBrush s ? s.Color.ToString() : "?";
-        string bg = b.Background is Media.SolidColorBrush c ? c.Color.ToString() : "?";
+        string fg = t?.Foreground is System.Windows.Media.SolidColorBrush s ? s.Color.ToString() : "?";
+        string bg = b.Background is System.Windows.Media.SolidColorBrush c ? c.Color.ToString() : "?";
         return (t?.Text ?? "?") + " 글 " + fg + " 바탕 " + bg;
     }
 
     private static TextBlock? FindText(DependencyObject root)
     {
-        int n = Media.VisualTreeHelper.GetChildrenCount(root);
+        int n = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
         for (int i = 0; i < n; i++)
         {
-            var child = Media.VisualTreeHelper.GetChild(root, i);
+            var child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
             if (child is TextBlock t) return t;
             if (FindText(child) is { } found) return found;
         }

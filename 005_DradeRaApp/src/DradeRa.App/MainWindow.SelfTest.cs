@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using DradeRa.Ui;
-using DradeRa.Core.Contract;
 using DradeRa.Core.Io;
 using DradeRa.Core.Media.Encode;
 
@@ -73,7 +72,7 @@ public partial class MainWindow
                         + "  · 사진.jpg" + Environment.NewLine
                         + "  · 표.xlsx" + Environment.NewLine + Environment.NewLine
                         + "되돌릴 수 없습니다.",
-                        "지우기", "그만두기", "Trash2", destructive: true)
+                        "지우기", "그만두기", "Trash2", danger: true)
                     {
                         WindowStartupLocation = WindowStartupLocation.Manual, Left = -4000, Top = -4000,
                         ShowActivated = false

@@ -230,7 +230,7 @@ public partial class MainWindow : Window
                 OpenByDialog();
                 return;
             case "archive.extract":
-                DoExtract(alwaysAsk: true);
+                DoExtract(intoFolder: true);
                 return;
             case "archive.test":
                 DoTest();
@@ -427,10 +427,10 @@ public partial class MainWindow : Window
         switch (action.Id)
         {
             case "extract.here":
-                DoExtract(alwaysAsk: false);
+                DoExtract(intoFolder: false);
                 return;
             case "extract.folder":
-                DoExtract(alwaysAsk: true);
+                DoExtract(intoFolder: true);
                 return;
             case "archive.open":
                 if (_currentArchive.Length > 0) LoadArchive(_currentArchive);

@@ -151,7 +151,7 @@ public partial class MainWindow : Window
         if (question is null) return true;
         if (IsQuiet() && _confirmOverride is null) return true;
 
-        if (!Confirm(question, "덮어쓰기", "그만두기", "TriangleAlert", defaultYes: false))
+        if (!Confirm(question, "덮어쓰기", "그만두기", "TriangleAlert", destructive: false))
         {
             StatusText.Text = "그만두었습니다. 있던 조각은 바꾸지 않았습니다";
             return false;
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
         // An archive that would land on one of its own sources is refused here, before any
         // question is asked.
         var selfRefusal = DradeRa.Core.Ops.CreateTargetGuard.RefusalIfGiven(_pendingSources, archivePath,
-            breaksTheChain: volumeSize > 0L);
+            splitting: volumeSize > 0L);
         if (selfRefusal is not null)
         {
             StatusText.Text = DescribeCompress(new DradeRa.Core.Ops.CompressResult { ArchivePath = archivePath, Error = selfRefusal });

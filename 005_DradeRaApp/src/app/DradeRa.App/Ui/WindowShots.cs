@@ -105,7 +105,7 @@ internal static class WindowShots
         }),
         "ask" => new AskDialog("아래 3개를 압축파일에서 지웁니다." + System.Environment.NewLine + System.Environment.NewLine +
             "  · 보고서.hwp" + System.Environment.NewLine + "  · 사진.jpg" + System.Environment.NewLine + "  · 표.xlsx" + System.Environment.NewLine + System.Environment.NewLine +
-            "되돌릴 수 없습니다.", "지우기", "그만두기", "Trash2", destructive: true),
+            "되돌릴 수 없습니다.", "지우기", "그만두기", "Trash2", danger: true),
         "renamedlg" => new RenameDialog("2026 1분기 매출 보고서.xlsx"),
         "trim" => new TrimDialog("제주 여행.mp4"),
         "epubmeta" => new EpubMetaDialog("우리 동네 이야기.epub", "우리 동네 이야기", "바람글방"),
