@@ -370,6 +370,7 @@ public partial class MainWindow : Window
         var recentButton = new FrameworkElementFactory(typeof(Button));
         recentButton.SetBinding(ContentControl.ContentProperty, new Binding(nameof(RecentRow.Name)));
         recentButton.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(RecentRow.Path)));
+        recentButton.SetBinding(FrameworkElement.TagProperty, new Binding(nameof(RecentRow.Path)));
         recentButton.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(OnRecentClick));
         RecentList.ItemTemplate = new DataTemplate(typeof(RecentRow)) { VisualTree = recentButton };
         RecentPanel.Margin = new Thickness(0, 12, 0, 0);
@@ -397,6 +398,9 @@ public partial class MainWindow : Window
         cardGrid.Children.Add(KindStage);
 
         ContentCard.Margin = new Thickness(8, 0, 8, 4);
+        ContentCard.BorderThickness = new Thickness(1);
+        ContentCard.SetResourceReference(Border.BackgroundProperty, "Surface");
+        ContentCard.SetResourceReference(Border.BorderBrushProperty, "Line");
         ContentCard.Child = cardGrid;
 
         // 끌어다 놓을 때의 가림막
@@ -488,6 +492,8 @@ public partial class MainWindow : Window
         RootGrid.Children.Add(statusBar);
         RootGrid.Children.Add(DragVeil);
 
+        WindowFrame.SetResourceReference(Border.BackgroundProperty, "Bg");
+        WindowFrame.SetResourceReference(Border.BorderBrushProperty, "Line");
         WindowFrame.Child = RootGrid;
         Content = WindowFrame;
     }

@@ -50,6 +50,21 @@ public sealed class AppSettings
     /// <summary>폴더 나무 칸의 폭.</summary>
     public int FolderTreeWidth { get; set; } = 220;
 
+    /// <summary>지난번 창 자리의 왼쪽.</summary>
+    public double WindowLeft { get; set; }
+
+    /// <summary>지난번 창 자리의 위쪽.</summary>
+    public double WindowTop { get; set; }
+
+    /// <summary>지난번 창의 폭. 0 이면 남긴 자리가 없습니다.</summary>
+    public double WindowWidth { get; set; }
+
+    /// <summary>지난번 창의 높이.</summary>
+    public double WindowHeight { get; set; }
+
+    /// <summary>지난번에 창을 최대화해 두었는지.</summary>
+    public bool WindowMaximized { get; set; }
+
     /// <summary>이름 한꺼번에 바꾸기 창의 「찾을 글」.</summary>
     public string RenameFind { get; set; } = string.Empty;
 
