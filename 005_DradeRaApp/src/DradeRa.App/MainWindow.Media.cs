@@ -24,6 +24,9 @@ public partial class MainWindow : Window
     /// <summary>길이를 재는 중인 파일 — 같은 파일을 두 번 재지 않는다.</summary>
     private readonly HashSet<string> _mediaProbing = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>영상 갈래 칸을 채운 파일과 갈래 수 — 같으면 칸을 다시 갈지 않는다.</summary>
+    private string _mediaStreamListFor = string.Empty;
+
     /// <summary>합칠 파일 이름 칸에 마지막으로 채워 준 이름 — 손으로 고친 이름은 건드리지 않는다.</summary>
     private string _mediaJoinDefault = string.Empty;
 
@@ -189,8 +192,8 @@ public partial class MainWindow : Window
     /// <summary>한 파일의 칸 — 원본의 사실, 낼 파일 이름, 쓸 설정의 요약, 영상 갈래가 여럿이면 고를 칸.</summary>
     private void FillMediaStage(string path)
     {
-        _mediaShownPath = path ?? string.Empty;
-        if (_mediaShownPath.Length == 0)
+        _mediaShownPath = path;
+        if (path.Length == 0)
         {
             MediaInText.Text = "목록에 영상이나 오디오가 없습니다";
             MediaOutText.Text = string.Empty;
@@ -198,8 +201,8 @@ public partial class MainWindow : Window
             MediaStreamRow.Visibility = Visibility.Collapsed;
             return;
         }
-        _mediaFacts.TryGetValue(path!, out ConcatFacts? facts);
-        var seen = new List<string> { Path.GetFileName(path), MediaDurationText(path!) };
+        _mediaFacts.TryGetValue(path, out ConcatFacts? facts);
+        var seen = new List<string> { Path.GetFileName(path), MediaDurationText(path) };
         if (facts is not null)
         {
             if (facts.Width > 0) seen.Add(facts.Width.ToString(CultureInfo.InvariantCulture) + "×" + facts.Height.ToString(CultureInfo.InvariantCulture));
@@ -208,7 +211,7 @@ public partial class MainWindow : Window
         }
         MediaInText.Text = "원본: " + string.Join(" · ", seen);
 
-        EncodeProfile profile = MediaProfileFor(path!);
+        EncodeProfile profile = MediaProfileFor(path);
         if (_mediaMode == MediaWorkMode.Join)
         {
             string target = (MediaJoinNameBox.Text ?? string.Empty).Trim();
@@ -217,12 +220,12 @@ public partial class MainWindow : Window
         }
         else
         {
-            string? output = OutputNaming.Build(profile, path!, MediaOutFolder(), DateTime.Now, File.Exists);
+            string? output = OutputNaming.Build(profile, path, MediaOutFolder(), DateTime.Now, File.Exists);
             MediaOutText.Text = output is null
                 ? "결과: 건너뜀 — 같은 이름의 파일이 이미 있습니다"
                 : "결과: " + Path.GetFileName(output) + " → " + (Path.GetDirectoryName(output) ?? string.Empty);
         }
-        bool own = _mediaMode == MediaWorkMode.PerFile && _perFileProfiles.ContainsKey(path!);
+        bool own = _mediaMode == MediaWorkMode.PerFile && _perFileProfiles.ContainsKey(path);
         MediaSummary.Text = (own ? "따로 설정 · " : "「" + _mediaPresetShown + "」 · ") + string.Join(" · ", SettingsSummary.Describe(profile, string.Empty));
 
         int videos = facts?.VideoStreamCount ?? 0;
@@ -239,8 +242,15 @@ public partial class MainWindow : Window
             _mediaStreamLoading = true;
             try
             {
-                MediaStreamBox.ItemsSource = picks;
-                MediaStreamBox.SelectedItem = picks.Find(p => p.Value == now) ?? picks[0];
+                // 같은 파일의 칸이면 고름만 맞춘다 — 고르는 도중(SelectionChanged)에 칸을 갈지 않는다.
+                string key = path + "|" + picks.Count.ToString(CultureInfo.InvariantCulture);
+                if (key != _mediaStreamListFor)
+                {
+                    _mediaStreamListFor = key;
+                    MediaStreamBox.ItemsSource = picks;
+                }
+                if (MediaStreamBox.ItemsSource is List<SettingPick<int>> shownPicks)
+                    MediaStreamBox.SelectedItem = shownPicks.Find(p => p.Value == now) ?? shownPicks[0];
             }
             finally { _mediaStreamLoading = false; }
         }

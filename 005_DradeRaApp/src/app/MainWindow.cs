@@ -345,8 +345,6 @@ public partial class MainWindow : Window
         mediaStack.Children.Add(startLine);
         MediaStage.Children.Add(mediaStack);
         MediaStage.Visibility = Visibility.Collapsed;
-        Grid.SetColumnSpan(MediaStage, 4);
-        listGrid.Children.Add(MediaStage);
 
         PdfStage.Visibility = Visibility.Collapsed;
         Grid.SetColumnSpan(PdfStage, 4);
@@ -392,6 +390,7 @@ public partial class MainWindow : Window
         stageStack.Children.Add(StageNote);
         stageStack.Children.Add(StageImage);
         stageStack.Children.Add(StageTextScroll);
+        stageStack.Children.Add(MediaStage);
         KindStage.Child = stageStack;
         KindStage.Visibility = Visibility.Collapsed;
         Grid.SetRow(KindStage, 2);
