@@ -27,6 +27,25 @@ public class AppLogicTests
     }
 
     [Fact]
+    public void ByteHistoryStepsBackAndForthAndANewEditDropsTheRedo()
+    {
+        var history = new ByteHistory();
+        byte[] first = [1], second = [2], now = [3];
+        history.Push(first);
+        history.Push(second);
+        Assert.Same(second, history.Undo(now));
+        Assert.Same(first, history.Undo(second));
+        Assert.Null(history.Undo(first));
+        Assert.Same(second, history.Redo(first));
+        Assert.Same(now, history.Redo(second));
+        Assert.Null(history.Redo(now));
+        history.Undo(now);
+        history.Push(second);
+        Assert.False(history.CanRedo);
+        Assert.Equal(2, history.UndoCount);
+    }
+
+    [Fact]
     public void FreeNamesAndExtractTargetsStepAroundWhatIsThere()
     {
         string dir = Directory.CreateTempSubdirectory("dradera-app-").FullName;

@@ -50,6 +50,7 @@ public partial class PdfWorkspace : UserControl
     private bool _locked;
     private bool _modeLoading;
     private string _lastSaid = string.Empty;
+    private byte[] _busyFrom = Array.Empty<byte>();
 
     private FillTool _tool = FillTool.Select;
     private OverlayImage? _stamp;
@@ -238,6 +239,11 @@ public partial class PdfWorkspace : UserControl
     /// <summary>지금 손질을 남겨 둘 그릇 — 얹은 것은 구워 넣는다. 굽지 못하면 null(옮기지 않는다).</summary>
     public async Task<PdfWorkSnapshot?> SnapshotAsync()
     {
+        if (_busy > 0)
+        {
+            Say("손질하는 중입니다 — 끝난 뒤에 다른 파일로 옮겨 주세요");
+            return null;
+        }
         if (!await ApplyMarksAsync()) return null;
         List<BitmapSource?> thumbs = Thumbs();
         return new PdfWorkSnapshot
@@ -381,6 +387,7 @@ public partial class PdfWorkspace : UserControl
         if (_working.Length == 0 || _pageCount == 0) return Say("손질할 PDF 가 없습니다");
         if (_locked) return Say("잠긴 PDF 입니다 — 먼저 「암호 풀기」로 풀어 주세요");
         _busy++;
+        _busyFrom = _working;
         RefreshBars();
         try { return await work(); }
         catch (Exception ex) { return Say("손질하지 못했습니다 - " + Labels.ErrorLine(ex)); }
@@ -390,6 +397,7 @@ public partial class PdfWorkspace : UserControl
     /// <summary>Core 가 지은 새 PDF 를 받는다 — 앞의 바이트를 되돌리기에 쌓고 보기를 새로 맞춘다.</summary>
     private async Task<string> CommitAsync(PdfBuildResult r, string done, IReadOnlyList<BitmapSource?>? carried)
     {
+        if (!ReferenceEquals(_busyFrom, _working)) return Say("그사이 다른 PDF 를 실어 이 손질은 버렸습니다");
         if (r.Error != null || r.Data.Length == 0) return Say("손질하지 못했습니다 - " + (r.Error ?? "까닭을 모르겠습니다"));
         _history.Push(_working);
         _working = r.Data;
@@ -1013,6 +1021,7 @@ public partial class PdfWorkspace : UserControl
         try { r = await Task.Run(() => PdfOverlay.Apply(source, items, font)); }
         catch (Exception ex) { r = new PdfBuildResult { Error = Labels.ErrorLine(ex) }; }
         finally { _busy--; }
+        if (!ReferenceEquals(source, _working)) return false;
         if (r.Error != null || r.Data.Length == 0)
         {
             Say("얹은 것을 넣지 못했습니다 - " + (r.Error ?? "까닭을 모르겠습니다"));

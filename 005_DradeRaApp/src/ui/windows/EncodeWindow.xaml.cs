@@ -497,7 +497,7 @@ public partial class EncodeWindow : Window
         try
         {
             (allOk, said) = _mode == MediaWorkMode.Join
-                ? await Task.Run(() => RunJoin(files, plan[0].Output, plan[0].Profile, plan[0].Length, cancel.Token))
+                ? await Task.Run(() => RunJoin(_rows.ToList(), plan[0].Output, plan[0].Profile, plan[0].Length, cancel.Token))
                 : await Task.Run(() => RunEach(plan, cancel.Token));
         }
         catch (Exception ex) { said = "인코딩하지 못했습니다 - " + Labels.ErrorLine(ex); }
@@ -509,7 +509,7 @@ public partial class EncodeWindow : Window
         }
         bool cancelled = cancel.IsCancellationRequested;
         StatusText.Text = said;
-        MediaAfterDone.Finish(this, allOk, cancelled);
+        MediaAfterDone.Finish(Owner ?? this, allOk, cancelled);
         if (_closeWhenDone) Close();
     }
 
@@ -555,9 +555,10 @@ public partial class EncodeWindow : Window
     }
 
     /// <summary>목록 차례대로 ConcatRunner 로 하나로 잇는다(일꾼 가닥).</summary>
-    private (bool AllOk, string Said) RunJoin(List<string> files, string output, EncodeProfile profile, double length, CancellationToken token)
+    private (bool AllOk, string Said) RunJoin(List<EncodeRow> rows, string output, EncodeProfile profile, double length, CancellationToken token)
     {
-        foreach (EncodeRow row in _rows) Show(row, "합치는 중", null);
+        var files = rows.Select(r => r.Path).ToList();
+        foreach (EncodeRow row in rows) Show(row, "합치는 중", null);
         long shownAt = 0;
         ConcatRunResult r;
         try
@@ -572,7 +573,7 @@ public partial class EncodeWindow : Window
         }
         catch (Exception ex) { r = new ConcatRunResult { Ok = false, Error = Labels.ErrorLine(ex) }; }
         string state = r.Ok ? "끝" : token.IsCancellationRequested ? "멈춤" : "못 함";
-        foreach (EncodeRow row in _rows) Show(row, state, null);
+        foreach (EncodeRow row in rows) Show(row, state, null);
         if (r.Ok)
             return (true, "하나로 합쳤습니다: " + Path.GetFileName(output) + " · " + files.Count.ToString(CultureInfo.InvariantCulture) + "개"
                 + (r.Note.Length > 0 ? " · " + Labels.ErrorLine(r.Note) : string.Empty));
