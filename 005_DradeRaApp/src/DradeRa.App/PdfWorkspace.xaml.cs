@@ -259,16 +259,21 @@ public partial class PdfWorkspace : UserControl
     /// <summary>바이트가 바뀐 뒤 쪽 보기 · 타일 · 잠금 표시를 새로 맞춘다. thumbs 는 새 차례대로 옮겨 쓸 쪽 그림.</summary>
     private async Task ShowDocumentAsync(IReadOnlyList<BitmapSource?>? thumbs)
     {
-        _locked = _working.Length > 0 && PdfUnlock.IsLocked(_working);
-        _doc = null;
-        _views = new List<OverlayPageView>();
-        if (_working.Length > 0 && !_locked)
+        // 기다리는 사이 다른 바이트가 실리면(다른 PDF · 다음 손질) 이 보기는 그만둔다.
+        byte[] bytes = _working;
+        bool locked = bytes.Length > 0 && PdfUnlock.IsLocked(bytes);
+        (PdfDocument? doc, List<OverlayPageView> views) = bytes.Length > 0 && !locked
+            ? await Task.Run(() => ((PdfDocument?)PdfDocument.Open(bytes), PdfOverlay.PageViews(bytes)))
+            : (null, new List<OverlayPageView>());
+        PdfRenderSession? session = bytes.Length > 0 ? await PdfRenderSession.OpenAsync(bytes) : null;
+        if (!ReferenceEquals(bytes, _working))
         {
-            byte[] bytes = _working;
-            (_doc, _views) = await Task.Run(() => (PdfDocument.Open(bytes), PdfOverlay.PageViews(bytes)));
+            session?.Dispose();
+            return;
         }
+        (_locked, _doc, _views) = (locked, doc, views);
         _session?.Dispose();
-        _session = _working.Length > 0 ? await PdfRenderSession.OpenAsync(_working) : null;
+        _session = session;
         _pageCount = _views.Count > 0 ? _views.Count : _session is { Ok: true } ? _session.PageCount : 0;
         if (_current >= _pageCount) _current = Math.Max(0, _pageCount - 1);
 
@@ -1296,8 +1301,11 @@ public partial class PdfWorkspace : UserControl
         _typing = box;
         _typingOld = editing?.Text;
         RedrawMarks();
-        box.Focus();
-        box.CaretIndex = box.Text.Length;
+        Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
+        {
+            box.Focus();
+            box.CaretIndex = box.Text.Length;
+        });
     }
 
     /// <summary>적던 글을 얹은 것으로 받는다. keep 이 거짓이면(Esc) 새 글은 버리고 고치던 글은 앞의 글로 되살린다.</summary>
