@@ -12,6 +12,9 @@ namespace DradeRa.App;
 // 명령띠의 일 가운데 만화책 · 전자책 · 문서 · OCR · 파일 정보 · 압축파일 고치기 — 명령줄과 같은 Core 일을 부른다.
 public partial class MainWindow : Window
 {
+    /// <summary>미디어 일꾼 — 명령줄 쪽(ImageCommands)과 같은 이름.</summary>
+    private const string MediaWorkerFileName = "dradera-worker-media.exe";
+
     /// <summary>그림이나 그림 폴더를 만화책(CBZ)으로 묶습니다 — 명령줄의 <c>dradera cbz</c> 와 같은 일.</summary>
     private void DoMakeComic()
     {
@@ -423,7 +426,7 @@ public partial class MainWindow : Window
         if (media.Count == _pendingSources.Count)
         {
             QueueImage("media-info", media, string.Empty, new Dictionary<string, string>(),
-                "파일 정보: " + media.Count.ToString(CultureInfo.InvariantCulture) + "개", "dradera-worker-media.exe");
+                "파일 정보: " + media.Count.ToString(CultureInfo.InvariantCulture) + "개", MediaWorkerFileName);
             return;
         }
         if (PickedOf(FileKind.Pdf).Count == _pendingSources.Count)
@@ -627,7 +630,7 @@ public partial class MainWindow : Window
             ForcedCodePage = CodePageChoice.For(source),
             Level = 5,
         };
-        _work.Add(new PendingWork { Convert = req, KnowsPasswordAtCall = true, PasswordAtCall = password,
+        _work.Add(new PendingWork { Convert = req,
             JobId = AddJob("형식 바꾸기: " + Path.GetFileName(source) + " → " + format.ToUpperInvariant(), JobResource.Disk) });
         RunNext();
     }
