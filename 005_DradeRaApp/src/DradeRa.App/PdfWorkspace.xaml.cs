@@ -23,9 +23,6 @@ namespace DradeRa.App;
 /// </summary>
 public partial class PdfWorkspace : UserControl
 {
-    /// <summary>쪽 타일 그림의 너비(화소).</summary>
-    private const int ThumbWidth = 280;
-
     private readonly ObservableCollection<object> _tiles = new();
     private readonly AddTileMarker _addTile = new();
     private readonly List<OverlayItem> _marks = new();
@@ -308,7 +305,7 @@ public partial class PdfWorkspace : UserControl
         RefreshBars();
     }
 
-    /// <summary>빈 타일의 쪽 그림을 차례로 그린다. 그리는 사이에 문서가 바뀌면 멈춘다.</summary>
+    /// <summary>빈 타일의 쪽 그림을 차례로 그린다(앞의 <see cref="PdfRenderer.MaxPages"/>쪽까지). 그리는 사이에 문서가 바뀌면 멈춘다.</summary>
     private async void RenderThumbs(PdfRenderSession session)
     {
         _rendering++;
@@ -316,8 +313,8 @@ public partial class PdfWorkspace : UserControl
         {
             foreach (PageCard card in _tiles.OfType<PageCard>().ToList())
             {
-                if (!ReferenceEquals(session, _session) || !session.Ok) return;
-                if (card.Thumbnail == null) card.Thumbnail = await session.RenderAsync(card.Position - 1, ThumbWidth);
+                if (!ReferenceEquals(session, _session) || !session.Ok || card.Position > PdfRenderer.MaxPages) return;
+                if (card.Thumbnail == null) card.Thumbnail = await session.RenderAsync(card.Position - 1, PdfRenderer.ThumbnailWidth);
             }
         }
         catch (Exception ex) { Say("쪽 그림을 그리지 못했습니다 - " + Labels.ErrorLine(ex)); }
