@@ -326,7 +326,6 @@ public partial class EncodeWindow : Window
             if (to < 0 || to >= _rows.Count || picked.Contains(_rows[to])) continue;
             _rows.Move(at, to);
         }
-        foreach (EncodeRow row in picked) FileList.SelectedItems.Add(row);
         RefreshPreview();
     }
 
