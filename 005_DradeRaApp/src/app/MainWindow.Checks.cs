@@ -31,12 +31,12 @@ public partial class MainWindow
         return SelfTestWait();
     }
 
-    /// <summary>이 압축파일을 열어 보고, 살리기를 권하면 살립니다.</summary>
-    public string SelfTestRepair(string archivePath)
+    /// <summary>열지 못한(또는 연) 압축파일에서 읽히는 것을 이 자리의 새 ZIP 으로 건집니다.</summary>
+    public string SelfTestRepair(string outPath)
     {
-        LoadArchive(archivePath);
-        if (RepairLink.Visibility != Visibility.Visible) return "살리기를 권하지 않음 · " + StatusText.Text;
-        DoRepairArchive();
+        _selfTestSavePath = outPath;
+        try { DoRepairArchive(); }
+        finally { _selfTestSavePath = string.Empty; }
         return SelfTestWait();
     }
 

@@ -97,7 +97,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, DradeRa.Core.Media.Encode.ConcatFacts> _mediaFacts = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<EntryRow, string> _mediaRowPath = new();
     private string _mediaShownPath = string.Empty;
-    private string _mediaFfmpeg = DradeRa.Core.Media.FfmpegLocator.Find().Path;
+    private string _mediaFfmpeg = string.Empty;
     private string _prefPriority = string.Empty, _prefExisting = string.Empty, _prefDecoder = string.Empty, _prefThreads = string.Empty;
     private readonly Dictionary<DradeRa.Core.Formats.Zip.ZipEditPlan, EditSession> _editSaves = new();
     private string _mediaTickSample = string.Empty;
