@@ -814,6 +814,9 @@ public static class ExtractOperation
             });
         }
 
+        // 폴더를 가리키는 링크는 맨 뒤에 — 그 폴더 안의 링크가 먼저 풀려 있어야 복사본에 듭니다.
+        links.Sort((a, b) => PointsToFolder(a.Index).CompareTo(PointsToFolder(b.Index)));
+        bool PointsToFolder(int at) => TarLinkKey(entries[at]) is { } key && placed.TryGetValue(key, out string? to) && Directory.Exists(to);
         foreach (var (at, name, full) in links)
         {
             token.ThrowIfCancellationRequested();
