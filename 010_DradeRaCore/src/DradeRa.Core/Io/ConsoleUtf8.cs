@@ -13,7 +13,7 @@ public static class ConsoleUtf8
     {
         try
         {
-            var before = GetConsoleOutputCP();
+            var before = OperatingSystem.IsWindows() ? GetConsoleOutputCP() : 0;
             Console.OutputEncoding = new UTF8Encoding(false);
             if (before != 0 && before != 65001)
                 AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Console.Out.Flush(); SetConsoleOutputCP(before); } catch { } };
