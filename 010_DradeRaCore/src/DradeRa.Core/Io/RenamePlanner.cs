@@ -6,7 +6,7 @@ namespace DradeRa.Core.Io;
 
 /// <summary>
 /// 이름 바꾸기 계획을 세운다 — 파일마다 새 이름을 짓고, 지을 수 없거나 겹치면 까닭(Problem)을 단다.
-/// 파일은 건드리지 않는다. 새 이름(To)은 같은 폴더의 전체 경로이고, 바뀌지 않는 파일은 To 가 From 과 같다.
+/// 파일은 건드리지 않는다. 옛 이름(From)·새 이름(To)은 전체 경로이고(상대 경로는 지금 폴더에서 편다), 바뀌지 않는 파일은 To 가 From 과 같다.
 /// </summary>
 public static class RenamePlanner
 {
@@ -27,7 +27,7 @@ public static class RenamePlanner
         int number = Math.Max(1, recipe.StartNumber);
         string digits = "D" + Math.Clamp(recipe.NumberDigits, 1, 9).ToString(CultureInfo.InvariantCulture);
 
-        foreach (string path in paths)
+        foreach (string path in paths.Select(Path.GetFullPath))
         {
             var item = new RenamePlanItem { From = path, To = path };
             plan.Items.Add(item);
