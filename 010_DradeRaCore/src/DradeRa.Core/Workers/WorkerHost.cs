@@ -241,6 +241,7 @@ public static class WorkerHost
         string baseDir = AppContext.BaseDirectory;
         string p1 = Path.Combine(baseDir, workerFileName);
         if (File.Exists(p1)) return p1;
+        if (!OperatingSystem.IsWindows() && File.Exists(Path.ChangeExtension(p1, null))) return Path.ChangeExtension(p1, null);
         if (!workerFileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
         {
             string p2 = Path.Combine(baseDir, workerFileName + ".exe");
