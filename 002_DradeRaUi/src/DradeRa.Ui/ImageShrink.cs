@@ -10,7 +10,7 @@ public static class ImageShrink
     /// <summary>폰 사진의 흔한 가로(px) — 어림의 바탕입니다.</summary>
     private const int TypicalWidth = 4000;
 
-    /// <summary>워커가 품질을 안 받았을 때 쓰는 품질 — 원본이 이만큼이라고 봅니다.</summary>
+    /// <summary>원본 사진을 이만한 품질로 봅니다 — 그림 일꾼의 기본 품질과 같습니다.</summary>
     private const int SourceQuality = 90;
 
     // 가장 흔한 것을 먼저 둡니다.

@@ -1,0 +1,118 @@
+using DradeRa.Cli;
+
+namespace DradeRa.Tests;
+
+// Main 은 콘솔을 바꾸고, 이름 바꾸기는 지금 폴더와 환경을 바꾼다 — 다른 시험과 나란히 돌리지 않는다.
+[CollectionDefinition("Cli", DisableParallelization = true)]
+public class CliCollection;
+
+[Collection("Cli")]
+public class CliTests
+{
+    static int Dradera(params string[] args) => Program.Main(args);
+
+    static string[] Names(string dir) => Directory.GetFiles(dir).Select(f => Path.GetFileName(f)).Order(StringComparer.Ordinal).ToArray();
+
+    [Fact]
+    public void ArchivesAreMadeListedTestedAndExtracted()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            string src = Path.Combine(dir.FullName, "원본");
+            Directory.CreateDirectory(Path.Combine(src, "속"));
+            File.WriteAllText(Path.Combine(src, "한글.txt"), "가나다");
+            byte[] data = Enumerable.Range(0, 5000).Select(i => (byte)(i * i)).ToArray();
+            File.WriteAllBytes(Path.Combine(src, "속", "수.bin"), data);
+            foreach (string name in new[] { "묶음.zip", "묶음.7z", "묶음.tar.gz" })
+            {
+                string a = Path.Combine(dir.FullName, name), x = a + "_x", e = a + "_e";
+                Assert.Equal(0, Dradera("a", a, src));
+                Assert.Equal(0, Dradera("l", a, "*.txt"));
+                Assert.Equal(0, Dradera("t", a));
+                Assert.Equal(0, Dradera("x", a, "-o:" + x));
+                Assert.Equal(0, Dradera("e", a, "-o:" + e));
+                Assert.Equal("가나다", File.ReadAllText(Path.Combine(x, "원본", "한글.txt")));
+                Assert.Equal(data, File.ReadAllBytes(Path.Combine(x, "원본", "속", "수.bin")));
+                Assert.Equal(new[] { "수.bin", "한글.txt" }, Names(e));
+            }
+        }
+        finally { dir.Delete(true); }
+    }
+
+    [Fact]
+    public void ConvertAndRepairACutZip()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            string Here(string n) => Path.Combine(dir.FullName, n);
+            File.WriteAllText(Here("가.txt"), string.Concat(Enumerable.Repeat("가나다라 ", 500)));
+            File.WriteAllText(Here("나.txt"), "마바사");
+            Assert.Equal(0, Dradera("a", Here("a.zip"), Here("가.txt"), Here("나.txt")));
+            Assert.Equal(0, Dradera("convert", Here("a.zip"), "-fmt:7z", "-o:" + Here("b.7z")));
+            Assert.Equal(0, Dradera("x", Here("b.7z"), "-o:" + Here("b")));
+            Assert.Equal(File.ReadAllText(Here("가.txt")), File.ReadAllText(Here("b/가.txt")));
+
+            // 끝의 목록을 잘라 낸 ZIP — 검사는 못 읽고, 살리기는 두 파일을 다 건진다
+            byte[] zip = File.ReadAllBytes(Here("a.zip"));
+            File.WriteAllBytes(Here("cut.zip"), zip[..^60]);
+            Assert.Equal(2, Dradera("t", Here("cut.zip")));
+            Assert.Equal(0, Dradera("repair", Here("cut.zip"), "-o:" + Here("saved.zip")));
+            Assert.Equal(0, Dradera("x", Here("saved.zip"), "-o:" + Here("s")));
+            Assert.Equal(new[] { "가.txt", "나.txt" }, Names(Here("s")));
+            Assert.Equal("마바사", File.ReadAllText(Here("s/나.txt")));
+        }
+        finally { dir.Delete(true); }
+    }
+
+    [Fact]
+    public void RenameByRuleWithRelativeNamesAndUndo()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        string cwd = Environment.CurrentDirectory, data = Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? "";
+        try
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir.FullName); // 되돌리기 기록도 임시 폴더에
+            string photos = Directory.CreateDirectory(Path.Combine(dir.FullName, "사진")).FullName;
+            File.WriteAllText(Path.Combine(photos, "b.jpg"), "b");
+            File.WriteAllText(Path.Combine(photos, "a.jpg"), "a");
+            Environment.CurrentDirectory = dir.FullName;
+            Assert.Equal(0, Dradera("rename", "사진/*.jpg", "-new:제주"));
+            Environment.CurrentDirectory = cwd;
+            Assert.Equal(new[] { "제주_001.jpg", "제주_002.jpg" }, Names(photos));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(photos, "제주_001.jpg")));
+            Assert.Equal(0, Dradera("rename-undo"));
+            Assert.Equal(new[] { "a.jpg", "b.jpg" }, Names(photos));
+            Assert.Equal(3, Dradera("rename-undo"));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = cwd;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data.Length > 0 ? data : null);
+            dir.Delete(true);
+        }
+    }
+
+    [Fact]
+    public void WrongInputGivesTheDocumentedCodes()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            string Here(string n) => Path.Combine(dir.FullName, n);
+            File.WriteAllText(Here("글.txt"), "비밀");
+            Assert.Equal(0, Dradera("a", Here("잠김.zip"), Here("글.txt"), "-p:맞는암호"));
+            Assert.Equal(2, Dradera("x", Here("잠김.zip"), "-p:틀린암호", "-o:" + Here("x")));
+            Assert.Equal(1, Dradera("t", Here("잠김.zip"), "-p:틀린암호"));
+            Assert.Equal(0, Dradera("e", Here("잠김.zip"), "-p:맞는암호", "-o:" + Here("x")));
+            Assert.Equal("비밀", File.ReadAllText(Here("x/글.txt")));
+            foreach (string word in new[] { "l", "t", "x", "e" })
+                Assert.Equal(2, Dradera(word, Here("없음.7z"), "-o:" + Here("y")));
+            Assert.Equal(7, Dradera("무엇"));
+            Assert.Equal(7, Dradera("x", Here("잠김.zip"), "-없는칸:1"));
+            Assert.Equal(7, Dradera("a", Here("n.tar.gz"), Here("글.txt"), "-p:암호"));
+        }
+        finally { dir.Delete(true); }
+    }
+}
