@@ -11,7 +11,7 @@ public static class RenameJournal
 
     /// <summary>기록을 두는 곳: 이 사용자의 로컬 앱 데이터 아래 DradeRa 폴더.</summary>
     public static string DefaultPath() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DradeRa", "rename-undo.json");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "DradeRa", "rename-undo.json");
 
     public static string ToText(RenameBatch batch) => JsonSerializer.Serialize(batch, Indented);
 
