@@ -36,6 +36,10 @@ public class CliTests
                 Assert.Equal(data, File.ReadAllBytes(Path.Combine(x, "원본", "속", "수.bin")));
                 Assert.Equal(new[] { "수.bin", "한글.txt" }, Names(e));
             }
+            string again = Path.Combine(dir.FullName, "묶음.zip_e");
+            Assert.Equal(0, Dradera("e", Path.Combine(dir.FullName, "묶음.zip"), "-o:" + again, "-overwrite:rename"));
+            Assert.Equal(new[] { "수(1).bin", "수.bin", "한글(1).txt", "한글.txt" }, Names(again));
+            Assert.Equal(7, Dradera("e", Path.Combine(dir.FullName, "묶음.zip"), "-o:" + again, "-overwrite:maybe"));
         }
         finally { dir.Delete(true); }
     }

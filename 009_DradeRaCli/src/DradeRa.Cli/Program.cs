@@ -14,7 +14,7 @@ namespace DradeRa.Cli;
 public static class Program
 {
     // 값을 받는 칸·숫자 칸·값 없는 칸. 여기 없는 칸은 틀린 명령줄이다.
-    const string TextOptions = " o p fmt fmt-img lang pages area font text title author cover find replace preset ";
+    const string TextOptions = " o p fmt fmt-img lang pages area font text title author cover find replace preset overwrite ";
     const string NumberOptions = " cp level q w h deg every max track ";
     const string FlagOptions = " flip-h flip-v ";
 
@@ -27,8 +27,8 @@ public static class Program
                                      [-fmt:zip|7z|tar|tgz|tbz2|txz|tzst|gz|bz2|xz|zst|sfx] [-p:암호] [-level:0-9]
           l 압축파일 [이름틀…]      목록 (보기: *.txt)  [-p:암호] [-cp:949]
           t 압축파일                검사  [-p:암호] [-cp:949]
-          x 압축파일                폴더째 풀기  [-o:풀곳] [-p:암호] [-cp:949]
-          e 압축파일                폴더 없이 한곳에 풀기  [-o:풀곳] [-p:암호] [-cp:949]
+          x 압축파일                폴더째 풀기  [-o:풀곳] [-p:암호] [-cp:949] [-overwrite:overwrite|skip|rename]
+          e 압축파일                폴더 없이 한곳에 풀기  (x 와 같은 칸)
           convert 압축파일 -fmt:zip|7z|tgz|tzst|txz|tbz2|tar  [-o:새이름] [-p:암호]
           repair 망가진.zip  [-o:살린것.zip]
           rename 파일…  [-by:방법] [-new:이름] [-start:1] [-digits:3] [-pattern:] [-case:] [-find:] [-replace:] [-regex]
@@ -158,7 +158,16 @@ public static class Program
             return List(archive, Int("cp"), Text("p"));
         }
         if (inputs.Count > 1) return Bad("압축파일을 하나만 적어 주세요");
-        return word == "t" ? Test(archive, Int("cp"), Text("p")) : Extract(archive, word == "x", output, Int("cp"), Text("p"));
+        if (word == "t") return Test(archive, Int("cp"), Text("p"));
+        ExtractOverwrite? overwrite = Text("overwrite") switch
+        {
+            null or "overwrite" => ExtractOverwrite.Overwrite,
+            "skip" => ExtractOverwrite.Skip,
+            "rename" => ExtractOverwrite.KeepBoth,
+            _ => null,
+        };
+        if (overwrite is null) return Bad("모르는 덮어쓰기 방식입니다 (overwrite · skip · rename): " + Text("overwrite"));
+        return Extract(archive, word == "x", output, Int("cp"), Text("p"), overwrite.Value);
     }
 
     /// <summary>만들기 — tar 계열·한 파일 누름은 제 명령에, zip·7z 는 압축 작업에 맡긴다.</summary>
@@ -252,7 +261,7 @@ public static class Program
     }
 
     /// <summary>풀기 — x 는 폴더째, e 는 폴더 없이 한곳에.</summary>
-    static int Extract(string archive, bool preservePaths, string? output, int codePage, string? password)
+    static int Extract(string archive, bool preservePaths, string? output, int codePage, string? password, ExtractOverwrite overwrite)
     {
         ExtractResult r = ExtractOperation.Run(new ExtractRequest
         {
@@ -261,6 +270,7 @@ public static class Program
             PreservePaths = preservePaths,
             Password = password,
             ForcedCodePage = codePage,
+            Overwrite = overwrite,
         }, CliCancel.Progress, CliCancel.Token);
         Console.WriteLine(ExtractSummary.Render(r, archive));
         ZipNameNotes.PrintAfterExtract(r.NameEncoding, r.TotalCount);
