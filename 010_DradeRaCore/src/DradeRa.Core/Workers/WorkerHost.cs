@@ -246,6 +246,9 @@ public static class WorkerHost
             string p2 = Path.Combine(baseDir, workerFileName + ".exe");
             if (File.Exists(p2)) return p2;
         }
+        // 리눅스에서 지은 일꾼 실행 파일에는 .exe 가 붙지 않는다
+        string p3 = Path.Combine(baseDir, Path.ChangeExtension(workerFileName, null));
+        if (File.Exists(p3)) return p3;
         return p1;
     }
 
