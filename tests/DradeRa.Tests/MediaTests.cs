@@ -151,7 +151,7 @@ public sealed class MediaTests : IDisposable
     private static string Probe(string file, string stream, string entries) =>
         Tool("ffprobe", "-v", "error", "-select_streams", stream, "-show_entries", "stream=" + entries, "-of", "compact=p=0", file).Trim();
 
-    private static string Tool(string name, params string[] args)
+    internal static string Tool(string name, params string[] args)
     {
         var psi = new ProcessStartInfo(name) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string a in args) psi.ArgumentList.Add(a);
