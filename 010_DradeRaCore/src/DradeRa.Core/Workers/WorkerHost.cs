@@ -241,14 +241,12 @@ public static class WorkerHost
         string baseDir = AppContext.BaseDirectory;
         string p1 = Path.Combine(baseDir, workerFileName);
         if (File.Exists(p1)) return p1;
+        if (!OperatingSystem.IsWindows() && File.Exists(Path.ChangeExtension(p1, null))) return Path.ChangeExtension(p1, null);
         if (!workerFileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
         {
             string p2 = Path.Combine(baseDir, workerFileName + ".exe");
             if (File.Exists(p2)) return p2;
         }
-        // 리눅스에서 지은 일꾼 실행 파일에는 .exe 가 붙지 않는다
-        string p3 = Path.Combine(baseDir, Path.ChangeExtension(workerFileName, null));
-        if (File.Exists(p3)) return p3;
         return p1;
     }
 
