@@ -5,7 +5,8 @@ using DradeRa.Core.Workers;
 
 namespace DradeRa.Tests;
 
-/// <summary>일꾼은 쓰는 쪽이 띄우듯 WorkerHost 로 프로세스를 띄우고 JSON 일감 한 줄을 준다.</summary>
+/// <summary>일꾼은 쓰는 쪽이 띄우듯 WorkerHost 로 프로세스를 띄우고 JSON 일감 한 줄을 준다.
+/// media-info 는 지어진 dradera 를 띄워 그 옆의 미디어 일꾼까지 간다(Main 은 콘솔을 제 것으로 바꿔 잡을 수 없다).</summary>
 public sealed class WorkerTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory("dradera-worker-").FullName;
@@ -24,18 +25,14 @@ public sealed class WorkerTests : IDisposable
     }
 
     [Fact]
-    public void MediaWorkerReadsAWavAndAnMp4()
+    public void MediaInfoFromTheCliReadsAWavAndAnMp4()
     {
         string wav = Path.Combine(dir, "소리.wav"), mp4 = Path.Combine(dir, "clip.mp4");
         MediaTests.Tool("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=d=1", wav);
         MediaTests.Tool("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=s=160x120:r=10:d=2", "-pix_fmt", "yuv420p", mp4);
-        WorkerRunResult r = Run("dradera-worker-media.exe", "media-info", "", wav, mp4);
-        Assert.True(r.Ok, r.Error);
-        JsonElement a = r.Result!.Items[0], v = r.Result.Items[1];
-        Assert.Equal(("WAV", "1", "PCM", "1", "44100"), (At(a, "container"), At(a, "seconds"),
-            At(a.GetProperty("tracks")[0], "codec"), At(a.GetProperty("tracks")[0], "channels"), At(a.GetProperty("tracks")[0], "sampleRate")));
-        Assert.Equal(("MP4", "2", "avc1", "160", "120"), (At(v, "container"), At(v, "seconds"),
-            At(v.GetProperty("tracks")[0], "codec"), At(v.GetProperty("tracks")[0], "width"), At(v.GetProperty("tracks")[0], "height")));
+        string said = MediaTests.Tool(WorkerHost.ResolvePath("dradera.exe"), "media-info", wav, mp4);
+        Assert.Matches(@"WAV +0:01 +오디오 PCM 44100Hz +소리\.wav", said);
+        Assert.Matches(@"MP4 +0:02 +영상 avc1 160x120 +clip\.mp4", said);
         Unknown("dradera-worker-media.exe");
     }
 
