@@ -1,14 +1,15 @@
 namespace DradeRa.Ui;
 
-/// <summary>그림 용량 줄이기의 프리셋 하나 — 긴 변, 품질, 형식과 줄어드는 어림.</summary>
+/// <summary>그림 용량 줄이기 한 벌 — 품질·가로 한도·낼 형식("keep" 이면 원래 형식 그대로).</summary>
 public sealed class ShrinkPreset
 {
-    public string Id { get; }
-    public string Label { get; }
-    public int MaxWidth { get; }         // 0 = 크기는 그대로
-    public int Quality { get; }
-    public string Format { get; }        // "keep" = 형식은 그대로
-    public double GuessRatio { get; }    // 줄인 뒤 / 줄이기 전, 흔한 사진에서 잰 어림
-    public ShrinkPreset(string id, string label, int maxWidth, int quality, string format, double guessRatio)
-    { Id = id; Label = label; MaxWidth = maxWidth; Quality = quality; Format = format; GuessRatio = guessRatio; }
+    public string Id { get; init; } = string.Empty;
+    public string Label { get; init; } = string.Empty;
+    public int Quality { get; init; }
+
+    /// <summary>가로 한도(px). 0 이면 크기는 그대로 둡니다.</summary>
+    public int MaxWidth { get; init; }
+
+    /// <summary>낼 형식의 확장자(점 없이). "keep" 이면 원래 형식 그대로.</summary>
+    public string Format { get; init; } = "keep";
 }
