@@ -408,7 +408,7 @@ public partial class MainWindow : Window
         DragVeilIcon.Width = 48;
         DragVeilIcon.Height = 48;
         DragVeilIcon.Stretch = Stretch.Uniform;
-        DragVeilIcon.Fill = Brushes.SteelBlue;
+        DragVeilIcon.Stroke = Brushes.SteelBlue;
         var veilStack = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         veilStack.Children.Add(DragVeilIcon);
         veilStack.Children.Add(DragVeilTitle);
