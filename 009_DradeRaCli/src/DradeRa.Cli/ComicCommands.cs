@@ -85,7 +85,7 @@ public static class ComicCommands
         DradeRa.Core.Formats.Pdf.PdfImageReport report;
         try { report = DradeRa.Core.Formats.Pdf.PdfImageExtract.Read(File.ReadAllBytes(inputs[0])); }
         catch (Exception ex) { Console.WriteLine("PDF 를 읽지 못했습니다: " + DradeRa.Ui.Labels.ErrorText(ex.Message)); return 7; }
-        if (!report.Ok)
+        if (!report.Ok || report.Images.Count == 0)
         {
             Console.WriteLine(report.Error);
             if (report.Skipped == 0) Console.WriteLine("쪽을 그림으로 그려서 담는 것은 아직 못 합니다.");

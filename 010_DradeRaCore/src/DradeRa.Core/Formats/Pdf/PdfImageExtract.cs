@@ -21,6 +21,7 @@ public static class PdfImageExtract
         for (int i = 0; i < pages.Count; i++)
             Collect(doc, doc.Resolve(pages[i].Get("Resources")), i + 1, report, seen, 0);
         report.Ok = true;
+        if (report.Images.Count == 0) report.Error = "이 PDF 에는 꺼낼 수 있는 그림이 없습니다";
         return report;
     }
 

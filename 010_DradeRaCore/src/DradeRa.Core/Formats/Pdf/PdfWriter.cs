@@ -290,7 +290,7 @@ public static class PdfWriter
         Put("startxref\n");
         Put(xrefPos.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n");
         Put("%%EOF\n");
-        return new PdfBuildResult { Data = ms.ToArray(), PageCount = kids.Count };
+        return new PdfBuildResult { Data = ms.ToArray(), PageCount = kids.Count, Error = notes.Count > 0 ? string.Join("; ", notes) : null };
     }
 
     private static string BuildEncryptDict(PdfCrypt.PdfEncryptInfo crypt, int objNum)
