@@ -25,33 +25,6 @@ public sealed class MediaTests : IDisposable
     public void Dispose() => Directory.Delete(dir, true);
 
     [Fact]
-    public void ConvertAudioFramesAndSubtitleJobsMakeTheRightFiles()
-    {
-        string webm = Path.Combine(dir, "out.webm");
-        ConvertResult r = MediaConvert.Run(new ConvertRequest { Source = clip, Output = webm, Quality = 30, Width = 160 }, 120);
-        Assert.True(r.Ok, r.Error);
-        Assert.Equal("codec_name=vp9|width=160|height=120", Probe(webm, "v:0", "codec_name,width,height"));
-
-        string mp3 = Path.Combine(dir, "out.mp3");
-        Assert.True(MediaConvert.Run(new ConvertRequest { Source = clip, Output = mp3, AudioOnly = true }, 120).Ok);
-        Assert.Equal("codec_name=mp3|codec_type=audio", Probe(mp3, "", "codec_type,codec_name"));
-
-        string frames = Path.Combine(dir, "frames");
-        Assert.True(MediaExtras.Frames(new FramesRequest { Source = clip, OutputFolder = frames, EverySeconds = 1 }, 120).Ok);
-        string[] pngs = Directory.GetFiles(frames, "frame_*.png");
-        Assert.Equal(2, pngs.Length);
-        Assert.Equal("codec_name=png|width=320", Probe(pngs[0], "v:0", "codec_name,width"));
-
-        string srt = Path.Combine(dir, "in.srt"), mkv = Path.Combine(dir, "subs.mkv"), got = Path.Combine(dir, "got.srt");
-        File.WriteAllText(srt, "1\n00:00:00,000 --> 00:00:01,500\n안녕 자막\n");
-        Tool("ffmpeg", "-v", "error", "-i", clip, "-i", srt, "-map", "0", "-map", "1", "-c", "copy", mkv);
-        ConvertResult sub = MediaExtras.Subtitle(new SubtitleRequest { Source = mkv, Output = got }, 60);
-        Assert.True(sub.Ok, sub.Error);
-        Assert.Contains("안녕 자막", File.ReadAllText(got));
-        Assert.Equal("codec_name=subrip", Probe(got, "s:0", "codec_name"));
-    }
-
-    [Fact]
     public void FfmpegIsFoundAndReportedAndItsAbsenceIsExplained()
     {
         FfmpegFound found = FfmpegLocator.Find();
@@ -148,7 +121,7 @@ public sealed class MediaTests : IDisposable
     }
 
     /// <summary>ffprobe 가 본 한 갈래의 값들을 「이름=값|…」 꼴로.</summary>
-    private static string Probe(string file, string stream, string entries) =>
+    internal static string Probe(string file, string stream, string entries) =>
         Tool("ffprobe", "-v", "error", "-select_streams", stream, "-show_entries", "stream=" + entries, "-of", "compact=p=0", file).Trim();
 
     internal static string Tool(string name, params string[] args)
