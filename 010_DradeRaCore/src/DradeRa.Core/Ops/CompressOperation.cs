@@ -30,9 +30,7 @@ public static class CompressOperation
     /// </summary>
     public static void WriteViaTemp(string path, Action<FileStream> write)
     {
-        string work;
-        do { work = path + ".dradera-" + Guid.NewGuid().ToString("N")[..8] + ".part"; }
-        while (File.Exists(work) || Directory.Exists(work));
+        string work = ArchiveConvert.FreshWorkFile(path);
         try
         {
             using (var fs = new FileStream(work, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
@@ -108,7 +106,7 @@ public static class CompressOperation
     /// <summary>조각을 작업 이름으로 다 쓴 뒤에야 제 이름(.001 …)으로 옮기고, 남은 예전 조각을 치웁니다.</summary>
     private static void WriteVolumes(string format, CreateSourceSet set, CompressRequest req, CompressResult result, CancellationToken cancellation)
     {
-        string work = req.ArchivePath + ".dradera-" + Guid.NewGuid().ToString("N")[..8] + ".part";
+        string work = ArchiveConvert.FreshWorkFile(req.ArchivePath);
         var pieces = new SplittingStream(work, req.VolumeSize);
         try
         {
