@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using DradeRa.Core.Ops;
 
 namespace DradeRa.Core.Formats.Zip;
 
@@ -10,7 +11,7 @@ public static class ParallelPacker
 {
     /// <summary>0 이하는 코어 수보다 하나 적게(최소 1), 그 밖에는 64까지.</summary>
     public static int NormalizeThreads(int threads)
-        => threads <= 0 ? Math.Max(1, Environment.ProcessorCount - 1) : Math.Min(64, threads);
+        => ParallelRunner.Normalize(threads);
 
     public static List<ZipCompressedBlock> PackAll(List<PackJob> jobs, CompressionLevel level, int workers, CancellationToken cancel)
     {
