@@ -12,7 +12,7 @@ public static class SegmentFinder
     public static List<string> FindVolumes(string path)
     {
         var found = new List<string>();
-        if (path.Length > 4 && path[^4] == '.' && char.IsDigit(path[^3]) && char.IsDigit(path[^2]) && char.IsDigit(path[^1]))
+        if (ArchiveBytes.LooksLikeVolumeName(path))
         {
             var stem = path.Substring(0, path.Length - 4);
             for (var i = 1; File.Exists(stem + "." + i.ToString("000", CultureInfo.InvariantCulture)); i++)
