@@ -472,8 +472,7 @@ public static class ExtractOperation
     }
 
     /// <summary>tar 이름의 견줄 꼴 — 모아 쓴 글자, / 구분, 빈 마디와 ./ 는 뺍니다.</summary>
-    internal static string NormalizeTarName(string name) =>
-        string.Join('/', PathGuard.Nfc(name ?? string.Empty).Replace('\\', '/').Split('/').Where(p => p.Length > 0 && p != "."));
+    internal static string NormalizeTarName(string name) => ArchiveConvert.TidyName(name ?? string.Empty);
 
     /// <summary>
     /// tar 링크가 가리키는 항목의 견줄 이름. 하드링크는 압축파일 맨 위에서, 심볼릭 링크는 제 폴더에서 셉니다.
