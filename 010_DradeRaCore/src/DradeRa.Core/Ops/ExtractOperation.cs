@@ -49,11 +49,6 @@ public static class ExtractOperation
 
     private const string HandedText = "2GB 가 넘어 이 기계의 7-Zip 에 넘겼습니다 — ";
 
-    private static readonly string[] TarEndings =
-    {
-        ".tar", ".tgz", ".tar.gz", ".tbz2", ".tbz", ".tar.bz2", ".txz", ".tar.xz", ".tlz", ".tar.lzma", ".tzst", ".tar.zst",
-    };
-
     /// <summary>
     /// 한 항목이 디스크에 자리를 잡는 동안의 표. 자리를 잡을 때 열고, 항목이 다 풀리면(<see cref="EntryLanded"/>)
     /// 덮은 것·새 이름으로 둔 것을 결과에 옮깁니다. 풀지 못한 항목의 표는 다음 항목이 올 때 버려집니다.
@@ -144,7 +139,7 @@ public static class ExtractOperation
                 KoreanArchiveExtract.Run(request, r, progress, cancellation);
             else if (RarExtract.IsRarFile(path))
                 RarExtract.Run(request, r, progress, cancellation);
-            else if (IsTarName(logical))
+            else if (ArchiveConvert.EndsLikeTar(logical))
                 ExtractTar(request, r, path, progress, cancellation);
             else if (PackedStream.PackingOf(path) != PackedStream.Packing.None)
                 ExtractSinglePacked(request, r, path, progress, cancellation);
@@ -389,7 +384,7 @@ public static class ExtractOperation
 
     /// <summary>큰 tar(누른 것도)를 풀어 가며 흘려 읽을 수 있는지.</summary>
     public static bool IsStreamableBigTar(string path) =>
-        TooBigForUs(path) && IsTarName(ArchiveBytes.LogicalName(path).ToLowerInvariant());
+        TooBigForUs(path) && ArchiveConvert.EndsLikeTar(ArchiveBytes.LogicalName(path).ToLowerInvariant());
 
     /// <summary>7z 인지 — 우리 7z 읽개는 큰 묶음을 흘려 읽으므로 크기와 상관없이 맡습니다(조각 이름도).</summary>
     public static bool IsStreamableBig7z(string path) =>
@@ -397,7 +392,7 @@ public static class ExtractOperation
 
     /// <summary>tar 를 감싸지 않은 한 흐름 누름(gz·bz2·xz·lzma·zst)이라 흘려 풀 수 있는지.</summary>
     public static bool IsStreamableSinglePacked(string path) =>
-        PackedStream.CanStream(path) && !IsTarName(ArchiveBytes.LogicalName(path).ToLowerInvariant());
+        PackedStream.CanStream(path) && !ArchiveConvert.EndsLikeTar(ArchiveBytes.LogicalName(path).ToLowerInvariant());
 
     /// <summary>큰 ZIP 이나 tar 를 흘려 읽을 수 있는지.</summary>
     public static bool IsStreamableBig(string path) => IsStreamableBigZip(path) || IsStreamableBigTar(path);
@@ -1098,8 +1093,6 @@ public static class ExtractOperation
             }
         }
     }
-
-    private static bool IsTarName(string lowerName) => Array.Exists(TarEndings, e => lowerName.EndsWith(e, StringComparison.Ordinal));
 
     private static byte[] ReadAt(Stream stream, long offset, int count)
     {

@@ -255,7 +255,7 @@ public static class ArchiveConvert
     public static readonly string[] Targets = { "zip", "7z", "tgz", "tzst", "txz", "tbz2", "tar" };
 
     // Names that are read as tar, plain or compressed.
-    private static bool EndsLikeTar(string lowerName) =>
+    internal static bool EndsLikeTar(string lowerName) =>
         Array.Exists(new[] { ".tgz", ".tar.gz", ".tbz2", ".tbz", ".tar.bz2", ".txz", ".tar.xz", ".tlz", ".tar.lzma", ".tzst", ".tar.zst", ".tar" },
             ext => lowerName.EndsWith(ext, StringComparison.Ordinal));
 
