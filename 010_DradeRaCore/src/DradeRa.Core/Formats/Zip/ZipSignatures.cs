@@ -4,5 +4,5 @@ namespace DradeRa.Core.Formats.Zip;
 public static class ZipSignatures
 {
     /// <summary>로컬 파일 머리말 `PK\x03\x04`.</summary>
-    public const uint LocalFileHeader = 0x04034B50;
+    public const uint LocalFileHeader = ZipEntryReader.LocalHeaderSignature;
 }
