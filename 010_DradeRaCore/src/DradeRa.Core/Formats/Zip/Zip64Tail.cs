@@ -8,8 +8,8 @@ namespace DradeRa.Core.Formats.Zip;
 /// </summary>
 public static class Zip64Tail
 {
-    private const uint Zip64EocdSig = 0x06064B50;
-    private const uint Zip64LocatorSig = 0x07064B50;
+    private const uint Zip64EocdSig = ZipEocd.Zip64EocdSignature;
+    private const uint Zip64LocatorSig = ZipEocd.Zip64LocatorSignature;
 
     public static bool Needed(int count, long cdSize, long cdOffset)
         => count >= 0xFFFF || cdSize >= 0xFFFFFFFFL || cdOffset >= 0xFFFFFFFFL;
@@ -20,7 +20,7 @@ public static class Zip64Tail
         var tail = new byte[76];
         LittleEndian.WriteUInt32(tail, 0, Zip64EocdSig);
         LittleEndian.WriteUInt64(tail, 4, 44);
-        LittleEndian.WriteUInt16(tail, 12, 45); LittleEndian.WriteUInt16(tail, 14, 45);
+        LittleEndian.WriteUInt16(tail, 12, ZipRecordWriter.VersionNeededZip64); LittleEndian.WriteUInt16(tail, 14, ZipRecordWriter.VersionNeededZip64);
         LittleEndian.WriteUInt64(tail, 24, (ulong)count); LittleEndian.WriteUInt64(tail, 32, (ulong)count);
         LittleEndian.WriteUInt64(tail, 40, (ulong)cdSize); LittleEndian.WriteUInt64(tail, 48, (ulong)cdOffset);
         LittleEndian.WriteUInt32(tail, 56, Zip64LocatorSig);
