@@ -159,7 +159,7 @@ public static class BulkRename
         return plan;
     }
 
-    private static readonly char[] InvalidChars = new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' };
+    internal static readonly char[] InvalidChars = new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' };
 
     // 실행하면서 되돌리기용 묶음 한 벌을 세운다.
     public static int ApplyWithJournal(RenamePlan plan, List<string> failures, out RenameBatch batch)

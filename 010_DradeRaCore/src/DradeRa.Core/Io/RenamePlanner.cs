@@ -12,7 +12,7 @@ public static class RenamePlanner
 {
     private const string Clash = "이 계획 안에서 이름이 겹칩니다";
 
-    private static readonly char[] InvalidChars = { '\\', '/', ':', '*', '?', '"', '<', '>', '|' };
+    private static readonly char[] InvalidChars = BulkRename.InvalidChars;
 
     private static readonly (string Key, string Label)[] TagFields =
     {
