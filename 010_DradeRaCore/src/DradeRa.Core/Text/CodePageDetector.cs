@@ -78,10 +78,12 @@ public static class CodePageDetector
             return new CodePageDecision { CodePage = Utf8, Source = CodePageSource.AllAscii };
         }
 
-        (int best, double bestScore) = Best(high, Legacy);
         // 두 바이트짜리 UTF-8 은 옛 글자표의 두 바이트 글자와 겹칠 수 있어("图片" 이 "ͼƬ" 로 읽히는 따위),
         // 세 바이트 글자가 있거나 옛 글자표로는 말이 잘 되지 않을 때만 UTF-8 로 봅니다.
-        if (allUtf8 && (declaredUtf8 || (utf8Likely && (wide || bestScore < Plausible))))
+        // UTF-8 이라고 밝혔거나 세 바이트 글자가 있으면 옛 글자표와 견주지 않습니다.
+        bool utf8Plain = allUtf8 && (declaredUtf8 || (utf8Likely && wide));
+        (int best, double bestScore) = utf8Plain ? default : Best(high, Legacy);
+        if (utf8Plain || (allUtf8 && utf8Likely && bestScore < Plausible))
         {
             return new CodePageDecision { CodePage = Utf8, Source = declaredUtf8 ? CodePageSource.Utf8Flag : CodePageSource.Utf8Decoded };
         }
