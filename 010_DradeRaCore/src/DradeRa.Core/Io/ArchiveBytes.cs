@@ -61,7 +61,7 @@ public static class ArchiveBytes
             throw new InvalidDataException("나눠 담은 조각의 마지막(" + Path.GetFileNameWithoutExtension(path) + ".zip)이 없습니다 — 목록이 그 안에 있습니다");
     }
 
-    private static long[] StartsOf(List<string> volumes)
+    internal static long[] StartsOf(List<string> volumes)
     {
         var arr = new long[volumes.Count];
         long off = 0;

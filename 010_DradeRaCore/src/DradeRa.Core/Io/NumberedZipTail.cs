@@ -11,10 +11,12 @@ public static class NumberedZipTail
     public static int PartsNeeded(List<string> found)
     {
         if (found.Count < 2 || !StartsLikeZip(found[0])) return found.Count;
+        var starts = ArchiveBytes.StartsOf(found);
+        using var all = new SegmentedStream(found);
         for (var n = 1; n < found.Count; n++)
         {
-            using var joined = new SegmentedStream(found.GetRange(0, n));
-            if (ZipSpanFix.ReadLastDisk(joined) is { ThisDisk: 0, WholeAlone: true }) return n;
+            // 앞 n 조각만 이은 것 — 다음 조각이 시작하는 자리까지
+            if (ZipSpanFix.ReadLastDisk(new SubStream(all, 0, starts[n], leaveOpen: true)) is { ThisDisk: 0, WholeAlone: true }) return n;
         }
         return found.Count;
     }
