@@ -210,15 +210,7 @@ public sealed class ZstdReadStream : Stream
     private void NoteTrailing()
     {
         _done = true;
-        long total = 0;
-        bool clean = true;
-        while (Have(1))
-        {
-            clean &= _in.AsSpan(_at).IndexOfAnyExcept((byte)0) < 0;
-            total += _in.Length - _at;
-            _at = _in.Length;
-        }
-
+        long total = PackedTail.Measure(_source, _at, out bool clean);
         if (!clean)
         {
             PackedTail.NoteTrailing(_source.Path, total);
