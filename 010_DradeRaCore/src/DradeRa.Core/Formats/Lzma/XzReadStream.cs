@@ -211,14 +211,7 @@ public sealed class XzReadStream : Stream
             ReadStreamHeader();
             return;
         }
-        long trailing = 0;
-        while (_pos < b.Length)
-        {
-            trailing += b.Length - _pos;
-            _pos = _src.Need(b.Length, 1);
-            b = _src.Buffer;
-        }
-        PackedTail.NoteTrailing(_src.Path, trailing);
+        PackedTail.NoteTrailing(_src.Path, PackedTail.Measure(_src, _pos, out _));
         _done = true;
     }
 
