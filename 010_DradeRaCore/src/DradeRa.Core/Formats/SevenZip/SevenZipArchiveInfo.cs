@@ -34,4 +34,45 @@ public sealed class SevenZipArchiveInfo
 
     /// <summary><see cref="SevenZipReader.LoadFolderPack"/> 로 읽은 덩이의 첫 바이트가 파일에서 놓인 자리.</summary>
     public long DataShift { get; set; }
+
+    private long[]? _packStarts;
+    private Dictionary<int, Dictionary<int, long>>? _entryStarts;
+
+    /// <summary>자료 흐름마다 첫 자료 흐름에서 떨어진 자리(앞 흐름들의 크기 합). 처음 물을 때 한 번 센다.</summary>
+    internal long[] PackStarts
+    {
+        get
+        {
+            if (_packStarts == null)
+            {
+                var starts = new long[PackSizes.Count + 1];
+                for (int i = 0; i < PackSizes.Count; i++) starts[i + 1] = starts[i] + (long)PackSizes[i];
+                _packStarts = starts;
+            }
+            return _packStarts;
+        }
+    }
+
+    /// <summary>묶음 번호 → 그 묶음 안 항목 자료 번호 → 풀린 묶음에서 그 자료가 시작하는 자리. 처음 물을 때 한 번 센다.</summary>
+    internal Dictionary<int, Dictionary<int, long>> EntryStarts
+    {
+        get
+        {
+            if (_entryStarts == null)
+            {
+                var starts = new Dictionary<int, Dictionary<int, long>>();
+                var at = new Dictionary<int, long>();
+                foreach (var e in Entries)
+                {
+                    if (!e.HasStream) continue;
+                    if (!starts.TryGetValue(e.FolderIndex, out var folder)) starts[e.FolderIndex] = folder = new Dictionary<int, long>();
+                    long here = at.GetValueOrDefault(e.FolderIndex);
+                    folder[e.IndexInFolder] = here;
+                    at[e.FolderIndex] = here + (long)e.Size;
+                }
+                _entryStarts = starts;
+            }
+            return _entryStarts;
+        }
+    }
 }

@@ -88,18 +88,8 @@ public static class SevenZipReader
         info.Folders[folderIndex].Coders.TrueForAll(c => Methods.ContainsKey(Convert.ToHexString(c.MethodId)));
 
     /// <summary>묶음 안 항목 자료 번호 → 풀린 묶음에서 그 자료가 시작하는 자리.</summary>
-    public static Dictionary<int, long> EntryStartsInFolder(SevenZipArchiveInfo info, int folderIndex)
-    {
-        var starts = new Dictionary<int, long>();
-        long at = 0;
-        foreach (var e in info.Entries)
-        {
-            if (!e.HasStream || e.FolderIndex != folderIndex) continue;
-            starts[e.IndexInFolder] = at;
-            at += (long)e.Size;
-        }
-        return starts;
-    }
+    public static Dictionary<int, long> EntryStartsInFolder(SevenZipArchiveInfo info, int folderIndex) =>
+        info.EntryStarts.TryGetValue(folderIndex, out var starts) ? starts : new Dictionary<int, long>();
 
     /// <summary>묶음이 읽는 자료 흐름들을 통째로 읽는다. <paramref name="shift"/> 는 그 첫 바이트의 파일 안 자리.</summary>
     public static byte[] LoadFolderPack(string path, SevenZipArchiveInfo info, int folderIndex, out long shift)
@@ -225,12 +215,7 @@ public static class SevenZipReader
     }
 
     // 자료 흐름 k 의 파일 안 자리
-    private static long PackOffset(SevenZipArchiveInfo info, int k)
-    {
-        long at = (long)info.PackPosition;
-        for (int i = 0; i < k; i++) at += (long)info.PackSizes[i];
-        return at;
-    }
+    private static long PackOffset(SevenZipArchiveInfo info, int k) => (long)info.PackPosition + info.PackStarts[k];
 
     private static bool Locked(SevenZipFolder folder) => folder.Coders.Exists(c => SevenZipAes.IsAesCoder(c.MethodId));
 
