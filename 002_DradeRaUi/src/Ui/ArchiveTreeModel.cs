@@ -9,6 +9,8 @@ public static class ArchiveTreeModel
     public static ArchiveNode Build(List<ArchiveEntryInput> entries)
     {
         var root = new ArchiveNode();
+        // 마디마다 아이를 (이름, 폴더인가)로 찾아 두는 표 — 큰 폴더에서도 아이 목록을 훑지 않습니다.
+        var children = new Dictionary<(ArchiveNode Parent, string Name, bool IsDirectory), ArchiveNode>();
         foreach (ArchiveEntryInput entry in entries)
         {
             string[] parts = ArchiveTree.Normalize(entry.Path).Split('/', StringSplitOptions.RemoveEmptyEntries);
@@ -16,11 +18,12 @@ public static class ArchiveTreeModel
             for (int i = 0; i < parts.Length; i++)
             {
                 bool last = i == parts.Length - 1;
-                ArchiveNode? child = node.Children.Find(c => c.Name == parts[i] && c.IsDirectory == (!last || entry.IsDirectory));
-                if (child == null)
+                var key = (node, parts[i], !last || entry.IsDirectory);
+                if (!children.TryGetValue(key, out ArchiveNode? child))
                 {
                     child = new ArchiveNode { Name = parts[i], IsDirectory = !last || entry.IsDirectory };
                     node.Children.Add(child);
+                    children[key] = child;
                 }
 
                 if (last) child.Entry = entry;
