@@ -35,18 +35,13 @@ internal sealed class MarkFont
             error = "한글을 넣으시려면 글꼴이 필요합니다 (글꼴 없이는 영문·숫자·기호뿐입니다)";
             return null;
         }
-        return new MarkFont(null, Array.Empty<byte>(), PdfObject.MakeDict(new Dictionary<string, PdfObject>
-        {
-            ["Type"] = PdfObject.MakeName("Font"),
-            ["Subtype"] = PdfObject.MakeName("Type1"),
-            ["BaseFont"] = PdfObject.MakeName("Helvetica"),
-        }));
+        return new MarkFont(null, Array.Empty<byte>(), PdfOverlay.FontObject(null));
     }
 
     /// <summary>Tj 로 그릴 글자 조각 — 심은 글꼴이면 글리프 번호 16진, 아니면 괄호 글.</summary>
     public string Show(string text) => _embedded != null
         ? PdfFontEmbed.HexOf(text, _embedded.GlyphOf)
-        : "(" + text.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ")";
+        : "(" + PdfOverlay.Escape(text) + ")";
 
     /// <summary>size 크기로 그린 글의 폭(pt).</summary>
     public double Width(string text, double size)

@@ -244,7 +244,7 @@ namespace DradeRa.Core.Formats.Pdf
             if (count > 8) missing.Append(" 밖에 ").Append((count - 8).ToString(CultureInfo.InvariantCulture)).Append("자");
             return missing.ToString();
         }
-        private static PdfObject FontObject(EmbeddedFont? embedded)
+        internal static PdfObject FontObject(EmbeddedFont? embedded)
         {
             if (embedded == null || !embedded.Ok || embedded.Font == null)
                 return PdfObject.MakeDict(new Dictionary<string, PdfObject>
@@ -330,6 +330,6 @@ namespace DradeRa.Core.Formats.Pdf
             foreach (char c in s) if (c != '\n' && (c > 0x7E || c < 0x20)) return false;
             return true;
         }
-        private static string Escape(string s) => s.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
+        internal static string Escape(string s) => s.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
     }
 }
