@@ -20,7 +20,6 @@ public static class PdfCMapName
     public static string DecodeCp949(byte[] bytes)
     {
         if (bytes == null || bytes.Length == 0) return string.Empty;
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        return Encoding.GetEncoding(949).GetString(bytes);
+        return Text.CodePageDetector.Decode(bytes, 949);
     }
 }
