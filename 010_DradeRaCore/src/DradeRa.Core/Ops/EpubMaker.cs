@@ -34,12 +34,14 @@ public static class EpubMaker
         var pictures = new List<byte[]>();
         foreach (var file in files)
         {
+            string ext;
+            try { ext = EpubImages.ExtensionFor(file, Head(file)); }
+            catch (Exception) { result.Skipped.Add(Path.GetFileName(file)); continue; }
+            var mediaType = ComicEpub.MediaTypeOf("x" + ext);
+            if (mediaType.Length == 0) { result.Skipped.Add(Path.GetFileName(file)); continue; }
             byte[] data;
             try { data = File.ReadAllBytes(file); }
             catch (Exception) { result.Skipped.Add(Path.GetFileName(file)); continue; }
-            var ext = EpubImages.ExtensionFor(file, data);
-            var mediaType = ComicEpub.MediaTypeOf("x" + ext);
-            if (mediaType.Length == 0) { result.Skipped.Add(Path.GetFileName(file)); continue; }
             if (!SizeOf(data, out int w, out int h)) result.GuessedSizes++;
             pages.Add(new ComicPage { FileName = (pages.Count + 1).ToString("D4", CultureInfo.InvariantCulture) + ext, MediaType = mediaType, Width = w, Height = h });
             pictures.Add(data);
@@ -63,6 +65,14 @@ public static class EpubMaker
     }
 
     private static byte[] Utf8(string text) => new UTF8Encoding(false).GetBytes(text);
+
+    /// <summary>파일 머리 12바이트(짧으면 있는 만큼) — EpubImages.ExtensionFor 가 보는 만큼만 읽는다.</summary>
+    private static byte[] Head(string path)
+    {
+        using var stream = File.OpenRead(path);
+        var head = new byte[12];
+        return head[..stream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false)];
+    }
 
     /// <summary>그림 머리에서 화소 크기를 읽는다 — JPEG·PNG·GIF·WebP.</summary>
     private static bool SizeOf(byte[] d, out int width, out int height)
