@@ -15,18 +15,7 @@ public static class ComicMaker
     public static ComicMakeResult Make(IReadOnlyList<string> sources, string output)
     {
         var result = new ComicMakeResult();
-        var files = new List<string>();
-        foreach (var source in sources ?? Array.Empty<string>())
-        {
-            if (Directory.Exists(source))
-            {
-                foreach (var f in Directory.EnumerateFiles(source).OrderBy(f => Path.GetFileName(f), Comparer<string>.Create(NaturalOrder.Compare)))
-                    if (IsPicture(f)) files.Add(f);
-                    else result.Skipped.Add(Path.GetFileName(f));
-            }
-            else if (File.Exists(source) && IsPicture(source)) files.Add(source);
-            else result.Skipped.Add(Path.GetFileName(source));
-        }
+        var files = ListFiles(sources, IsPicture, result.Skipped);
         if (files.Count == 0) { result.Error = "만화책에 넣을 그림이 없습니다"; return result; }
 
         var names = files.Select(Path.GetFileName).ToList();
@@ -56,6 +45,27 @@ public static class ComicMaker
         result.Ok = true;
         result.PageCount = files.Count;
         return result;
+    }
+
+    /// <summary>
+    /// 준 차례대로 파일을 편다 — 폴더는 그 안의 파일을 이름의 자연 순서로.
+    /// accept 가 받지 않는 파일과 없는 것은 이름만 skipped 에 적는다.
+    /// </summary>
+    internal static List<string> ListFiles(IReadOnlyList<string> sources, Func<string, bool> accept, List<string> skipped)
+    {
+        var files = new List<string>();
+        foreach (var source in sources ?? Array.Empty<string>())
+        {
+            if (Directory.Exists(source))
+            {
+                foreach (var f in Directory.EnumerateFiles(source).OrderBy(f => Path.GetFileName(f), Comparer<string>.Create(NaturalOrder.Compare)))
+                    if (accept(f)) files.Add(f);
+                    else skipped.Add(Path.GetFileName(f));
+            }
+            else if (File.Exists(source) && accept(source)) files.Add(source);
+            else skipped.Add(Path.GetFileName(source));
+        }
+        return files;
     }
 
     private static bool IsPicture(string path) => Pictures.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);

@@ -16,14 +16,7 @@ public static class EpubMaker
     public static EpubMakeResult Make(IReadOnlyList<string> sources, string output, string? title, string? author)
     {
         var result = new EpubMakeResult();
-        var files = new List<string>();
-        foreach (var source in sources ?? Array.Empty<string>())
-        {
-            if (Directory.Exists(source))
-                files.AddRange(Directory.EnumerateFiles(source).OrderBy(f => Path.GetFileName(f), Comparer<string>.Create(NaturalOrder.Compare)));
-            else if (File.Exists(source)) files.Add(source);
-            else result.Skipped.Add(Path.GetFileName(source));
-        }
+        var files = ComicMaker.ListFiles(sources, _ => true, result.Skipped);
 
         var entries = new Dictionary<string, byte[]>(StringComparer.Ordinal)
         {
