@@ -6,9 +6,12 @@ namespace DradeRa.Core.Media.Encode;
 /// </summary>
 public static class KnobTranslate
 {
-    public static KnobValues Translate(string encoder, string speed, string profile, string level, string tune)
+    public static KnobValues Translate(string encoder, string speed, string profile, string level, string tune) =>
+        Translate(EncoderKnobs.For(encoder), speed, profile, level, tune);
+
+    /// <summary>인코더의 손잡이 표를 이미 찾아 두었을 때(VideoArgs.Build).</summary>
+    internal static KnobValues Translate(EncoderKnob knob, string speed, string profile, string level, string tune)
     {
-        EncoderKnob knob = EncoderKnobs.For(encoder);
         var changes = new List<string>();
         return new KnobValues
         {

@@ -18,7 +18,7 @@ public static class VideoArgs
         EncoderKnob knob = EncoderKnobs.For(enc);
         a.Add("-c:v"); a.Add(enc);
 
-        KnobValues k = KnobTranslate.Translate(enc, p.SpeedPreset, p.CodecProfile, p.CodecLevel, p.Tune);
+        KnobValues k = KnobTranslate.Translate(knob, p.SpeedPreset, p.CodecProfile, p.CodecLevel, p.Tune);
         if (k.Speed.Length > 0)
         {
             a.Add(enc.EndsWith("_amf", StringComparison.Ordinal) ? "-quality"
@@ -130,7 +130,7 @@ public static class VideoArgs
         else
         {
             a.AddRange(["-b:v", Kbps(p.VideoBitrateKbps)]);
-            if (UsesTwoPass(p))
+            if ((p.Rate == RateMode.BitrateTwoPass || p.Rate == RateMode.TargetSize) && knob.TwoPass)
             {
                 // 두 번 보기의 기록 파일은 임시 폴더에 둔다 — 일하는 폴더에 쓸 수 없을 수도 있다.
                 a.AddRange(["-pass", "1", "-passlogfile", Path.Combine(Path.GetTempPath(),
