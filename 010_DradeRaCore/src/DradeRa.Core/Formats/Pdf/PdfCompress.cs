@@ -19,9 +19,7 @@ public static class PdfCompress
     {
         var report = new CompressReport { BeforeBytes = source?.Length ?? 0 };
         if (source == null || source.Length == 0) { report.Error = "PDF 가 비었습니다"; return report; }
-        var doc = PdfDocument.Open(source);
-        var pages = doc.GetPages();
-        if (pages.Count == 0) { report.Error = doc.WhyNoPages("담을 쪽이 없습니다"); return report; }
+        if (!PdfPageOps.Open(source, "담을 쪽이 없습니다", out var doc, out var pages, out var error)) { report.Error = error; return report; }
 
         var squeezed = new int[1];
         var built = PdfWriter.FromPages(doc, pages, true, squeezed);

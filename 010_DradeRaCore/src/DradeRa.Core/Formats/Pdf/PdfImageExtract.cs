@@ -14,9 +14,7 @@ public static class PdfImageExtract
     public static PdfImageReport Read(byte[] source)
     {
         var report = new PdfImageReport();
-        var doc = PdfDocument.Open(source);
-        var pages = doc.GetPages();
-        if (pages.Count == 0) { report.Error = doc.WhyNoPages("쪽이 없습니다"); return report; }
+        if (!PdfPageOps.Open(source, "쪽이 없습니다", out var doc, out var pages, out var error)) { report.Error = error; return report; }
         var seen = new HashSet<PdfObject>(ReferenceEqualityComparer.Instance);
         for (int i = 0; i < pages.Count; i++)
             Collect(doc, doc.Resolve(pages[i].Get("Resources")), i + 1, report, seen, 0);

@@ -14,9 +14,7 @@ public static class PdfPageNumbers
     public static PdfBuildResult Add(byte[] source, PageNumberOptions options)
     {
         var opt = options ?? new PageNumberOptions();
-        var doc = PdfDocument.Open(source);
-        var pages = doc.GetPages();
-        if (pages.Count == 0) return new PdfBuildResult { Error = doc.WhyNoPages("담을 쪽이 없습니다") };
+        if (!PdfPageOps.Open(source, out var doc, out var pages, out var fail)) return fail;
         int from = Math.Max(1, opt.FromPage);
         if (from > pages.Count) return new PdfBuildResult { Error = from + "쪽부터 찍으라 하셨지만 모두 " + pages.Count + "쪽입니다" };
 

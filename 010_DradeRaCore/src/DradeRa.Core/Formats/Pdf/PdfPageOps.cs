@@ -70,11 +70,19 @@ public static class PdfPageOps
         return PdfWriter.FromPages(doc, pages);
     }
 
-    private static bool Open(byte[] source, out PdfDocument doc, out List<PdfObject> pages, out PdfBuildResult fail)
+    internal static bool Open(byte[] source, out PdfDocument doc, out List<PdfObject> pages, out PdfBuildResult fail)
+    {
+        bool ok = Open(source, "담을 쪽이 없습니다", out doc, out pages, out var error);
+        fail = new PdfBuildResult { Error = error };
+        return ok;
+    }
+
+    /// <summary>문서를 열고 쪽을 편다. 쪽이 없으면 거짓이고, error 는 그 까닭(잠김·읽기 오류, 그도 없으면 noPages)이다.</summary>
+    internal static bool Open(byte[] source, string noPages, out PdfDocument doc, out List<PdfObject> pages, out string error)
     {
         doc = PdfDocument.Open(source);
         pages = doc.GetPages();
-        fail = new PdfBuildResult { Error = doc.WhyNoPages("담을 쪽이 없습니다") };
+        error = doc.WhyNoPages(noPages);
         return pages.Count > 0;
     }
 

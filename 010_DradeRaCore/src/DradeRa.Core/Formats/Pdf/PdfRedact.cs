@@ -13,9 +13,7 @@ public static class PdfRedact
     {
         var report = new RedactReport();
         if (boxes == null || boxes.Count == 0) { report.Error = "가릴 자리를 주세요"; return report; }
-        var doc = PdfDocument.Open(source);
-        var pages = doc.GetPages();
-        if (pages.Count == 0) { report.Error = doc.WhyNoPages("쪽이 없습니다"); return report; }
+        if (!PdfPageOps.Open(source, "쪽이 없습니다", out var doc, out var pages, out var error)) { report.Error = error; return report; }
         foreach (var b in boxes)
             if (b.PageNumber < 1 || b.PageNumber > pages.Count)
             {

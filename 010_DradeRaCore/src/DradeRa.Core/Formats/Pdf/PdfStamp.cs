@@ -17,9 +17,7 @@ public static class PdfStamp
         if (image.Width <= 0 || image.Height <= 0) return new PdfBuildResult { Error = "도장 그림의 크기를 모릅니다" };
         var opt = options ?? new StampOptions();
         if (opt.WidthPt <= 0) return new PdfBuildResult { Error = "도장 너비가 이상합니다" };
-        var doc = PdfDocument.Open(source);
-        var pages = doc.GetPages();
-        if (pages.Count == 0) return new PdfBuildResult { Error = doc.WhyNoPages("담을 쪽이 없습니다") };
+        if (!PdfPageOps.Open(source, out var doc, out var pages, out var fail)) return fail;
 
         var picture = PdfObject.MakeStream(new Dictionary<string, PdfObject>
         {

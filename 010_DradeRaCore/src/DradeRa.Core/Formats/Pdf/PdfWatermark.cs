@@ -20,9 +20,7 @@ public static class PdfWatermark
         if (preset == null)
             return new PdfBuildResult { Error = "모르는 워터마크 모양입니다: " + options.PresetId + " (" + string.Join(" · ", WatermarkPlan.All.Select(p => p.Id)) + ")" };
 
-        var doc = PdfDocument.Open(source);
-        var pages = doc.GetPages();
-        if (pages.Count == 0) return new PdfBuildResult { Error = doc.WhyNoPages("담을 쪽이 없습니다") };
+        if (!PdfPageOps.Open(source, out var doc, out var pages, out var fail)) return fail;
         var font = MarkFont.Make(options.FontBytes, text, FontName, out var error);
         if (font == null) return new PdfBuildResult { Error = error };
 
