@@ -20,6 +20,14 @@ public static class OverlayMap
         return rot == 90 || rot == 270 ? new[] { h, w } : new[] { w, h };
     }
 
+    /// <summary>쪽의 보기 크기 [너비, 높이]와 보기 좌표 → 사용자공간 cm 행렬 — 보이는 상자와 /Rotate 로 잰다.</summary>
+    internal static (double[] View, double[] ToUser) PageView(PdfDocument doc, PdfObject page)
+    {
+        var box = PdfCropBox.VisibleBox(doc, page);
+        int rot = NormalizeRotate(doc.Resolve(page.Get("Rotate"))?.AsInt(0) ?? 0);
+        return (ViewSize(box, rot), ViewUpToUser(box, rot));
+    }
+
     /// <summary>보기 좌표 → 사용자공간 cm 행렬 [a b c d e f]. 쪽은 보일 때 시계 방향으로 /Rotate 만큼 돈다.</summary>
     public static double[] ViewUpToUser(double[] box, int rot) => rot switch
     {

@@ -30,13 +30,10 @@ public static class PdfPageNumbers
         {
             var page = pages[n - 1];
             string label = labels[n - from];
-            var box = PdfCropBox.VisibleBox(doc, page);
-            int rot = OverlayMap.NormalizeRotate(doc.Resolve(page.Get("Rotate"))?.AsInt(0) ?? 0);
-            var view = OverlayMap.ViewSize(box, rot);
+            var (view, m) = OverlayMap.PageView(doc, page);
             double width = font.Width(label, size);
             double x = where.Contains("left") ? margin : where.Contains("right") ? view[0] - margin - width : (view[0] - width) / 2;
             double y = where.StartsWith("top") ? view[1] - margin - size : margin;
-            var m = OverlayMap.ViewUpToUser(box, rot);
             var content = "q " + string.Join(' ', m.Select(OverlayMap.Num)) + " cm 0 g BT /" + FontName + " " + OverlayMap.Num(size) + " Tf "
                 + OverlayMap.Num(x) + " " + OverlayMap.Num(y) + " Td " + font.Show(label) + " Tj ET Q\n";
             PdfPageRes.Put(doc, page, "Font", FontName, font.Font);

@@ -40,14 +40,12 @@ public static class PdfStamp
 
         foreach (var page in opt.OnlyFirstPage ? pages.Take(1) : pages)
         {
-            var box = PdfCropBox.VisibleBox(doc, page);
-            int rot = OverlayMap.NormalizeRotate(doc.Resolve(page.Get("Rotate"))?.AsInt(0) ?? 0);
-            var view = OverlayMap.ViewSize(box, rot);
+            var (view, toUser) = OverlayMap.PageView(doc, page);
             double w = Math.Min(opt.WidthPt, view[0]), h = w * image.Height / image.Width, m = Math.Max(0, opt.Margin);
             double x = opt.Position is 0 or 2 ? m : opt.Position is 1 or 3 ? view[0] - m - w : (view[0] - w) / 2;
             double y = opt.Position is 0 or 1 ? view[1] - m - h : opt.Position is 2 or 3 ? m : (view[1] - h) / 2;
             var sb = new StringBuilder("q ");
-            sb.Append(string.Join(' ', OverlayMap.ViewUpToUser(box, rot).Select(OverlayMap.Num))).Append(" cm ");
+            sb.Append(string.Join(' ', toUser.Select(OverlayMap.Num))).Append(" cm ");
             if (opacity < 1)
             {
                 PdfPageRes.Put(doc, page, "ExtGState", StateName, state);

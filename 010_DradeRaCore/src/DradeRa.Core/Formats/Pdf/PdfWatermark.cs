@@ -33,9 +33,7 @@ public static class PdfWatermark
         double cos = Math.Cos(preset.Angle * Math.PI / 180), sin = Math.Sin(preset.Angle * Math.PI / 180);
         foreach (var page in pages)
         {
-            var box = PdfCropBox.VisibleBox(doc, page);
-            int rot = OverlayMap.NormalizeRotate(doc.Resolve(page.Get("Rotate"))?.AsInt(0) ?? 0);
-            var view = OverlayMap.ViewSize(box, rot);
+            var (view, m) = OverlayMap.PageView(doc, page);
             double size = WatermarkPlan.FontSizeFor(preset, view[0]);
             double width = font.Width(text, size);
             if (preset.Position != "tile" && width > view[0] * 0.9)
@@ -43,7 +41,6 @@ public static class PdfWatermark
                 size *= view[0] * 0.9 / width; // 쪽보다 넓으면 줄인다
                 width = view[0] * 0.9;
             }
-            var m = OverlayMap.ViewUpToUser(box, rot);
             var sb = new StringBuilder("q ");
             sb.Append(string.Join(' ', m.Select(OverlayMap.Num))).Append(" cm /").Append(StateName).Append(" gs 0.5 g BT /")
               .Append(FontName).Append(' ').Append(OverlayMap.Num(size)).Append(" Tf\n");
