@@ -16,14 +16,7 @@ public static class EpubMaker
     public static EpubMakeResult Make(IReadOnlyList<string> sources, string output, string? title, string? author)
     {
         var result = new EpubMakeResult();
-        var files = new List<string>();
-        foreach (var source in sources ?? Array.Empty<string>())
-        {
-            if (Directory.Exists(source))
-                files.AddRange(Directory.EnumerateFiles(source).OrderBy(f => Path.GetFileName(f), Comparer<string>.Create(NaturalOrder.Compare)));
-            else if (File.Exists(source)) files.Add(source);
-            else result.Skipped.Add(Path.GetFileName(source));
-        }
+        var files = ComicMaker.ListFiles(sources, _ => true, result.Skipped);
 
         var entries = new Dictionary<string, byte[]>(StringComparer.Ordinal)
         {
@@ -34,12 +27,14 @@ public static class EpubMaker
         var pictures = new List<byte[]>();
         foreach (var file in files)
         {
+            string ext;
+            try { ext = EpubImages.ExtensionFor(file, Head(file)); }
+            catch (Exception) { result.Skipped.Add(Path.GetFileName(file)); continue; }
+            var mediaType = ComicEpub.MediaTypeOf("x" + ext);
+            if (mediaType.Length == 0) { result.Skipped.Add(Path.GetFileName(file)); continue; }
             byte[] data;
             try { data = File.ReadAllBytes(file); }
             catch (Exception) { result.Skipped.Add(Path.GetFileName(file)); continue; }
-            var ext = EpubImages.ExtensionFor(file, data);
-            var mediaType = ComicEpub.MediaTypeOf("x" + ext);
-            if (mediaType.Length == 0) { result.Skipped.Add(Path.GetFileName(file)); continue; }
             if (!SizeOf(data, out int w, out int h)) result.GuessedSizes++;
             pages.Add(new ComicPage { FileName = (pages.Count + 1).ToString("D4", CultureInfo.InvariantCulture) + ext, MediaType = mediaType, Width = w, Height = h });
             pictures.Add(data);
@@ -63,6 +58,14 @@ public static class EpubMaker
     }
 
     private static byte[] Utf8(string text) => new UTF8Encoding(false).GetBytes(text);
+
+    /// <summary>파일 머리 12바이트(짧으면 있는 만큼) — EpubImages.ExtensionFor 가 보는 만큼만 읽는다.</summary>
+    private static byte[] Head(string path)
+    {
+        using var stream = File.OpenRead(path);
+        var head = new byte[12];
+        return head[..stream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false)];
+    }
 
     /// <summary>그림 머리에서 화소 크기를 읽는다 — JPEG·PNG·GIF·WebP.</summary>
     private static bool SizeOf(byte[] d, out int width, out int height)

@@ -14,9 +14,7 @@ public static class PdfPageNumbers
     public static PdfBuildResult Add(byte[] source, PageNumberOptions options)
     {
         var opt = options ?? new PageNumberOptions();
-        var doc = PdfDocument.Open(source);
-        var pages = doc.GetPages();
-        if (pages.Count == 0) return new PdfBuildResult { Error = doc.WhyNoPages("담을 쪽이 없습니다") };
+        if (!PdfPageOps.Open(source, out var doc, out var pages, out var fail)) return fail;
         int from = Math.Max(1, opt.FromPage);
         if (from > pages.Count) return new PdfBuildResult { Error = from + "쪽부터 찍으라 하셨지만 모두 " + pages.Count + "쪽입니다" };
 
@@ -32,13 +30,10 @@ public static class PdfPageNumbers
         {
             var page = pages[n - 1];
             string label = labels[n - from];
-            var box = PdfCropBox.VisibleBox(doc, page);
-            int rot = OverlayMap.NormalizeRotate(doc.Resolve(page.Get("Rotate"))?.AsInt(0) ?? 0);
-            var view = OverlayMap.ViewSize(box, rot);
+            var (view, m) = OverlayMap.PageView(doc, page);
             double width = font.Width(label, size);
             double x = where.Contains("left") ? margin : where.Contains("right") ? view[0] - margin - width : (view[0] - width) / 2;
             double y = where.StartsWith("top") ? view[1] - margin - size : margin;
-            var m = OverlayMap.ViewUpToUser(box, rot);
             var content = "q " + string.Join(' ', m.Select(OverlayMap.Num)) + " cm 0 g BT /" + FontName + " " + OverlayMap.Num(size) + " Tf "
                 + OverlayMap.Num(x) + " " + OverlayMap.Num(y) + " Td " + font.Show(label) + " Tj ET Q\n";
             PdfPageRes.Put(doc, page, "Font", FontName, font.Font);

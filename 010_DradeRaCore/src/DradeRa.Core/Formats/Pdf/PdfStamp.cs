@@ -17,9 +17,7 @@ public static class PdfStamp
         if (image.Width <= 0 || image.Height <= 0) return new PdfBuildResult { Error = "도장 그림의 크기를 모릅니다" };
         var opt = options ?? new StampOptions();
         if (opt.WidthPt <= 0) return new PdfBuildResult { Error = "도장 너비가 이상합니다" };
-        var doc = PdfDocument.Open(source);
-        var pages = doc.GetPages();
-        if (pages.Count == 0) return new PdfBuildResult { Error = doc.WhyNoPages("담을 쪽이 없습니다") };
+        if (!PdfPageOps.Open(source, out var doc, out var pages, out var fail)) return fail;
 
         var picture = PdfObject.MakeStream(new Dictionary<string, PdfObject>
         {
@@ -42,14 +40,12 @@ public static class PdfStamp
 
         foreach (var page in opt.OnlyFirstPage ? pages.Take(1) : pages)
         {
-            var box = PdfCropBox.VisibleBox(doc, page);
-            int rot = OverlayMap.NormalizeRotate(doc.Resolve(page.Get("Rotate"))?.AsInt(0) ?? 0);
-            var view = OverlayMap.ViewSize(box, rot);
+            var (view, toUser) = OverlayMap.PageView(doc, page);
             double w = Math.Min(opt.WidthPt, view[0]), h = w * image.Height / image.Width, m = Math.Max(0, opt.Margin);
             double x = opt.Position is 0 or 2 ? m : opt.Position is 1 or 3 ? view[0] - m - w : (view[0] - w) / 2;
             double y = opt.Position is 0 or 1 ? view[1] - m - h : opt.Position is 2 or 3 ? m : (view[1] - h) / 2;
             var sb = new StringBuilder("q ");
-            sb.Append(string.Join(' ', OverlayMap.ViewUpToUser(box, rot).Select(OverlayMap.Num))).Append(" cm ");
+            sb.Append(string.Join(' ', toUser.Select(OverlayMap.Num))).Append(" cm ");
             if (opacity < 1)
             {
                 PdfPageRes.Put(doc, page, "ExtGState", StateName, state);

@@ -20,9 +20,7 @@ public static class PdfWatermark
         if (preset == null)
             return new PdfBuildResult { Error = "모르는 워터마크 모양입니다: " + options.PresetId + " (" + string.Join(" · ", WatermarkPlan.All.Select(p => p.Id)) + ")" };
 
-        var doc = PdfDocument.Open(source);
-        var pages = doc.GetPages();
-        if (pages.Count == 0) return new PdfBuildResult { Error = doc.WhyNoPages("담을 쪽이 없습니다") };
+        if (!PdfPageOps.Open(source, out var doc, out var pages, out var fail)) return fail;
         var font = MarkFont.Make(options.FontBytes, text, FontName, out var error);
         if (font == null) return new PdfBuildResult { Error = error };
 
@@ -35,9 +33,7 @@ public static class PdfWatermark
         double cos = Math.Cos(preset.Angle * Math.PI / 180), sin = Math.Sin(preset.Angle * Math.PI / 180);
         foreach (var page in pages)
         {
-            var box = PdfCropBox.VisibleBox(doc, page);
-            int rot = OverlayMap.NormalizeRotate(doc.Resolve(page.Get("Rotate"))?.AsInt(0) ?? 0);
-            var view = OverlayMap.ViewSize(box, rot);
+            var (view, m) = OverlayMap.PageView(doc, page);
             double size = WatermarkPlan.FontSizeFor(preset, view[0]);
             double width = font.Width(text, size);
             if (preset.Position != "tile" && width > view[0] * 0.9)
@@ -45,7 +41,6 @@ public static class PdfWatermark
                 size *= view[0] * 0.9 / width; // 쪽보다 넓으면 줄인다
                 width = view[0] * 0.9;
             }
-            var m = OverlayMap.ViewUpToUser(box, rot);
             var sb = new StringBuilder("q ");
             sb.Append(string.Join(' ', m.Select(OverlayMap.Num))).Append(" cm /").Append(StateName).Append(" gs 0.5 g BT /")
               .Append(FontName).Append(' ').Append(OverlayMap.Num(size)).Append(" Tf\n");
