@@ -4,6 +4,7 @@ using System.Windows.Threading;
 using DradeRa.Core.Io;
 using DradeRa.Core.Media.Encode;
 using DradeRa.Core.Ops;
+using DradeRa.Core.Shell;
 using DradeRa.Core.Update;
 using DradeRa.Ui;
 
@@ -22,8 +23,8 @@ public partial class MainWindow : Window
     private const string IdleTagline = "압축 · PDF · 문서 · 영상을 한곳에서 — 파일이나 폴더를 끌어다 놓으세요";
 
     /// <summary>「압축파일 열기」 대화상자의 거름 — 탐색기에 거는 확장자와 같습니다.</summary>
-    private const string ArchiveDialogFilter =
-        "압축파일|*.zip;*.zipx;*.tar;*.tgz;*.tbz2;*.txz;*.tlz;*.gz;*.bz2;*.xz;*.lzma;*.zst;*.tzst;*.7z;*.alz;*.egg;*.rar;*.cbz;*.cbr;*.cb7|모든 파일|*.*";
+    private static readonly string ArchiveDialogFilter =
+        "압축파일|" + string.Join(";", ShellRegistration.Extensions.Select(e => "*" + e)) + "|모든 파일|*.*";
 
     /// <summary>새 판 안내 페이지 — 새 판을 받아 오는 곳.</summary>
     private const string UpdatePageUrl = UpdateDownloader.AllowedPrefix;
