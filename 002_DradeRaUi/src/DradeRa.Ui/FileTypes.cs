@@ -93,12 +93,7 @@ public static class FileTypes
     public static List<SuggestedAction> SuggestForDrop(List<string> files, List<string> folders)
     {
         if (files.Count == 0 && folders.Count == 0) return new List<SuggestedAction>();
-        if (folders.Count > 0)
-        {
-            return files.Count == 0
-                ? Make("archive.create", "file.duplicates", "file.rename")
-                : Make("archive.create", "file.duplicates", "file.rename");
-        }
+        if (folders.Count > 0) return Make("archive.create", "file.duplicates", "file.rename");
 
         FileKind kind = KindOf(files[0]);
         if (files.Exists(f => KindOf(f) != kind)) return Make("archive.create", "file.hash", "file.rename", "file.duplicates");
