@@ -355,8 +355,6 @@ public partial class MainWindow : Window
         int cleared = 0;
         foreach (string path in picked)
             if (_perFileProfiles.Remove(path)) cleared++;
-        foreach (EntryRow row in _rows)
-            if (_mediaRowPath.TryGetValue(row, out string? path) && picked.Contains(path) && row.PackedText == "따로 설정") row.PackedText = "공통 설정";
         RefreshMediaRows();
         RefreshMediaStage();
         StatusText.Text = cleared == 0
