@@ -92,7 +92,6 @@ public partial class EncodeWindow : Window
             _rows.Add(new EncodeRow(path) { StateText = "대기" });
         }
         if (FileList.SelectedIndex < 0 && _rows.Count > 0) FileList.SelectedIndex = 0;
-        RefreshRows();
         ShowMode();
         if (_rows.Count > before) MeasureLengths();
     }
@@ -148,7 +147,7 @@ public partial class EncodeWindow : Window
         StartButton.Content = MediaModes.StartLabel(_mode, _rows.Count);
         OwnClearButton.Visibility = _mode == MediaWorkMode.PerFile ? Visibility.Visible : Visibility.Collapsed;
         UpButton.IsEnabled = DownButton.IsEnabled = _mode == MediaWorkMode.Join && _cancel == null;
-        RefreshFolderRow();
+        ShowFolderRow();
         RefreshRows();
     }
 
@@ -343,11 +342,17 @@ public partial class EncodeWindow : Window
 
     private void RefreshFolderRow()
     {
+        ShowFolderRow();
+        RefreshPreview();
+    }
+
+    /// <summary>방식에 맞게 낼 곳 줄과 합칠 이름 줄을 바꾼다(미리 보기는 부르는 쪽이 고친다).</summary>
+    private void ShowFolderRow()
+    {
         bool join = _mode == MediaWorkMode.Join;
         FolderRow.Visibility = join ? Visibility.Collapsed : Visibility.Visible;
         JoinRow.Visibility = join ? Visibility.Visible : Visibility.Collapsed;
         OutFolderBox.IsEnabled = FolderPickButton.IsEnabled = NextToSourceBox.IsChecked != true;
-        RefreshPreview();
     }
 
     private string OutFolder() => NextToSourceBox.IsChecked == true ? string.Empty : OutFolderBox.Text.Trim();
