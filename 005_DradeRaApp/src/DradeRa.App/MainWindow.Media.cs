@@ -24,6 +24,9 @@ public partial class MainWindow : Window
     /// <summary>길이를 재는 중인 파일 — 같은 파일을 두 번 재지 않는다.</summary>
     private readonly HashSet<string> _mediaProbing = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>뒤에서 길이를 재는 일 — 다 재어 적으면 끝난다. 시작 단추가 이것을 기다린 뒤 모르는 것만 잰다.</summary>
+    private Task _mediaProbeTask = Task.CompletedTask;
+
     /// <summary>영상 갈래 칸을 채운 파일과 갈래 수 — 같으면 칸을 다시 갈지 않는다.</summary>
     private string _mediaStreamListFor = string.Empty;
 
@@ -117,21 +120,20 @@ public partial class MainWindow : Window
         foreach (string f in files)
             if (!_mediaFacts.ContainsKey(f) && _mediaProbing.Add(f)) todo.Add(f);
         if (todo.Count == 0) return;
-        string ffmpeg = _mediaFfmpeg;
-        _ = Task.Run(() =>
+        _mediaProbeTask = Task.WhenAll(_mediaProbeTask, ProbeMediaFactsAsync(todo, _mediaFfmpeg));
+    }
+
+    /// <summary>한 파일씩 일꾼 가닥에서 재고, 잰 값은 창 가닥에서 적는다 — 마지막 값을 적고 나서 끝난다.</summary>
+    private async Task ProbeMediaFactsAsync(List<string> todo, string ffmpeg)
+    {
+        foreach (string f in todo)
         {
-            foreach (string f in todo)
-            {
-                ConcatFacts facts = ffmpeg.Length > 0 ? ConcatProbeRunner.Probe(ffmpeg, f, 20) : new ConcatFacts();
-                Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    _mediaProbing.Remove(f);
-                    _mediaFacts[f] = facts;
-                    RefreshMediaRows();
-                    if (string.Equals(f, _mediaShownPath, StringComparison.OrdinalIgnoreCase)) FillMediaStage(f);
-                }));
-            }
-        });
+            ConcatFacts facts = await Task.Run(() => ffmpeg.Length > 0 ? ConcatProbeRunner.Probe(ffmpeg, f, 20) : new ConcatFacts());
+            _mediaProbing.Remove(f);
+            _mediaFacts[f] = facts;
+            RefreshMediaRows();
+            if (string.Equals(f, _mediaShownPath, StringComparison.OrdinalIgnoreCase)) FillMediaStage(f);
+        }
     }
 
     /// <summary>줄의 두 칸을 방식에 맞게 쓴다 — 길이(잇기면 차례도)와, 일감 전에는 대기·설정, 돈 뒤에는 그 결과.</summary>
@@ -529,6 +531,8 @@ public partial class MainWindow : Window
         if (unknown.Count > 0)
         {
             StatusText.Text = "길이를 재는 중... (" + unknown.Count.ToString(CultureInfo.InvariantCulture) + "개)";
+            await _mediaProbeTask;
+            unknown = files.FindAll(f => !_mediaFacts.ContainsKey(f));
             string ffmpeg = _mediaFfmpeg;
             var measured = await Task.Run(() => unknown.ConvertAll(f => ConcatProbeRunner.Probe(ffmpeg, f, 20)));
             for (int i = 0; i < unknown.Count; i++) _mediaFacts[unknown[i]] = measured[i];
