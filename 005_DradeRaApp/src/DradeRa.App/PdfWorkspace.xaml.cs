@@ -258,10 +258,14 @@ public partial class PdfWorkspace : UserControl
     {
         // 기다리는 사이 다른 바이트가 실리면(다른 PDF · 다음 손질) 이 보기는 그만둔다.
         byte[] bytes = _working;
-        bool locked = bytes.Length > 0 && PdfUnlock.IsLocked(bytes);
-        (PdfDocument? doc, List<OverlayPageView> views) = bytes.Length > 0 && !locked
-            ? await Task.Run(() => ((PdfDocument?)PdfDocument.Open(bytes), PdfOverlay.PageViews(bytes)))
-            : (null, new List<OverlayPageView>());
+        // 한 번 열어 잠김 · 쪽 크기 · 쪽이 없는 까닭을 모두 이 문서에서 읽는다.
+        (bool locked, PdfDocument? doc, List<OverlayPageView> views) = bytes.Length > 0
+            ? await Task.Run(() =>
+            {
+                PdfDocument opened = PdfDocument.Open(bytes);
+                return opened.IsEncrypted ? (true, (PdfDocument?)null, new List<OverlayPageView>()) : (false, opened, PdfOverlay.PageViews(opened));
+            })
+            : (false, null, new List<OverlayPageView>());
         PdfRenderSession? session = bytes.Length > 0 ? await PdfRenderSession.OpenAsync(bytes) : null;
         if (!ReferenceEquals(bytes, _working))
         {
@@ -293,7 +297,7 @@ public partial class PdfWorkspace : UserControl
         {
             LoadNote.Text = _working.Length == 0 ? "PDF 를 끌어다 놓으세요"
                 : _locked ? "잠긴 PDF 라 쪽을 보여 드리지 못합니다"
-                : "쪽을 찾지 못했습니다 - " + (PdfDocument.Open(_working).WhyNoPages(_session?.Error ?? "까닭을 모르겠습니다"));
+                : "쪽을 찾지 못했습니다 - " + (_doc!.WhyNoPages(_session?.Error ?? "까닭을 모르겠습니다"));
             LoadNote.Visibility = Visibility.Visible;
             if (_working.Length > 0) Say(LoadNote.Text);
         }

@@ -33,7 +33,7 @@ public sealed class PdfDocument
     public Dictionary<string, PdfObject> Trailer { get; } = new();
 
     /// <summary>/Encrypt 가 있는 문서인가(열렸든 잠겼든).</summary>
-    internal bool IsEncrypted { get; private set; }
+    public bool IsEncrypted { get; private set; }
 
     /// <summary>열쇠를 푼 암호가 무엇이었나 — "열기 암호" · "권한 암호".</summary>
     internal string OpenedWith { get; private set; } = string.Empty;

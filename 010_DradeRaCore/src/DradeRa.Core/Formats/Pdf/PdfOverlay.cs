@@ -57,6 +57,22 @@ namespace DradeRa.Core.Formats.Pdf
             catch { views.Clear(); }
             return views;
         }
+        public static List<OverlayPageView> PageViews(PdfDocument doc)
+        {
+            var views = new List<OverlayPageView>();
+            try
+            {
+                foreach (var page in doc.GetPages())
+                {
+                    var box = PdfCropBox.VisibleBox(doc, page);
+                    var rotate = OverlayMap.NormalizeRotate(doc.Resolve(page.Get("Rotate"))?.AsInt(0) ?? 0);
+                    var view = OverlayMap.ViewSize(box, rotate);
+                    views.Add(new OverlayPageView { Width = view[0], Height = view[1], Rotate = rotate });
+                }
+            }
+            catch { views.Clear(); }
+            return views;
+        }
         public static PdfBuildResult Apply(byte[] source, IReadOnlyList<OverlayItem> items, byte[]? fontBytes)
         {
             try
