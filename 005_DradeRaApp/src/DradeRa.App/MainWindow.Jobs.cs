@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         }
         var sources = new List<string>(_pendingSources);
         string first = sources[0].TrimEnd('\\', '/');
-        var suggested = Path.Combine(Path.GetDirectoryName(first) ?? ".", Path.GetFileNameWithoutExtension(first) + ".cbz");
+        var suggested = SiblingPath(first, ".cbz");
         var target = AskSavePath("만화책으로 저장", "만화책|*.cbz", suggested);
         if (target is null) return;
 
@@ -109,8 +109,7 @@ public partial class MainWindow : Window
             return;
         }
         string source = pdfs[0];
-        var target = AskSavePath("만화책으로 저장", "만화책|*.cbz",
-            Path.Combine(Path.GetDirectoryName(source) ?? ".", Path.GetFileNameWithoutExtension(source) + ".cbz"));
+        var target = AskSavePath("만화책으로 저장", "만화책|*.cbz", SiblingPath(source, ".cbz"));
         if (target is null) return;
 
         var jobId = AddJob("만화책으로: " + Path.GetFileName(source), JobResource.Output);
@@ -152,8 +151,7 @@ public partial class MainWindow : Window
             StatusText.Text = "만화책으로 꺼낼 전자책(.epub)을 하나만 끌어다 놓으세요";
             return;
         }
-        var target = AskSavePath("만화책으로 저장", "만화책|*.cbz",
-            Path.Combine(Path.GetDirectoryName(book) ?? ".", Path.GetFileNameWithoutExtension(book) + ".cbz"));
+        var target = AskSavePath("만화책으로 저장", "만화책|*.cbz", SiblingPath(book, ".cbz"));
         if (target is null) return;
 
         var r = EpubUnpack.ToCbz(book, target);
@@ -202,8 +200,7 @@ public partial class MainWindow : Window
             replace = dialog.Replace;
         }
 
-        var target = AskSavePath("글을 바꾼 전자책 저장", "전자책|*.epub",
-            Path.Combine(Path.GetDirectoryName(book) ?? ".", Path.GetFileNameWithoutExtension(book) + "_고친책.epub"));
+        var target = AskSavePath("글을 바꾼 전자책 저장", "전자책|*.epub", SiblingPath(book, "_고친책.epub"));
         if (target is null) return;
         if (string.Equals(Path.GetFullPath(book), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
         {
@@ -258,8 +255,7 @@ public partial class MainWindow : Window
 
         var language = AskOcrLanguage();
         if (language is null) return;
-        var target = AskSavePath("읽은 글로 저장", "글자 파일|*.txt",
-            Path.Combine(Path.GetDirectoryName(source) ?? ".", Path.GetFileNameWithoutExtension(source) + "_글자.txt"));
+        var target = AskSavePath("읽은 글로 저장", "글자 파일|*.txt", SiblingPath(source, "_글자.txt"));
         if (target is null) return;
 
         string temp = Path.Combine(Path.GetTempPath(), "dradera-ocr-" + Guid.NewGuid().ToString("N"));
@@ -293,8 +289,7 @@ public partial class MainWindow : Window
             StatusText.Text = "먼저 그림을 끌어다 놓으세요";
             return;
         }
-        var target = AskSavePath("PDF 로 저장", "PDF|*.pdf",
-            Path.Combine(Path.GetDirectoryName(images[0]) ?? ".", Path.GetFileNameWithoutExtension(images[0]) + ".pdf"));
+        var target = AskSavePath("PDF 로 저장", "PDF|*.pdf", SiblingPath(images[0], ".pdf"));
         if (target is null) return;
         QueueImage("img-topdf", images, target, new Dictionary<string, string>(),
             "PDF 로 묶기: " + images.Count.ToString(CultureInfo.InvariantCulture) + "장", PdfWorkerFileName);
@@ -321,8 +316,7 @@ public partial class MainWindow : Window
         var targets = new List<string>();
         if (docs.Count == 1)
         {
-            var one = AskSavePath("PDF 로 저장", "PDF|*.pdf",
-                Path.Combine(Path.GetDirectoryName(docs[0]) ?? ".", Path.GetFileNameWithoutExtension(docs[0]) + ".pdf"));
+            var one = AskSavePath("PDF 로 저장", "PDF|*.pdf", SiblingPath(docs[0], ".pdf"));
             if (one is null) return;
             targets.Add(one);
         }
@@ -331,7 +325,7 @@ public partial class MainWindow : Window
             var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var doc in docs)
             {
-                var beside = UniquePath.PickFree(Path.Combine(Path.GetDirectoryName(doc) ?? ".", Path.GetFileNameWithoutExtension(doc) + ".pdf"), taken);
+                var beside = UniquePath.PickFree(SiblingPath(doc, ".pdf"), taken);
                 taken.Add(beside);
                 targets.Add(beside);
             }
@@ -397,7 +391,7 @@ public partial class MainWindow : Window
                     (text, error) = (r.Text, r.Ok ? string.Empty : r.Error);
                 }
                 if (error.Length > 0) { failed.Add(Path.GetFileName(doc) + ": " + error); continue; }
-                var output = UniquePath.PickFree(Path.Combine(Path.GetDirectoryName(doc) ?? ".", Path.GetFileNameWithoutExtension(doc) + ".txt"), taken);
+                var output = UniquePath.PickFree(SiblingPath(doc, ".txt"), taken);
                 taken.Add(output);
                 File.WriteAllText(output, text, new UTF8Encoding(true));
                 written.Add(output);
