@@ -508,9 +508,7 @@ public partial class MainWindow : Window
             StatusText.Text = "더할 것이 없습니다" + (add.NotFound.Count > 0 ? " (찾지 못한 것: " + add.NotFound[0] + ")" : string.Empty);
             return;
         }
-        _work.Add(new PendingWork { Edit = add.Plan, EditArchive = _currentArchive,
-            JobId = AddJob("더하기: " + add.Files.ToString(CultureInfo.InvariantCulture) + "개 → " + Path.GetFileName(_currentArchive), JobResource.Disk) });
-        RunNext();
+        QueueEdit(add.Plan, "더하기: " + add.Files.ToString(CultureInfo.InvariantCulture) + "개 → " + Path.GetFileName(_currentArchive));
     }
 
     /// <summary>고른 항목(폴더면 그 안 모두)을 압축파일에서 지웁니다 — 되돌릴 수 없어 한 번 묻습니다.</summary>
@@ -532,9 +530,7 @@ public partial class MainWindow : Window
             StatusText.Text = "지우지 않았습니다";
             return;
         }
-        _work.Add(new PendingWork { Edit = EditPlans.ForRemove(names, _archivePassword), EditArchive = _currentArchive,
-            JobId = AddJob("지우기: " + names.Count.ToString(CultureInfo.InvariantCulture) + "개 ← " + Path.GetFileName(_currentArchive), JobResource.Disk) });
-        RunNext();
+        QueueEdit(EditPlans.ForRemove(names, _archivePassword), "지우기: " + names.Count.ToString(CultureInfo.InvariantCulture) + "개 ← " + Path.GetFileName(_currentArchive));
     }
 
     /// <summary>고른 항목 하나의 이름(경로)을 바꿉니다. 새 이름이 없으면 이름 바꾸기 창으로 묻습니다.</summary>
@@ -561,8 +557,13 @@ public partial class MainWindow : Window
             if (problem is not null) { StatusText.Text = problem; return; }
             newName = newName.Replace('\\', '/');
         }
-        _work.Add(new PendingWork { Edit = EditPlans.ForRename(oldName, newName, _archivePassword), EditArchive = _currentArchive,
-            JobId = AddJob("이름 바꾸기: " + Path.GetFileName(oldName) + " → " + Path.GetFileName(newName), JobResource.Disk) });
+        QueueEdit(EditPlans.ForRename(oldName, newName, _archivePassword), "이름 바꾸기: " + Path.GetFileName(oldName) + " → " + Path.GetFileName(newName));
+    }
+
+    /// <summary>열린 압축파일을 고치는 일을 일감 줄에 올리고 차례가 되면 돌립니다.</summary>
+    private void QueueEdit(ZipEditPlan plan, string title)
+    {
+        _work.Add(new PendingWork { Edit = plan, EditArchive = _currentArchive, JobId = AddJob(title, JobResource.Disk) });
         RunNext();
     }
 
