@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         StartOne(jobId, "그림을 꺼내 담는 중", (step, token) =>
         {
             PdfImageReport report = PdfImageExtract.Read(File.ReadAllBytes(source));
-            if (!report.Ok) return "만화책으로 바꾸지 못했습니다 - " + Labels.ErrorLine(report.Error)
+            if (!report.Ok || report.Images.Count == 0) return "만화책으로 바꾸지 못했습니다 - " + Labels.ErrorLine(report.Error)
                 + (report.Skipped == 0 ? " (쪽을 그림으로 그려 담는 것은 아직 못 합니다)" : string.Empty);
             token.ThrowIfCancellationRequested();
             var items = new List<ZipSourceItem>();
