@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         }
         var sources = new List<string>(_pendingSources);
         string first = sources[0].TrimEnd('\\', '/');
-        var suggested = Path.Combine(Path.GetDirectoryName(first) ?? ".", Path.GetFileNameWithoutExtension(first) + ".cbz");
+        var suggested = SiblingPath(first, ".cbz");
         var target = AskSavePath("만화책으로 저장", "만화책|*.cbz", suggested);
         if (target is null) return;
 
@@ -109,15 +109,14 @@ public partial class MainWindow : Window
             return;
         }
         string source = pdfs[0];
-        var target = AskSavePath("만화책으로 저장", "만화책|*.cbz",
-            Path.Combine(Path.GetDirectoryName(source) ?? ".", Path.GetFileNameWithoutExtension(source) + ".cbz"));
+        var target = AskSavePath("만화책으로 저장", "만화책|*.cbz", SiblingPath(source, ".cbz"));
         if (target is null) return;
 
         var jobId = AddJob("만화책으로: " + Path.GetFileName(source), JobResource.Output);
         StartOne(jobId, "그림을 꺼내 담는 중", (step, token) =>
         {
             PdfImageReport report = PdfImageExtract.Read(File.ReadAllBytes(source));
-            if (!report.Ok) return "만화책으로 바꾸지 못했습니다 - " + Labels.ErrorLine(report.Error)
+            if (!report.Ok || report.Images.Count == 0) return "만화책으로 바꾸지 못했습니다 - " + Labels.ErrorLine(report.Error)
                 + (report.Skipped == 0 ? " (쪽을 그림으로 그려 담는 것은 아직 못 합니다)" : string.Empty);
             token.ThrowIfCancellationRequested();
             var items = new List<ZipSourceItem>();
@@ -152,8 +151,7 @@ public partial class MainWindow : Window
             StatusText.Text = "만화책으로 꺼낼 전자책(.epub)을 하나만 끌어다 놓으세요";
             return;
         }
-        var target = AskSavePath("만화책으로 저장", "만화책|*.cbz",
-            Path.Combine(Path.GetDirectoryName(book) ?? ".", Path.GetFileNameWithoutExtension(book) + ".cbz"));
+        var target = AskSavePath("만화책으로 저장", "만화책|*.cbz", SiblingPath(book, ".cbz"));
         if (target is null) return;
 
         var r = EpubUnpack.ToCbz(book, target);
@@ -202,8 +200,7 @@ public partial class MainWindow : Window
             replace = dialog.Replace;
         }
 
-        var target = AskSavePath("글을 바꾼 전자책 저장", "전자책|*.epub",
-            Path.Combine(Path.GetDirectoryName(book) ?? ".", Path.GetFileNameWithoutExtension(book) + "_고친책.epub"));
+        var target = AskSavePath("글을 바꾼 전자책 저장", "전자책|*.epub", SiblingPath(book, "_고친책.epub"));
         if (target is null) return;
         if (string.Equals(Path.GetFullPath(book), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
         {
@@ -258,8 +255,7 @@ public partial class MainWindow : Window
 
         var language = AskOcrLanguage();
         if (language is null) return;
-        var target = AskSavePath("읽은 글로 저장", "글자 파일|*.txt",
-            Path.Combine(Path.GetDirectoryName(source) ?? ".", Path.GetFileNameWithoutExtension(source) + "_글자.txt"));
+        var target = AskSavePath("읽은 글로 저장", "글자 파일|*.txt", SiblingPath(source, "_글자.txt"));
         if (target is null) return;
 
         string temp = Path.Combine(Path.GetTempPath(), "dradera-ocr-" + Guid.NewGuid().ToString("N"));
@@ -293,8 +289,7 @@ public partial class MainWindow : Window
             StatusText.Text = "먼저 그림을 끌어다 놓으세요";
             return;
         }
-        var target = AskSavePath("PDF 로 저장", "PDF|*.pdf",
-            Path.Combine(Path.GetDirectoryName(images[0]) ?? ".", Path.GetFileNameWithoutExtension(images[0]) + ".pdf"));
+        var target = AskSavePath("PDF 로 저장", "PDF|*.pdf", SiblingPath(images[0], ".pdf"));
         if (target is null) return;
         QueueImage("img-topdf", images, target, new Dictionary<string, string>(),
             "PDF 로 묶기: " + images.Count.ToString(CultureInfo.InvariantCulture) + "장", PdfWorkerFileName);
@@ -321,8 +316,7 @@ public partial class MainWindow : Window
         var targets = new List<string>();
         if (docs.Count == 1)
         {
-            var one = AskSavePath("PDF 로 저장", "PDF|*.pdf",
-                Path.Combine(Path.GetDirectoryName(docs[0]) ?? ".", Path.GetFileNameWithoutExtension(docs[0]) + ".pdf"));
+            var one = AskSavePath("PDF 로 저장", "PDF|*.pdf", SiblingPath(docs[0], ".pdf"));
             if (one is null) return;
             targets.Add(one);
         }
@@ -331,7 +325,7 @@ public partial class MainWindow : Window
             var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var doc in docs)
             {
-                var beside = UniquePath.PickFree(Path.Combine(Path.GetDirectoryName(doc) ?? ".", Path.GetFileNameWithoutExtension(doc) + ".pdf"), taken);
+                var beside = UniquePath.PickFree(SiblingPath(doc, ".pdf"), taken);
                 taken.Add(beside);
                 targets.Add(beside);
             }
@@ -397,7 +391,7 @@ public partial class MainWindow : Window
                     (text, error) = (r.Text, r.Ok ? string.Empty : r.Error);
                 }
                 if (error.Length > 0) { failed.Add(Path.GetFileName(doc) + ": " + error); continue; }
-                var output = UniquePath.PickFree(Path.Combine(Path.GetDirectoryName(doc) ?? ".", Path.GetFileNameWithoutExtension(doc) + ".txt"), taken);
+                var output = UniquePath.PickFree(SiblingPath(doc, ".txt"), taken);
                 taken.Add(output);
                 File.WriteAllText(output, text, new UTF8Encoding(true));
                 written.Add(output);
@@ -514,9 +508,7 @@ public partial class MainWindow : Window
             StatusText.Text = "더할 것이 없습니다" + (add.NotFound.Count > 0 ? " (찾지 못한 것: " + add.NotFound[0] + ")" : string.Empty);
             return;
         }
-        _work.Add(new PendingWork { Edit = add.Plan, EditArchive = _currentArchive,
-            JobId = AddJob("더하기: " + add.Files.ToString(CultureInfo.InvariantCulture) + "개 → " + Path.GetFileName(_currentArchive), JobResource.Disk) });
-        RunNext();
+        QueueEdit(add.Plan, "더하기: " + add.Files.ToString(CultureInfo.InvariantCulture) + "개 → " + Path.GetFileName(_currentArchive));
     }
 
     /// <summary>고른 항목(폴더면 그 안 모두)을 압축파일에서 지웁니다 — 되돌릴 수 없어 한 번 묻습니다.</summary>
@@ -538,9 +530,7 @@ public partial class MainWindow : Window
             StatusText.Text = "지우지 않았습니다";
             return;
         }
-        _work.Add(new PendingWork { Edit = EditPlans.ForRemove(names, _archivePassword), EditArchive = _currentArchive,
-            JobId = AddJob("지우기: " + names.Count.ToString(CultureInfo.InvariantCulture) + "개 ← " + Path.GetFileName(_currentArchive), JobResource.Disk) });
-        RunNext();
+        QueueEdit(EditPlans.ForRemove(names, _archivePassword), "지우기: " + names.Count.ToString(CultureInfo.InvariantCulture) + "개 ← " + Path.GetFileName(_currentArchive));
     }
 
     /// <summary>고른 항목 하나의 이름(경로)을 바꿉니다. 새 이름이 없으면 이름 바꾸기 창으로 묻습니다.</summary>
@@ -567,8 +557,13 @@ public partial class MainWindow : Window
             if (problem is not null) { StatusText.Text = problem; return; }
             newName = newName.Replace('\\', '/');
         }
-        _work.Add(new PendingWork { Edit = EditPlans.ForRename(oldName, newName, _archivePassword), EditArchive = _currentArchive,
-            JobId = AddJob("이름 바꾸기: " + Path.GetFileName(oldName) + " → " + Path.GetFileName(newName), JobResource.Disk) });
+        QueueEdit(EditPlans.ForRename(oldName, newName, _archivePassword), "이름 바꾸기: " + Path.GetFileName(oldName) + " → " + Path.GetFileName(newName));
+    }
+
+    /// <summary>열린 압축파일을 고치는 일을 일감 줄에 올리고 차례가 되면 돌립니다.</summary>
+    private void QueueEdit(ZipEditPlan plan, string title)
+    {
+        _work.Add(new PendingWork { Edit = plan, EditArchive = _currentArchive, JobId = AddJob(title, JobResource.Disk) });
         RunNext();
     }
 
