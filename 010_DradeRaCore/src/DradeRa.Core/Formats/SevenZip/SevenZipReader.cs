@@ -308,7 +308,7 @@ public static class SevenZipReader
             "PPMd" => new PpmdStream(new PpmdProperties(props), inputs[0], false),
             "BZip2" => new Bzip2ReadStream(PackedSource.FromStream(inputs[0])),
             "Deflate" => new DeflateStream(inputs[0], CompressionMode.Decompress),
-            "Deflate64" => new Deflate64ReadStream(inputs[0]),
+            "Deflate64" => new Deflate64ReadStream(PackedSource.FromStream(inputs[0])),
             "7zAES" => SevenZipAes.OpenDecryptStream(inputs[0], lengths[0], props, password),
             "BCJ" => new SevenZipFilterReadStream(inputs[0], new SevenZipBcj().Decode),
             "Delta" => new SevenZipFilterReadStream(inputs[0], new SevenZipDelta(props).Decode),

@@ -5,28 +5,17 @@ namespace DradeRa.Core.Formats.Zip;
 
 /// <summary>
 /// Deflate64(zip 방식 9, 7z 방식 04 01 09)로 눌린 자료를 풀어 읽는 흐름. 푸는 일은 SharpCompress 의 Deflate64 해독기가 맡고,
-/// 이 흐름은 <see cref="PackedSource"/>(또는 받은 흐름 그대로)를 그 해독기에 대 주며 망가진 자료의 오류를 이 판의 말로 바꾼다.
+/// 이 흐름은 <see cref="PackedSource"/> 를 그 해독기에 대 주며 망가진 자료의 오류를 이 판의 말로 바꾼다.
 /// </summary>
 public sealed class Deflate64ReadStream : Stream
 {
-    private readonly IDisposable _src;
+    private readonly PackedSource _src;
     private readonly Deflate64Stream _inflate;
 
     public Deflate64ReadStream(PackedSource source)
-        : this(new Feed(source ?? throw new ArgumentNullException(nameof(source))), source)
     {
-    }
-
-    /// <summary>앞에서부터 읽는 흐름을 창에 옮겨 담지 않고 그대로 해독기에 댄다. 닫을 때 함께 닫는다.</summary>
-    public Deflate64ReadStream(Stream source)
-        : this(source ?? throw new ArgumentNullException(nameof(source)), source)
-    {
-    }
-
-    private Deflate64ReadStream(Stream feed, IDisposable owned)
-    {
-        _src = owned;
-        _inflate = new Deflate64Stream(feed, CompressionMode.Decompress);
+        _src = source ?? throw new ArgumentNullException(nameof(source));
+        _inflate = new Deflate64Stream(new Feed(source), CompressionMode.Decompress);
     }
 
     public override int Read(byte[] buffer, int offset, int count)
