@@ -119,4 +119,26 @@ public class CliTests
         }
         finally { dir.Delete(true); }
     }
+
+    [Fact]
+    public void SfxExeUnpacksItselfInAnEmptyFolder()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            string Here(string n) => Path.Combine(dir.FullName, n);
+            string src = CompressEditRenameTests.MakeFolder(dir.FullName);
+            Assert.Equal(0, Dradera("a", Here("묶음.exe"), src, "-fmt:sfx"));
+            Assert.Equal(0, Dradera("l", Here("묶음.exe")));
+            Assert.Equal(0, Dradera("x", Here("묶음.exe"), "-o:" + Here("x")));
+            CompressEditRenameTests.AssertSameTree(src, Here("x/자료"));
+            // 받는 PC 처럼: 빈 폴더에 옮긴 exe 를 돌리면 앞머리(net48, 여기서는 mono)가 옆의 '묶음' 폴더에 푼다
+            Directory.CreateDirectory(Here("받는곳"));
+            File.Copy(Here("묶음.exe"), Here("받는곳/묶음.exe"));
+            string said = System.Text.Encoding.UTF8.GetString(CompressEditRenameTests.Tool("mono", Here("받는곳/묶음.exe")));
+            Assert.Contains(Here("받는곳/묶음"), said);
+            CompressEditRenameTests.AssertSameTree(src, Here("받는곳/묶음/자료"));
+        }
+        finally { dir.Delete(true); }
+    }
 }

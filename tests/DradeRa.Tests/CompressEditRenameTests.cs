@@ -9,7 +9,7 @@ namespace DradeRa.Tests;
 public class CompressEditRenameTests
 {
     // 자료/글.txt (한글), 자료/속/noise.bin (눌리지 않는 바이트), 자료/빈 (빈 폴더)
-    private static string MakeFolder(string root)
+    internal static string MakeFolder(string root)
     {
         string src = Path.Combine(root, "자료");
         Directory.CreateDirectory(Path.Combine(src, "속"));
@@ -21,7 +21,7 @@ public class CompressEditRenameTests
         return src;
     }
 
-    private static byte[] Tool(string name, params string[] args)
+    internal static byte[] Tool(string name, params string[] args)
     {
         var start = new ProcessStartInfo(name) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string a in args) start.ArgumentList.Add(a);
@@ -35,7 +35,7 @@ public class CompressEditRenameTests
         return output.ToArray();
     }
 
-    private static void AssertSameTree(string expected, string actual)
+    internal static void AssertSameTree(string expected, string actual)
     {
         string[] Rel(string root) => Directory.GetFileSystemEntries(root, "*", SearchOption.AllDirectories)
             .Select(p => Path.GetRelativePath(root, p)).Order(StringComparer.Ordinal).ToArray();
