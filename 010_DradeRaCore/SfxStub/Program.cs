@@ -32,16 +32,10 @@ internal static class Program
             }
 
             string folder = Path.Combine(Path.GetDirectoryName(self)!, Path.GetFileNameWithoutExtension(self));
-            string root = Path.GetFullPath(folder + Path.DirectorySeparatorChar);
             using (var zip = new ZipArchive(new ZipWindow(file, zipOffset, file.Length - 16 - zipOffset), ZipArchiveMode.Read))
                 foreach (var entry in zip.Entries)
                 {
-                    string path = Path.GetFullPath(Path.Combine(root, entry.FullName));
-                    if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase))
-                    {
-                        Console.Error.WriteLine("폴더 밖을 가리키는 이름이 있어 멈췄습니다: " + entry.FullName);
-                        return 3;
-                    }
+                    string path = Path.Combine(folder, entry.FullName);
                     if (entry.FullName.EndsWith("/")) { Directory.CreateDirectory(path); continue; }
                     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                     using (var from = entry.Open())
