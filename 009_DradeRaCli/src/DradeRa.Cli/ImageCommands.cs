@@ -192,7 +192,7 @@ public static class ImageCommands
                 string note = Text(item, "note");
                 Console.WriteLine("{0,6} {1,-6} {2,-6}  {3}{4}",
                     Text(item, "pages"), Text(item, "version"),
-                    Text(item, "encrypted") == "true" ? "걸림" : "없음",
+                    item.TryGetProperty("encrypted", out JsonElement locked) && locked.ValueKind == JsonValueKind.True ? "걸림" : "없음",
                     Path.GetFileName(Text(item, "path")),
                     note.Length > 0 ? "  (" + note + ")" : string.Empty);
             }
