@@ -12,7 +12,10 @@ namespace DradeRa.Core.Documents;
 public static class DocText
 {
     // 줄바꿈으로 볼 태그 이름들(네임스페이스 접두어를 뗀 이름, 대소문자 무시).
-    private static readonly string[] LineBreakTags = { "br", "p", "tab", "cr", "tr", "linebreak" };
+    private static readonly string[] LineBreakTags = { "br", "p", "tab", "cr", "tr", "linebreak", "line-break", "c", "row", "si" };
+
+    // 슬라이드·구역 조각은 이름 속 숫자대로(slide2 가 slide10 앞에).
+    private static readonly IComparer<string> PartOrder = Comparer<string>.Create(Ops.NaturalOrder.Compare);
 
     /// <summary>
     /// 문서 형식을 알아낸다. 묶음이 아니거나 알 수 없으면 DocKind.Unknown.
@@ -73,16 +76,16 @@ public static class DocText
                 else
                 {
                     // 공용 글이 따로 없는 통합 문서 — 칸 조각을 순서대로 모은다.
-                    foreach (var k in map.Keys.Where(k => k.StartsWith("xl/worksheets/") && k.EndsWith(".xml")).OrderBy(k => k, StringComparer.Ordinal).ToList())
+                    foreach (var k in map.Keys.Where(k => k.StartsWith("xl/worksheets/") && k.EndsWith(".xml")).OrderBy(k => k, PartOrder).ToList())
                         parts.Add(ProcessPart(map[k]));
                 }
                 break;
             case DocKind.PowerPoint:
-                foreach (var k in map.Keys.Where(k => k.StartsWith("ppt/slides/") && k.EndsWith(".xml") && !k.Contains("ppt/slides/_rels/")).OrderBy(k => k, StringComparer.Ordinal).ToList())
+                foreach (var k in map.Keys.Where(k => k.StartsWith("ppt/slides/") && k.EndsWith(".xml") && !k.Contains("ppt/slides/_rels/")).OrderBy(k => k, PartOrder).ToList())
                     parts.Add(ProcessPart(map[k]));
                 break;
             case DocKind.Hangul:
-                foreach (var k in map.Keys.Where(k => k.StartsWith("Contents/section", StringComparison.OrdinalIgnoreCase)).OrderBy(k => k, StringComparer.Ordinal).ToList())
+                foreach (var k in map.Keys.Where(k => k.StartsWith("Contents/section", StringComparison.OrdinalIgnoreCase)).OrderBy(k => k, PartOrder).ToList())
                     parts.Add(ProcessPart(map[k]));
                 break;
             case DocKind.OpenDocument:
