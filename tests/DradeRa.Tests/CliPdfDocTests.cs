@@ -215,4 +215,26 @@ public sealed class CliPdfDocTests : IDisposable
         Assert.Equal(7, Dradera("pdf-tocbz", _a, "-o:" + Here("빈.cbz")));   // 그림이 없는 PDF
         Assert.False(File.Exists(Here("빈.cbz")));
     }
+
+    [Fact]
+    public void DocTextKeepsCellsSlidesAndOdtLineBreaksApart()
+    {
+        void Zip(string name, IEnumerable<(string Entry, string Xml)> parts)
+        {
+            using var z = ZipFile.Open(Here(name), ZipArchiveMode.Create);
+            foreach (var (entry, xml) in parts)
+                using (var w = new StreamWriter(z.CreateEntry(entry).Open())) w.Write(xml);
+        }
+        Zip("표.xlsx", [("xl/workbook.xml", "<workbook/>"), ("xl/worksheets/sheet1.xml",
+            "<worksheet><sheetData><row><c><is><t>이름</t></is></c><c><is><t>나이</t></is></c></row><row><c><is><t>홍길동</t></is></c></row></sheetData></worksheet>")]);
+        Zip("발표.pptx", [("ppt/presentation.xml", "<p:presentation xmlns:p=\"p\"/>"),
+            .. Enumerable.Range(1, 11).Select(i => ($"ppt/slides/slide{i}.xml", $"<p:sld xmlns:p=\"p\" xmlns:a=\"a\"><a:p><a:t>쪽{i}</a:t></a:p></p:sld>"))]);
+        Zip("글.odt", [("content.xml", "<office:text xmlns:office=\"o\" xmlns:text=\"t\"><text:p>첫 줄<text:line-break/>둘째 줄</text:p></office:text>")]);
+        Assert.Equal(0, Dradera("doc-text", Here("표.xlsx"), Here("발표.pptx"), Here("글.odt")));
+        string Lines(string name) => string.Join("|", File.ReadAllLines(Here(name + ".txt")).Where(l => l.Length > 0));
+        Assert.Equal("이름|나이|홍길동", Lines("표"));
+        Assert.Equal(string.Join("|", Enumerable.Range(1, 11).Select(i => "쪽" + i)), Lines("발표"));
+        Assert.Equal("첫 줄|둘째 줄", Lines("글"));
+    }
+
 }
