@@ -237,4 +237,15 @@ public sealed class CliPdfDocTests : IDisposable
         Assert.Equal("첫 줄|둘째 줄", Lines("글"));
     }
 
+    [Fact]
+    public void EpubReplaceWritesAnAmpersandAsXhtml()
+    {
+        Pictures();
+        string book = Here("책.epub"), done = Here("떡.epub");
+        Assert.Equal(0, Dradera("img-toepub", Here("그림"), "-o:" + book));
+        Assert.Equal(0, Dradera("epub-replace", book, "-o:" + done, "-find:쪽", "-replace:떡&밥"));
+        string nav = Entry(done, "OEBPS/nav.xhtml");
+        Assert.Contains(">떡&amp;밥 3</a>", nav);
+        System.Xml.Linq.XDocument.Parse(nav);
+    }
 }

@@ -14,6 +14,9 @@ namespace DradeRa.Core.Documents
             if (find == null || find.Length == 0)
                 return new ReplaceResult { Text = html, Count = 0 };
             if (replace == null) replace = string.Empty;
+            // 글 속의 & < > 는 &amp; &lt; &gt; 로 적혀 들어 있다 — 찾는 글도 바꿀 글도 그 꼴로 맞춘다.
+            find = Escape(find);
+            replace = Escape(replace);
 
             var sb = new StringBuilder();
             int count = 0;
@@ -79,6 +82,11 @@ namespace DradeRa.Core.Documents
             }
 
             return new ReplaceResult { Text = sb.ToString(), Count = count };
+        }
+
+        static string Escape(string text)
+        {
+            return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
         }
 
         static string ReplaceInSegment(string segment, string find, string replace, ref int count)
