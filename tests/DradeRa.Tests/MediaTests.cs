@@ -85,6 +85,14 @@ public sealed class MediaTests : IDisposable
     }
 
     [Fact]
+    public void PreflightTriesATargetSizeProfileInOnePass()
+    {
+        var size = new EncodeProfile { HardwareAuto = false, Rate = RateMode.TargetSize, TargetSizeMb = 0.15, AudioBitrateKbps = 64 };
+        TrialResult trial = EncodeTrial.Run(FfmpegLocator.Find().Path, size, clip, 60);
+        Assert.True(trial.Ok, trial.Message);
+    }
+
+    [Fact]
     public void FitCropBurnAndHardwareRulesHoldInTheCommand()
     {
         var box = new EncodeProfile { HardwareAuto = false, Width = 200, Height = 100, Fit = FitMode.FitBox };

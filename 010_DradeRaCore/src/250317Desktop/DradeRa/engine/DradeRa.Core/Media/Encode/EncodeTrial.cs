@@ -27,7 +27,7 @@ public static class EncodeTrial
     public static List<string> BuildTrialArgs(EncodeProfile p, string source, string tempOutput)
     {
         var trial = p.Clone();
-        if (trial.Rate == RateMode.BitrateTwoPass) trial.Rate = RateMode.Bitrate;
+        if (trial.Rate is RateMode.BitrateTwoPass or RateMode.TargetSize) trial.Rate = RateMode.Bitrate;
         trial.RealtimeSpeed = false;
         var plan = EncodePlanner.Build(trial, source, tempOutput);
         if (!plan.Ok) return new List<string>();
