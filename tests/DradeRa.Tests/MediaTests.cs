@@ -80,6 +80,7 @@ public sealed class MediaTests : IDisposable
         Assert.True(run.Ok, run.Error);
         Assert.Equal(2, run.PassCount);
         Assert.InRange(new FileInfo(output).Length, 1, (long)(0.15 * 1024 * 1024 * 1.1));
+        Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "dradera-2pass-" + Environment.ProcessId + "-*"));   // 두 번 보기 기록은 지워졌다
         size.TargetSizeMb = 0.01;
         Assert.StartsWith("파일 크기를 맞출 수 없습니다", EncodeRunner.Run(size, clip, output, 120).Error);
     }

@@ -194,8 +194,25 @@ public static class EncodeRunner
             r.Ok = false;
             r.Error = "알 수 없는 오류가 발생했습니다";
         }
+        finally
+        {
+            DropPassLogs(plan.Passes[0]);
+        }
         if (!r.Ok) DropPartialOutput(output, existedBefore);
         return r;
+    }
+
+    /// <summary>두 번 보기가 임시 폴더에 남긴 기록(…-0.log, .mbtree)을 지운다.</summary>
+    private static void DropPassLogs(List<string> args)
+    {
+        int at = args.IndexOf("-passlogfile");
+        if (at < 0) return;
+        string prefix = args[at + 1];
+        try
+        {
+            foreach (string f in Directory.GetFiles(Path.GetDirectoryName(prefix)!, Path.GetFileName(prefix) + "-*")) File.Delete(f);
+        }
+        catch { /* 못 지워도 인코딩은 끝났다 */ }
     }
 
     /// <summary>실패한 출력 파일을 지운다 — 잠겨 있으면 잠깐 기다렸다 다시 해 본다.</summary>
