@@ -94,6 +94,14 @@ public sealed class MediaTests : IDisposable
     }
 
     [Fact]
+    public void MediaInfoShowsWhatTheProbeCouldNotRead()
+    {
+        string mkv = Path.Combine(dir, "clip.mkv");
+        Tool("ffmpeg", "-v", "error", "-i", clip, "-c", "copy", mkv);
+        Assert.Contains("⚠ MKV 는 파일 형식 이름만 봅니다", Tool(DradeRa.Core.Workers.WorkerHost.ResolvePath("dradera.exe"), "media-info", mkv));
+    }
+
+    [Fact]
     public void FitCropBurnAndHardwareRulesHoldInTheCommand()
     {
         var box = new EncodeProfile { HardwareAuto = false, Width = 200, Height = 100, Fit = FitMode.FitBox };

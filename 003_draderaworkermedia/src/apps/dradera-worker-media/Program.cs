@@ -101,7 +101,8 @@ public static class Program
                 var obj = new Dictionary<string, object?>
                 {
                     ["path"] = path, ["container"] = facts.Container,
-                    ["seconds"] = Math.Round(facts.Seconds, 3), ["bytes"] = facts.Bytes, ["tracks"] = tracks
+                    ["seconds"] = Math.Round(facts.Seconds, 3), ["bytes"] = facts.Bytes, ["tracks"] = tracks,
+                    ["note"] = facts.Note
                 };
                 items[i] = ToJson(obj);
             }
