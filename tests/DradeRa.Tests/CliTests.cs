@@ -119,4 +119,24 @@ public class CliTests
         }
         finally { dir.Delete(true); }
     }
+
+    [Fact]
+    public void RenameKeepsItsJournalInTheSettingsFolder()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            Environment.SetEnvironmentVariable("DRADERA_SETTINGS", dir.FullName);
+            File.WriteAllText(Path.Combine(dir.FullName, "a.jpg"), "a");
+            Assert.Equal(0, Dradera("rename", Path.Combine(dir.FullName, "*.jpg"), "-new:제주"));
+            Assert.True(File.Exists(Path.Combine(dir.FullName, "rename-undo.json")));
+            Assert.Equal(0, Dradera("rename-undo"));
+            Assert.Equal(new[] { "a.jpg" }, Names(dir.FullName));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DRADERA_SETTINGS", null);
+            dir.Delete(true);
+        }
+    }
 }

@@ -9,9 +9,9 @@ public static class RenameJournal
 {
     private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 
-    /// <summary>기록을 두는 곳: 이 사용자의 로컬 앱 데이터 아래 DradeRa 폴더.</summary>
+    /// <summary>기록을 두는 곳: 설정 파일과 같은 폴더(DRADERA_SETTINGS 가 없으면 로컬 앱 데이터 아래 DradeRa 폴더).</summary>
     public static string DefaultPath() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "DradeRa", "rename-undo.json");
+        Path.Combine(Path.GetDirectoryName(Config.SettingsStore.Path)!, "rename-undo.json");
 
     public static string ToText(RenameBatch batch) => JsonSerializer.Serialize(batch, Indented);
 

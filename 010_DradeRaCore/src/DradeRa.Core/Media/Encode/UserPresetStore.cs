@@ -13,7 +13,7 @@ public static class UserPresetStore
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
 
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DradeRa", "presets.json");
+        Path.GetDirectoryName(Config.SettingsStore.Path)!, "presets.json");
 
     /// <summary>저장한 프리셋 전부. 파일이 없거나 못 읽으면 빈 목록.</summary>
     public static IEnumerable<EncodeProfile> LoadAll()
