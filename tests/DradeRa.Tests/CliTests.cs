@@ -74,10 +74,10 @@ public class CliTests
     public void RenameByRuleWithRelativeNamesAndUndo()
     {
         var dir = Directory.CreateTempSubdirectory();
-        string cwd = Environment.CurrentDirectory, data = Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? "";
+        string cwd = Environment.CurrentDirectory;
         try
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir.FullName); // 되돌리기 기록도 임시 폴더에
+            Environment.SetEnvironmentVariable("DRADERA_SETTINGS", dir.FullName); // 되돌리기 기록은 설정 폴더에
             string photos = Directory.CreateDirectory(Path.Combine(dir.FullName, "사진")).FullName;
             File.WriteAllText(Path.Combine(photos, "b.jpg"), "b");
             File.WriteAllText(Path.Combine(photos, "a.jpg"), "a");
@@ -86,6 +86,7 @@ public class CliTests
             Environment.CurrentDirectory = cwd;
             Assert.Equal(new[] { "제주_001.jpg", "제주_002.jpg" }, Names(photos));
             Assert.Equal("a", File.ReadAllText(Path.Combine(photos, "제주_001.jpg")));
+            Assert.True(File.Exists(Path.Combine(dir.FullName, "rename-undo.json")));
             Assert.Equal(0, Dradera("rename-undo"));
             Assert.Equal(new[] { "a.jpg", "b.jpg" }, Names(photos));
             Assert.Equal(3, Dradera("rename-undo"));
@@ -93,7 +94,7 @@ public class CliTests
         finally
         {
             Environment.CurrentDirectory = cwd;
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data.Length > 0 ? data : null);
+            Environment.SetEnvironmentVariable("DRADERA_SETTINGS", null);
             dir.Delete(true);
         }
     }

@@ -80,8 +80,25 @@ public sealed class MediaTests : IDisposable
         Assert.True(run.Ok, run.Error);
         Assert.Equal(2, run.PassCount);
         Assert.InRange(new FileInfo(output).Length, 1, (long)(0.15 * 1024 * 1024 * 1.1));
+        Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "dradera-2pass-" + Environment.ProcessId + "-*"));   // 두 번 보기 기록은 지워졌다
         size.TargetSizeMb = 0.01;
         Assert.StartsWith("파일 크기를 맞출 수 없습니다", EncodeRunner.Run(size, clip, output, 120).Error);
+    }
+
+    [Fact]
+    public void PreflightTriesATargetSizeProfileInOnePass()
+    {
+        var size = new EncodeProfile { HardwareAuto = false, Rate = RateMode.TargetSize, TargetSizeMb = 0.15, AudioBitrateKbps = 64 };
+        TrialResult trial = EncodeTrial.Run(FfmpegLocator.Find().Path, size, clip, 60);
+        Assert.True(trial.Ok, trial.Message);
+    }
+
+    [Fact]
+    public void MediaInfoShowsWhatTheProbeCouldNotRead()
+    {
+        string mkv = Path.Combine(dir, "clip.mkv");
+        Tool("ffmpeg", "-v", "error", "-i", clip, "-c", "copy", mkv);
+        Assert.Contains("⚠ MKV 는 파일 형식 이름만 봅니다", Tool(DradeRa.Core.Workers.WorkerHost.ResolvePath("dradera.exe"), "media-info", mkv));
     }
 
     [Fact]
