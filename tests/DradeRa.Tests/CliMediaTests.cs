@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using DradeRa.Cli;
 
 namespace DradeRa.Tests;
@@ -33,8 +34,12 @@ public sealed class CliMediaTests : IDisposable
         Assert.Equal(0, Dradera("media-sub", mkv, "-o:" + Here("got.srt")));
         Assert.Contains("안녕 자막", File.ReadAllText(Here("got.srt")));
         Assert.Equal(5, Dradera("media-sub", clip, "-o:" + Here("none.srt")));
-        Assert.Equal(0, Dradera("media-tool"));
-        Assert.Equal(0, Dradera("caps"));
+        Assert.Contains("자리: " + MediaTests.Tool("which", "ffmpeg").Trim(), CliTests.Said("media-tool"));
+        // caps 가 든 인코더는 이 PC 의 ffmpeg -encoders 에 다 있다
+        string[] encoders = Regex.Match(CliTests.Said("caps"), @"인코더: (.+) \(모두").Groups[1].Value.Split(" · ");
+        string listed = MediaTests.Tool("ffmpeg", "-v", "error", "-encoders");
+        Assert.Contains("libx264", encoders);
+        Assert.All(encoders, e => Assert.Contains(" " + e + " ", listed));
 
         string? path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", dir);
@@ -42,7 +47,7 @@ public sealed class CliMediaTests : IDisposable
         {
             Assert.Equal(7, Dradera("media-convert", clip, "-o:" + Here("x.mkv")));
             Assert.Equal(5, Dradera("media-frames", clip, "-o:" + Here("x")));
-            Assert.Equal(0, Dradera("media-tool"));
+            Assert.StartsWith("ffmpeg 가 없습니다", CliTests.Said("media-tool"));
             Assert.False(File.Exists(Here("x.mkv")));
         }
         finally

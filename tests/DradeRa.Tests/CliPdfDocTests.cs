@@ -135,8 +135,9 @@ public sealed class CliPdfDocTests : IDisposable
         File.WriteAllBytes(Here("도장.jpg"), Gray);
         Assert.Equal(0, Dradera("pdf-stamp", _b, Here("도장.jpg"), "-o:" + Out("stamp")));
         Assert.Equal(3, Firsts(Out("stamp")).Length);
-        Run("pdftoppm", "-r", "10", "-f", "2", "-l", "2", Out("stamp"), Here("shot"));
-        Assert.Contains(" gray ", Run("pdfimages", "-list", Out("stamp")));
+        // 도장(1x1 회색 JPEG)이 쪽마다 그려진다 — pdfimages 가 그리며 센 그림의 쪽 번호
+        Assert.Equal(new[] { "1", "2", "3" }, Run("pdfimages", "-list", Out("stamp")).Split('\n')
+            .Where(l => l.Contains(" 1     1  gray ")).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0]));
         // 눌림을 푼 PDF 를 다시 누른다 — 이미 눌린 JPEG 는 손대지 않아 그대로 다시 나온다
         Run("qpdf", "--stream-data=uncompress", Out("stamp"), Out("plain"));
         Assert.Equal(0, Dradera("pdf-shrink", Out("plain"), "-o:" + Out("small")));

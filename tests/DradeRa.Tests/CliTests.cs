@@ -1,4 +1,5 @@
 using DradeRa.Cli;
+using DradeRa.Core.Workers;
 
 namespace DradeRa.Tests;
 
@@ -10,6 +11,9 @@ public class CliCollection;
 public class CliTests
 {
     static int Dradera(params string[] args) => Program.Main(args);
+
+    /// <summary>지어진 dradera 를 띄워 찍은 글을 받는다(Main 은 콘솔을 제 것으로 바꿔 잡을 수 없다). 끝 코드 0 이어야 한다.</summary>
+    internal static string Said(params string[] args) => MediaTests.Tool(WorkerHost.ResolvePath("dradera.exe"), args);
 
     static string[] Names(string dir) => Directory.GetFiles(dir).Select(f => Path.GetFileName(f)).Order(StringComparer.Ordinal).ToArray();
 
@@ -28,7 +32,9 @@ public class CliTests
             {
                 string a = Path.Combine(dir.FullName, name), x = a + "_x", e = a + "_e";
                 Assert.Equal(0, Dradera("a", a, src));
-                Assert.Equal(0, Dradera("l", a, "*.txt"));
+                string listed = Said("l", a, "*.txt");
+                Assert.Contains("원본/한글.txt", listed);
+                Assert.DoesNotContain("수.bin", listed);
                 Assert.Equal(0, Dradera("t", a));
                 Assert.Equal(0, Dradera("x", a, "-o:" + x));
                 Assert.Equal(0, Dradera("e", a, "-o:" + e));
