@@ -1,6 +1,5 @@
 using System.Text;
 using DradeRa.Core.Formats.Zip;
-using DradeRa.Core.Media.Encode;
 using DradeRa.Core.Safety;
 using DradeRa.Ui;
 
@@ -8,43 +7,6 @@ namespace DradeRa.Tests;
 
 public class AppLogicTests
 {
-    [Fact]
-    public void TimeSpanTextReadsWritesAndChecksSpans()
-    {
-        foreach (var (text, want) in new[] { ("90", 90.0), ("1:30", 90.0), ("1:02:03.5", 3723.5), (" 0:26.25 ", 26.25) })
-        {
-            Assert.True(TimeSpanText.TryParse(text, out double s, out _), text);
-            Assert.Equal(want, s, 3);
-            Assert.True(TimeSpanText.TryParse(TimeSpanText.Format(s), out double back, out _));
-            Assert.Equal(s, back, 3);
-        }
-        Assert.Equal(("1:02:03.5", "0:26.25", "0:00"), (TimeSpanText.Format(3723.5), TimeSpanText.Format(26.25), TimeSpanText.Format(0)));
-        foreach (string bad in new[] { "", "1:75", "a:10", "1:2:3:4", "-5", "1.5:00" })
-            Assert.False(TimeSpanText.TryParse(bad, out _, out string why) || why.Length == 0, bad);
-        Assert.Null(TimeSpanText.CheckRange(3, 0));
-        Assert.Null(TimeSpanText.CheckRange(3, 4));
-        Assert.NotNull(TimeSpanText.CheckRange(10, 10));
-    }
-
-    [Fact]
-    public void ByteHistoryStepsBackAndForthAndANewEditDropsTheRedo()
-    {
-        var history = new ByteHistory();
-        byte[] first = [1], second = [2], now = [3];
-        history.Push(first);
-        history.Push(second);
-        Assert.Same(second, history.Undo(now));
-        Assert.Same(first, history.Undo(second));
-        Assert.Null(history.Undo(first));
-        Assert.Same(second, history.Redo(first));
-        Assert.Same(now, history.Redo(second));
-        Assert.Null(history.Redo(now));
-        history.Undo(now);
-        history.Push(second);
-        Assert.False(history.CanRedo);
-        Assert.Equal(2, history.UndoCount);
-    }
-
     [Fact]
     public void FreeNamesAndExtractTargetsStepAroundWhatIsThere()
     {

@@ -92,8 +92,11 @@ public class CliTests
             Environment.CurrentDirectory = cwd;
             Assert.Equal(new[] { "제주_001.jpg", "제주_002.jpg" }, Names(photos));
             Assert.Equal("a", File.ReadAllText(Path.Combine(photos, "제주_001.jpg")));
+            // 그새 옛 이름으로 새 파일이 생기면 그 걸음만 건너뛴다 — 덮어쓰지 않는다
+            File.WriteAllText(Path.Combine(photos, "a.jpg"), "새 a");
             Assert.Equal(0, Dradera("rename-undo"));
-            Assert.Equal(new[] { "a.jpg", "b.jpg" }, Names(photos));
+            Assert.Equal(new[] { "a.jpg", "b.jpg", "제주_001.jpg" }, Names(photos));
+            Assert.Equal("새 a", File.ReadAllText(Path.Combine(photos, "a.jpg")));
             Assert.Equal(3, Dradera("rename-undo"));
         }
         finally

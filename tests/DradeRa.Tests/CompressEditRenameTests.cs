@@ -149,38 +149,6 @@ public class CompressEditRenameTests
     }
 
     [Fact]
-    public void RenameByRuleIsUndoneThroughTheJournal()
-    {
-        var dir = Directory.CreateTempSubdirectory();
-        try
-        {
-            var files = new List<string>();
-            foreach (string n in new[] { "여행 1.jpg", "여행 2.jpg", "메모.txt" })
-            {
-                files.Add(Path.Combine(dir.FullName, n));
-                File.WriteAllText(files[^1], n);
-            }
-            var plan = RenamePlanner.Plan(files, new RenameRecipe { Numbering = true, NewName = "제주" }, new RenameSources { Exists = File.Exists });
-            Assert.Equal(new[] { "제주_001.jpg", "제주_002.jpg", "제주_003.txt" }, plan.Items.Select(i => Path.GetFileName(i.To)));
-
-            var failures = new List<string>();
-            Assert.Equal(3, BulkRename.ApplyWithJournal(plan, failures, out var batch));
-            var back = RenameJournal.FromText(RenameJournal.ToText(batch));
-            Assert.Null(RenameJournal.FromText("망가진 기록"));
-
-            // 그새 옛 이름으로 새 파일이 생기면 그 걸음만 건너뛴다 — 덮어쓰지 않는다
-            File.WriteAllText(files[2], "새 메모");
-            var undo = RenameJournal.PlanUndo(back!, File.Exists);
-            Assert.Equal((2, 1), (undo.OkCount, undo.ProblemCount));
-            Assert.Equal(2, BulkRename.Undo(undo, failures));
-            Assert.Equal("여행 1.jpg", File.ReadAllText(files[0]));
-            Assert.Equal("새 메모", File.ReadAllText(files[2]));
-            Assert.True(File.Exists(Path.Combine(dir.FullName, "제주_003.txt")) && failures.Count == 0);
-        }
-        finally { dir.Delete(true); }
-    }
-
-    [Fact]
     public void RenameRulesThatCanGoWrong()
     {
         var dir = Directory.CreateTempSubdirectory();

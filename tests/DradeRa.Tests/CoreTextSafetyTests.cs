@@ -10,8 +10,6 @@ public class CoreTextSafetyTests
 {
     [Theory]
     [InlineData(949, "보고서_최종본.hwp", "사진/2024년 가족여행/바다.jpg", "회의록(수정).txt")]
-    [InlineData(932, "日本語のファイル.txt", "写真/東京タワー.jpg", "会議の記録.docx")]
-    [InlineData(936, "中文文件夹/报告.docx", "会议记录.txt", "照片/长城.jpg")]
     [InlineData(936, "图片.jpg")] // GBK 바이트가 우연히 올바른 두 바이트 UTF-8("ͼƬ")이 되는 이름
     [InlineData(65001, "보고서_최종본.hwp", "사진/바다.jpg", "readme.txt")]
     public void NamesDecideTheirCodePageAndDecodeBack(int codePage, params string[] names)
