@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.IO.Hashing;
+using System.Text;
 using DradeRa.Cli;
 using DradeRa.Core.Workers;
 
@@ -46,6 +49,60 @@ public class CliTests
             Assert.Equal(0, Dradera("e", Path.Combine(dir.FullName, "묶음.zip"), "-o:" + again, "-overwrite:rename"));
             Assert.Equal(new[] { "수(1).bin", "수.bin", "한글(1).txt", "한글.txt" }, Names(again));
             Assert.Equal(7, Dradera("e", Path.Combine(dir.FullName, "묶음.zip"), "-o:" + again, "-overwrite:maybe"));
+        }
+        finally { dir.Delete(true); }
+    }
+
+    [Fact]
+    public void SingleFilesArePackedListedTestedAndExtracted()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            string text = Path.Combine(dir.FullName, "글.txt");
+            File.WriteAllText(text, string.Concat(Enumerable.Repeat("가나다라 ", 500)));
+            foreach (var (ext, kind) in new[] { ("gz", "GZIP"), ("bz2", "BZIP2"), ("xz", "XZ"), ("zst", "ZSTD") })
+            {
+                string packed = text + "." + ext, x = packed + "_x";
+                Assert.Equal(0, Dradera("a", packed, text));
+                string listed = Said("l", packed);
+                Assert.Contains("형식: " + kind + " (파일 하나)", listed);
+                Assert.Contains(string.Create(CultureInfo.InvariantCulture, $"{6500,14:N0}{new FileInfo(packed).Length,14:N0}  글.txt"), listed);
+                Assert.Contains("이상 없습니다: 6,500바이트", Said("t", packed));
+                Assert.Equal(0, Dradera("x", packed, "-o:" + x));
+                Assert.Equal(File.ReadAllBytes(text), File.ReadAllBytes(Path.Combine(x, "글.txt")));
+            }
+        }
+        finally { dir.Delete(true); }
+    }
+
+    // EGG 를 공개된 배치대로 손으로: 머리, 파일 머리와 CP949 이름(플래그 8 — 글자표 2바이트가 앞선다), 담기만 한 덩어리, 끝 표시
+    static byte[] Egg(string name, byte[] data)
+    {
+        byte[] end = [0x22, 0x82, 0xE2, 0x08], n = Encoding.GetEncoding(949).GetBytes(name);
+        return [.. "EGGA"u8, 0, 1, .. new byte[8], .. end,
+            0xE3, 0x90, 0x85, 0x0A, .. new byte[4], .. BitConverter.GetBytes((long)data.Length),
+            0xAC, 0x91, 0x85, 0x0A, 8, .. BitConverter.GetBytes((ushort)(n.Length + 2)), .. BitConverter.GetBytes((ushort)949), .. n, .. end,
+            0x13, 0x0C, 0xB5, 0x02, 0, 0, .. BitConverter.GetBytes(data.Length), .. BitConverter.GetBytes(data.Length),
+            .. BitConverter.GetBytes(Crc32.HashToUInt32(data)), .. end, .. data, .. end];
+    }
+
+    [Fact]
+    public void AlzAndEggShowAndExtractACp949Name()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            byte[] data = Encoding.UTF8.GetBytes("알집 속 글");
+            File.WriteAllBytes(Path.Combine(dir.FullName, "묶음.alz"), ExtractTests.Alz("한글 이름.txt", data));
+            File.WriteAllBytes(Path.Combine(dir.FullName, "묶음.egg"), Egg("한글 이름.txt", data));
+            foreach (string name in new[] { "묶음.alz", "묶음.egg" })
+            {
+                string a = Path.Combine(dir.FullName, name);
+                Assert.Contains($"{14,14}{14,14}  한글 이름.txt", Said("l", a));
+                Assert.Equal(0, Dradera("x", a, "-o:" + a + "_x"));
+                Assert.Equal(data, File.ReadAllBytes(Path.Combine(a + "_x", "한글 이름.txt")));
+            }
         }
         finally { dir.Delete(true); }
     }

@@ -38,17 +38,19 @@ public class ExtractTests
         return path;
     }
 
-    // 알집을 손으로: 머리, 담기만 한 항목 하나(크기 칸 4바이트), 끝 표시
-    private static byte[] Alz(string name, byte[] data)
+    // 알집을 손으로: 머리, 담기만 한 항목 하나(크기 칸 4바이트, 이름은 CP949), 끝 표시
+    internal static byte[] Alz(string name, byte[] data)
     {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        byte[] n = Encoding.GetEncoding(949).GetBytes(name);
         var b = new List<byte>("ALZ\x01\x0A\x00\x00\x00"u8.ToArray());
         b.AddRange("BLZ\x01"u8.ToArray());
-        b.AddRange(BitConverter.GetBytes((ushort)name.Length));
+        b.AddRange(BitConverter.GetBytes((ushort)n.Length));
         b.AddRange([0x20, 0, 0, 0x21, 0x58, 0x40, 0, 0, 0]);
         b.AddRange(BitConverter.GetBytes(Crc32.HashToUInt32(data)));
         b.AddRange(BitConverter.GetBytes(data.Length));
         b.AddRange(BitConverter.GetBytes(data.Length));
-        b.AddRange(Encoding.ASCII.GetBytes(name));
+        b.AddRange(n);
         b.AddRange(data);
         b.AddRange("CLZ\x01"u8.ToArray());
         return [.. b];

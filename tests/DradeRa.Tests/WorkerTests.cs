@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -54,6 +55,17 @@ public sealed class WorkerTests : IDisposable
         Assert.Equal("1", At(extract.Result!.Items[^1], "extracted"));
         Assert.Equal("가나다", File.ReadAllText(Path.Combine(target, "폴더", "글.txt")));
         Unknown("dradera-worker-archive.exe");
+    }
+
+    [Fact]
+    public void ArchiveWorkerPassesItsSelfTest()
+    {
+        using Process p = Process.Start(new ProcessStartInfo(WorkerHost.ResolvePath("dradera-worker-archive.exe"), "--selftest")
+            { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        _ = p.StandardOutput.ReadToEndAsync();
+        string said = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.Equal((0, "자기검사 통과: 목록·검사·지문·풀기 넷 다 됩니다"), (p.ExitCode, said.Trim()));
     }
 
     [Fact]
