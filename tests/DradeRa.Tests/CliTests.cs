@@ -1,4 +1,8 @@
+using System.Globalization;
+using System.IO.Hashing;
+using System.Text;
 using DradeRa.Cli;
+using DradeRa.Core.Workers;
 
 namespace DradeRa.Tests;
 
@@ -10,6 +14,9 @@ public class CliCollection;
 public class CliTests
 {
     static int Dradera(params string[] args) => Program.Main(args);
+
+    /// <summary>지어진 dradera 를 띄워 찍은 글을 받는다(Main 은 콘솔을 제 것으로 바꿔 잡을 수 없다). 끝 코드 0 이어야 한다.</summary>
+    internal static string Said(params string[] args) => MediaTests.Tool(WorkerHost.ResolvePath("dradera.exe"), args);
 
     static string[] Names(string dir) => Directory.GetFiles(dir).Select(f => Path.GetFileName(f)).Order(StringComparer.Ordinal).ToArray();
 
@@ -28,7 +35,9 @@ public class CliTests
             {
                 string a = Path.Combine(dir.FullName, name), x = a + "_x", e = a + "_e";
                 Assert.Equal(0, Dradera("a", a, src));
-                Assert.Equal(0, Dradera("l", a, "*.txt"));
+                string listed = Said("l", a, "*.txt");
+                Assert.Contains("원본/한글.txt", listed);
+                Assert.DoesNotContain("수.bin", listed);
                 Assert.Equal(0, Dradera("t", a));
                 Assert.Equal(0, Dradera("x", a, "-o:" + x));
                 Assert.Equal(0, Dradera("e", a, "-o:" + e));
@@ -40,6 +49,60 @@ public class CliTests
             Assert.Equal(0, Dradera("e", Path.Combine(dir.FullName, "묶음.zip"), "-o:" + again, "-overwrite:rename"));
             Assert.Equal(new[] { "수(1).bin", "수.bin", "한글(1).txt", "한글.txt" }, Names(again));
             Assert.Equal(7, Dradera("e", Path.Combine(dir.FullName, "묶음.zip"), "-o:" + again, "-overwrite:maybe"));
+        }
+        finally { dir.Delete(true); }
+    }
+
+    [Fact]
+    public void SingleFilesArePackedListedTestedAndExtracted()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            string text = Path.Combine(dir.FullName, "글.txt");
+            File.WriteAllText(text, string.Concat(Enumerable.Repeat("가나다라 ", 500)));
+            foreach (var (ext, kind) in new[] { ("gz", "GZIP"), ("bz2", "BZIP2"), ("xz", "XZ"), ("zst", "ZSTD") })
+            {
+                string packed = text + "." + ext, x = packed + "_x";
+                Assert.Equal(0, Dradera("a", packed, text));
+                string listed = Said("l", packed);
+                Assert.Contains("형식: " + kind + " (파일 하나)", listed);
+                Assert.Contains(string.Create(CultureInfo.InvariantCulture, $"{6500,14:N0}{new FileInfo(packed).Length,14:N0}  글.txt"), listed);
+                Assert.Contains("이상 없습니다: 6,500바이트", Said("t", packed));
+                Assert.Equal(0, Dradera("x", packed, "-o:" + x));
+                Assert.Equal(File.ReadAllBytes(text), File.ReadAllBytes(Path.Combine(x, "글.txt")));
+            }
+        }
+        finally { dir.Delete(true); }
+    }
+
+    // EGG 를 공개된 배치대로 손으로: 머리, 파일 머리와 CP949 이름(플래그 8 — 글자표 2바이트가 앞선다), 담기만 한 덩어리, 끝 표시
+    static byte[] Egg(string name, byte[] data)
+    {
+        byte[] end = [0x22, 0x82, 0xE2, 0x08], n = Encoding.GetEncoding(949).GetBytes(name);
+        return [.. "EGGA"u8, 0, 1, .. new byte[8], .. end,
+            0xE3, 0x90, 0x85, 0x0A, .. new byte[4], .. BitConverter.GetBytes((long)data.Length),
+            0xAC, 0x91, 0x85, 0x0A, 8, .. BitConverter.GetBytes((ushort)(n.Length + 2)), .. BitConverter.GetBytes((ushort)949), .. n, .. end,
+            0x13, 0x0C, 0xB5, 0x02, 0, 0, .. BitConverter.GetBytes(data.Length), .. BitConverter.GetBytes(data.Length),
+            .. BitConverter.GetBytes(Crc32.HashToUInt32(data)), .. end, .. data, .. end];
+    }
+
+    [Fact]
+    public void AlzAndEggShowAndExtractACp949Name()
+    {
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            byte[] data = Encoding.UTF8.GetBytes("알집 속 글");
+            File.WriteAllBytes(Path.Combine(dir.FullName, "묶음.alz"), ExtractTests.Alz("한글 이름.txt", data));
+            File.WriteAllBytes(Path.Combine(dir.FullName, "묶음.egg"), Egg("한글 이름.txt", data));
+            foreach (string name in new[] { "묶음.alz", "묶음.egg" })
+            {
+                string a = Path.Combine(dir.FullName, name);
+                Assert.Contains($"{14,14}{14,14}  한글 이름.txt", Said("l", a));
+                Assert.Equal(0, Dradera("x", a, "-o:" + a + "_x"));
+                Assert.Equal(data, File.ReadAllBytes(Path.Combine(a + "_x", "한글 이름.txt")));
+            }
         }
         finally { dir.Delete(true); }
     }
@@ -87,8 +150,11 @@ public class CliTests
             Assert.Equal(new[] { "제주_001.jpg", "제주_002.jpg" }, Names(photos));
             Assert.Equal("a", File.ReadAllText(Path.Combine(photos, "제주_001.jpg")));
             Assert.True(File.Exists(Path.Combine(dir.FullName, "rename-undo.json")));
+            // 그새 옛 이름으로 새 파일이 생기면 그 걸음만 건너뛴다 — 덮어쓰지 않는다
+            File.WriteAllText(Path.Combine(photos, "a.jpg"), "새 a");
             Assert.Equal(0, Dradera("rename-undo"));
-            Assert.Equal(new[] { "a.jpg", "b.jpg" }, Names(photos));
+            Assert.Equal(new[] { "a.jpg", "b.jpg", "제주_001.jpg" }, Names(photos));
+            Assert.Equal("새 a", File.ReadAllText(Path.Combine(photos, "a.jpg")));
             Assert.Equal(3, Dradera("rename-undo"));
         }
         finally

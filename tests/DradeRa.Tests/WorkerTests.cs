@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -27,12 +28,14 @@ public sealed class WorkerTests : IDisposable
     [Fact]
     public void MediaInfoFromTheCliReadsAWavAndAnMp4()
     {
-        string wav = Path.Combine(dir, "소리.wav"), mp4 = Path.Combine(dir, "clip.mp4");
+        string wav = Path.Combine(dir, "소리.wav"), mp4 = Path.Combine(dir, "clip.mp4"), mkv = Path.Combine(dir, "clip.mkv");
         MediaTests.Tool("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=d=1", wav);
         MediaTests.Tool("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=s=160x120:r=10:d=2", "-pix_fmt", "yuv420p", mp4);
-        string said = MediaTests.Tool(WorkerHost.ResolvePath("dradera.exe"), "media-info", wav, mp4);
+        MediaTests.Tool("ffmpeg", "-v", "error", "-i", mp4, "-c", "copy", mkv);
+        string said = CliTests.Said("media-info", wav, mp4, mkv);
         Assert.Matches(@"WAV +0:01 +오디오 PCM 44100Hz +소리\.wav", said);
         Assert.Matches(@"MP4 +0:02 +영상 avc1 160x120 +clip\.mp4", said);
+        Assert.Contains("⚠ MKV 는 파일 형식 이름만 봅니다", said);   // 일꾼이 건넨 probe 의 메모
         Unknown("dradera-worker-media.exe");
     }
 
@@ -54,6 +57,17 @@ public sealed class WorkerTests : IDisposable
         Assert.Equal("1", At(extract.Result!.Items[^1], "extracted"));
         Assert.Equal("가나다", File.ReadAllText(Path.Combine(target, "폴더", "글.txt")));
         Unknown("dradera-worker-archive.exe");
+    }
+
+    [Fact]
+    public void ArchiveWorkerPassesItsSelfTest()
+    {
+        using Process p = Process.Start(new ProcessStartInfo(WorkerHost.ResolvePath("dradera-worker-archive.exe"), "--selftest")
+            { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        _ = p.StandardOutput.ReadToEndAsync();
+        string said = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.Equal((0, "자기검사 통과: 목록·검사·지문·풀기 넷 다 됩니다"), (p.ExitCode, said.Trim()));
     }
 
     [Fact]
