@@ -192,6 +192,34 @@ public class UiTests
     }
 
     [Fact]
+    public void AnOpenedEpubOffersTheBookJobsAndACbzTheComicPdf()
+    {
+        var book = FileTypes.ActionsForOpenedArchive(false, @"C:\책\소설.EPUB").Select(a => a.Id).ToList();
+        Assert.Subset(book.ToHashSet(), new HashSet<string> { "epub.meta", "epub.cover", "epub.replace", "epub.tocbz" });
+        Assert.Contains("comic.topdf", FileTypes.ActionsForOpenedArchive(false, "만화.cbz").Select(a => a.Id));
+        Assert.DoesNotContain("comic.topdf", book);
+    }
+
+    [Fact]
+    public void JobsOnOneFileAreOfferedOnlyWhenOneIsDropped()
+    {
+        var one = FileTypes.SuggestForDrop(new List<string> { "a.pdf" }, new List<string>()).Select(a => a.Id).ToList();
+        Assert.Subset(one.ToHashSet(), new HashSet<string> { "pdf.lock", "pdf.unlock", "pdf.clean", "pdf.stamp", "pdf.flatten", "pdf.ocr", "pdf.tocbz" });
+        var two = FileTypes.SuggestForDrop(new List<string> { "a.pdf", "b.pdf" }, new List<string>()).Select(a => a.Id).ToList();
+        Assert.DoesNotContain("pdf.lock", two);
+        Assert.Contains("pdf.unlock", two);   // PDF 칸에 보이는 것을 푼다
+        var zips = FileTypes.SuggestForDrop(new List<string> { "a.zip", "b.7z" }, new List<string>()).Select(a => a.Id).ToList();
+        Assert.Empty(zips.Intersect(new[] { "extract.here", "extract.folder", "archive.test" }));
+    }
+
+    [Fact]
+    public void FoldersAloneAreNotOfferedTheFileRename()
+    {
+        Assert.DoesNotContain(FileTypes.SuggestForDrop(new List<string>(), new List<string> { @"C:\사진" }), a => a.Id == "file.rename");
+        Assert.Contains(FileTypes.SuggestForDrop(new List<string> { "a.txt" }, new List<string> { @"C:\사진" }), a => a.Id == "file.rename");
+    }
+
+    [Fact]
     public void SettingsLiveInTheIsolatedFolderAndAnOpenArchiveKeepsItsCodePage()
     {
         string dir = Directory.CreateTempSubdirectory("dradera-settings-").FullName;

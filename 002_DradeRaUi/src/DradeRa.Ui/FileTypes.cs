@@ -46,7 +46,19 @@ public static class FileTypes
         ["media.up"] = "위로", ["media.down"] = "아래로",
         ["doc.totxt"] = "글자만 뽑기", ["doc.topdf"] = "PDF 로 바꾸기",
         ["epub.meta"] = "책 정보 고치기", ["epub.cover"] = "표지 바꾸기", ["epub.replace"] = "글 바꾸기", ["epub.tocbz"] = "만화책(CBZ)으로",
+        ["pdf.lock"] = "암호 걸기", ["pdf.unlock"] = "암호 풀기", ["pdf.clean"] = "문서 정보 지우기", ["pdf.stamp"] = "도장 찍기",
+        ["pdf.flatten"] = "그림으로 굳히기", ["pdf.ocr"] = "글자 읽기 (OCR)", ["pdf.tocbz"] = "만화책(CBZ)으로",
+        ["image.ocr"] = "글자 읽기 (OCR)", ["comic.make"] = "만화책(CBZ)으로 묶기", ["comic.topdf"] = "PDF 로 엮기",
+        ["video.cut"] = "구간 자르기", ["video.encode"] = "영상 · 오디오 바꾸기 창", ["archive.repair"] = "부서진 ZIP 살리기",
+        ["file.trashdupes"] = "겹친 것 휴지통으로", ["file.renameundo"] = "이름 되돌리기",
     };
+
+    /// <summary>전자책(.epub) 하나에 더하는 책의 일.</summary>
+    private static readonly string[] BookIds = { "epub.meta", "epub.cover", "epub.replace", "epub.tocbz" };
+
+    /// <summary>파일 하나에만 하는 일 — 여럿을 놓으면 제안하지 않습니다(연 압축파일 하나를 풀고 검사하는 일, PDF · 영상 하나의 손질).</summary>
+    private static readonly string[] OneFileOnly =
+        { "extract.here", "extract.folder", "archive.test", "pdf.lock", "pdf.clean", "pdf.stamp", "pdf.flatten", "pdf.ocr", "pdf.tocbz", "video.cut" };
 
     /// <summary>
     /// 이름으로 본 종류. 조각 번호(.001)는 떼고 보고, zip · rar 의 조각 이름(.z01 · .r00)은 압축파일입니다.
@@ -87,38 +99,57 @@ public static class FileTypes
     public static List<SuggestedAction> ActionsFor(FileKind kind) => Make(IdsFor(kind));
 
     /// <summary>
-    /// 끌어다 놓은 것에 제안할 일 — 한 종류의 파일이면 그 종류의 일(EPUB 이면 책의 일을 더해),
-    /// 폴더가 있거나 여러 종류가 섞였으면 묶고 가리는 일.
+    /// 끌어다 놓은 것에 제안할 일 — 한 종류의 파일이면 그 종류의 일(EPUB 하나면 책의 일을 더하고, 여럿이면
+    /// 하나에만 하는 일은 빼고), 폴더가 있거나 여러 종류가 섞였으면 묶고 가리는 일(이름 바꾸기는 파일이 있을 때만).
     /// </summary>
     public static List<SuggestedAction> SuggestForDrop(List<string> files, List<string> folders)
     {
         if (files.Count == 0 && folders.Count == 0) return new List<SuggestedAction>();
-        if (folders.Count > 0) return Make("archive.create", "file.duplicates", "file.rename");
+        if (folders.Count > 0) return files.Count > 0 ? Make("archive.create", "file.duplicates", "file.rename", "comic.make") : Make("archive.create", "file.duplicates", "comic.make");
 
         FileKind kind = KindOf(files[0]);
         if (files.Exists(f => KindOf(f) != kind)) return Make("archive.create", "file.hash", "file.rename", "file.duplicates");
         var ids = new List<string>(IdsFor(kind));
-        if (files.TrueForAll(f => Extension(f.ToLowerInvariant()) == ".epub")) ids.AddRange(new[] { "epub.meta", "epub.cover", "epub.replace", "epub.tocbz" });
-        if (files.Count > 1) ids.Add("file.duplicates");
+        if (files.Count == 1 && Extension(files[0].ToLowerInvariant()) == ".epub") ids.AddRange(BookIds);
+        if (files.Count > 1)
+        {
+            ids.RemoveAll(id => Array.IndexOf(OneFileOnly, id) >= 0);
+            ids.Add("file.duplicates");
+        }
         return Make(ids.ToArray());
     }
 
-    /// <summary>연 압축파일에 제안할 일. 이름으로는 못 알아본 것이면 고치지 않고, 그 파일 자체를 압축할 수 있게 둡니다.</summary>
-    public static List<SuggestedAction> ActionsForOpenedArchive(bool openedByContentOnly) => openedByContentOnly
-        ? Make("extract.here", "extract.folder", "extract.selected", "archive.test", "archive.info", "archive.tozip", "archive.to7z",
-            "archive.create", "file.hash")
-        : Make("extract.here", "extract.folder", "extract.selected", "archive.test", "archive.info", "archive.editentry", "archive.add",
-            "archive.remove", "archive.rename", "archive.tozip", "archive.to7z", "file.hash");
+    /// <summary>
+    /// 연 압축파일에 제안할 일. 이름으로는 못 알아본 것이면 고치지 않고, 그 파일 자체를 압축할 수 있게 둡니다.
+    /// 전자책(.epub)이면 책의 일을, 만화책(.cbz)이면 PDF 로 엮는 일을 더합니다.
+    /// </summary>
+    public static List<SuggestedAction> ActionsForOpenedArchive(bool openedByContentOnly, string path)
+    {
+        var ids = new List<string>(openedByContentOnly
+            ? new[] { "extract.here", "extract.folder", "extract.selected", "archive.test", "archive.info", "archive.tozip", "archive.to7z",
+                "archive.create", "file.hash" }
+            : new[] { "extract.here", "extract.folder", "extract.selected", "archive.test", "archive.info", "archive.editentry", "archive.add",
+                "archive.remove", "archive.rename", "archive.tozip", "archive.to7z", "file.hash" });
+        string ext = Extension((path ?? string.Empty).ToLowerInvariant());
+        if (ext == ".epub") ids.AddRange(BookIds);
+        if (ext == ".cbz") ids.Add("comic.topdf");
+        return Make(ids.ToArray());
+    }
+
+    /// <summary>앞선 일이 끝난 뒤에야 할 수 있는 일 하나 — 겹친 파일을 찾은 뒤의 휴지통 보내기, 이름을 바꾼 뒤의 되돌리기, 못 연 ZIP 살리기.</summary>
+    public static SuggestedAction ActionAfter(string id) => Make(id)[0];
 
     private static string[] IdsFor(FileKind kind) => kind switch
     {
         FileKind.Archive => new[] { "extract.here", "extract.folder", "archive.test", "archive.info", "archive.tozip", "archive.to7z", "file.hash" },
         FileKind.Image => new[] { "image.jpg", "image.png", "image.webp", "image.avif", "image.resize", "image.shrink", "image.rotate", "image.topdf",
-            "image.toepub", "file.fixdate", "file.rename", "archive.create", "file.info" },
+            "image.toepub", "image.ocr", "comic.make", "file.fixdate", "file.rename", "archive.create", "file.info" },
         FileKind.Pdf => new[] { "pdf.pages", "pdf.merge", "pdf.split", "pdf.toimage", "pdf.images", "pdf.shrink", "pdf.pick", "pdf.rotate",
-            "pdf.reverse", "pdf.removefirst", "pdf.removelast", "pdf.numbers", "pdf.mark", "pdf.redact", "pdf.compare", "pdf.info", "archive.create" },
-        FileKind.Video => new[] { "media.detail", "video.mp4", "video.audio", "video.frames", "video.subtitle", "media.up", "media.down", "file.info" },
-        FileKind.Audio => new[] { "media.detail", "audio.convert", "media.up", "media.down", "file.info" },
+            "pdf.reverse", "pdf.removefirst", "pdf.removelast", "pdf.numbers", "pdf.mark", "pdf.redact", "pdf.compare", "pdf.info",
+            "pdf.lock", "pdf.unlock", "pdf.clean", "pdf.stamp", "pdf.flatten", "pdf.ocr", "pdf.tocbz", "archive.create" },
+        FileKind.Video => new[] { "media.detail", "video.mp4", "video.audio", "video.frames", "video.subtitle", "video.cut", "video.encode", "media.up",
+            "media.down", "file.info" },
+        FileKind.Audio => new[] { "media.detail", "audio.convert", "video.encode", "media.up", "media.down", "file.info" },
         FileKind.Document => new[] { "doc.totxt", "doc.topdf", "archive.create", "file.info" },
         _ => new[] { "archive.create", "file.hash", "file.rename", "file.info" },
     };

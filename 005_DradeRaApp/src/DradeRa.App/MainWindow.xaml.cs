@@ -417,6 +417,9 @@ namespace DradeRa.App
         void LoadArchive(string archivePath)
         {
             StatusText.Text = "여는 중...";
+            // 연(열려던) 압축파일을 그대로 일감 원본으로 둔다 — 지문 · 압축하기 · 만화책 엮기가 이것을 본다
+            _pendingSources.Clear();
+            _pendingSources.Add(archivePath);
             if (!string.Equals(archivePath, _currentArchive, StringComparison.OrdinalIgnoreCase))
             {
                 _archivePassword = null;
@@ -440,6 +443,7 @@ namespace DradeRa.App
                 StatusText.Text = "열지 못했습니다: " + ReadErrors.Text(session.Error);
                 _brokenArchive = session.OffersRepair && RepairPlan.WorthOffering(archivePath) ? archivePath : string.Empty;
                 RepairLink.Visibility = _brokenArchive.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+                if (_brokenArchive.Length > 0) OfferAction("archive.repair");
                 return;
             }
             _brokenArchive = string.Empty;
@@ -455,14 +459,8 @@ namespace DradeRa.App
             _archiveEncoding = session.EncodingLine;
             _archiveNotes.AddRange(session.Notes);
             _allActions.Clear();
-            foreach (SuggestedAction action in FileTypes.ActionsForOpenedArchive(session.OpenedByContentOnly))
+            foreach (SuggestedAction action in FileTypes.ActionsForOpenedArchive(session.OpenedByContentOnly, archivePath))
                 _allActions.Add(action);
-            if (session.OpenedByContentOnly)
-            {
-                // 이름으로는 못 알아본 압축파일 — 원본을 그대로 일감 원본으로 둔다
-                _pendingSources.Clear();
-                _pendingSources.Add(archivePath);
-            }
             RebuildActionList();
             _rows.Clear();
             _allRows.Clear();

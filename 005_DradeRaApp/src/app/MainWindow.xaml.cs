@@ -417,7 +417,12 @@ public partial class MainWindow : Window
             StartOneCore(work.JobId, "겹친 것 찾는 중", (step, token) =>
             {
                 var result = DuplicateFinder.Run(roots, true, step, token);
-                Dispatcher.Invoke(() => { _lastDuplicates = result; });
+                Dispatcher.Invoke(() =>
+                {
+                    _lastDuplicates = result;
+                    // 겹친 것이 있고 놓인 것이 그대로면 휴지통 보내기를 띠에 더한다
+                    if (result.Groups.Count > 0 && HashSummary.SameSources(result.Roots, _pendingSources)) OfferAction("file.trashdupes");
+                });
                 return DescribeDuplicates(result);
             }, false, null, false);
             return;

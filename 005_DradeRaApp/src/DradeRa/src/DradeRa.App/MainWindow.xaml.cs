@@ -506,7 +506,8 @@ public partial class MainWindow : Window
 
     private void DoPdfUnlock()
     {
-        var pdfs = new List<string>(PickedOf(FileKind.Pdf));
+        // PDF 칸이 열려 있으면 칸에 보이는 PDF — 칸의 「암호 풀기」도, 여럿을 놓았을 때도 그것을 푼다
+        var pdfs = IsPdfView ? new List<string> { _pdfShown } : new List<string>(PickedOf(FileKind.Pdf));
         if (pdfs.Count != 1) { StatusText.Text = "암호를 풀 PDF 를 하나만 끌어다 놓으세요"; return; }
         string source = pdfs[0];
         byte[] bytes;

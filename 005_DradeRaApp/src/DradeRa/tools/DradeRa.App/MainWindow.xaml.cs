@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         var current = _currentArchive;
         if (current.Length == 0)
         {
-            var picked = PickedOf(FileKind.Archive);
+            var picked = PickedOf(FileKind.Document);
             if (picked.Count == 1)
             {
                 current = picked[0];
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         var current = _currentArchive;
         if (current.Length == 0)
         {
-            var picked = PickedOf(FileKind.Archive);
+            var picked = PickedOf(FileKind.Document);
             if (picked.Count == 1)
             {
                 current = picked[0];
@@ -772,6 +772,7 @@ public partial class MainWindow : Window
             }
         }
         UndoLink.Visibility = done > 0 ? Visibility.Visible : Visibility.Collapsed;
+        if (done > 0) OfferAction("file.renameundo");
         StatusText.Text = failed.Count == 0
             ? "이름을 바꿨습니다: " + done.ToString(CultureInfo.InvariantCulture) + "개"
             : "이름을 바꿨습니다: " + done.ToString(CultureInfo.InvariantCulture) + "개 · 못 바꾼 것 " + failed.Count.ToString(CultureInfo.InvariantCulture) + "개 (" + FirstLine(failed[0]) + ")";
