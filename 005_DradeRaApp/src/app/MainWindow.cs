@@ -347,8 +347,8 @@ public partial class MainWindow : Window
         MediaStage.Visibility = Visibility.Collapsed;
 
         PdfStage.Visibility = Visibility.Collapsed;
-        Grid.SetColumnSpan(PdfStage, 4);
-        listGrid.Children.Add(PdfStage);
+        Grid.SetRow(PdfStage, 2);   // 미디어 칸처럼 파일 표 아래 종류별 자리(StageRow)에 — 쪽 그림 · 도구줄 · 저장이 그 높이를 다 쓴다
+        cardGrid.Children.Add(PdfStage);
 
         // 빈 화면 안내와 최근 항목
         DropHint.HorizontalAlignment = HorizontalAlignment.Center;
