@@ -207,7 +207,8 @@ public partial class MainWindow : Window
             total = 0;
         }
 
-        var spec = _pendingPageSpec;
+        var spec = _pendingPageSpec.Length > 0 ? _pendingPageSpec
+            : AskText("쪽 골라 뽑기", "남길 쪽을 적어 주세요 (전체 " + total.ToString(CultureInfo.InvariantCulture) + "쪽 · 보기: 1-3,7,10-)");
         if (spec.Length == 0)
         {
             StatusText.Text = "남길 쪽을 정해 주세요 — 명령줄: dradera pdf-pick 문서.pdf -o:골라낸것.pdf -pages:1-3,7";
@@ -389,7 +390,7 @@ public partial class MainWindow : Window
             StatusText.Text = "워터마크를 얹을 PDF 를 하나만 끌어다 놓으세요";
             return;
         }
-        var text = _pendingMarkText;
+        var text = _pendingMarkText.Length > 0 ? _pendingMarkText : AskText("워터마크 넣기", "쪽마다 얹을 글을 적어 주세요 (보기: 대외비)");
         if (text.Length == 0)
         {
             StatusText.Text = "얹을 글을 정해 주세요 — 명령줄: dradera pdf-mark 문서.pdf -o:표시.pdf -text:대외비";
