@@ -314,6 +314,7 @@ public partial class MainWindow : Window
         byte[] data = r.Data;
         File.WriteAllBytes(outPath, data);
         StatusText.Text = done + ": " + Path.GetFileName(outPath) + " · 쪽 " + r.PageCount.ToString(CultureInfo.InvariantCulture) + "개";
+        if (r.Error != null) StatusText.Text += " · " + r.Error;   // 만들었어도 건너뛴 문서(잠김 · 못 읽음)의 말은 함께 보인다
     }
 
     private void DoPdfInfo()
