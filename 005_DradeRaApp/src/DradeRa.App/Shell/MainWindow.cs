@@ -267,8 +267,18 @@ public partial class MainWindow : Window
                     ShowIdle();
                 }
                 return;
+            case "archive.new":
             case "archive.create":
                 RunActionById("archive.create");
+                return;
+            case "edit.rename":
+                RunActionById("archive.rename");
+                return;
+            case "edit.delete":
+                RunActionById("archive.remove");
+                return;
+            case "edit.selectAll":
+                EntryList.SelectAll();
                 return;
             default:
                 StatusText.Text = "아직 못 하는 기능입니다: " + command;
