@@ -105,7 +105,8 @@ public static class FileTypes
     public static List<SuggestedAction> SuggestForDrop(List<string> files, List<string> folders)
     {
         if (files.Count == 0 && folders.Count == 0) return new List<SuggestedAction>();
-        if (folders.Count > 0) return files.Count > 0 ? Make("archive.create", "file.duplicates", "file.rename", "comic.make") : Make("archive.create", "file.duplicates", "comic.make");
+        if (folders.Count > 0)
+            return files.Count > 0 ? Make("archive.create", "file.duplicates", "file.rename", "comic.make") : Make("archive.create", "file.duplicates", "comic.make");
 
         FileKind kind = KindOf(files[0]);
         if (files.Exists(f => KindOf(f) != kind)) return Make("archive.create", "file.hash", "file.rename", "file.duplicates");
