@@ -233,6 +233,14 @@ public static class Program
 
         Directory.CreateDirectory(outDir);
 
+        // 결과 자리마다 먼저 맡은 그림을 적어 둔다 — 이름이 겹치면 뒤의 것이 앞의 것을 덮지 않게 한다
+        var owners = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        for (var k = 0; k < files.Count; k++)
+        {
+            var e = string.IsNullOrEmpty(toExt) ? Path.GetExtension(files[k]) : (toExt.StartsWith('.') ? toExt : "." + toExt);
+            owners.TryAdd(Path.GetFullPath(Path.Combine(outDir, Path.GetFileNameWithoutExtension(files[k]) + e)), k);
+        }
+
         // 손질은 한 그림 = 한 칸이다. 결과는 그림마다 다른 칸에 놓이니 동시에 돌려도 자리 다툼이 없다.
         var madeItems = new JsonElement?[files.Count];
         var madeFails = new JobFailure?[files.Count];
@@ -266,6 +274,11 @@ public static class Program
             {
                 // 손질한 결과를 원본 자리에 둔다 — 원본이 조용히 덮인다. 여기서 막아 원본 묶음을 지킨다
                 madeFails[i] = new JobFailure { Path = src, Reason = "결과가 원본과 같은 자리입니다. 다른 폴더를 정해 주세요" };
+                return;
+            }
+            if (owners[Path.GetFullPath(target)] != i)
+            {
+                madeFails[i] = new JobFailure { Path = src, Reason = "다른 그림과 결과 이름이 겹칩니다: " + target };
                 return;
             }
             if (ImageViaFfmpeg.IsFfmpegFormat(ext))
