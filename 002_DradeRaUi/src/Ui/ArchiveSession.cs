@@ -489,7 +489,7 @@ public sealed class ArchiveSession
         {
             s.Entries.Add(new ArchiveEntryInput
             {
-                Path = listing.Name,
+                Path = listing.Name.Replace('\\', '/'),
                 IsDirectory = listing.IsDirectory,
                 Size = listing.Size,
                 CompressedSize = 0,
