@@ -1184,7 +1184,7 @@ public partial class PdfWorkspace : UserControl
         _dragMark = mark;
         _dragResize = resize;
         _dragFrom = p;
-        _dragStart = new Rect(mark.X, mark.Y, mark.Width, mark.Height);
+        _dragStart = new Rect(mark.X, mark.Y, Math.Abs(mark.Width), Math.Abs(mark.Height));
         MarkLayer.CaptureMouse();
         RedrawMarks();
     }
@@ -1268,7 +1268,7 @@ public partial class PdfWorkspace : UserControl
         {
             OverlayItem moved = _dragMark;
             _dragMark = null;
-            if (Math.Abs(moved.X - _dragStart.X) + Math.Abs(moved.Y - _dragStart.Y) + Math.Abs(moved.Width - _dragStart.Width) > 0.5)
+            if (Math.Abs(moved.X - _dragStart.X) + Math.Abs(moved.Y - _dragStart.Y) + Math.Abs(Math.Abs(moved.Width) - _dragStart.Width) > 0.5)
                 Say(Describe(moved) + " 을(를) " + (_dragResize ? "늘였습니다" : "옮겼습니다"));
         }
     }
