@@ -27,6 +27,7 @@ public partial class RenameWindow : Window
     private int _generation;
     private bool _ready;
     private bool _shownAsDialog;
+    private bool _applied;
 
     /// <summary>이 창이 '적용'으로 정한 바꾸기 약속. null이면 바꾸지 않기로 했다.</summary>
     public RenamePlan? Plan { get; private set; }
@@ -70,12 +71,19 @@ public partial class RenameWindow : Window
                 // 다음에 같은 찾기·바꾸기 말이 그대로 나오게 한다
                 try { SettingsStore.RememberRenameWords(FindBox.Text, ReplaceBox.Text); }
                 catch { /* 기억 못 해도 바꾸기는 그대로 되어야 한다 */ }
+                _applied = true;
                 if (_shownAsDialog) DialogResult = true; else Close();
             }
         };
 
         SizeChanged += (_, _) => FitColumns();
-        Closed += (_, _) => _cts?.Cancel();
+        Closed += (_, _) =>
+        {
+            _cts?.Cancel();
+            _debounce.Stop();
+            _generation++;
+            if (!_applied) Plan = null;
+        };
 
         Title = "이름 한꺼번에 바꾸기 — 파일 " + _paths.Count.ToString(CultureInfo.InvariantCulture) + "개";
 
