@@ -260,7 +260,7 @@ public partial class MainWindow : Window
             if (profile == null) return "자르지 못했습니다 - 프리셋을 찾지 못했습니다";
             profile.TrimStartSeconds = from;
             profile.TrimEndSeconds = to;
-            EncodeRunResult result = EncodeRunner.Run(profile, source, outPath, 0, null, default(CancellationToken), null);
+            EncodeRunResult result = EncodeRunner.Run(profile, source, outPath, 0, null, token, null);
             if (!result.Ok) return "자르지 못했습니다 - " + FirstLine(result.Error);
             string span = to > 0d ? TimeSpanText.Format(to) : "끝";
             return "잘랐습니다: " + Path.GetFileName(outPath) + " · " + TimeSpanText.Format(from) + " ~ " + span;
@@ -303,9 +303,14 @@ public partial class MainWindow : Window
         string outPath = AskSavePath(audioOnly ? "오디오로 저장" : "영상으로 저장", (audioOnly ? "오디오|*" : "영상|*") + ext, defaultPath);
         if (outPath == null) return;
 
-        ConvertResult done = MediaConvert.Run(new ConvertRequest { Source = sources[0], Output = outPath, AudioOnly = audioOnly }, 3600);
-        if (done.Ok) StatusText.Text = "바꿨습니다: " + Path.GetFileName(outPath);
-        else StatusText.Text = "바꾸지 못했습니다 - " + FirstLine(done.Error);
+        string source = sources[0];
+        string title = AddJob(audioOnly ? "오디오로 바꾸기" : "영상으로 바꾸기", JobResource.LightCpu);
+        StartOne(title, "바꾸는 중", delegate(OpProgress step, CancellationToken token)
+        {
+            ConvertResult done = MediaConvert.Run(new ConvertRequest { Source = source, Output = outPath, AudioOnly = audioOnly }, 3600);
+            if (done.Ok) return "바꿨습니다: " + Path.GetFileName(outPath);
+            return "바꾸지 못했습니다 - " + FirstLine(done.Error);
+        });
     }
 
     private void FinishPdf(DradeRa.Core.Formats.Pdf.PdfBuildResult r, string outPath, string done)
