@@ -585,6 +585,23 @@ public partial class MainWindow : Window
         StatusText.Text = window.SavedPath is null ? "그만두었습니다. 원본은 그대로입니다" : "가려서 담았습니다: " + Path.GetFileName(window.SavedPath);
     }
 
+    /// <summary>PDF 를 읽어 쪽 수를 센다. 못 읽으면 까닭을 알리고 null.</summary>
+    private byte[]? ReadPdfPages(string path, out int total)
+    {
+        total = 0;
+        try
+        {
+            var bytes = File.ReadAllBytes(path);
+            total = DradeRa.Core.Formats.Pdf.PdfDocument.Open(bytes).GetPages().Count;
+            return bytes;
+        }
+        catch (Exception e)
+        {
+            StatusText.Text = "못 읽었습니다 - " + FirstLine(e.Message);
+            return null;
+        }
+    }
+
     /// <summary>PDF 쪽 손질 — 돌리기·뒤집기·첫 쪽/끝 쪽 빼기.</summary>
     private void DoPdfPageOp(string what)
     {
@@ -594,8 +611,8 @@ public partial class MainWindow : Window
             StatusText.Text = "손질할 PDF 를 하나만 끌어다 놓으세요";
             return;
         }
-        var bytes = File.ReadAllBytes(inputs[0]);
-        var total = DradeRa.Core.Formats.Pdf.PdfDocument.Open(bytes).GetPages().Count;
+        var bytes = ReadPdfPages(inputs[0], out var total);
+        if (bytes == null) return;
         if (total == 0)
         {
             StatusText.Text = "쪽을 찾지 못했습니다";
@@ -651,9 +668,17 @@ public partial class MainWindow : Window
             return;
         }
         var sources = new List<byte[]>();
-        for (var i = 0; i < inputs.Count; i++)
+        try
         {
-            sources.Add(File.ReadAllBytes(inputs[i]));
+            for (var i = 0; i < inputs.Count; i++)
+            {
+                sources.Add(File.ReadAllBytes(inputs[i]));
+            }
+        }
+        catch (Exception e)
+        {
+            StatusText.Text = "못 읽었습니다 - " + FirstLine(e.Message);
+            return;
         }
         var r = DradeRa.Core.Formats.Pdf.PdfWriter.Merge(sources);
         FinishPdf(r, save, "합쳤습니다");
@@ -668,8 +693,8 @@ public partial class MainWindow : Window
             StatusText.Text = "나눌 PDF 를 하나만 끌어다 놓으세요";
             return;
         }
-        var bytes = File.ReadAllBytes(inputs[0]);
-        var total = DradeRa.Core.Formats.Pdf.PdfDocument.Open(bytes).GetPages().Count;
+        var bytes = ReadPdfPages(inputs[0], out var total);
+        if (bytes == null) return;
         if (total == 0)
         {
             StatusText.Text = "쪽을 찾지 못했습니다";
@@ -678,18 +703,26 @@ public partial class MainWindow : Window
         var folder = Path.GetDirectoryName(inputs[0]) ?? ".";
         var baseName = Path.GetFileNameWithoutExtension(inputs[0]);
         var written = 0;
-        for (var one = 1; one <= total; one++)
+        try
         {
-            var r = DradeRa.Core.Formats.Pdf.PdfWriter.Extract(bytes, new List<int> { one });
-            if (r.Data.Length == 0)
+            for (var one = 1; one <= total; one++)
             {
-                continue;
+                var r = DradeRa.Core.Formats.Pdf.PdfWriter.Extract(bytes, new List<int> { one });
+                if (r.Data.Length == 0)
+                {
+                    continue;
+                }
+                var dest = Path.Combine(folder, baseName + "_" + one.ToString(CultureInfo.InvariantCulture) + "쪽.pdf");
+                dest = UniquePath.PickFree(dest, _splitMade);
+                _splitMade.Add(dest);
+                File.WriteAllBytes(dest, r.Data);
+                written++;
             }
-            var dest = Path.Combine(folder, baseName + "_" + one.ToString(CultureInfo.InvariantCulture) + "쪽.pdf");
-            dest = UniquePath.PickFree(dest, _splitMade);
-            _splitMade.Add(dest);
-            File.WriteAllBytes(dest, r.Data);
-            written++;
+        }
+        catch (Exception e)
+        {
+            StatusText.Text = "담지 못했습니다 (" + written.ToString(CultureInfo.InvariantCulture) + "개는 담음) - " + FirstLine(e.Message);
+            return;
         }
         StatusText.Text = written > 0 ? "나눴습니다: " + written.ToString(CultureInfo.InvariantCulture) + "개" : "나누지 못했습니다";
     }
