@@ -30,7 +30,7 @@ public sealed class MediaTrack
 /// </summary>
 public sealed class MediaFacts
 {
-    /// <summary>상자(컨테이너) 이름 — MP4·MOV·WAV·AVI·MKV·FLAC·MP3</summary>
+    /// <summary>상자(컨테이너) 이름 — MP4·MOV·WAV·AVI·MKV·FLAC·MP3·OGG</summary>
     public string Container { get; set; } = string.Empty;
 
     /// <summary>재생 시간 (초). 잴 수 없으면 0.</summary>
@@ -142,6 +142,12 @@ public static class MediaProbe
 
         // MP3 — ID3 머리나 첫 마디
         if (TryMp3(data, facts))
+        {
+            return facts;
+        }
+
+        // Ogg — "OggS" 머리 (형식 이름만 봅니다)
+        if (TryOgg(data, facts))
         {
             return facts;
         }
@@ -382,6 +388,20 @@ public static class MediaProbe
         // DocType 자리를 찾아 WebM/Matroska 를 가름니다(부러지면 Matroska)
         f.Container = IndexOfAscii(d, "webm", 0) >= 0 ? "WebM" : "MKV";
         f.Note = "MKV 는 파일 형식 이름만 봅니다 (길이·스트림은 아직 못 읽습니다)";
+        return true;
+    }
+
+    // === Ogg ===
+
+    private static bool TryOgg(byte[] d, MediaFacts f)
+    {
+        if (d.Length < 4 || d[0] != 'O' || d[1] != 'g' || d[2] != 'g' || d[3] != 'S')
+        {
+            return false;
+        }
+
+        f.Container = "OGG";
+        f.Note = "OGG 는 파일 형식 이름만 봅니다 (길이·스트림은 아직 못 읽습니다)";
         return true;
     }
 
