@@ -114,7 +114,7 @@ public static class PdfWriter {
         if (jpegOrig) {
             page.Data = File.ReadAllBytes(path);
             page.IsJpeg = true;
-            page.IsGray = false;
+            page.IsGray = bmp.Format == PixelFormats.Gray8;
         } else {
             // 투명은 흰 바탕으로. 내용 RGB 8비트.
             BitmapSource baked = ImageOps.HasAlpha(bmp) ? ImageOps.FlattenOntoWhite(bmp) : bmp;
