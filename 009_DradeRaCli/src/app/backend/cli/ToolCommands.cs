@@ -395,6 +395,12 @@ public static class ToolCommands
         string note = "옛 이름으로 되돌렸습니다: " + changed.ToString(CultureInfo.InvariantCulture) + "개";
         if (plan.ProblemCount > 0) note += " · 건너뛴 것 " + plan.ProblemCount.ToString(CultureInfo.InvariantCulture) + "개";
         Console.WriteLine(note);
+        if (failures.Count > 0)
+        {
+            Console.WriteLine(" · 못 되돌린 것 " + failures.Count.ToString(CultureInfo.InvariantCulture) + "개");
+            foreach (string failure in failures) Console.WriteLine("  ! " + failure);
+            return 5;
+        }
         return 0;
     }
 }
