@@ -181,7 +181,7 @@ public static class ExifDate
             }
         }
 
-        string? chosen = dateTimeOriginal ?? dateTime;
+        string? chosen = dateTimeOriginal;
         if (chosen == null && exifSubIfdOffset.HasValue)
         {
             if (exifSubIfdOffset.Value < 0 || exifSubIfdOffset.Value > data.Length - tiffBase - 2)
@@ -223,7 +223,7 @@ public static class ExifDate
                 }
             }
         }
-        return chosen;
+        return chosen ?? dateTime;
     }
 
     private static string? ReadAscii(byte[] data, int tiffBase, int valueOffset, int count, bool littleEndian)
