@@ -163,8 +163,8 @@ public sealed class PdfDocument
                     var off = lexer.Next(); lexer.Next(); var kind = lexer.Next();
                     if (off.Kind != PdfTokenKind.Number || kind.Kind != PdfTokenKind.Keyword) return;
                     int num = first + k;
-                    if (!_known.Add(num)) continue;
-                    if (kind.Text == "n" && long.TryParse(off.Text, out var o) && o > 0) _offsets[num] = o;
+                    if (kind.Text != "n" || !_known.Add(num)) continue;
+                    if (long.TryParse(off.Text, out var o) && o > 0) _offsets[num] = o;
                 }
             }
             dict = PdfParser.ParseValue(lexer, _data)?.Map;
