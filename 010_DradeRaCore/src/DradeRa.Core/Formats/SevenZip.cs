@@ -220,8 +220,14 @@ public static class SevenZipHeader
             int outTotal = 0;
             for (int i = 0; i < folder.Coders.Count; i++) outTotal += folder.Coders[i].NumOutStreams;
             ulong last = 0;
-            for (int i = 0; i < outTotal; i++) folder.UnpackSizes.Add(last = r.ReadNumber());
-            // 풀린 크기는 마지막 출력의 것으로 둔다
+            for (int i = 0; i < outTotal; i++) folder.UnpackSizes.Add(r.ReadNumber());
+            // 풀린 크기는 결합에 안 쓰인 출력의 것으로 둔다
+            for (int i = 0; i < outTotal; i++)
+            {
+                bool bound = false;
+                for (int j = 0; j < folder.BindPairs.Count; j++) if (folder.BindPairs[j].OutIndex == i) { bound = true; break; }
+                if (!bound) { last = folder.UnpackSizes[i]; break; }
+            }
             folder.UnpackSize = last;
         }
 
