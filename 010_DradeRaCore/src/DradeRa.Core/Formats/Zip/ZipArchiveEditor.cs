@@ -485,6 +485,25 @@ public static class ZipArchiveEditor
                 output.Write(local, 0, local.Length);
                 // 몸통을 이어서 그대로 옮깁니다.
                 output.Write(raw, dataAt, dataLength);
+                if ((e.Flags & ZipArchiveWriter.FlagSizesFollow) != 0)
+                {
+                    // 꼬리표 깃발이 선 항목은 꼬리표도 새로 씁니다 — 깃발은 ZipCrypto 암호 확인 바이트를 정하므로 그대로 둡니다.
+                    bool wide = write.CompressedSize >= 0xFFFFFFFFUL || write.UncompressedSize >= 0xFFFFFFFFUL;
+                    byte[] tail = new byte[wide ? 24 : 16];
+                    LittleEndian.WriteUInt32(tail, 0, 0x08074b50u);
+                    LittleEndian.WriteUInt32(tail, 4, write.Crc32);
+                    if (wide)
+                    {
+                        LittleEndian.WriteUInt64(tail, 8, write.CompressedSize);
+                        LittleEndian.WriteUInt64(tail, 16, write.UncompressedSize);
+                    }
+                    else
+                    {
+                        LittleEndian.WriteUInt32(tail, 8, (uint)write.CompressedSize);
+                        LittleEndian.WriteUInt32(tail, 12, (uint)write.UncompressedSize);
+                    }
+                    output.Write(tail, 0, tail.Length);
+                }
                 write.ExtraBytes = Concat(ZipArchiveWriter.BuildZip64Extra(write, true), preservedExtra);
                 toWrite.Add(write);
                 report.Written++;
