@@ -41,7 +41,17 @@ public static class UserPresetStore
         if (builtInNames.Any(b => string.Equals(b, n, StringComparison.OrdinalIgnoreCase)))
             return "「" + n + "」은 기본 프리셋 이름이라 쓸 수 없습니다";
 
-        List<EncodeProfile> all = LoadAll().ToList();
+        List<EncodeProfile> all;
+        try
+        {
+            all = File.Exists(FilePath)
+                ? JsonSerializer.Deserialize<List<EncodeProfile>>(File.ReadAllText(FilePath), Json) ?? new List<EncodeProfile>()
+                : new List<EncodeProfile>();
+        }
+        catch (Exception ex)
+        {
+            return "프리셋 파일을 읽지 못했습니다: " + ex.Message;
+        }
         int at = all.FindIndex(p => string.Equals(p.Name, n, StringComparison.OrdinalIgnoreCase));
         if (at >= 0 && !overwrite) return "「" + n + "」 프리셋이 이미 있습니다";
 
