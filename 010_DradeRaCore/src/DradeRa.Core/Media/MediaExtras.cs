@@ -252,12 +252,13 @@ public static class MediaExtras
                 }
 
                 string err = string.Empty;
+                Task<string>? errTask = null;
 
                 // 두 줄기를 모두 읽어 막히지 않게 비운다.
                 try
                 {
-                    err = proc.StandardError.ReadToEnd();
-                    _ = proc.StandardOutput.ReadToEnd();
+                    errTask = proc.StandardError.ReadToEndAsync();
+                    _ = proc.StandardOutput.ReadToEndAsync();
                 }
                 catch
                 {
@@ -285,6 +286,15 @@ public static class MediaExtras
 
                 if (proc.ExitCode != 0)
                 {
+                    try
+                    {
+                        err = errTask?.GetAwaiter().GetResult() ?? string.Empty;
+                    }
+                    catch
+                    {
+                        // 읽지 못하면 빈 채로 둔다.
+                    }
+
                     string[] lines = err.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     string tail = string.Join("\n", lines.TakeLast(3));
                     return new ConvertResult
