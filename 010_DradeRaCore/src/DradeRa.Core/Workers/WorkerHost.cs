@@ -121,6 +121,11 @@ public static class WorkerHost
             }
 
             var stopwatch = Stopwatch.StartNew();
+            // 줄을 기다리다 막혀도 멈춤과 제한 시간이 자식을 끊어 읽기를 풀어 준다
+            using var cancelReg = token.Register(() => TryKill(proc));
+            using var watchdog = timeoutMs > 0
+                ? new Timer(_ => { run.TimedOut = true; TryKill(proc); }, null, timeoutMs, Timeout.Infinite)
+                : null;
             string? outLine;
             while ((outLine = proc.StandardOutput.ReadLine()) != null)
             {
