@@ -18,6 +18,8 @@ public static class PdfContentText
         double leading = 0;
         double[] textMatrix = Unit();
         double[] lineMatrix = Unit();
+        double[] ctm = Unit();
+        var ctmStack = new Stack<double[]>();
 
         var operands = new List<PdfTextChunk>();
         var numbers = new List<double>();
@@ -91,6 +93,22 @@ public static class PdfContentText
 
                 switch (opName)
                 {
+                    case "q":
+                        ctmStack.Push(Copy(ctm));
+                        operands.Clear();
+                        break;
+                    case "Q":
+                        if (ctmStack.Count > 0) ctm = ctmStack.Pop();
+                        operands.Clear();
+                        break;
+                    case "cm":
+                        if (numbers.Count >= 6)
+                        {
+                            var k = numbers.Count - 6;
+                            ctm = Multiply(new[] { numbers[k], numbers[k + 1], numbers[k + 2], numbers[k + 3], numbers[k + 4], numbers[k + 5] }, ctm);
+                        }
+                        operands.Clear();
+                        break;
                     case "BT":
                         // 텍스트 묶음을 열어요 — 행렬을 처음으로 되돌려요.
                         textMatrix = Unit();
@@ -145,8 +163,9 @@ public static class PdfContentText
                             {
                                 c.FontName = font;
                                 c.FontSize = fontSize;
-                                c.X = textMatrix[4];
-                                c.Y = textMatrix[5];
+                                var page = Multiply(textMatrix, ctm);
+                                c.X = page[4];
+                                c.Y = page[5];
                                 chunks.Add(c);
                             }
                             operands.Clear();
