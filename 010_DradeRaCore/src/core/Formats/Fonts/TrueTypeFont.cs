@@ -70,6 +70,7 @@ public static class TrueTypeFont {
   public static int GlyphOf(byte[]data,int codePoint){
     try{
       if(data==null||data.Length<12)return 0;
+      if(TrueTypeCollection.IsCollection(data))data=TrueTypeCollection.Unwrap(data,0);
       uint tag=ReadU32(data,0);
       if(tag!=0x00010000&&tag!=0x74727565)return 0;
       int numTables=ReadU16(data,4);
@@ -137,6 +138,7 @@ public static class TrueTypeFont {
   public static int AdvanceOf(byte[]data,int glyphId){
     try{
       if(data==null||data.Length<12||glyphId<0)return 0;
+      if(TrueTypeCollection.IsCollection(data))data=TrueTypeCollection.Unwrap(data,0);
       uint tag=ReadU32(data,0);
       if(tag!=0x00010000&&tag!=0x74727565)return 0;
       int numTables=ReadU16(data,4);
