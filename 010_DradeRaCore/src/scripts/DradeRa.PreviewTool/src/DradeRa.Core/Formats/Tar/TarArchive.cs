@@ -699,6 +699,7 @@ public static class TarArchive
                     else
                     {
                         byte[] copyBuffer = new byte[1024 * 1024];
+                        string? readFailure = null;
                         long left = size;
                         while (left > 0)
                         {
@@ -707,10 +708,20 @@ public static class TarArchive
                                 throw new OperationCanceledException();
                             }
 
-                            int n = file.Read(copyBuffer, 0, (int)Math.Min(copyBuffer.Length, left));
+                            int n;
+                            try
+                            {
+                                n = file.Read(copyBuffer, 0, (int)Math.Min(copyBuffer.Length, left));
+                            }
+                            catch (IOException readError)
+                            {
+                                n = -1;
+                                readFailure = readError.Message;
+                            }
+
                             if (n <= 0)
                             {
-                                // 담는 도중 파일이 줄었다 — 머리에 적은 크기를 맞추도록 남은 자리를 0 으로 채우고 실패로 적는다.
+                                // 담는 도중 파일이 줄었거나 읽지 못했다 — 머리에 적은 크기를 맞추도록 남은 자리를 0 으로 채우고 실패로 적는다.
                                 byte[] pad = new byte[copyBuffer.Length];
                                 long missing = left;
                                 while (left > 0)
@@ -720,7 +731,7 @@ public static class TarArchive
                                     left -= send;
                                 }
 
-                                writeAside = "담는 도중 파일이 줄었습니다 (" + missing.ToString(System.Globalization.CultureInfo.InvariantCulture) + "바이트 모자람)";
+                                writeAside = readFailure ?? "담는 도중 파일이 줄었습니다 (" + missing.ToString(System.Globalization.CultureInfo.InvariantCulture) + "바이트 모자람)";
                                 break;
                             }
 
