@@ -102,8 +102,10 @@ namespace DradeRa.Core.Ops
 
                 string prefix = root.Name.Length == 0 ? string.Empty : root.Name + "/";
                 // A folder with nothing in it still goes into the archive as its own entry.
-                string[] folders = Directory.GetDirectories(root.Full, "*", SearchOption.AllDirectories);
-                string[] files = Directory.GetFiles(root.Full, "*", SearchOption.AllDirectories);
+                // A subfolder the user may not read is skipped, not the whole walk.
+                var walk = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+                string[] folders = Directory.GetDirectories(root.Full, "*", walk);
+                string[] files = Directory.GetFiles(root.Full, "*", walk);
 
                 if (folders.Length == 0 && files.Length == 0 && root.Name.Length > 0)
                 {
