@@ -79,8 +79,7 @@ namespace DradeRa.Core.Ops
                         if (File.Exists(root)) files.Add(root);
                         else if (Directory.Exists(root))
                         {
-                            SearchOption so = recurse ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-                            foreach (string f in Directory.GetFiles(root, "*", so)) files.Add(f);
+                            AddFiles(root, recurse, files, result);
                         }
                         else result.Failed.Add(root);
                     }
@@ -92,6 +91,7 @@ namespace DradeRa.Core.Ops
                 // Size first — only files that share a size can possibly be identical, so
                 // nothing else ever gets opened.
                 var bySize = new Dictionary<long, List<string>>();
+                var stamps = new Dictionary<string, DateTime>(StringComparer.Ordinal);
                 foreach (string path in files)
                 {
                     try
@@ -99,6 +99,7 @@ namespace DradeRa.Core.Ops
                         var fi = new FileInfo(path);
                         long size = fi.Length;
                         if (size == 0) continue;
+                        stamps[path] = StampOf(path);
                         List<string> bucket;
                         if (!bySize.TryGetValue(size, out bucket))
                         {
@@ -143,6 +144,7 @@ namespace DradeRa.Core.Ops
                         map[key] = group;
                     }
                     group.Paths.Add(path);
+                    group.Stamps.Add(stamps[path]);
                 }
 
                 if (token.IsCancellationRequested) result.Cancelled = true;
@@ -157,6 +159,17 @@ namespace DradeRa.Core.Ops
             }
             catch (Exception ex) { result.Error = ex.Message; }
             return result;
+        }
+
+        private static void AddFiles(string dir, bool recurse, List<string> files, DuplicateResult r)
+        {
+            try { files.AddRange(Directory.GetFiles(dir)); }
+            catch { r.Failed.Add(dir); return; }
+            if (!recurse) return;
+            string[] subs;
+            try { subs = Directory.GetDirectories(dir); }
+            catch { r.Failed.Add(dir); return; }
+            foreach (string sub in subs) AddFiles(sub, recurse, files, r);
         }
 
         /// <summary>Drops a path whose full form was already seen, so one file given twice is
@@ -195,9 +208,10 @@ namespace DradeRa.Core.Ops
                 }
                 kept.Add(path);
             }
+            var keptStamps = new List<DateTime>(kept.Count);
+            foreach (string p in kept) keptStamps.Add(group.Stamps[group.Paths.IndexOf(p)]);
             group.Paths = kept;
-            group.Stamps = new List<DateTime>(kept.Count);
-            foreach (string p in kept) group.Stamps.Add(StampOf(p));
+            group.Stamps = keptStamps;
         }
 
         private static DateTime StampOf(string path)
