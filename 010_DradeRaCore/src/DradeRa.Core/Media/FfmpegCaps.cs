@@ -82,13 +82,13 @@ public static class FfmpegCaps
             using Process? proc = Process.Start(psi);
             if (proc is null) return string.Empty;
             Task<string> err = proc.StandardError.ReadToEndAsync();
-            string output = proc.StandardOutput.ReadToEnd();
+            Task<string> output = proc.StandardOutput.ReadToEndAsync();
             if (!proc.WaitForExit(20_000))
             {
                 try { proc.Kill(entireProcessTree: true); } catch { /* 이미 끝났다 */ }
             }
             err.Wait(2000);
-            return output;
+            return output.Wait(2000) ? output.Result : string.Empty;
         }
         catch
         {
