@@ -371,7 +371,7 @@ public static class ImageOps
             }
             else if (Directory.Exists(input))
             {
-                foreach (var file in Directory.GetFiles(input, "*", SearchOption.AllDirectories))
+                foreach (var file in Directory.GetFiles(input, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
                 {
                     if (IsSupported(file))
                     {

@@ -125,7 +125,7 @@ public static class PdfProbe {
                     outList.Add(path);
                 }
             } else if (Directory.Exists(path)) {
-                foreach (string file in Directory.GetFiles(path, "*.pdf", SearchOption.AllDirectories)) {
+                foreach (string file in Directory.GetFiles(path, "*.pdf", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })) {
                     outList.Add(file);
                 }
             }

@@ -14,7 +14,7 @@ public static class ComicPlanner
         {
             if (Directory.Exists(input))
             {
-                var found = Directory.EnumerateFiles(input, "*", SearchOption.AllDirectories)
+                var found = Directory.EnumerateFiles(input, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                     .Where(f => IsPicture(f, extensions))
                     .OrderBy(f => Path.GetRelativePath(input, f).Replace('\\', '/'), Comparer<string>.Create(NaturalOrder.Compare))
                     .ToList();

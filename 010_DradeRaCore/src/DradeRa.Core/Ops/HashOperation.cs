@@ -53,7 +53,7 @@ public static class HashOperation
             if (!Directory.Exists(path)) { files.Add(path); continue; }
             try
             {
-                var found = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
+                var found = Directory.GetFiles(path, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
                 Array.Sort(found, StringComparer.OrdinalIgnoreCase);
                 files.AddRange(found);
             }
