@@ -28,14 +28,16 @@ public sealed class WorkerTests : IDisposable
     [Fact]
     public void MediaInfoFromTheCliReadsAWavAndAnMp4()
     {
-        string wav = Path.Combine(dir, "소리.wav"), mp4 = Path.Combine(dir, "clip.mp4"), mkv = Path.Combine(dir, "clip.mkv");
+        string wav = Path.Combine(dir, "소리.wav"), mp4 = Path.Combine(dir, "clip.mp4"), mkv = Path.Combine(dir, "clip.mkv"), ogg = Path.Combine(dir, "소리.ogg");
         MediaTests.Tool("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=d=1", wav);
+        MediaTests.Tool("ffmpeg", "-v", "error", "-i", wav, ogg);
         MediaTests.Tool("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=s=160x120:r=10:d=2", "-pix_fmt", "yuv420p", mp4);
         MediaTests.Tool("ffmpeg", "-v", "error", "-i", mp4, "-c", "copy", mkv);
-        string said = CliTests.Said("media-info", wav, mp4, mkv);
+        string said = CliTests.Said("media-info", wav, mp4, mkv, ogg);
         Assert.Matches(@"WAV +0:01 +오디오 PCM 44100Hz +소리\.wav", said);
         Assert.Matches(@"MP4 +0:02 +영상 avc1 160x120 +clip\.mp4", said);
         Assert.Contains("⚠ MKV 는 파일 형식 이름만 봅니다", said);   // 일꾼이 건넨 probe 의 메모
+        Assert.Matches(@"OGG +모름 +소리\.ogg", said);                   // 고른 .ogg 를 모르는 형식이라 하지 않는다
         Unknown("dradera-worker-media.exe");
     }
 
