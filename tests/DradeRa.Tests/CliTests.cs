@@ -133,6 +133,25 @@ public class CliTests
         finally { dir.Delete(true); }
     }
 
+    /// <summary>EXIF 만 든 JPEG — 첫 목록에 고친 날짜(0132)와 하위 목록 자리(8769), 하위 목록에 찍은 날짜(9003).</summary>
+    static byte[] ExifJpeg(string modified, string taken)
+    {
+        var tiff = new MemoryStream();
+        var w = new BinaryWriter(tiff);
+        w.Write("II*\0"u8); w.Write(8);
+        w.Write((ushort)2);
+        w.Write((ushort)0x0132); w.Write((ushort)2); w.Write(20); w.Write(38);
+        w.Write((ushort)0x8769); w.Write((ushort)4); w.Write(1); w.Write(58);
+        w.Write(0);
+        w.Write(Encoding.ASCII.GetBytes(modified + "\0"));
+        w.Write((ushort)1);
+        w.Write((ushort)0x9003); w.Write((ushort)2); w.Write(20); w.Write(76);
+        w.Write(0);
+        w.Write(Encoding.ASCII.GetBytes(taken + "\0"));
+        byte[] t = tiff.ToArray();
+        return [0xFF, 0xD8, 0xFF, 0xE1, (byte)((t.Length + 8) >> 8), (byte)(t.Length + 8), .. "Exif\0\0"u8, .. t, 0xFF, 0xD9];
+    }
+
     [Fact]
     public void RenameByRuleWithRelativeNamesAndUndo()
     {
@@ -156,6 +175,11 @@ public class CliTests
             Assert.Equal(new[] { "a.jpg", "b.jpg", "제주_001.jpg" }, Names(photos));
             Assert.Equal("새 a", File.ReadAllText(Path.Combine(photos, "a.jpg")));
             Assert.Equal(3, Dradera("rename-undo"));
+            // 사진기는 찍은 날짜를 EXIF 하위 목록에 둔다 — 첫 목록의 고친 날짜로 이름 짓지 않는다
+            string taken = Path.Combine(photos, "찍음.jpg");
+            File.WriteAllBytes(taken, ExifJpeg("2025:01:02 03:04:05", "2024:05:06 07:08:09"));
+            Assert.Equal(0, Dradera("rename", taken, "-by:date", "-pattern:yyyy-MM-dd"));
+            Assert.True(File.Exists(Path.Combine(photos, "2024-05-06.jpg")));
         }
         finally
         {
