@@ -150,6 +150,13 @@ public sealed class CliPdfDocTests : IDisposable
         string left = Run("pdftotext", Out("red"), "-");
         Assert.DoesNotContain("1234", left);
         Assert.Contains("공개 안내", left);
+        // 본문이 cm 으로 옮겨 그린 글도 쪽 위에 보이는 자리로 가린다
+        Run("qpdf", "--qdf", "--object-streams=disable", _a, Here("q.pdf"));
+        string qdf = Encoding.Latin1.GetString(File.ReadAllBytes(Here("q.pdf")));
+        File.WriteAllBytes(Here("q.pdf"), Encoding.Latin1.GetBytes(qdf.Replace("q BT ", "q 1 0 0 1 0 -100 cm BT ")));
+        Run("sh", "-c", "fix-qdf \"$0\" > \"$1\"", Here("q.pdf"), Here("cm.pdf"));
+        Assert.Equal(0, Dradera("pdf-redact", Here("cm.pdf"), "-o:" + Out("cmred"), "-area:1,50,670,300,690"));
+        Assert.DoesNotContain("1234", Run("pdftotext", Out("cmred"), "-"));
         Assert.Equal(0, Dradera("pdf-compare", _a, _a));
         Assert.Equal(6, Dradera("pdf-compare", _a, Out("red"), "-o:" + Here("보고.txt")));
         Assert.Contains("  - 비밀 번호 1234", File.ReadAllText(Here("보고.txt")));
