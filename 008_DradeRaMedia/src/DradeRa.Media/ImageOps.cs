@@ -147,9 +147,9 @@ public static class ImageOps
             2 => 0,
             3 => 180,
             4 => 180,
-            5 => 90,
+            5 => 270,
             6 => 90,
-            7 => 270,
+            7 => 90,
             8 => 270,
             _ => 0,
         };
@@ -371,7 +371,7 @@ public static class ImageOps
             }
             else if (Directory.Exists(input))
             {
-                foreach (var file in Directory.GetFiles(input, "*", SearchOption.AllDirectories))
+                foreach (var file in Directory.GetFiles(input, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
                 {
                     if (IsSupported(file))
                     {
