@@ -9,7 +9,7 @@ namespace DradeRa.Media;
 /// 그림 읽기·고치기·저장. WPF 디코더를 씁니다 — 윈도우에 이미 있는 형식
 /// (PNG·JPEG·BMP·GIF·TIFF·WebP·AVIF·HEIC)을 추가 닷넷 없이 다룹니다.
 /// WebP·AVIF·HEIC 는 윈도우의 그림 확장 기능이 깔려 있어야 해독하고,
-/// 없으면 <see cref="System.IO.FileFormatException"/> 로 알림니다 (#95).
+/// 없으면 <see cref="System.IO.FileFormatException"/> 로 알림니다.
 /// </summary>
 public static class ImageOps
 {
@@ -42,7 +42,7 @@ public static class ImageOps
     /// <summary>
     /// 그림을 불러옴니다. EXIF 회전을 픽셀 쪽으로 굽고, 원값은 본 값에도 담습니다.
     /// WebP·AVIF·HEIC 를 윈도우가 해독하지 못하면 <see cref="System.IO.FileFormatException"/>
-    /// 이 나옵니다 (#95) — 일부러 삼키지 않고 던집니다.
+    /// 이 나옵니다 — 일부러 삼키지 않고 던집니다.
     /// </summary>
     public static LoadedImage Load(string path)
     {

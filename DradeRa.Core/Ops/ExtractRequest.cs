@@ -18,18 +18,18 @@ public sealed class ExtractRequest
     /// <summary>암호.</summary>
     public string? Password { get; set; }
 
-    /// <summary>글꼴이 깨진 이름의 코드페이지 직접 지정 — 0이면 자동(PLAN.md §5 E 1.3, B §나).</summary>
+    /// <summary>글꼴이 깨진 이름의 코드페이지 직접 지정 — 0이면 자동.</summary>
     public int ForcedCodePage { get; set; }
 
-    /// <summary>푸는 진행률 — 들어 있는 그대로의 바이트 수(PLAN.md §5 E #11). null이면 안 셉니다.</summary>
+    /// <summary>푸는 진행률 — 들어 있는 그대로의 바이트 수. null이면 안 셉니다.</summary>
     public ByteMeter? Bytes { get; set; }
 
-    /// <summary>풀지 않고 끝까지 읽어 맞춰 봅니다(PLAN.md §5 E 1.4).</summary>
+    /// <summary>풀지 않고 끝까지 읽어 맞춰 봅니다.</summary>
     public bool VerifyOnly { get; set; }
 
-    /// <summary>읽기 전용·숨김 표시를 되살릴지(PLAN.md §5 E #12·#13).</summary>
+    /// <summary>읽기 전용·숨김 표시를 되살릴지.</summary>
     public bool? RestoreAttributes { get; set; }
 
-    /// <summary>묶음 가운데 어디까지 풀지(PLAN.md §5 E #3). null이면 다 풉니다.</summary>
+    /// <summary>묶음 가운데 어디까지 풀지. null이면 다 풉니다.</summary>
     public EntrySelector? Selector { get; set; }
 }

@@ -2,7 +2,7 @@ using DradeRa.Core.Text;
 
 namespace DradeRa.Core.Ops;
 
-/// <summary>못 푼 항목 하나 — 어째서인지까지입니다(PLAN.md §5 E 1.6).</summary>
+/// <summary>못 푼 항목 하나 — 어째서인지까지입니다.</summary>
 public sealed class ExtractFailure
 {
     public string Name { get; set; } = string.Empty;
@@ -106,7 +106,7 @@ public sealed class ExtractResult
 
     public List<string> KeptOld { get; set; } = [];
 
-    /// <summary>이미 지나온 폴더 — 대소문자로만 다른 이름도 한 자리로 모입니다(PLAN.md §6 C #8).</summary>
+    /// <summary>이미 지나온 폴더 — 대소문자로만 다른 이름도 한 자리로 모입니다.</summary>
     internal Dictionary<string, string> ResolvedDirectories { get; } = new(StringComparer.OrdinalIgnoreCase);
     internal Dictionary<string, Dictionary<string, string>> SpellingCache { get; } = new(StringComparer.OrdinalIgnoreCase);
     public CodePageDecision? NameEncoding { get; set; }
@@ -120,10 +120,10 @@ public sealed class ExtractResult
 
     internal List<ExtractOperation.EntryTicket> DeadTickets { get; } = [];
 
-    /// <summary>받아 온 표시(Zone.Identifier, PLAN.md §5 E #12).</summary>
+    /// <summary>받아 온 표시(Zone.Identifier).</summary>
     internal byte[]? ZoneMark { get; set; }
 
-    /// <summary>읽기 전용·숨김 표시를 붙일지(PLAN.md §5 E #13).</summary>
+    /// <summary>읽기 전용·숨김 표시를 붙일지.</summary>
     internal bool RestoreAttributes { get; set; }
     public string? Error { get; set; }
     public bool HandedToBandizip { get; set; }

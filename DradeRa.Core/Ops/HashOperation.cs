@@ -40,7 +40,7 @@ public sealed class HashResult
 public static class HashOperation
 {
     /// <summary>
-    /// 고른 것을 파일끼리로 — 폴더는 그 안의 파일까지 내려갑니다(PLAN.md §5 E #18).
+    /// 고른 것을 파일끼리로 — 폴더는 그 안의 파일까지 내려갑니다.
     /// </summary>
     public static List<string> ExpandFolders(IReadOnlyList<string> paths,
                                               List<string>? unreadable = null)
@@ -90,7 +90,7 @@ public static class HashOperation
         return result;
     }
 
-    /// <summary>한 파일의 CRC-32·MD5·SHA-1·SHA-256 넷 — 한 번에 읽으니 파일은 한 번만 읽습니다(PLAN.md §5 I).</summary>
+    /// <summary>한 파일의 CRC-32·MD5·SHA-1·SHA-256 넷 — 한 번에 읽으니 파일은 한 번만 읽습니다.</summary>
     public static Dictionary<string, string> HashFileAll(string path)
     {
         var d = new Dictionary<string, string>();
@@ -205,7 +205,7 @@ public static class HashOperation
         return sb.ToString();
     }
 
-    /// <summary>결과에 적힐 표기(PLAN.md §5 I).</summary>
+    /// <summary>결과에 적힐 표기.</summary>
     public static string KindName(HashKind kind) => kind switch
     {
         HashKind.Crc32 => "CRC32",

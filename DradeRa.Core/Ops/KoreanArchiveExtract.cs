@@ -225,7 +225,7 @@ public static class KoreanArchiveExtract
                 else
                 {
                     // 있는 파일을 읽기 전에 먼저 봅니다 — 안 그러면 "건너뛰었습니다"라고 말하고도
-                    // 묶음은 읽힌 채 지나갑니다(PLAN.md §5 E #18).
+                    // 묶음은 읽힌 채 지나갑니다.
                     ExtractOperation.SkipExistingBeforeRead(r, request, logicalName, target);
                     byte[] data;
                     try
@@ -239,7 +239,7 @@ public static class KoreanArchiveExtract
                         r.UnreadByOurReader++;
                         throw;
                     }
-                    // 검산까지만(PLAN.md §5 E #19) — 읽기만 하고 쓰지 않습니다.
+                    // 검산까지만 — 읽기만 하고 쓰지 않습니다.
                     if (request.VerifyOnly)
                     {
                         r.OkCount++;
