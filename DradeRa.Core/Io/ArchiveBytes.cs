@@ -11,8 +11,8 @@ public static class ArchiveBytes
     {
         if (string.IsNullOrEmpty(archivePath)) return archivePath ?? string.Empty;
         if (File.Exists(archivePath)) return archivePath;
-        var fist = archivePath + ".001";
-        return File.Exists(fist) ? fist : archivePath;
+        var first = archivePath + ".001";
+        return File.Exists(first) ? first : archivePath;
     }
 
     // 이름이 `.001`~`.999` 처럼 점과 숫자 세 자리로 끝나는가.
@@ -50,9 +50,9 @@ public static class ArchiveBytes
     {
         var vols = Volumes(path).Files;
         RequireLastZipPart(path, vols);
-        Stream baseBase = vols.Count > 1 ? new SegmentedStream(vols) : new FileStream(vols.Count == 1 ? vols[0] : path, FileMode.Open, FileAccess.Read, FileShare.Read, 65_536, FileOptions.RandomAccess);
-        try { if (vols.Count > 0 && NamedZip(vols[vols.Count - 1]) && ZipSpanFix.TryPlan(baseBase, StartsOf(vols)) is { } plan) return new TailReplacedStream(baseBase, plan.TailStart, plan.Tail); baseBase.Position = 0; return baseBase; }
-        catch { baseBase.Dispose(); throw; }
+        Stream whole = vols.Count > 1 ? new SegmentedStream(vols) : new FileStream(vols.Count == 1 ? vols[0] : path, FileMode.Open, FileAccess.Read, FileShare.Read, 65_536, FileOptions.RandomAccess);
+        try { if (vols.Count > 0 && NamedZip(vols[vols.Count - 1]) && ZipSpanFix.TryPlan(whole, StartsOf(vols)) is { } plan) return new TailReplacedStream(whole, plan.TailStart, plan.Tail); whole.Position = 0; return whole; }
+        catch { whole.Dispose(); throw; }
     }
 
     private static void RequireLastZipPart(string path, List<string> volumes)
@@ -96,8 +96,8 @@ public static class ArchiveBytes
         if (NamedZip(path)) return ZipVolumes(path);
         if (LooksLikeZipPartName(path))
         {
-            var mainP = Path.ChangeExtension(path, ".zip");
-            if (File.Exists(mainP)) { var vs = ZipVolumes(mainP); if (vs.Joined && !IsUnused(vs, path)) return vs; if (!vs.Joined) { var LPz = ReadLastDiskOf(mainP); if (LPz != null && LPz.ThisDisk > 0) return vs; } }
+            var mainZip = Path.ChangeExtension(path, ".zip");
+            if (File.Exists(mainZip)) { var vs = ZipVolumes(mainZip); if (vs.Joined && !IsUnused(vs, path)) return vs; if (!vs.Joined) { var lastDisk = ReadLastDiskOf(mainZip); if (lastDisk != null && lastDisk.ThisDisk > 0) return vs; } }
             return Single(path);
         }
         return Single(path);

@@ -135,7 +135,7 @@ public static class PickOperation
             ExtractResult run;
             using (var tooMuch = new CancellationTokenSource())
             {
-                void tooRich()
+                void overLimit()
                 {
                     if (Interlocked.Exchange(ref spilled, 1) != 0)
                         return;
@@ -145,18 +145,18 @@ public static class PickOperation
                 {
                     if (limit > 0)
                     {
-                        var segments = new ByteMeter((done, total) =>
+                        var meter = new ByteMeter((done, total) =>
                         {
                             if (total == NoPlan && done > limit)
-                                tooRich();
+                                overLimit();
                         });
-                        segments.SetTotal(NoPlan);
-                        spill.Bytes = segments;
+                        meter.SetTotal(NoPlan);
+                        spill.Bytes = meter;
                     }
                     var sampler = limit <= 0 ? null : new Timer(_ =>
                     {
                         if (Volatile.Read(ref spilled) == 0 && FolderBytes(temp) > limit)
-                            tooRich();
+                            overLimit();
                     }, null, dueTime: 100, period: 100);
                     try
                     {

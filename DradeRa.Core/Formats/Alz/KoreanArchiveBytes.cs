@@ -43,7 +43,7 @@ namespace DradeRa.Core.Formats.Alz
 
             using (var input = new MemoryStream(data, offset, count, writable: false))
             using (var inflater = new DeflateStream(input, CompressionMode.Decompress))
-            using (var message = new MemoryStream((int)Math.Min(expected, 1 << 20)))
+            using (var output = new MemoryStream((int)Math.Min(expected, 1 << 20)))
             {
                 var chunk = new byte[81920];
                 long total = 0;
@@ -61,9 +61,9 @@ namespace DradeRa.Core.Formats.Alz
                     if (n <= 0) break;
                     total += n;
                     if (total > expected) throw new InvalidDataException(kind + " 항목이 적힌 크기보다 크게 풀립니다: " + name);
-                    message.Write(chunk, 0, n);
+                    output.Write(chunk, 0, n);
                 }
-                return message.ToArray();
+                return output.ToArray();
             }
         }
     }

@@ -68,8 +68,8 @@ public static class GzipIntegrity
         }
         catch (Exception mismatch) when (mismatch is InvalidDataException or ArgumentException)
         {
-            using var brief = new MemoryStream(archiveBytes, false);
-            GzipWalk first = Walk(brief);
+            using var archive = new MemoryStream(archiveBytes, false);
+            GzipWalk first = Walk(archive);
             if (!first.Intact || first.Plain != plain.Length
                 || first.Crc != Crc32.Compute(plain))
             {

@@ -136,8 +136,8 @@ internal sealed class Bcj2ReadStream : Stream
             dest -= _ip;
 
             // 남은 분량이 네 바이트보다 적으면 그만큼만 내보낸다.
-            long canStore = _outSize - _done;
-            _pendCount = canStore > 4 ? 4 : (int)canStore;
+            long remaining = _outSize - _done;
+            _pendCount = remaining > 4 ? 4 : (int)remaining;
             _pendAt = 0;
             for (int i = 0; i < 4; i++) _pend[i] = (byte)(dest >> (8 * i));
             _prev = (byte)(dest >> 24);

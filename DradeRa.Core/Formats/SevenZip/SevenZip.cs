@@ -381,8 +381,8 @@ public static class SevenZipHeader
                 long extra = 0;
                 for (int i = 0; i < numUnpackStreams.Count; i++)
                 {
-                    bool take = numUnpackStreams[i] == 1 && i < info.FolderCrcs.Count && info.FolderCrcs[i] != null;
-                    if (!take) extra += numUnpackStreams[i];
+                    bool hasFolderCrc = numUnpackStreams[i] == 1 && i < info.FolderCrcs.Count && info.FolderCrcs[i] != null;
+                    if (!hasFolderCrc) extra += numUnpackStreams[i];
                 }
                 // 개수가 int 범위를 넘으면 머리가 이상하다
                 if (extra > int.MaxValue) throw new InvalidDataException(HeaderOdd);

@@ -569,10 +569,10 @@ public static class ZipArchiveEditor
                 }
 
                 string shaped = PathGuard.Nfc(entryName).TrimEnd('/');
-                if (taken.TryGetValue(shaped, out bool vacantKind))
+                if (taken.TryGetValue(shaped, out bool takenIsDirectory))
                 {
                     // 이미 있는 폴더에 폴더를 더하는 것은 조용히 넘기고, 그 밖에는 실패로 적습니다.
-                    if (!(item.IsDirectory && vacantKind))
+                    if (!(item.IsDirectory && takenIsDirectory))
                     {
                         report.FailedPaths.Add(item.EntryName);
                         report.FailedReasons.Add("같은 이름의 항목이 이미 있습니다");

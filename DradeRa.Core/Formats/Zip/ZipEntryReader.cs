@@ -92,8 +92,8 @@ public static class ZipEntryReader
             (long)entry.UncompressedSize);
         if (data.Length != (long)entry.UncompressedSize)
             throw new InvalidDataException("Size mismatch after decompression.");
-        bool aeAny = aes is not null && aes.Version == 2;
-        if (verifyCrc && !aeAny && Crc32.Compute(data) != entry.Crc32)
+        bool isAe2 = aes is not null && aes.Version == 2;
+        if (verifyCrc && !isAe2 && Crc32.Compute(data) != entry.Crc32)
             throw new InvalidDataException("CRC mismatch. The entry is corrupted.");
         return data;
     }
@@ -229,7 +229,7 @@ public static class ZipEntryReader
     {
         var local = ReadLocalHead(archive, entry);
         if (((local.Flags | entry.Flags) & 0x2000 /* EncryptedHeaders */) != 0) return;
-        bool strict = (local.Flags & 8) != 0;
+        bool hasDataDescriptor = (local.Flags & 8) != 0;
         ulong? lu = local.UncompressedSize32, lc = local.CompressedSize32;
         if (local.UncompressedSize32 == uint.MaxValue || local.CompressedSize32 == uint.MaxValue)
         {
@@ -239,7 +239,7 @@ public static class ZipEntryReader
             if (local.CompressedSize32 == uint.MaxValue) lc = x64.Length - p < 8 ? (ulong?)null : LittleEndian.ReadUInt64(x64, p);
         }
 
-        if (strict)
+        if (hasDataDescriptor)
         {
             if (((local.Crc32 != 0 && local.Crc32 != entry.Crc32)
                 || (lc is not null && lc.Value != 0 && lc.Value != entry.CompressedSize)
