@@ -118,11 +118,11 @@ public static class ArchiveBytes
     {
         var found = SegmentFinder.FindVolumes(zipPath);
         if (found.Count <= 1) return Single(zipPath);
-        var L = ReadLastDiskOf(zipPath);
-        if (L == null) return new VolumeSet(found);
-        if (L.ThisDisk == 0) return L.WholeAlone ? Single(zipPath) : new VolumeSet(found);
+        var lastDisk = ReadLastDiskOf(zipPath);
+        if (lastDisk == null) return new VolumeSet(found);
+        if (lastDisk.ThisDisk == 0) return lastDisk.WholeAlone ? Single(zipPath) : new VolumeSet(found);
         var last = found.Count - 1;
-        if (L.ThisDisk < (ulong)last) { var n = (int)L.ThisDisk; var need = found.GetRange(0, n); need.Add(zipPath); var j = new VolumeSet(need); j.Unused.AddRange(found.GetRange(n, last - n)); return j; }
+        if (lastDisk.ThisDisk < (ulong)last) { var n = (int)lastDisk.ThisDisk; var need = found.GetRange(0, n); need.Add(zipPath); var j = new VolumeSet(need); j.Unused.AddRange(found.GetRange(n, last - n)); return j; }
         return new VolumeSet(found);
     }
 

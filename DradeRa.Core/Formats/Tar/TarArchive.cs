@@ -492,20 +492,20 @@ public static class TarArchive
 
         for (int ei = 0; ei < entries.Count; ei++)
         {
-            TarEntry name = entries[ei];
-            if (!name.NameIsUtf8 && name.NameBytes.Length != 0)
+            TarEntry entry = entries[ei];
+            if (!entry.NameIsUtf8 && entry.NameBytes.Length != 0)
             {
-                name.Name = CodePageDetector.Decode(name.NameBytes, d.CodePage).Replace('\\', '/');
-                name.IsDirectory = name.IsDirectory || (name.Type == TarEntryType.RegularNul && name.Name.EndsWith("/", StringComparison.Ordinal));
+                entry.Name = CodePageDetector.Decode(entry.NameBytes, d.CodePage).Replace('\\', '/');
+                entry.IsDirectory = entry.IsDirectory || (entry.Type == TarEntryType.RegularNul && entry.Name.EndsWith("/", StringComparison.Ordinal));
             }
         }
 
         for (int ei = 0; ei < entries.Count; ei++)
         {
-            TarEntry link = entries[ei];
-            if (link.LinkNameBytes.Length != 0)
+            TarEntry entry = entries[ei];
+            if (entry.LinkNameBytes.Length != 0)
             {
-                link.LinkName = CodePageDetector.Decode(link.LinkNameBytes, d.CodePage);
+                entry.LinkName = CodePageDetector.Decode(entry.LinkNameBytes, d.CodePage);
             }
         }
 
@@ -615,15 +615,15 @@ public static class TarArchive
 
             try
             {
-                PathGuardResult path = PathGuard.Check(item.EntryName);
-                if (!path.Allowed)
+                PathGuardResult guard = PathGuard.Check(item.EntryName);
+                if (!guard.Allowed)
                 {
                     failedNames.Add(item.EntryName);
-                    failedReasons.Add(path.Reason!);
+                    failedReasons.Add(guard.Reason!);
                     continue;
                 }
 
-                string entryName = path.SafeRelativePath!;
+                string entryName = guard.SafeRelativePath!;
                 if (item.IsDirectory && !entryName.EndsWith("/", StringComparison.Ordinal))
                 {
                     entryName += "/";
