@@ -34,7 +34,7 @@ public partial class AskDialog : Window
         YesButton.Click += (_, _) => { DialogResult = true; };
     }
 
-    /// <summary>(과제) 화면 밖에 띄운 위험 그림틀에서 두 단추의 글·글 빛·바탕 빛과
+    /// <summary>화면 밖에 띄운 위험 그림틀에서 두 단추의 글·글 빛·바탕 빛과
     /// Enter 가 닿는 단추를 읽어 한 줄로 돌려줍니다.</summary>
     public static string SelfTestProbe()
     {

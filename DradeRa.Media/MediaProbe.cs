@@ -442,11 +442,11 @@ public static class MediaProbe
 
     private static bool TryMp3(byte[] d, MediaFacts f)
     {
-        // 머리 ID3v2 를 건뜁니다: "ID3" + 버전2 + 덧붙이 머리(1) + 크기(4 시너지탄)
+        // 머리 ID3v2 를 건뜁니다: "ID3" + 버전2 + 덧붙이 머리(1) + 크기(4 syncsafe)
         var start = 0;
         if (d.Length > 10 && d[0] == 'I' && d[1] == 'D' && d[2] == '3')
         {
-            // 시너지탄 크기: 7비트씩
+            // syncsafe 크기: 7비트씩
             var size = (d[6] & 0x7F) << 21 | (d[7] & 0x7F) << 14 | (d[8] & 0x7F) << 7 | (d[9] & 0x7F);
             start = 10 + size;
         }

@@ -5,8 +5,8 @@ using DradeRa.Core.Safety;
 namespace DradeRa.Ui;
 
 /// <summary>
-/// A file from INSIDE the archive, opened for changes (v0.2.26, L-INLA-016
-/// 2차). Pure bookkeeping — no threads, no calendars, no message boxes — so
+/// A file from INSIDE the archive, opened for changes.
+/// Pure bookkeeping — no threads, no calendars, no message boxes — so
 /// the safety-critical parts are unit-testable. MainWindow only speaks these
 /// answers aloud.
 ///
@@ -26,7 +26,7 @@ public sealed class EditSession
     public string TempPath { get; }
     /// <summary>The session-scoped folder holding <see cref="TempPath"/>.</summary>
     public string TempDir { get; }
-    /// <summary>The archive had entries we could not read when it opened (L-INLA-020).</summary>
+    /// <summary>The archive had entries we could not read when it opened.</summary>
     public bool ArchiveHadEncrypted { get; }
 
     private DateTime _fileStamp;
@@ -57,7 +57,7 @@ public sealed class EditSession
 
     /// <summary>
     /// Whether this archive may be edited at all, as the line to speak — null
-    /// when it may (L-INLA-021). A fully encrypted archive lists its entries
+    /// when it may. A fully encrypted archive lists its entries
     /// but will not give their contents, so an "Edit" or a Save would have
     /// nothing to work on and would go on to offer a write that can only be
     /// refused: say why now, while the file is still unchanged.
@@ -84,7 +84,7 @@ public sealed class EditSession
 
     /// <summary>
     /// Whether this entry may be opened for editing, as the line to speak
-    /// (L-SAFE-005). "Edit" pulls the file out under the archive's own stored
+    /// "Edit" pulls the file out under the archive's own stored
     /// name and, if it is changed and saved, puts it BACK under that same
     /// name — so a stored name that is not a plain inside-the-archive path
     /// cannot be edited at all: there is nowhere safe to put the changed file.
@@ -191,7 +191,7 @@ public sealed class EditSession
     /// <summary>
     /// Whether the temp copy looks changed since we handed it out, and so
     /// whether to offer putting it back. Both stamps are compared
-    /// (L-INLA-018): one stamp alone misses an edit a tool writes with an
+    /// One stamp alone misses an edit a tool writes with an
     /// older date.
     /// </summary>
     public EditOffer Look()
@@ -323,7 +323,7 @@ public sealed class EditSession
 
     /// <summary>
     /// Whether the save removed the old entry but did not put the edited one
-    /// back (L-INLA-020): the edited copy in the Temp folder is now the only
+    /// back: the edited copy in the Temp folder is now the only
     /// one, so the caller must keep it and say so.
     /// </summary>
     public static bool OldEntryGone(ArchiveEditResult? r, string entryName)
@@ -411,7 +411,7 @@ public sealed class EditSession
             if (OldEntryGone(r, EntryName))
             {
                 // The dangerous half: the old copy is gone and the new one never
-                // arrived. Name BOTH facts the user now has to act on (L-INLA-020).
+                // arrived. Name BOTH facts the user now has to act on.
                 why += " (" + archiveName + " 에서 옛 항목은 이미 빠졌습니다 — "
                     + "「고친 것 넣기」를 다시 눌러 주십시오)";
             }

@@ -48,8 +48,8 @@ public static class ExtractSummary
     }
 
     /// <summary>
-    /// The line that is both spoken and painted on the status strip — since
-    /// v0.2.25 produced HERE so the two cannot drift apart.
+    /// The line that is both spoken and painted on the status strip —
+    /// produced HERE so the two cannot drift apart.
     /// </summary>
     public static string Render(ExtractResult? result, string archivePath)
     {
