@@ -31,7 +31,7 @@ public static class Program
         {
             Console.Error.WriteLine("일감을 받지 못했습니다");
             Emit(new JobResult { Id = string.Empty, Ok = false });
-            return 2;
+            return WorkerExitCode.Fatal;
         }
 
         JobRequest job;
@@ -40,13 +40,13 @@ public static class Program
         {
             Console.Error.WriteLine("일감을 알아볼 수 없습니다: " + ex.Message);
             Emit(new JobResult { Id = string.Empty, Ok = false });
-            return 2;
+            return WorkerExitCode.Fatal;
         }
         if (job == null || string.IsNullOrEmpty(job.Op))
         {
             Console.Error.WriteLine("일감에 할 일(op)이 없습니다");
             Emit(new JobResult { Id = job?.Id ?? string.Empty, Ok = false });
-            return 2;
+            return WorkerExitCode.Fatal;
         }
 
         var clock = Stopwatch.StartNew();
@@ -68,7 +68,7 @@ public static class Program
                     result.Failed.Add(new JobFailure { Path = job.Op, Reason = "모르는 할 일" });
                     result.ElapsedMs = clock.ElapsedMilliseconds;
                     Emit(result);
-                    return 2;
+                    return WorkerExitCode.Fatal;
             }
         }
         catch (Exception ex)
@@ -80,7 +80,7 @@ public static class Program
             result.Failed.Add(new JobFailure { Path = string.Empty, Reason = ex.Message });
             result.ElapsedMs = clock.ElapsedMilliseconds;
             Emit(result);
-            return 2;
+            return WorkerExitCode.Fatal;
         }
 
         result.ElapsedMs = clock.ElapsedMilliseconds;
@@ -94,10 +94,10 @@ public static class Program
     /// 0 for a clean one.
     /// </summary>
     public static int ExitCodeOf(JobResult result) =>
-        result.Cancelled == true ? 130
-        : !result.Ok ? 2
-        : (result.FailCount ?? result.Failed.Count) > 0 ? 1
-        : 0;
+        result.Cancelled == true ? WorkerExitCode.Cancelled
+        : !result.Ok ? WorkerExitCode.Fatal
+        : (result.FailCount ?? result.Failed.Count) > 0 ? WorkerExitCode.PartialFailure
+        : WorkerExitCode.Ok;
 
     /// <summary>The one token every operation in this worker watches.</summary>
     private static CancellationToken StopToken => Stop.Token;
@@ -118,7 +118,7 @@ public static class Program
                 while ((next = Console.In.ReadLine()) != null)
                 {
                     var request = WorkerJson.Read<JobRequest>(next);
-                    if (request?.Type == "cancel") { Stop.Cancel(); return; }
+                    if (request?.Type == MessageType.Cancel) { Stop.Cancel(); return; }
                 }
             }
             catch (Exception) { }

@@ -25,7 +25,7 @@ public static class Program
         {
             Console.Error.WriteLine("일감을 받지 못했습니다");
             Emit(new JobResult { Id = string.Empty, Ok = false });
-            return 2;
+            return WorkerExitCode.Fatal;
         }
 
         JobRequest? job;
@@ -34,13 +34,13 @@ public static class Program
         {
             Console.Error.WriteLine("일감을 알아볼 수 없습니다: " + ex.Message);
             Emit(new JobResult { Id = string.Empty, Ok = false });
-            return 2;
+            return WorkerExitCode.Fatal;
         }
         if (job == null || string.IsNullOrEmpty(job.Op))
         {
             Console.Error.WriteLine("일감에 할 일(op)이 없습니다");
             Emit(new JobResult { Id = job?.Id ?? string.Empty, Ok = false });
-            return 2;
+            return WorkerExitCode.Fatal;
         }
 
         var sw = Stopwatch.StartNew();
@@ -54,7 +54,7 @@ public static class Program
                 result.Ok = false;
                 result.Failed.Add(new JobFailure { Path = job.Op, Reason = "모르는 할 일" });
                 result.ElapsedMs = sw.ElapsedMilliseconds;
-                Emit(result); return 2;
+                Emit(result); return WorkerExitCode.Fatal;
             }
         }
         catch (Exception ex)
@@ -63,13 +63,13 @@ public static class Program
             result.Ok = false;
             result.Failed.Add(new JobFailure { Path = string.Empty, Reason = ex.Message });
             result.ElapsedMs = sw.ElapsedMilliseconds;
-            Emit(result); return 2;
+            Emit(result); return WorkerExitCode.Fatal;
         }
 
         result.ElapsedMs = sw.ElapsedMilliseconds;
         Emit(result);
-        if (!result.Ok) return 2;
-        return result.Failed.Count > 0 ? 1 : 0;
+        if (!result.Ok) return WorkerExitCode.Fatal;
+        return result.Failed.Count > 0 ? WorkerExitCode.PartialFailure : WorkerExitCode.Ok;
     }
 
     private static void RunInfo(JobRequest job, JobResult result)

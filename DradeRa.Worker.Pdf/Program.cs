@@ -32,7 +32,7 @@ public static class Program
         {
             Console.Error.WriteLine("일감을 받지 못했습니다");
             Emit(new JobResult { Id = string.Empty, Ok = false });
-            return 2;
+            return WorkerExitCode.Fatal;
         }
 
         JobRequest? job;
@@ -41,14 +41,14 @@ public static class Program
         {
             Console.Error.WriteLine("일감을 알아볼 수 없습니다: " + ex.Message);
             Emit(new JobResult { Id = string.Empty, Ok = false });
-            return 2;
+            return WorkerExitCode.Fatal;
         }
 
         if (job is null || string.IsNullOrEmpty(job.Op))
         {
             Console.Error.WriteLine("일감에 할 일(op)이 없습니다");
             Emit(new JobResult { Id = job?.Id ?? string.Empty, Ok = false });
-            return 2;
+            return WorkerExitCode.Fatal;
         }
 
         var timer = Stopwatch.StartNew();
@@ -66,7 +66,7 @@ public static class Program
                     result.Failed.Add(new JobFailure { Path = job.Op, Reason = "모르는 할 일" });
                     result.ElapsedMs = timer.ElapsedMilliseconds;
                     Emit(result);
-                    return 2;
+                    return WorkerExitCode.Fatal;
             }
         }
         catch (Exception ex)
@@ -76,13 +76,13 @@ public static class Program
             result.Failed.Add(new JobFailure { Path = string.Empty, Reason = ex.Message });
             result.ElapsedMs = timer.ElapsedMilliseconds;
             Emit(result);
-            return 2;
+            return WorkerExitCode.Fatal;
         }
 
         result.ElapsedMs = timer.ElapsedMilliseconds;
         Emit(result);
-        if (!result.Ok) return 2;
-        return result.Failed.Count > 0 ? 1 : 0;
+        if (!result.Ok) return WorkerExitCode.Fatal;
+        return result.Failed.Count > 0 ? WorkerExitCode.PartialFailure : WorkerExitCode.Ok;
     }
 
     // ------------------------------------------------------------------ 읽기

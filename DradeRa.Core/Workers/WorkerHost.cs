@@ -49,7 +49,7 @@ public static class WorkerHost
         if (string.IsNullOrEmpty(workerPath))
         {
             run.Error = "일꾼 프로그램 경로가 비었습니다";
-            run.ExitCode = 2;
+            run.ExitCode = WorkerExitCode.Fatal;
             return run;
         }
         if (job is null) throw new ArgumentNullException(nameof(job));
@@ -80,13 +80,13 @@ public static class WorkerHost
         catch (Exception ex)
         {
             run.Error = "일꾼을 띄우지 못했습니다: " + ex.Message;
-            run.ExitCode = 2;
+            run.ExitCode = WorkerExitCode.Fatal;
             return run;
         }
         if (proc is null)
         {
             run.Error = "일꾼을 띄우지 못했습니다";
-            run.ExitCode = 2;
+            run.ExitCode = WorkerExitCode.Fatal;
             return run;
         }
 
@@ -145,7 +145,7 @@ public static class WorkerHost
                     continue;
                 }
                 var r = TryRead<JobResult>(outLine);
-                if (r is not null && r.Type == "result") result = r;
+                if (r is not null && r.Type == MessageType.Result) result = r;
             }
         }
         catch (Exception ex)
@@ -167,7 +167,7 @@ public static class WorkerHost
         }
         catch (Exception)
         {
-            run.ExitCode = 2;
+            run.ExitCode = WorkerExitCode.Fatal;
         }
 
         try { errTask.Wait(2000); } catch (Exception) { }
@@ -179,13 +179,13 @@ public static class WorkerHost
         {
             run.Cancelled = true;
             run.Error = "멈췄습니다";
-            run.ExitCode = 130;
+            run.ExitCode = WorkerExitCode.Cancelled;
             return run;
         }
         if (run.TimedOut)
         {
             run.Error = "일꾼이 제때 답하지 않아 끊었습니다";
-            run.ExitCode = 130;
+            run.ExitCode = WorkerExitCode.Cancelled;
             return run;
         }
         if (ioError is not null)
@@ -195,7 +195,7 @@ public static class WorkerHost
         }
         if (result is null)
         {
-            run.Error = run.ExitCode == 3
+            run.Error = run.ExitCode == WorkerExitCode.MissingLibrary
                 ? "일꾼이 필요한 라이브러리를 찾지 못했습니다"
                 : "일꾼이 답을 주지 않고 끝났습니다(종료 코드 " + run.ExitCode + ")";
             if (run.StandardError.Length > 0) run.Error += " — " + FirstLine(run.StandardError);
