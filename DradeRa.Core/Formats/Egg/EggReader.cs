@@ -121,7 +121,7 @@ public static class EggReader
     static EggEntry ReadFileHeader(byte[] data, ref int pos)
     {
         KoreanArchiveBytes.Need(data, pos, 12, Kind); // 앞 4 바이트 + 원래 크기 8 바이트
-        var e = new EggEntry { Size = (long)KoreanArchiveBytes.UN(data, pos + 4, 8, Kind) };
+        var e = new EggEntry { Size = KoreanArchiveBytes.UN(data, pos + 4, 8, Kind) };
         pos += 12;
         var named = false;
 

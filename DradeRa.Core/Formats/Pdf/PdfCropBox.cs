@@ -75,8 +75,7 @@ public static class PdfCropBox
             if (changed == 0)
                 return new PdfBuildResult { Error = "잘라 낼 수 있는 쪽이 없습니다" };
 
-            var result = PdfWriter.FromPages(doc, pages);
-            return result;
+            return PdfWriter.FromPages(doc, pages);
         }
         catch (Exception ex)
         {
@@ -113,8 +112,7 @@ public static class PdfCropBox
                 page.Map.Remove("CropBox");
             }
 
-            var result = PdfWriter.FromPages(doc, pages);
-            return result;
+            return PdfWriter.FromPages(doc, pages);
         }
         catch (Exception ex)
         {

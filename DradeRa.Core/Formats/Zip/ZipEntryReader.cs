@@ -388,7 +388,7 @@ public static class ZipEntryReader
                 {
                     token.ThrowIfCancellationRequested();
                     uncDone += r;
-                    if ((long)uncDone > uncSize) throw new InvalidDataException("풀린 크기가 적힌 것보다 큽니다 — 내용이 손상됐습니다");
+                    if (uncDone > uncSize) throw new InvalidDataException("풀린 크기가 적힌 것보다 큽니다 — 내용이 손상됐습니다");
                     crcAcc = Crc32.Update(crcAcc, new ReadOnlySpan<byte>(buf, 0, r));
                     target.Write(buf, 0, r);
                     onBytes?.Invoke(r);
@@ -407,7 +407,7 @@ public static class ZipEntryReader
                     throw new InvalidDataException("Authentication failed. The entry is corrupted or the password is wrong.");
             }
 
-            if ((long)uncDone != uncSize) throw new InvalidDataException("풀린 크기가 적힌 것보다 작습니다 — 내용이 손상됐습니다");
+            if (uncDone != uncSize) throw new InvalidDataException("풀린 크기가 적힌 것보다 작습니다 — 내용이 손상됐습니다");
 
             if (!(aesInfo is not null && (aesInfo.Version == 2 || raw.Crc32 == 0))
                 && Crc32.Finish(crcAcc) != raw.Crc32)

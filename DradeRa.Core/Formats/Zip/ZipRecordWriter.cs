@@ -56,12 +56,12 @@ public static class ZipRecordWriter
 
         byte[] buffer = new byte[size];
         LittleEndian.WriteUInt32(buffer, 0, LocalHeaderSignature);
-        LittleEndian.WriteUInt16(buffer, 4, (ushort)versionNeeded);
-        LittleEndian.WriteUInt16(buffer, 6, (ushort)entry.Flags);
-        LittleEndian.WriteUInt16(buffer, 8, (ushort)entry.Method);
-        LittleEndian.WriteUInt16(buffer, 10, (ushort)entry.DosTime);
-        LittleEndian.WriteUInt16(buffer, 12, (ushort)entry.DosDate);
-        LittleEndian.WriteUInt32(buffer, 14, (uint)entry.Crc32);
+        LittleEndian.WriteUInt16(buffer, 4, versionNeeded);
+        LittleEndian.WriteUInt16(buffer, 6, entry.Flags);
+        LittleEndian.WriteUInt16(buffer, 8, entry.Method);
+        LittleEndian.WriteUInt16(buffer, 10, entry.DosTime);
+        LittleEndian.WriteUInt16(buffer, 12, entry.DosDate);
+        LittleEndian.WriteUInt32(buffer, 14, entry.Crc32);
 
         if (entry.CompressedSize >= MaxUInt32)
             LittleEndian.WriteUInt32(buffer, 18, MaxUInt32);
@@ -106,13 +106,13 @@ public static class ZipRecordWriter
         byte[] buffer = new byte[size];
 
         LittleEndian.WriteUInt32(buffer, 0, CentralHeaderSignature);
-        LittleEndian.WriteUInt16(buffer, 4, (ushort)versionMadeBy);
-        LittleEndian.WriteUInt16(buffer, 6, (ushort)versionNeeded);
-        LittleEndian.WriteUInt16(buffer, 8, (ushort)entry.Flags);
-        LittleEndian.WriteUInt16(buffer, 10, (ushort)entry.Method);
-        LittleEndian.WriteUInt16(buffer, 12, (ushort)entry.DosTime);
-        LittleEndian.WriteUInt16(buffer, 14, (ushort)entry.DosDate);
-        LittleEndian.WriteUInt32(buffer, 16, (uint)entry.Crc32);
+        LittleEndian.WriteUInt16(buffer, 4, versionMadeBy);
+        LittleEndian.WriteUInt16(buffer, 6, versionNeeded);
+        LittleEndian.WriteUInt16(buffer, 8, entry.Flags);
+        LittleEndian.WriteUInt16(buffer, 10, entry.Method);
+        LittleEndian.WriteUInt16(buffer, 12, entry.DosTime);
+        LittleEndian.WriteUInt16(buffer, 14, entry.DosDate);
+        LittleEndian.WriteUInt32(buffer, 16, entry.Crc32);
 
         if (entry.CompressedSize >= MaxUInt32)
             LittleEndian.WriteUInt32(buffer, 20, MaxUInt32);
@@ -128,8 +128,8 @@ public static class ZipRecordWriter
         LittleEndian.WriteUInt16(buffer, 30, (ushort)extraLen);
         LittleEndian.WriteUInt16(buffer, 32, (ushort)commentLen);
 
-        LittleEndian.WriteUInt16(buffer, 34, (ushort)0);
-        LittleEndian.WriteUInt16(buffer, 36, (ushort)0);
+        LittleEndian.WriteUInt16(buffer, 34, 0);
+        LittleEndian.WriteUInt16(buffer, 36, 0);
 
         uint externalAttributes;
         if (entry.ExternalAttributes != 0)
@@ -176,8 +176,8 @@ public static class ZipRecordWriter
         byte[] buffer = new byte[22 + commentLen];
 
         LittleEndian.WriteUInt32(buffer, 0, EocdSignature);
-        LittleEndian.WriteUInt16(buffer, 4, (ushort)0);
-        LittleEndian.WriteUInt16(buffer, 6, (ushort)0);
+        LittleEndian.WriteUInt16(buffer, 4, 0);
+        LittleEndian.WriteUInt16(buffer, 6, 0);
 
         if (entryCount > MaxUInt16)
             LittleEndian.WriteUInt16(buffer, 8, MaxUInt16);
@@ -189,8 +189,8 @@ public static class ZipRecordWriter
         else
             LittleEndian.WriteUInt16(buffer, 10, (ushort)entryCount);
 
-        LittleEndian.WriteUInt32(buffer, 12, (uint)centralDirectorySize);
-        LittleEndian.WriteUInt32(buffer, 16, (uint)centralDirectoryOffset);
+        LittleEndian.WriteUInt32(buffer, 12, centralDirectorySize);
+        LittleEndian.WriteUInt32(buffer, 16, centralDirectoryOffset);
         LittleEndian.WriteUInt16(buffer, 20, (ushort)commentLen);
 
         if (comment != null && commentLen > 0)
