@@ -446,7 +446,7 @@ namespace DradeRa.Core.Formats.Zip
                     }
 
                     bool encrypt = !string.IsNullOrEmpty(options.Password);
-                    ushort method = store ? (ushort)0 : (ushort)8;
+                    ushort method = store ? ZipDeflate.MethodStore : ZipDeflate.MethodDeflate;
                     var aesExtra = encrypt ? ZipAes.BuildExtraField(options.AesStrength, method) : Array.Empty<byte>();
                     ushort dosDate, dosTime;
                     DosDateTime.FromDateTime(item.LastModified, out dosDate, out dosTime);

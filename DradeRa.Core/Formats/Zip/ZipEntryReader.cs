@@ -31,7 +31,7 @@ public static class ZipEntryReader
             throw new NotSupportedException("This entry is encrypted. A password is required.");
 
         ZipAesInfo? aes = null;
-        if (entry.Method == 99)
+        if (entry.Method == ZipAes.MethodAes)
         {
             aes = ZipAes.TryReadInfo(entry.ExtraBytes);
             if (aes is null || !CanRead(aes.ActualMethod))
@@ -197,13 +197,13 @@ public static class ZipEntryReader
 
     internal static bool CanStream(ZipEntryRaw entry)
     {
-        if (entry.Method == 99)
+        if (entry.Method == ZipAes.MethodAes)
         {
             var aes = ZipAes.TryReadInfo(entry.ExtraBytes);
-            return aes is not null && (aes.ActualMethod == 0 || aes.ActualMethod == 8);
+            return aes is not null && (aes.ActualMethod == ZipDeflate.MethodStore || aes.ActualMethod == ZipDeflate.MethodDeflate);
         }
-        return entry.Method == 0 || entry.Method == 8 || entry.Method == 9
-            || entry.Method == 12 || entry.Method == 95 || entry.Method == 93;
+        return entry.Method == ZipDeflate.MethodStore || entry.Method == ZipDeflate.MethodDeflate || entry.Method == ZipDeflate.MethodDeflate64
+            || entry.Method == ZipDeflate.MethodBzip2 || entry.Method == ZipDeflate.MethodXz || entry.Method == ZipDeflate.MethodZstd;
     }
 
     public static void VerifyEntry(Stream archive, ZipEntryRaw entry, string password)
@@ -320,7 +320,7 @@ public static class ZipEntryReader
         long bodyStart = dataOffset;
         long bodyLen = csRemain;
 
-        if (raw.Method == 99)
+        if (raw.Method == ZipAes.MethodAes)
         {
             aesInfo = ZipAes.TryReadInfo(raw.ExtraBytes)
                 ?? throw new NotSupportedException("Unsupported compression method.");
@@ -366,17 +366,17 @@ public static class ZipEntryReader
             if (aesTrack is not null) src = aesTrack;
 
             Stream decStream;
-            if (method == 0)
+            if (method == ZipDeflate.MethodStore)
                 decStream = src;
-            else if (method == 8)
+            else if (method == ZipDeflate.MethodDeflate)
                 decStream = new DeflateStream(src, CompressionMode.Decompress, leaveOpen: true);
-            else if (method == 9)
+            else if (method == ZipDeflate.MethodDeflate64)
                 decStream = new Deflate64ReadStream(PackedSource.FromStream(src));
-            else if (method == 12 && aesInfo is null)
+            else if (method == ZipDeflate.MethodBzip2 && aesInfo is null)
                 decStream = new Bzip2ReadStream(PackedSource.FromStream(src));
-            else if (method == 95 && aesInfo is null)
+            else if (method == ZipDeflate.MethodXz && aesInfo is null)
                 decStream = new XzReadStream(PackedSource.FromStream(src));
-            else if (method == 93 && aesInfo is null)
+            else if (method == ZipDeflate.MethodZstd && aesInfo is null)
                 decStream = new ZstdReadStream(PackedSource.FromStream(src));
             else
                 throw new NotSupportedException("Unsupported compression method.");
@@ -434,31 +434,31 @@ public static class ZipEntryReader
 
     private static byte[] Decompress(ushort method, byte[] raw, long expectedSize)
     {
-        if (method == 0) return raw;
-        if (method == 8) return ZipDeflate.RawInflateExact(raw, expectedSize);
-        if (method == 9)
+        if (method == ZipDeflate.MethodStore) return raw;
+        if (method == ZipDeflate.MethodDeflate) return ZipDeflate.RawInflateExact(raw, expectedSize);
+        if (method == ZipDeflate.MethodDeflate64)
         {
             if (raw.Length == 0) return Array.Empty<byte>();
             using var d64 = new Deflate64ReadStream(PackedSource.FromArray(raw));
             return ZipDeflate.ReadDeclared(d64, expectedSize, true, raw.Length, 1040);
         }
-        if (method == 12)
+        if (method == ZipDeflate.MethodBzip2)
         {
             using var bz = new Bzip2ReadStream(raw);
             return ZipDeflate.ReadDeclared(bz, expectedSize, true, raw.Length, 64);
         }
-        if (method == 14) return DecodeZipLzma(raw, expectedSize);
-        if (method == 95)
+        if (method == ZipDeflate.MethodLzma) return DecodeZipLzma(raw, expectedSize);
+        if (method == ZipDeflate.MethodXz)
         {
             using var xz = new XzReadStream(raw);
             return ZipDeflate.ReadDeclared(xz, expectedSize, false, raw.Length, 64);
         }
-        if (method == 93)
+        if (method == ZipDeflate.MethodZstd)
         {
             using var zs = new ZstdReadStream(raw);
             return ZipDeflate.ReadDeclared(zs, expectedSize, true, raw.Length, 64);
         }
-        if (method == 98) return Ppmd.PpmdZipDecoder.Decode(raw, expectedSize);
+        if (method == ZipDeflate.MethodPpmd) return Ppmd.PpmdZipDecoder.Decode(raw, expectedSize);
         throw new NotSupportedException("Unsupported compression method.");
     }
 

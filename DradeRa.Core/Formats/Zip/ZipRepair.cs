@@ -181,7 +181,7 @@ public static class ZipRepair
                 continue;
             }
 
-            if (method != 0 && method != 8)
+            if (method != ZipDeflate.MethodStore && method != ZipDeflate.MethodDeflate)
             {
                 found.Add(new Found(at,
                     Lose(r, name, "모르는 압축 방법입니다: " + method.ToString(System.Globalization.CultureInfo.InvariantCulture))));
@@ -193,7 +193,7 @@ public static class ZipRepair
             Array.Copy(data, bodyAt, compressed, 0, compressed.Length);
 
             byte[] content;
-            if (method == 0)
+            if (method == ZipDeflate.MethodStore)
             {
                 content = compressed;
             }
