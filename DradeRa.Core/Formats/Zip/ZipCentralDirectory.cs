@@ -33,9 +33,9 @@ namespace DradeRa.Core.Formats.Zip
         public uint ExternalAttributes { get; set; }
         public ulong LocalHeaderOffset { get; set; }
 
-        public bool IsEncrypted { get { return (Flags & 0x0001) != 0; } }
-        public bool HasDataDescriptor { get { return (Flags & 0x0008) != 0; } }
-        public bool NameIsUtf8 { get { return (Flags & 0x0800) != 0; } }
+        public bool IsEncrypted { get { return (Flags & ZipModels.FlagEncrypted) != 0; } }
+        public bool HasDataDescriptor { get { return (Flags & ZipArchiveWriter.FlagSizesFollow) != 0; } }
+        public bool NameIsUtf8 { get { return (Flags & ZipModels.FlagUtf8) != 0; } }
 
         public bool IsDirectory
         {

@@ -229,11 +229,11 @@ public static class ZipEntryReader
     {
         var local = ReadLocalHead(archive, entry);
         if (((local.Flags | entry.Flags) & 0x2000 /* EncryptedHeaders */) != 0) return;
-        bool hasDataDescriptor = (local.Flags & 8) != 0;
+        bool hasDataDescriptor = (local.Flags & ZipArchiveWriter.FlagSizesFollow) != 0;
         ulong? lu = local.UncompressedSize32, lc = local.CompressedSize32;
         if (local.UncompressedSize32 == uint.MaxValue || local.CompressedSize32 == uint.MaxValue)
         {
-            var x64 = ZipExtraField.Find(local.Extra, 0x0001).Span;
+            var x64 = ZipExtraField.Find(local.Extra, ZipExtraField.Zip64HeaderId).Span;
             int p = 0;
             if (local.UncompressedSize32 == uint.MaxValue) { lu = x64.Length - p < 8 ? (ulong?)null : LittleEndian.ReadUInt64(x64, p); p += 8; }
             if (local.CompressedSize32 == uint.MaxValue) lc = x64.Length - p < 8 ? (ulong?)null : LittleEndian.ReadUInt64(x64, p);

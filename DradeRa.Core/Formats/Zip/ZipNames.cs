@@ -29,7 +29,7 @@ public static class ZipNames
         }
 
         // Fallback: the given codepage, defaulting to UTF-8.
-        int encoding = legacyCodePage == 0 ? 65001 : legacyCodePage;
+        int encoding = legacyCodePage == 0 ? Utf8CodePage : legacyCodePage;
         string decoded = CodePageDetector.Decode(raw.NameBytes, encoding);
 
         return PathGuard.Nfc(decoded.Replace('\\', '/'));
@@ -47,14 +47,14 @@ public static class ZipNames
             byte[]? unicodePath = ZipExtraField.TryGetUnicodePath(raw.ExtraBytes, raw.NameBytes);
             if (unicodePath != null && unicodePath.Length > 0 && Utf8Validator.IsValid(unicodePath))
             {
-                return CodePageDetector.Decode(unicodePath, 65001);
+                return CodePageDetector.Decode(unicodePath, Utf8CodePage);
             }
         }
 
         // 2. Check the General Purpose Bit Flag bit 11 (UTF-8)
         if (raw.NameIsUtf8 && Utf8Validator.IsValid(raw.NameBytes))
         {
-            return CodePageDetector.Decode(raw.NameBytes, 65001);
+            return CodePageDetector.Decode(raw.NameBytes, Utf8CodePage);
         }
 
         return null;
@@ -112,7 +112,7 @@ public static class ZipNames
         {
             return new CodePageDecision
             {
-                CodePage = 65001,
+                CodePage = Utf8CodePage,
                 Source = CodePageSource.Utf8Flag,
                 Score = 0
             };

@@ -76,7 +76,7 @@ public static class ZipPassword
     /// </summary>
     private static byte[]? TryEncode(string password, int codePage)
     {
-        if (codePage <= 0 || codePage == 65001)
+        if (codePage <= 0 || codePage == ZipNames.Utf8CodePage)
         {
             return null;
         }

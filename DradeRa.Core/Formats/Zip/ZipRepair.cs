@@ -128,7 +128,7 @@ public static class ZipRepair
                 continue;
             }
 
-            bool utf8 = (flags & 0x0800) != 0;
+            bool utf8 = (flags & ZipModels.FlagUtf8) != 0;
             string name = utf8
                 ? Encoding.UTF8.GetString(data, nameAt, nameLen)
                 : Decode949(data, nameAt, nameLen);
@@ -144,7 +144,7 @@ public static class ZipRepair
             // 크기가 머리에 적혀 있으면 그대로 자르고, 데이터 서술자를 쓰거나 크기가
             // 0 이면 다음 표지까지를 몸으로 본다. 서술자가 있으면 그 CRC 를 쓴다.
             int bodyEnd;
-            if ((flags & 0x0008) == 0 && compressedSize > 0)
+            if ((flags & ZipArchiveWriter.FlagSizesFollow) == 0 && compressedSize > 0)
             {
                 bodyEnd = bodyAt + (int)compressedSize;
             }
@@ -173,7 +173,7 @@ public static class ZipRepair
                 continue;
             }
 
-            if ((flags & 0x0001) != 0)
+            if ((flags & ZipModels.FlagEncrypted) != 0)
             {
                 found.Add(new Found(at,
                     Lose(r, name, "잠긴 항목은 살리지 못합니다")));
