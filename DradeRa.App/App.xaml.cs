@@ -131,7 +131,7 @@ public partial class App : Application
             }
         }
         var startup = StartupArgs.Parse(args);
-        bool aye = startup.SelfTest;
+        bool selfTest = startup.SelfTest;
 
         var app = new App();
         app.InitializeComponent();
@@ -143,9 +143,9 @@ public partial class App : Application
         // in the app, because the encoder core does not reference WPF.
         FontProbe.IsInstalled = InstalledFonts.IsInstalled;
 
-        MediaAfterDone.DryRun = aye;
+        MediaAfterDone.DryRun = selfTest;
 
-        if (aye)
+        if (selfTest)
         {
             // No IPC listener in self-test mode. Several batch checks run in parallel and each of
             // them loads its own window; without this, everything would reach that one open window.
@@ -235,8 +235,8 @@ public partial class App : Application
                         // The files to read, with an optional second value after '|'.
                         var bits = args[i][6..].Split('|');
                         var listed = bits[0].Split(';');
-                        string aboutValue = bits.Length > 1 ? bits[1] : string.Empty;
-                        string given = w.SelfTestOcr(listed, aboutValue);
+                        string outPath = bits.Length > 1 ? bits[1] : string.Empty;
+                        string given = w.SelfTestOcr(listed, outPath);
                         w.SelfTestWait();
                         string final = w.SelfTestStatus();
                         if (!string.IsNullOrEmpty(final) && final != given) given += " → " + final;
@@ -246,9 +246,9 @@ public partial class App : Application
                     {
                         var spec = args[i][13..];
                         int at = spec.IndexOf('|');
-                        string ffmpegPath = at < 0 ? spec : spec[..at];
+                        string fontPath = at < 0 ? spec : spec[..at];
                         string exampleText = at < 0 ? "가나다" : spec[(at + 1)..];
-                        Console.WriteLine("자기검사 글꼴자르기: " + FontSubsetCheck.Run(ffmpegPath, exampleText));
+                        Console.WriteLine("자기검사 글꼴자르기: " + FontSubsetCheck.Run(fontPath, exampleText));
                     }
                     else if (args[i].StartsWith("--comic-topdf:", StringComparison.Ordinal))
                     {
@@ -294,50 +294,50 @@ public partial class App : Application
                     else if (args[i].StartsWith("--pageedit:", StringComparison.Ordinal))
                     {
                         // Loads a PDF into the page editor, the same source path a dropped file uses.
-                        var parts = args[i][11..];
-                        w.SelfTestDrop(new[] { parts });
+                        var pdfPath = args[i][11..];
+                        w.SelfTestDrop(new[] { pdfPath });
                         Console.WriteLine("자기검사 쪽손질: 쪽 " + w.SelfTestPdfStage().SelfTestPageCount() + "개 · " + w.SelfTestPdfState());
                     }
                     else if (args[i].StartsWith("--redact:", StringComparison.Ordinal))
                     {
                         // Opens the redaction editor and waits for its load. Used together with
                         // --redact-drag, which maps normalized (0-1) page coordinates to a drag.
-                        var rp = args[i]["--redact:".Length..];
-                        var rw = new RedactWindow(rp);
+                        var pdfPath = args[i]["--redact:".Length..];
+                        var redactWindow = new RedactWindow(pdfPath);
                         System.Threading.SynchronizationContext.SetSynchronizationContext(
-                            new System.Windows.Threading.DispatcherSynchronizationContext(rw.Dispatcher));
-                        var rframe = new DispatcherFrame();
+                            new System.Windows.Threading.DispatcherSynchronizationContext(redactWindow.Dispatcher));
+                        var frame = new DispatcherFrame();
                         string? redactFail = null;
-                        rw.SelfTestLoadAsync().ContinueWith(t =>
+                        redactWindow.SelfTestLoadAsync().ContinueWith(t =>
                         {
                             if (t.IsFaulted && t.Exception is not null)
                                 redactFail = t.Exception.GetBaseException().Message;
-                            rw.Dispatcher.BeginInvoke(new Action(() => { rframe.Continue = false; }));
+                            redactWindow.Dispatcher.BeginInvoke(new Action(() => { frame.Continue = false; }));
                         });
-                        Dispatcher.PushFrame(rframe);
+                        Dispatcher.PushFrame(frame);
                         if (redactFail is not null)
                             Console.WriteLine("자기검사 가리기 터짐: " + redactFail);
-                        Console.WriteLine("자기검사 가리기: 쪽 " + rw.SelfTestPageCount() + "개 · 그림 " + rw.SelfTestImageSize());
-                        _redactor = rw;
+                        Console.WriteLine("자기검사 가리기: 쪽 " + redactWindow.SelfTestPageCount() + "개 · 그림 " + redactWindow.SelfTestImageSize());
+                        _redactor = redactWindow;
                     }
                     else if (args[i].StartsWith("--redact-drag:", StringComparison.Ordinal) && _redactor is not null)
                     {
                         // --redact-drag:x1,y1,x2,y2  (normalized 0-1 page coordinates)
-                        var rd = args[i]["--redact-drag:".Length..].Split(',');
-                        if (rd.Length != 4) { Console.WriteLine("자기검사 가리기끌기: 네 수가 아닙니다"); continue; }
-                        var rv = new double[4];
-                        bool rok = true;
+                        var fields = args[i]["--redact-drag:".Length..].Split(',');
+                        if (fields.Length != 4) { Console.WriteLine("자기검사 가리기끌기: 네 수가 아닙니다"); continue; }
+                        var coords = new double[4];
+                        bool parsed = true;
                         for (int k = 0; k < 4; k++)
-                            rok &= double.TryParse(rd[k], System.Globalization.NumberStyles.Float,
-                                System.Globalization.CultureInfo.InvariantCulture, out rv[k]);
-                        if (!rok) { Console.WriteLine("자기검사 가리기끌기: 수를 못 읽었습니다"); continue; }
+                            parsed &= double.TryParse(fields[k], System.Globalization.NumberStyles.Float,
+                                System.Globalization.CultureInfo.InvariantCulture, out coords[k]);
+                        if (!parsed) { Console.WriteLine("자기검사 가리기끌기: 수를 못 읽었습니다"); continue; }
                         Console.WriteLine("자기검사 가리기끌기: "
-                            + _redactor.SelfTestDrag(rv[0], rv[1], rv[2], rv[3]));
+                            + _redactor.SelfTestDrag(coords[0], coords[1], coords[2], coords[3]));
                     }
                     else if (args[i].StartsWith("--redact-save:", StringComparison.Ordinal) && _redactor is not null)
                     {
-                        var rpwd = args[i]["--redact-save:".Length..];
-                        Console.WriteLine("자기검사 가리기저장: " + _redactor.SelfTestSave(rpwd));
+                        var outPath = args[i]["--redact-save:".Length..];
+                        Console.WriteLine("자기검사 가리기저장: " + _redactor.SelfTestSave(outPath));
                     }
                     else if (args[i].StartsWith("--pageedit-pick:", StringComparison.Ordinal) || args[i].StartsWith("--pdfws-pick:", StringComparison.Ordinal))
                     {
@@ -638,8 +638,8 @@ public partial class App : Application
                     }
                     else if (args[i].StartsWith("--winshot:", StringComparison.Ordinal))
                     {
-                        var wp = args[i][10..].Split('|');
-                        Console.WriteLine("자기검사 창그림: " + WindowShots.Shoot(wp[0], wp.Length > 1 ? wp[1] : "winshot.png"));
+                        var parts = args[i][10..].Split('|');
+                        Console.WriteLine("자기검사 창그림: " + WindowShots.Shoot(parts[0], parts.Length > 1 ? parts[1] : "winshot.png"));
                     }
                     else if (args[i] == "--fontcheck")
                     {
@@ -651,8 +651,8 @@ public partial class App : Application
                     }
                     else if (args[i].StartsWith("--edge:", StringComparison.Ordinal))
                     {
-                        var ep = args[i][7..].Split('x');
-                        Console.WriteLine("자기검사 가장자리: " + w.SelfTestEdge(int.Parse(ep[0], System.Globalization.CultureInfo.InvariantCulture), int.Parse(ep[1], System.Globalization.CultureInfo.InvariantCulture)));
+                        var size = args[i][7..].Split('x');
+                        Console.WriteLine("자기검사 가장자리: " + w.SelfTestEdge(int.Parse(size[0], System.Globalization.CultureInfo.InvariantCulture), int.Parse(size[1], System.Globalization.CultureInfo.InvariantCulture)));
                     }
                     else if (args[i] == "--recentclear")
                     {
@@ -922,8 +922,8 @@ public partial class App : Application
                         var raw = args[i][7..];
                         int colon = raw.IndexOf(':');
                         string name = colon < 0 ? raw : raw[..colon];
-                        string? narg = colon < 0 ? null : raw[(colon + 1)..];
-                        Console.WriteLine($"자기검사 부름({name}): " + SelfTestCall(w, name, narg));
+                        string? argument = colon < 0 ? null : raw[(colon + 1)..];
+                        Console.WriteLine($"자기검사 부름({name}): " + SelfTestCall(w, name, argument));
                         // An operation may leave work running, so the window is given time to go idle.
                         PumpUntilIdle(w.Dispatcher, 60000);
                     }
@@ -991,14 +991,14 @@ public partial class App : Application
 
         var launchInbox = new StartupInbox(400);
         launchInbox.Add(startup, Environment.TickCount64);
-        var handedOverPaths = new int[1];
+        var handOverPending = new int[1];
         relay.StartListeningForPlans(arrived =>
         {
             // This runs on a thread pool thread and must never touch the window's tree. It only
             // enqueues the plan; the window's own timer below picks it up on the UI thread.
             launchInbox.Add(arrived, Environment.TickCount64);
             // A hand-off means the window should come to the front once the plan is applied.
-            Interlocked.Exchange(ref handedOverPaths[0], 1);
+            Interlocked.Exchange(ref handOverPending[0], 1);
         });
 
         var window = new MainWindow();
@@ -1009,7 +1009,7 @@ public partial class App : Application
             {
                 var ready = launchInbox.TakeReady(Environment.TickCount64);
                 if (ready.Count == 0) return;
-                bool handedOver = Interlocked.Exchange(ref handedOverPaths[0], 0) == 1;
+                bool handedOver = Interlocked.Exchange(ref handOverPending[0], 0) == 1;
                 for (int i = 0; i < ready.Count; i++)
                     window.ApplyStartup(ready[i]);
                 if (handedOver)
@@ -1038,8 +1038,8 @@ public partial class App : Application
         if (timeoutMs <= 0) timeoutMs = 10000;
         using var relay = new SingleInstanceRelay(SingleInstanceRelay.NameFor(isolated));
         if (!relay.IsFirst) return "자기검사 이어받기: 같은 설정으로 듣는 창이 이미 있습니다";
-        var sweep = new StartupInbox(400);
-        relay.StartListeningForPlans(arrived => sweep.Add(arrived, Environment.TickCount64));
+        var inbox = new StartupInbox(400);
+        relay.StartListeningForPlans(arrived => inbox.Add(arrived, Environment.TickCount64));
         Console.WriteLine("자기검사 이어받기: 듣는 중");
         Console.Out.Flush();
         int handled = 0;
@@ -1047,7 +1047,7 @@ public partial class App : Application
         while (Environment.TickCount64 < deadline)
         {
             PumpFor(w.Dispatcher, 100);
-            var ready = sweep.TakeReady(Environment.TickCount64);
+            var ready = inbox.TakeReady(Environment.TickCount64);
             for (int g = 0; g < ready.Count; g++)
             {
                 handled++;
@@ -1056,7 +1056,7 @@ public partial class App : Application
                 Console.WriteLine($"자기검사 이어받음({ready[g].Action}" + (ready[g].Format.Length > 0 ? ":" + ready[g].Format : string.Empty) + $" · {ready[g].Paths.Count}개): " + line);
                 Console.Out.Flush();
             }
-            if (expected > 0 && handled >= expected && sweep.Waiting == 0) break;
+            if (expected > 0 && handled >= expected && inbox.Waiting == 0) break;
         }
         return $"자기검사 이어받기: 받은 묶음 {handled}개";
     }
