@@ -49,10 +49,10 @@ internal static class FontSubsetCheck
                 try { File.WriteAllBytes(outPath, r.Font); } catch { }
             }
 
-            GlyphTypeface original2, subset;
+            GlyphTypeface originalFace, subset;
             try
             {
-                original2 = new GlyphTypeface(new Uri(origPath));
+                originalFace = new GlyphTypeface(new Uri(origPath));
                 subset = new GlyphTypeface(new Uri(subsetPath));
             }
             catch (Exception ex)
@@ -64,7 +64,7 @@ internal static class FontSubsetCheck
             var mismatch = new List<int>();
             foreach (var gid in glyphs)
             {
-                string a = OutlineOf(original2, gid), b = OutlineOf(subset, gid);
+                string a = OutlineOf(originalFace, gid), b = OutlineOf(subset, gid);
                 if (a == b) same++;
                 else if (mismatch.Count < 3) mismatch.Add(gid);
             }
@@ -74,7 +74,7 @@ internal static class FontSubsetCheck
             {
                 if (seen.Contains(gid)) continue;
                 sampled++;
-                if (OutlineOf(subset, gid).Length == 0 && OutlineOf(original2, gid).Length > 0) blank++;
+                if (OutlineOf(subset, gid).Length == 0 && OutlineOf(originalFace, gid).Length > 0) blank++;
             }
 
             var sb = new System.Text.StringBuilder();

@@ -17,9 +17,9 @@ public partial class HelpWindow : Window
             {
                 try
                 {
-                    var s2 = SettingsStore.Load();
-                    s2.HelpSeen = true;
-                    SettingsStore.Save(s2);
+                    var settings = SettingsStore.Load();
+                    settings.HelpSeen = true;
+                    SettingsStore.Save(settings);
                 }
                 catch { }
             }

@@ -65,11 +65,11 @@ public partial class MainWindow : Window
         if (target is null) return;
 
         string temp = Path.Combine(Path.GetTempPath(), "dradera-cbz-" + Guid.NewGuid().ToString("N"));
-        ExtractResult fold;
+        ExtractResult extracted;
         try
         {
             Directory.CreateDirectory(temp);
-            fold = ExtractOperation.Run(new ExtractRequest
+            extracted = ExtractOperation.Run(new ExtractRequest
             {
                 ArchivePath = book,
                 DestinationRoot = temp,
@@ -78,17 +78,17 @@ public partial class MainWindow : Window
                 Password = string.Equals(book, _currentArchive, StringComparison.OrdinalIgnoreCase) ? _archivePassword : null,
             }, null, CancellationToken.None);
         }
-        catch (Exception ex) { fold = new ExtractResult { Error = ex.Message }; }
-        if (fold.OkCount == 0)
+        catch (Exception ex) { extracted = new ExtractResult { Error = ex.Message }; }
+        if (extracted.OkCount == 0)
         {
             try { Directory.Delete(temp, true); } catch { }
-            var why = fold.Failures.Count > 0 ? fold.Failures[0].Reason : fold.Error ?? "든 그림이 없습니다";
+            var why = extracted.Failures.Count > 0 ? extracted.Failures[0].Reason : extracted.Error ?? "든 그림이 없습니다";
             StatusText.Text = "만화책을 풀지 못했습니다 - " + Labels.ErrorLine(why);
             return;
         }
         _comicTempToClean = temp;
         QueueImage("img-topdf", new List<string> { temp }, target, new Dictionary<string, string>(),
-            "PDF 로 엮기: " + Path.GetFileName(book) + " · " + fold.OkCount.ToString(CultureInfo.InvariantCulture) + "장", PdfWorkerFileName);
+            "PDF 로 엮기: " + Path.GetFileName(book) + " · " + extracted.OkCount.ToString(CultureInfo.InvariantCulture) + "장", PdfWorkerFileName);
     }
 
     /// <summary>그림 일꾼 뒤에 치울 임시 폴더는 한 자리뿐이다 — 앞선 그림 일이 남아 있으면 끝난 뒤에 하게 한다.</summary>

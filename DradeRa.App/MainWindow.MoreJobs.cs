@@ -444,21 +444,21 @@ public partial class MainWindow : Window
             return "PDF 로 묶었습니다: " + pageCount.ToString(CultureInfo.InvariantCulture) + "쪽";
         }
 
-        string text2 = "손질했습니다: " + r.Result.Items.Count.ToString(CultureInfo.InvariantCulture) + "장";
+        string said = "손질했습니다: " + r.Result.Items.Count.ToString(CultureInfo.InvariantCulture) + "장";
         if (resized && unchanged > 0 && unchanged == r.Result.Items.Count)
         {
-            text2 = "이미 작아서 크기는 그대로 두었습니다 (" + r.Result.Items.Count.ToString(CultureInfo.InvariantCulture) + "장)";
+            said = "이미 작아서 크기는 그대로 두었습니다 (" + r.Result.Items.Count.ToString(CultureInfo.InvariantCulture) + "장)";
         }
         else if (resized && unchanged > 0)
         {
-            text2 += " · 그중 " + unchanged.ToString(CultureInfo.InvariantCulture) + "장은 이미 작아 그대로";
+            said += " · 그중 " + unchanged.ToString(CultureInfo.InvariantCulture) + "장은 이미 작아 그대로";
         }
         if (r.Result.Failed.Count > 0)
         {
-            text2 += " · 못 한 것 " + r.Result.Failed.Count.ToString(CultureInfo.InvariantCulture) + "장 (" +
+            said += " · 못 한 것 " + r.Result.Failed.Count.ToString(CultureInfo.InvariantCulture) + "장 (" +
                 Labels.ErrorText(r.Result.Failed[0].Reason) + ")";
         }
-        return text2;
+        return said;
     }
 
     // '보기'로 끝낸 작업의 화면 글이다.

@@ -275,13 +275,13 @@ public partial class MainWindow : Window
         var shown = new List<KeyValuePair<string, string>>();
 
         // 기본 한글 글꼴 — malgun.ttf 면 "맑은 고딕" 으로 보인다.
-        var principal = FindKoreanFontPath();
-        if (!string.IsNullOrEmpty(principal))
+        var defaultFontPath = FindKoreanFontPath();
+        if (!string.IsNullOrEmpty(defaultFontPath))
         {
-            var leaf = Path.GetFileName(principal);
+            var leaf = Path.GetFileName(defaultFontPath);
             shown.Add(new KeyValuePair<string, string>(
                 string.Equals(leaf, "malgun.ttf", StringComparison.OrdinalIgnoreCase) ? "맑은 고딕" : "기본 글꼴",
-                principal));
+                defaultFontPath));
         }
 
         // 본고딕/본명조 — 프로그램 곁 Fonts\ 에 ttf 로 있으면

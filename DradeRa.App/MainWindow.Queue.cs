@@ -356,33 +356,33 @@ public partial class MainWindow : Window
         if (work.Body is not null) { StartOne(work.JobId, work.What, work.Body); return; }
         if (work.Compress is not null)
         {
-            var creq = work.Compress;
+            var compress = work.Compress;
             StartOneCore(work.JobId, "압축하는 중", (step, token) =>
             {
-                var result = CompressOperation.Run(creq, step, token);
-                var note = JobNotes.SaysZipPasswordNote(result, creq.Format) ? ZipAes.InteropWarning(creq.Password) : string.Empty;
+                var result = CompressOperation.Run(compress, step, token);
+                var note = JobNotes.SaysZipPasswordNote(result, compress.Format) ? ZipAes.InteropWarning(compress.Password) : string.Empty;
                 return DescribeCompress(result) + (note.Length > 0 ? " · " + note : string.Empty);
             }, false, null, false);
             return;
         }
         if (work.Convert is not null)
         {
-            var vreq = work.Convert;
-            StartOne(work.JobId, "형식 바꾸는 중", (step, token) => DescribeConvert(ArchiveConvert.Run(vreq, step, token)));
+            var convert = work.Convert;
+            StartOne(work.JobId, "형식 바꾸는 중", (step, token) => DescribeConvert(ArchiveConvert.Run(convert, step, token)));
             return;
         }
         if (work.Image is not null)
         {
-            var ireq = work.Image;
+            var image = work.Image;
             var workerName = work.ImageWorker;
             var what = IsOcrJob(work.Image) ? "글자 읽는 중" : "그림 손질 중";
             StartOneCore(work.JobId, what, (step, token) =>
             {
-                var ran = WorkerHost.Run(WorkerHost.ResolvePath(workerName), ireq,
+                var ran = WorkerHost.Run(WorkerHost.ResolvePath(workerName), image,
                     p => step((int)p.Current.GetValueOrDefault(), (int)p.Total.GetValueOrDefault(), p.CurrentItem ?? string.Empty),
                     token);
                 CleanComicTemp();
-                return DescribeImage(ran, ireq.Op, ireq.Output ?? string.Empty);
+                return DescribeImage(ran, image.Op, image.Output ?? string.Empty);
             }, false, null, false);
             return;
         }

@@ -236,8 +236,8 @@ public partial class MainWindow : Window
     {
         var m = new DradeRa.Core.Update.UpdateManifest { Version = version, Sha256 = sha, Url = url, SizeBytes = 0 };
         bool went = TryBeginAutoDownload(m);
-        var pl = PlanPendingInstall();
-        return "알아서받기=" + (went ? "예" : "아니오") + " · 띠=" + (UpdateBanner.Visibility == Visibility.Visible ? UpdateBanner.Text : "(안 보임)") + " · 닫으면=" + (pl.Go ? "설치 " + pl.HowLine : "안 함: " + pl.HowLine);
+        var plan = PlanPendingInstall();
+        return "알아서받기=" + (went ? "예" : "아니오") + " · 띠=" + (UpdateBanner.Visibility == Visibility.Visible ? UpdateBanner.Text : "(안 보임)") + " · 닫으면=" + (plan.Go ? "설치 " + plan.HowLine : "안 함: " + plan.HowLine);
     }
     private readonly ObservableCollection<RecentRow> _recentRows = new();
     private readonly List<RecentRow> _recentAll = new();

@@ -839,8 +839,8 @@ public partial class PdfWorkspace : UserControl
         if (FontBox.ItemsSource != null) return;
         IReadOnlyList<KeyValuePair<string, string>> choices = FillFontChoices?.Invoke() ?? Array.Empty<KeyValuePair<string, string>>();
         FontBox.ItemsSource = choices;
-        string principal = KoreanFontPath?.Invoke() ?? string.Empty;
-        int at = choices.ToList().FindIndex(c => string.Equals(c.Value, principal, StringComparison.OrdinalIgnoreCase));
+        string defaultFontPath = KoreanFontPath?.Invoke() ?? string.Empty;
+        int at = choices.ToList().FindIndex(c => string.Equals(c.Value, defaultFontPath, StringComparison.OrdinalIgnoreCase));
         FontBox.SelectedIndex = choices.Count == 0 ? -1 : Math.Max(0, at);
     }
 

@@ -127,16 +127,16 @@ public static class ComicCommands
         try
         {
             Directory.CreateDirectory(temp);
-            var fold = ExtractOperation.Run(
+            var extracted = ExtractOperation.Run(
                 new ExtractRequest { ArchivePath = inputs[0], DestinationRoot = temp, PreservePaths = true },
                 progress: null, cancellation: CliCancel.Token);
-            if (fold.OkCount == 0)
+            if (extracted.OkCount == 0)
             {
                 Console.WriteLine("만화책을 풀지 못했습니다.");
-                if (fold.Failures.Count > 0) Console.WriteLine(fold.Failures[0].Reason);
+                if (extracted.Failures.Count > 0) Console.WriteLine(extracted.Failures[0].Reason);
                 return 7;
             }
-            Console.WriteLine($"{fold.OkCount}개를 풀었습니다. PDF 로 엮습니다...");
+            Console.WriteLine($"{extracted.OkCount}개를 풀었습니다. PDF 로 엮습니다...");
             return ImageCommands.Run("img-topdf", [temp], output, null, 0, 0, 0, 0,
                 false, false, null);
         }

@@ -43,7 +43,7 @@ public static class PackedCommands
         }
         try
         {
-            var data = PackedStream.CanStream(archivePath)
+            var unpackedSize = PackedStream.CanStream(archivePath)
                 ? PackedStream.CopyStreaming(archivePath, null, null, CliCancel.Token)
                 : PackedStream.Unpack(archivePath).Length;
             var size = ArchiveBytes.TotalLength(archivePath);
@@ -64,7 +64,7 @@ public static class PackedCommands
             Console.WriteLine("             원래 크기      압축 크기  이름");
             Console.WriteLine("----------------------------------------------------------------------");
             Console.WriteLine("{0,14}{1,14}  {2}",
-                data.ToString("N0", CultureInfo.InvariantCulture),
+                unpackedSize.ToString("N0", CultureInfo.InvariantCulture),
                 size.ToString("N0", CultureInfo.InvariantCulture),
                 inner);
             return 0;

@@ -188,24 +188,24 @@ internal static class TarCommands
             TestTally tally = TestTally.Of(result, Labels.ErrorText);
 
             List<string> visibleBad = new List<string>();
-            List<string> visibleBlocked = tally.Archive;
+            List<string> archiveReasons = tally.Archive;
             foreach (ExtractFailure bad in tally.Damaged)
                 visibleBad.Add(bad.Name + " (" + Labels.ErrorText(bad.Reason) + ")");
             foreach (string locked in tally.Locked)
                 visibleBad.Add(locked + " (암호가 걸려 있습니다)");
             int total = result.TotalCount;
-            int readTotal = result.OkCount;
-            int bad2 = visibleBad.Count;
+            int okCount = result.OkCount;
+            int damagedCount = visibleBad.Count;
 
             Console.WriteLine($"검사한 항목: {total}개");
-            Console.WriteLine($"정상: {readTotal}개");
-            Console.WriteLine($"손상: {bad2}개");
+            Console.WriteLine($"정상: {okCount}개");
+            Console.WriteLine($"손상: {damagedCount}개");
             bool caveat = Labels.TestCaveat(archivePath).Length > 0;
-            if (bad2 > 0 || visibleBlocked.Count > 0)
+            if (damagedCount > 0 || archiveReasons.Count > 0)
             {
                 foreach (string name in visibleBad) Console.WriteLine("  - " + name);
-                foreach (string name in visibleBlocked) Console.WriteLine("손상되었습니다: " + name);
-                if (caveat && bad2 > 0) Console.WriteLine(Labels.TestCaveat(archivePath));
+                foreach (string name in archiveReasons) Console.WriteLine("손상되었습니다: " + name);
+                if (caveat && damagedCount > 0) Console.WriteLine(Labels.TestCaveat(archivePath));
                 // 실제로 못 푸는 이름을 지적한다 — 겉으로는 정상이지만 다른 OS에서 안 열린다
                 ZipNameNotes.PrintUnwritable(tally.Unwritable);
                 return 1;

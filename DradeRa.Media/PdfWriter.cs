@@ -130,14 +130,14 @@ public static class PdfWriter {
             page.Height = rgb.PixelHeight;
         }
         // 쪽 크기는 인치(dpi) → 점(72).
-        double w = loaded.DpiX <= 0 ? 96 : loaded.DpiX;
-        double h = loaded.DpiY <= 0 ? 96 : loaded.DpiY;
-        double actualW = page.Width * 72.0 / w;
-        double actualH = page.Height * 72.0 / h;
+        double dpiX = loaded.DpiX <= 0 ? 96 : loaded.DpiX;
+        double dpiY = loaded.DpiY <= 0 ? 96 : loaded.DpiY;
+        double actualW = page.Width * 72.0 / dpiX;
+        double actualH = page.Height * 72.0 / dpiY;
         if (maxLongSidePt > 0) {
-            double longx = System.Math.Max(actualW, actualH);
-            if (longx > maxLongSidePt) {
-                double scale = maxLongSidePt / longx;
+            double longSide = System.Math.Max(actualW, actualH);
+            if (longSide > maxLongSidePt) {
+                double scale = maxLongSidePt / longSide;
                 actualW *= scale;
                 actualH *= scale;
             }

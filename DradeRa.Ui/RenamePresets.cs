@@ -99,53 +99,53 @@ public static class RenamePresets
     /// The rename recipe a preset builds from its inputs. Assigned members only: the others keep
     /// the recipe's defaults.
     /// </summary>
-    public static DradeRa.Core.Io.RenameRecipe Build(string presetId, RenameInputs x)
+    public static DradeRa.Core.Io.RenameRecipe Build(string presetId, RenameInputs inputs)
     {
         var recipe = new DradeRa.Core.Io.RenameRecipe();
         switch (presetId)
         {
             case "number":
                 recipe.Numbering = true;
-                recipe.StartNumber = x.StartNumber < 1 ? 1 : x.StartNumber;
-                recipe.NumberDigits = System.Math.Clamp(x.Digits, 1, 6);
-                recipe.NewName = x.NewName.Trim();
+                recipe.StartNumber = inputs.StartNumber < 1 ? 1 : inputs.StartNumber;
+                recipe.NumberDigits = System.Math.Clamp(inputs.Digits, 1, 6);
+                recipe.NewName = inputs.NewName.Trim();
                 break;
             case "date":
                 var dateChoices = ChoicesFor("date");
-                recipe.DatePattern = dateChoices.FirstOrDefault(c => c.Value == x.Choice)?.Value ?? dateChoices[0].Value;
+                recipe.DatePattern = dateChoices.FirstOrDefault(c => c.Value == inputs.Choice)?.Value ?? dateChoices[0].Value;
                 // Files with no date are skipped unless the caller asked to keep them.
-                recipe.SkipWhenNoDate = !x.KeepNoDate;
+                recipe.SkipWhenNoDate = !inputs.KeepNoDate;
                 recipe.AutoNumberCollisions = true;
                 break;
             case "song":
                 var songChoices = ChoicesFor("song");
-                recipe.TagPattern = songChoices.FirstOrDefault(c => c.Value == x.Choice)?.Value ?? songChoices[0].Value;
+                recipe.TagPattern = songChoices.FirstOrDefault(c => c.Value == inputs.Choice)?.Value ?? songChoices[0].Value;
                 recipe.AutoNumberCollisions = true;
                 break;
             case "replace":
-                recipe.Rules.Find = x.Find;
-                recipe.Rules.Replace = x.Replace;
-                recipe.Rules.UseRegex = x.UseRegex;
+                recipe.Rules.Find = inputs.Find;
+                recipe.Rules.Replace = inputs.Replace;
+                recipe.Rules.UseRegex = inputs.UseRegex;
                 break;
             case "case":
                 var caseChoices = ChoicesFor("case");
-                recipe.Rules.CaseMode = caseChoices.FirstOrDefault(c => c.Value == x.Choice)?.Value ?? caseChoices[0].Value;
-                recipe.Rules.ExtensionCase = x.ExtensionLower ? "lower" : string.Empty;
+                recipe.Rules.CaseMode = caseChoices.FirstOrDefault(c => c.Value == inputs.Choice)?.Value ?? caseChoices[0].Value;
+                recipe.Rules.ExtensionCase = inputs.ExtensionLower ? "lower" : string.Empty;
                 break;
             case "brackets":
                 recipe.Rules.Find = @"\s*[\(\[\{][^\(\)\[\]\{\}]*[\)\]\}]";
                 recipe.Rules.UseRegex = true;
                 recipe.Rules.Replace = string.Empty;
-                recipe.Rules.TidySpaces = x.TidySpaces;
+                recipe.Rules.TidySpaces = inputs.TidySpaces;
                 break;
             case "swap":
-                recipe.Rules.SwapSeparator = string.IsNullOrEmpty(x.Separator) ? " - " : x.Separator;
+                recipe.Rules.SwapSeparator = string.IsNullOrEmpty(inputs.Separator) ? " - " : inputs.Separator;
                 break;
             case "trim":
-                recipe.Rules.RemoveFirst = System.Math.Max(0, x.RemoveFirst);
-                recipe.Rules.RemoveLast = System.Math.Max(0, x.RemoveLast);
-                recipe.Rules.Prefix = x.Prefix;
-                recipe.Rules.Suffix = x.Suffix;
+                recipe.Rules.RemoveFirst = System.Math.Max(0, inputs.RemoveFirst);
+                recipe.Rules.RemoveLast = System.Math.Max(0, inputs.RemoveLast);
+                recipe.Rules.Prefix = inputs.Prefix;
+                recipe.Rules.Suffix = inputs.Suffix;
                 break;
         }
         return recipe;

@@ -229,8 +229,8 @@ public static class RepairPlan
                 return "살리지 못했습니다: " + said;
             }
             // When nothing was saved, say what the file reads as.
-            var empty = r.Saved == 0 ? ContentNote(sourcePath) : string.Empty;
-            return "살리지 못했습니다: " + said + lost + (empty.Length > 0 ? " — " + empty : string.Empty) + OriginalKeptTail;
+            var contentNote = r.Saved == 0 ? ContentNote(sourcePath) : string.Empty;
+            return "살리지 못했습니다: " + said + lost + (contentNote.Length > 0 ? " — " + contentNote : string.Empty) + OriginalKeptTail;
         }
         return "살렸습니다: " + CountSaid(r) + " → " + Path.GetFileName(outputPath) + lost;
     }

@@ -44,8 +44,8 @@ namespace DradeRa.Ui
                 }
                 else if (a.StartsWith("--img:", StringComparison.Ordinal))
                 {
-                    string f2 = a.Substring("--img:".Length);
-                    if (f2.Length > 0) { plan.Action = StartupAction.ImageConvert; plan.Format = f2.ToLowerInvariant(); }
+                    string format = a.Substring("--img:".Length);
+                    if (format.Length > 0) { plan.Action = StartupAction.ImageConvert; plan.Format = format.ToLowerInvariant(); }
                     else plan.Unknown.Add(a);
                 }
                 else if (a.Length > 1 && a[0] == '-')

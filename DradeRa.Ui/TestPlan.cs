@@ -38,7 +38,7 @@ public sealed class TestPlan
     public static TestPlan For(string path)
     {
         var entry = EntryOf(path);
-        using var smallEnough = FormatRoute.Open(entry);
+        using var lease = FormatRoute.Open(entry);
         var caveat = Labels.TestCaveat(entry);
         var tar = LooksLikeTar(entry);
         TestRoute route;

@@ -356,10 +356,10 @@ public static class TestReport
         }
 
         string note = RenameNote(t);
-        string detail2 = caveat.Length > 0
+        string soundLine = caveat.Length > 0
             ? "머리 정보는 이상 없습니다: " + Num(t.Ok) + "개 " + caveat
             : "이상 없습니다: " + Num(t.Ok) + "개 모두 정상";
-        return Make(TestVerdict.Sound, 0, detail2 + note + PackedNotes(archivePath));
+        return Make(TestVerdict.Sound, 0, soundLine + note + PackedNotes(archivePath));
     }
 
     private static string RenameNote(Tally t)

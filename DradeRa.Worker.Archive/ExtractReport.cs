@@ -34,13 +34,13 @@ public static class ExtractReport
     /// The mismatch count is taken as the report's own count OR the failures
     /// placed here, whichever is larger.
     /// </summary>
-    public static int Fill(JobResult result, ExtractResult ex)
+    public static int Fill(JobResult result, ExtractResult extraction)
     {
         if (result == null) throw new ArgumentNullException(nameof(result));
-        if (ex == null) throw new ArgumentNullException(nameof(ex));
+        if (extraction == null) throw new ArgumentNullException(nameof(extraction));
         var notes = new List<string>();
         var placed = 0;
-        foreach (var failure in ex.Failures)
+        foreach (var failure in extraction.Failures)
         {
             if (IsNotice(failure))
             {
@@ -52,35 +52,35 @@ public static class ExtractReport
             {
                 Path = failure.Name,
                 Reason = failure.Reason,
-                Detail = ex.KeptOld != null && ex.KeptOld.Contains(failure.Name) ? KeptOldText : null,
+                Detail = extraction.KeptOld != null && extraction.KeptOld.Contains(failure.Name) ? KeptOldText : null,
                 AboutArchive = failure.AboutArchive ? true : null,
             });
         }
-        var mismatches = Math.Max(ex.FailCount, placed);
+        var mismatches = Math.Max(extraction.FailCount, placed);
         result.FailCount = mismatches;
-        if (!string.IsNullOrEmpty(ex.FormatNote)) notes.Add(ex.FormatNote);
-        if (!string.IsNullOrEmpty(ex.SplitFirstVolume))
-            notes.Add(SplitFirstVolumeText + Path.GetFileName(ex.SplitFirstVolume));
-        if (!string.IsNullOrEmpty(ex.VolumeNote)) notes.Add(ex.VolumeNote);
-        if (ex.HandedToSevenZip) notes.Add(HandedToSevenZipText);
-        if (ex.HandedToBandizip) notes.Add(HandedToBandizipText);
-        if (ex.LinkCopies.Count > 0)
-            notes.Add("링크 " + ex.LinkCopies.Count.ToString(CultureInfo.InvariantCulture)
+        if (!string.IsNullOrEmpty(extraction.FormatNote)) notes.Add(extraction.FormatNote);
+        if (!string.IsNullOrEmpty(extraction.SplitFirstVolume))
+            notes.Add(SplitFirstVolumeText + Path.GetFileName(extraction.SplitFirstVolume));
+        if (!string.IsNullOrEmpty(extraction.VolumeNote)) notes.Add(extraction.VolumeNote);
+        if (extraction.HandedToSevenZip) notes.Add(HandedToSevenZipText);
+        if (extraction.HandedToBandizip) notes.Add(HandedToBandizipText);
+        if (extraction.LinkCopies.Count > 0)
+            notes.Add("링크 " + extraction.LinkCopies.Count.ToString(CultureInfo.InvariantCulture)
                       + "개는 가리키는 것의 복사본으로 풀었습니다 (진짜 링크는 만들지 않습니다)");
 
         if (notes.Count > 0) result.Notes = notes;
         var renamed = new List<JobRename>();
-        foreach (var rename in ex.Renamed)
+        foreach (var rename in extraction.Renamed)
         {
             if (rename.KeptBeside) continue;
             renamed.Add(new JobRename { Name = rename.Name, SavedAs = rename.SavedAs, Why = rename.NameFixed ? rename.Why : null });
         }
-        foreach (var rename in ex.KeptBoth)
+        foreach (var rename in extraction.KeptBoth)
             renamed.Add(new JobRename { Name = rename.Name, SavedAs = rename.SavedAs, Why = rename.NameFixed ? rename.Why : null, KeptBeside = true });
         if (renamed.Count > 0) result.Renamed = renamed;
-        if (ex.Skipped.Count > 0) result.Skipped = new List<string>(ex.Skipped);
-        if (ex.Replaced.Count > 0) result.Replaced = new List<string>(ex.Replaced);
-        if (ex.Cancelled) result.Cancelled = true;
+        if (extraction.Skipped.Count > 0) result.Skipped = new List<string>(extraction.Skipped);
+        if (extraction.Replaced.Count > 0) result.Replaced = new List<string>(extraction.Replaced);
+        if (extraction.Cancelled) result.Cancelled = true;
         return mismatches;
     }
 }
