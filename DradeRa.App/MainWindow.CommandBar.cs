@@ -175,7 +175,7 @@ public partial class MainWindow : Window
     private static double ClampTree(double width)
     {
         if (double.IsNaN(width) || width <= 0) return 220;
-        return Math.Max(SettingsStoreTreeMin, Math.Min(480, width));
+        return Math.Max(TreeMinWidth, Math.Min(480, width));
     }
 
     private void OnTreeSplitterDrag(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
         if (FolderTree.Visibility == Visibility.Visible)
         {
             double ceiling = available - 550 - 7;
-            treeWidth = Math.Max(SettingsStoreTreeMin, Math.Min(_treePreferred, ceiling));
+            treeWidth = Math.Max(TreeMinWidth, Math.Min(_treePreferred, ceiling));
             if (Math.Abs(TreeColumn.Width.Value - treeWidth) > 0.5)
                 TreeColumn.Width = new GridLength(treeWidth);
             treeWidth += 7;
@@ -258,7 +258,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            double where = Math.Max(SettingsStoreTreeMin, name * 0.45);
+            double where = Math.Max(TreeMinWidth, name * 0.45);
             ColWhere.Width = where;
             ColName.Width = Math.Max(180, name - where);
         }

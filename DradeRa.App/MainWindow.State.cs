@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     private const string UpdatePageUrl = UpdateDownloader.AllowedPrefix;
 
     /// <summary>폴더 나무 칸이 줄어들 수 있는 가장 좁은 폭(담아 두는 폭도 이 아래로 내려가지 않습니다).</summary>
-    private const double SettingsStoreTreeMin = 140;
+    private const double TreeMinWidth = 140;
 
     /// <summary>스트림 칸의 「전부 담기」 값 — 인코딩 설정 창의 것과 같은 값.</summary>
     private const int StreamAll = 99;

@@ -116,7 +116,7 @@ public static class Labels
     public static string TestCaveat(string archivePath)
     {
         if (string.IsNullOrEmpty(archivePath)) return string.Empty;
-        using var entry = FormatRoute.Open(archivePath);
+        using var lease = FormatRoute.Open(archivePath);
         if (ArchiveSession.KindOfFile(archivePath) != ArchiveKind.Tar) return string.Empty;
         if (PackedStream.PackingOf(archivePath) != PackedStream.Packing.None) return string.Empty;
         return "⚠ tar 는 알맹이 검사값이 없어 안이 상했는지는 알 수 없습니다.";
