@@ -245,7 +245,7 @@ namespace DradeRa.App
             }
             var run = _laneRun;
             var begun = Environment.TickCount64;
-            var bodyEnded = ticket.WaitBodyEnd(400);
+            var bodyEnded = ticket.WaitBodyEnd(JobLane.YieldWaitMs);
             _yieldCount++;
             _yieldLastMs = Environment.TickCount64 - begun;
             if (!bodyEnded || run == null || !ReferenceEquals(run.Ticket, ticket) || run.Finish == null)
@@ -494,7 +494,7 @@ namespace DradeRa.App
                 + " · 그때 일감 줄 [" + jobsThen + "]"
                 + " · 비켜 준 횟수 " + (_yieldCount - yieldsBefore).ToString(CultureInfo.InvariantCulture)
                 + " · 한도 안에 못 비킨 횟수 " + (_yieldLate - lateBefore).ToString(CultureInfo.InvariantCulture)
-                + " · 비키기를 기다린 시간 " + _yieldLastMs.ToString(CultureInfo.InvariantCulture) + "ms(한도 " + 400.ToString(CultureInfo.InvariantCulture) + "ms)"
+                + " · 비키기를 기다린 시간 " + _yieldLastMs.ToString(CultureInfo.InvariantCulture) + "ms(한도 " + JobLane.YieldWaitMs.ToString(CultureInfo.InvariantCulture) + "ms)"
                 + " · 누르는 데 걸린 시간 " + pressMs.ToString(CultureInfo.InvariantCulture) + "ms"
                 + " · 누른 직후 진짜 일이 길에 있음: " + YesNo(realOnLane)
                 + " · 누른 직후 미리 보기가 아직 길에 있음: " + YesNo(previewStill)

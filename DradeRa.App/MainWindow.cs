@@ -651,7 +651,7 @@ public partial class MainWindow : Window
         public bool KnowsPasswordAtCall;
         public string? PasswordAtCall;
         public string JobId = string.Empty;
-        public string ImageWorker = "dradera-worker-image.exe";
+        public string ImageWorker = ImageWorkerFileName;
         public string EditArchive = string.Empty;
         public string What = string.Empty;
     }

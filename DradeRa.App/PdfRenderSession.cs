@@ -56,7 +56,7 @@ namespace DradeRa.App
         {
             var doc = _doc;
             if (doc == null || pageIndex < 0 || pageIndex >= PageCount) return null;
-            if (width <= 0) width = 300;
+            if (width <= 0) width = PdfRenderer.ThumbnailWidth;
             try
             {
                 using var page = doc.GetPage((uint)pageIndex);

@@ -10,7 +10,7 @@ public static class CapsCommand
 {
     public static int Run()
     {
-        var probes = MachineCaps.ReadImageProbes(WorkerHost.ResolvePath("dradera-worker-image.exe"));
+        var probes = MachineCaps.ReadImageProbes(WorkerHost.ResolvePath(ImageCommands.WorkerFileName));
         var store = MachineCaps.ReadStorePackages();
         var gpus = MachineCaps.ReadGpus();
         FfmpegCapsReport ffmpeg = FfmpegCaps.Read(true);

@@ -84,7 +84,7 @@ public static class PdfOcrCommand
                 job.Options["lang"] = JsonDocument.Parse(JsonSerializer.Serialize(language)).RootElement.Clone();
             }
 
-            var exe = WorkerHost.ResolvePath("dradera-worker-image.exe");
+            var exe = WorkerHost.ResolvePath(ImageCommands.WorkerFileName);
             string lastItem = string.Empty;
             var res = WorkerHost.Run(exe, job, progress =>
             {

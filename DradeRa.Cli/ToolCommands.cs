@@ -80,7 +80,7 @@ public static class ToolCommands
         }
 
         string target = string.IsNullOrEmpty(output)
-            ? Path.Combine(Path.GetDirectoryName(files[0]) ?? ".", Path.GetFileNameWithoutExtension(files[0]) + "_살린것.zip")
+            ? Path.Combine(Path.GetDirectoryName(files[0]) ?? ".", Path.GetFileNameWithoutExtension(files[0]) + RepairPlan.Suffix + ".zip")
             : output;
         RepairResult r = ZipRepair.Recover(files[0], target);
 

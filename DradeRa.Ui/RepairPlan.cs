@@ -159,14 +159,14 @@ public static class RepairPlan
         {
             stem = "압축파일";
         }
-        var first = Path.Combine(dir, stem + "_살린것.zip");
+        var first = Path.Combine(dir, stem + Suffix + ".zip");
         if (taken is null || !taken(first))
         {
             return first;
         }
         for (var n = 2; n < 1000; n++)
         {
-            var candidate = Path.Combine(dir, stem + "_살린것 (" + n.ToString(CultureInfo.InvariantCulture) + ").zip");
+            var candidate = Path.Combine(dir, stem + Suffix + " (" + n.ToString(CultureInfo.InvariantCulture) + ").zip");
             if (!taken(candidate))
             {
                 return candidate;
