@@ -219,7 +219,7 @@ public static class SevenZipWriter
                 s.WriteNumber(0);
             }
 
-            s.WriteByte(0x0C);
+            s.WriteByte(KCodersUnpackSize);
             if (encrypt)
             {
                 s.WriteNumber((ulong)lzmaOutSize);

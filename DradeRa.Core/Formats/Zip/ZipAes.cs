@@ -11,7 +11,7 @@ public static class ZipAes
 
     public static ZipAesInfo? TryReadInfo(ReadOnlyMemory<byte> extraBytes)
     {
-        var extra = ZipExtraField.Find(extraBytes, 0x9901);
+        var extra = ZipExtraField.Find(extraBytes, ZipExtraField.AesHeaderId);
         if (extra.Length < 7) return null;
         var span = extra.Span;
         if (span[2] != (byte)'A' || span[3] != (byte)'E') return null;
@@ -121,7 +121,7 @@ public static class ZipAes
     public static byte[] BuildExtraField(byte strength, ushort actualMethod)
     {
         var data = new byte[11];
-        DradeRa.Core.Io.LittleEndian.WriteUInt16(data, 0, 0x9901);
+        DradeRa.Core.Io.LittleEndian.WriteUInt16(data, 0, ZipExtraField.AesHeaderId);
         DradeRa.Core.Io.LittleEndian.WriteUInt16(data, 2, 7);
         DradeRa.Core.Io.LittleEndian.WriteUInt16(data, 4, 0x0002);
         data[6] = (byte)'A';

@@ -121,7 +121,7 @@ namespace DradeRa.Core.Formats.Zip
 
             // Header id + length + reserved + tag 1 + tag size + three FILETIMEs.
             var extra = new byte[36];
-            LittleEndian.WriteUInt16(extra, 0, 0x000A);
+            LittleEndian.WriteUInt16(extra, 0, ZipExtraField.NtfsHeaderId);
             LittleEndian.WriteUInt16(extra, 2, 32);
             LittleEndian.WriteUInt16(extra, 8, 1);
             LittleEndian.WriteUInt16(extra, 10, 24);

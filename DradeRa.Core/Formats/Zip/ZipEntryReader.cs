@@ -72,16 +72,16 @@ public static class ZipEntryReader
             }
             else
             {
-                if (raw.Length < 12) throw new InvalidDataException("Encrypted entry is too short.");
+                if (raw.Length < ZipCryptoDecryptor.HeaderSize) throw new InvalidDataException("Encrypted entry is too short.");
                 byte expected = entry.HasDataDescriptor
                     ? (byte)((entry.DosTime >> 8) & 0xFF)
                     : (byte)((entry.Crc32 >> 24) & 0xFF);
-                var keys = ZipCryptoDecryptor.OpenCandidates(password!, raw.AsSpan(0, 12), expected);
+                var keys = ZipCryptoDecryptor.OpenCandidates(password!, raw.AsSpan(0, ZipCryptoDecryptor.HeaderSize), expected);
                 if (keys.Count == 0) throw new InvalidDataException("Wrong password.");
-                var body = new byte[raw.Length - 12];
+                var body = new byte[raw.Length - ZipCryptoDecryptor.HeaderSize];
                 for (int n = 0; n < keys.Count; n++)
                 {
-                    Array.Copy(raw, 12, body, 0, body.Length);
+                    Array.Copy(raw, ZipCryptoDecryptor.HeaderSize, body, 0, body.Length);
                     keys[n].DecryptInPlace(body);
                     if (n == keys.Count - 1 || BodyChecksOut(entry, body)) break;
                 }
@@ -342,8 +342,8 @@ public static class ZipEntryReader
         {
             if (string.IsNullOrEmpty(password))
                 throw new NotSupportedException("This entry is encrypted. A password is required.");
-            if (csRemain < 12) throw new InvalidDataException("Encrypted entry is too short.");
-            var header = ReadAt(fs, dataOffset, 12);
+            if (csRemain < ZipCryptoDecryptor.HeaderSize) throw new InvalidDataException("Encrypted entry is too short.");
+            var header = ReadAt(fs, dataOffset, ZipCryptoDecryptor.HeaderSize);
             byte expected = raw.HasDataDescriptor
                 ? (byte)((raw.DosTime >> 8) & 0xFF)
                 : (byte)((raw.Crc32 >> 24) & 0xFF);
@@ -353,8 +353,8 @@ public static class ZipEntryReader
             if (keys.Count > 1) pick = oldKeyPick >= 0
                 ? Math.Min(oldKeyPick, keys.Count - 1) : PickOldKey(fs, raw, token, password, keys.Count);
             legacyKey = keys[pick];
-            bodyStart = dataOffset + 12;
-            bodyLen = csRemain - 12;
+            bodyStart = dataOffset + ZipCryptoDecryptor.HeaderSize;
+            bodyLen = csRemain - ZipCryptoDecryptor.HeaderSize;
         }
 
         var bounded = new SubStream(fs, bodyStart, bodyLen, true);
