@@ -187,8 +187,8 @@ public static class FormatSniffer
     public static string ExplainMismatch(byte[] data, string? path)
     {
         string guess = Guess(data);
-        string truthExt = CanonicalExtension(guess);
-        if (truthExt.Length == 0)
+        string contentExt = CanonicalExtension(guess);
+        if (contentExt.Length == 0)
         {
             return string.Empty;
         }
@@ -213,7 +213,7 @@ public static class FormatSniffer
                 + " — 이름을 .rar 로 바꿔 다시 열어 보세요";
         }
 
-        string fix = truthExt == ".zip" ? ".zip 으로" : truthExt + " 로";
+        string fix = contentExt == ".zip" ? ".zip 으로" : contentExt + " 로";
         // 한 파일만 누르는 형식은 여러 파일을 묶은 tar 를 감싼 경우의 이름도 알려 줍니다.
         string packHint = guess == "GZIP" ? " (여러 파일을 묶은 것이면 .tar.gz)"
             : guess == "BZIP2" ? " (여러 파일을 묶은 것이면 .tar.bz2)"

@@ -81,13 +81,13 @@ public static class PdfCrypt
         p[8] = (byte)'T'; p[9] = (byte)'a'; p[10] = (byte)'d'; p[11] = (byte)'b';
         p[12] = permIv[0]; p[13] = permIv[1]; p[14] = permIv[2]; p[15] = permIv[3];
         byte[] perms;
-        using (var eaes = Aes.Create())
+        using (var permsAes = Aes.Create())
         {
-            eaes.KeySize = 256;
-            eaes.Mode = CipherMode.ECB;
-            eaes.Padding = PaddingMode.None;
-            eaes.Key = fileKey;
-            using var tx = eaes.CreateEncryptor();
+            permsAes.KeySize = 256;
+            permsAes.Mode = CipherMode.ECB;
+            permsAes.Padding = PaddingMode.None;
+            permsAes.Key = fileKey;
+            using var tx = permsAes.CreateEncryptor();
             perms = tx.TransformFinalBlock(p, 0, p.Length);
         }
 

@@ -87,15 +87,15 @@ public static class PdfTextExtract
         if (fr != null && fr.Map != null && fr.Map.Count > 0)
         {
             var map = fr.Map;
-            var sbm = new StringBuilder();
+            var mapped = new StringBuilder();
             var two = fr.Composite || LooksTwoByte(map);
             var step = two ? 2 : 1;
             for (var i = 0; i + step <= chunk.Bytes.Length; i += step)
             {
                 var id = two ? (uint)((chunk.Bytes[i] << 8) | chunk.Bytes[i + 1]) : chunk.Bytes[i];
-                if (map.TryGetValue(id, out var u)) sbm.Append(u);
+                if (map.TryGetValue(id, out var u)) mapped.Append(u);
             }
-            if (sbm.Length > 0) return sbm.ToString();
+            if (mapped.Length > 0) return mapped.ToString();
         }
 
         if (fr != null)

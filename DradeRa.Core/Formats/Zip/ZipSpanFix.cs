@@ -59,13 +59,13 @@ public static class ZipSpanFix
             : $"나눠 담은 조각의 수가 맞지 않습니다 ({w}개여야 하는데 {h}개를 찾았습니다)");
     }
 
-    public static LastDisk? ReadLastDisk(Stream lone)
+    public static LastDisk? ReadLastDisk(Stream zip)
     {
         try
         {
-            long length = lone.Length;
+            long length = zip.Length;
             if (length < 22) return null;
-            int pos = FindEnd(lone, length, out var end, out long endStart);
+            int pos = FindEnd(zip, length, out var end, out long endStart);
             if (pos < 0) return null;
             long eocdAt = endStart + pos;
             ulong thisDisk = LittleEndian.ReadUInt16(end, pos + 4);
@@ -76,7 +76,7 @@ public static class ZipSpanFix
                 ulong z64 = LittleEndian.ReadUInt64(end, pos - 20 + 8);
                 if (length >= 56 && z64 <= (ulong)(length - 56))
                 {
-                    byte[] z = ReadAt(lone, (long)z64, 56);
+                    byte[] z = ReadAt(zip, (long)z64, 56);
                     if (LittleEndian.ReadUInt32(z, 0) == Zip64EocdSig)
                     {
                         thisDisk = LittleEndian.ReadUInt32(z, 16);
@@ -91,7 +91,7 @@ public static class ZipSpanFix
                 if (entries == 0 && cdSize == 0)
                     result.WholeAlone = true;
                 else if (cdOffset <= (ulong)eocdAt && eocdAt - (long)cdOffset >= 4)
-                    result.WholeAlone = LittleEndian.ReadUInt32(ReadAt(lone, (long)cdOffset, 4), 0) == CentralSig;
+                    result.WholeAlone = LittleEndian.ReadUInt32(ReadAt(zip, (long)cdOffset, 4), 0) == CentralSig;
             }
             return result;
         }

@@ -51,7 +51,7 @@ public static class EncodeTrial
             return new TrialResult { Ok = false, Message = "ffmpeg 를 찾지 못했습니다" };
 
         int budget = timeoutSeconds > 0 ? timeoutSeconds : 60;
-        Process? p2 = null;
+        Process? process = null;
         string err = string.Empty;
         try
         {
@@ -61,22 +61,22 @@ public static class EncodeTrial
                 RedirectStandardError = true, RedirectStandardOutput = true, CreateNoWindow = true
             };
             foreach (string a in args) psi.ArgumentList.Add(a);
-            p2 = Process.Start(psi);
-            if (p2 is null) return new TrialResult { Ok = false, Message = "시험을 돌리지 못했습니다: 프로세스를 시작할 수 없습니다" };
-            Task<string> so = p2.StandardOutput.ReadToEndAsync();
-            Task<string> se = p2.StandardError.ReadToEndAsync();
+            process = Process.Start(psi);
+            if (process is null) return new TrialResult { Ok = false, Message = "시험을 돌리지 못했습니다: 프로세스를 시작할 수 없습니다" };
+            Task<string> so = process.StandardOutput.ReadToEndAsync();
+            Task<string> se = process.StandardError.ReadToEndAsync();
             bool late = false, cancelled = false;
             DateTime started = DateTime.UtcNow;
-            while (!p2.WaitForExit(200))
+            while (!process.WaitForExit(200))
             {
                 if (cancel.IsCancellationRequested) { cancelled = true; break; }
                 if ((DateTime.UtcNow - started).TotalSeconds > budget) { late = true; break; }
             }
-            if (cancelled) { KillQuietly(p2); return new TrialResult { Ok = false, Message = "그만두었습니다" }; }
-            if (late) { KillQuietly(p2); return new TrialResult { Ok = false, Message = "시험이 너무 오래 걸렸습니다(" + budget + "초)" }; }
+            if (cancelled) { KillQuietly(process); return new TrialResult { Ok = false, Message = "그만두었습니다" }; }
+            if (late) { KillQuietly(process); return new TrialResult { Ok = false, Message = "시험이 너무 오래 걸렸습니다(" + budget + "초)" }; }
             so.Wait(); err = se.Result; // drain
 
-            if (p2.ExitCode == 0 && File.Exists(temp) && new FileInfo(temp).Length > 0)
+            if (process.ExitCode == 0 && File.Exists(temp) && new FileInfo(temp).Length > 0)
                 return new TrialResult { Ok = true, Message = "앞 1초를 실제로 인코딩해 봤습니다 — 이대로 됩니다" };
             return new TrialResult { Ok = false, Raw = err, Message = FfmpegErrorText.Explain(err) };
         }
@@ -86,7 +86,7 @@ public static class EncodeTrial
         }
         finally
         {
-            p2?.Dispose();
+            process?.Dispose();
             try { if (File.Exists(temp)) File.Delete(temp); } catch { }
         }
     }
