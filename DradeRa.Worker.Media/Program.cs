@@ -86,7 +86,7 @@ public static class Program
         var fails = new JobFailure?[files.Count];
         var done = 0;
 
-        ParallelRunner.ForEach<string>(files, 0, CancellationToken.None, (i, path) =>
+        ParallelRunner.ForEach(files, 0, CancellationToken.None, (i, path) =>
         {
             try
             {
