@@ -20,15 +20,19 @@ public static class UserPresetStore
     {
         try
         {
-            return File.Exists(FilePath)
-                ? JsonSerializer.Deserialize<List<EncodeProfile>>(File.ReadAllText(FilePath), Json) ?? new List<EncodeProfile>()
-                : new List<EncodeProfile>();
+            return ReadFile();
         }
         catch
         {
             return new List<EncodeProfile>();
         }
     }
+
+    /// <summary>파일에 적힌 목록 — 없으면 빈 목록, 못 읽으면 던진다.</summary>
+    private static List<EncodeProfile> ReadFile() =>
+        File.Exists(FilePath)
+            ? JsonSerializer.Deserialize<List<EncodeProfile>>(File.ReadAllText(FilePath), Json) ?? new List<EncodeProfile>()
+            : new List<EncodeProfile>();
 
     public static EncodeProfile? Find(string name) =>
         LoadAll().FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -44,9 +48,7 @@ public static class UserPresetStore
         List<EncodeProfile> all;
         try
         {
-            all = File.Exists(FilePath)
-                ? JsonSerializer.Deserialize<List<EncodeProfile>>(File.ReadAllText(FilePath), Json) ?? new List<EncodeProfile>()
-                : new List<EncodeProfile>();
+            all = ReadFile();
         }
         catch (Exception ex)
         {
