@@ -91,7 +91,6 @@ namespace DradeRa.Core.Ops
                 // Size first — only files that share a size can possibly be identical, so
                 // nothing else ever gets opened.
                 var bySize = new Dictionary<long, List<string>>();
-                var stamps = new Dictionary<string, DateTime>(StringComparer.Ordinal);
                 foreach (string path in files)
                 {
                     try
@@ -99,7 +98,6 @@ namespace DradeRa.Core.Ops
                         var fi = new FileInfo(path);
                         long size = fi.Length;
                         if (size == 0) continue;
-                        stamps[path] = StampOf(path);
                         List<string> bucket;
                         if (!bySize.TryGetValue(size, out bucket))
                         {
@@ -118,6 +116,8 @@ namespace DradeRa.Core.Ops
                     foreach (string p in kv.Value) candidates.Add(p);
                 }
 
+                // Stamps are taken before hashing, so a file changed while it is read does not pass as unchanged.
+                var stamps = candidates.ConvertAll(StampOf);
                 var map = new Dictionary<string, DuplicateGroup>();
                 // A path whose digest did not come back is counted as failed.
                 string[] digests = ParallelHashHelp.HashMany(candidates, HashKind.Sha256, token,
@@ -144,7 +144,7 @@ namespace DradeRa.Core.Ops
                         map[key] = group;
                     }
                     group.Paths.Add(path);
-                    group.Stamps.Add(stamps[path]);
+                    group.Stamps.Add(stamps[i]);
                 }
 
                 if (token.IsCancellationRequested) result.Cancelled = true;
