@@ -357,13 +357,7 @@ public static class ToolCommands
             }
         }
         Console.WriteLine("이름을 바꿨습니다: " + changed.ToString(CultureInfo.InvariantCulture) + "개");
-        if (failures.Count > 0)
-        {
-            Console.WriteLine(" · 못 바꾼 것 " + failures.Count.ToString(CultureInfo.InvariantCulture) + "개");
-            foreach (string failure in failures) Console.WriteLine("  ! " + failure);
-            return 5;
-        }
-        return 0;
+        return failures.Count > 0 ? Failures("못 바꾼 것", failures) : 0;
     }
 
     /// <summary>가장 최근 이름 바꾸기 되돌리기 — GUI의 되돌리기 버튼과 같은 자리(Core.Io.RenameJournal).</summary>
@@ -395,12 +389,14 @@ public static class ToolCommands
         string note = "옛 이름으로 되돌렸습니다: " + changed.ToString(CultureInfo.InvariantCulture) + "개";
         if (plan.ProblemCount > 0) note += " · 건너뛴 것 " + plan.ProblemCount.ToString(CultureInfo.InvariantCulture) + "개";
         Console.WriteLine(note);
-        if (failures.Count > 0)
-        {
-            Console.WriteLine(" · 못 되돌린 것 " + failures.Count.ToString(CultureInfo.InvariantCulture) + "개");
-            foreach (string failure in failures) Console.WriteLine("  ! " + failure);
-            return 5;
-        }
-        return 0;
+        return failures.Count > 0 ? Failures("못 되돌린 것", failures) : 0;
+    }
+
+    /// <summary>못 한 파일 수와 까닭을 적고 5 를 돌려준다.</summary>
+    private static int Failures(string what, List<string> failures)
+    {
+        Console.WriteLine(" · " + what + " " + failures.Count.ToString(CultureInfo.InvariantCulture) + "개");
+        foreach (string failure in failures) Console.WriteLine("  ! " + failure);
+        return 5;
     }
 }
