@@ -610,7 +610,9 @@ public partial class MainWindow : Window
             using (var stream = new MemoryStream())
             {
                 var enc = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 92 };
-                enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(image));
+                // JPEG 는 투명을 담지 못하므로 흰 바탕에 깝니다(투명한 PNG 가 검은 네모가 되지 않게).
+                enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(
+                    DradeRa.Media.ImageOps.HasAlpha(image) ? DradeRa.Media.ImageOps.FlattenOntoWhite(image) : image));
                 enc.Save(stream);
                 bytes = stream.ToArray();
             }
