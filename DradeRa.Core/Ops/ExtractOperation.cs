@@ -955,9 +955,26 @@ public static class ExtractOperation
     private static void HandToSevenZip(ExtractRequest request, ExtractResult r, string path)
     {
         string password = request.Password ?? string.Empty;
+        List<string>? picked = null;
+        if (request.Selector != null)
+        {
+            // 고른 항목만 넘기도록 7-Zip 의 목록을 우리 고르개로 거릅니다(맞은 이름도 거기서 적힙니다).
+            picked = SevenZipTool.List(path, password, out string listError).ConvertAll(e => e.Name).FindAll(request.Selector.Matches);
+            if (listError.Length > 0)
+            {
+                r.Error = HandedText + listError;
+                return;
+            }
+
+            if (picked.Count == 0)
+            {
+                return;
+            }
+        }
+
         SevenZipToolResult run = request.VerifyOnly
             ? SevenZipTool.Test(path, password)
-            : SevenZipTool.Extract(path, r.TargetDirectory, password, 0, request.PreservePaths);
+            : SevenZipTool.Extract(path, r.TargetDirectory, password, 0, picked, request.PreservePaths);
         if (!run.Ok)
         {
             r.Error = HandedText + run.Error;

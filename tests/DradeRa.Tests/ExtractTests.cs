@@ -109,6 +109,35 @@ public class ExtractTests
     }
 
     [Fact]
+    public void PickedEntriesOfAnArchiveTooBigForUsAreAllThat7ZipWrites()
+    {
+        string dir = Directory.CreateTempSubdirectory("pickbig").FullName;
+        try
+        {
+            string src = Path.Combine(dir, "src");
+            Directory.CreateDirectory(src);
+            File.WriteAllBytes(Path.Combine(src, "a.txt"), Text);
+            File.WriteAllBytes(Path.Combine(src, "b.bin"), Bin);
+            Tool(src, "7zz", "a -bd ../big.zip .");
+            // 끝에 빈 자리를 붙여 2GB 를 넘깁니다 — 우리 읽개는 못 읽고 7-Zip 은 읽습니다.
+            using (var fs = new FileStream(Path.Combine(dir, "big.zip"), FileMode.Open)) fs.SetLength(2100L << 20);
+            if (Environment.GetEnvironmentVariable("DRADERA_7Z") == null) Environment.SetEnvironmentVariable("DRADERA_7Z", "/usr/bin/7zz");
+
+            string dest = Path.Combine(dir, "out");
+            ExtractResult r = PickOperation.Run(new PickRequest
+            {
+                ArchivePath = Path.Combine(dir, "big.zip"), Names = ["a.txt"], DestinationRoot = dest,
+            }, null, CancellationToken.None);
+            Assert.True(r.HandedToSevenZip && r.FailCount == 0, r.Error + string.Join(" · ", r.Failures.Select(f => f.Name + " " + f.Reason)));
+            Assert.Equal(["a.txt"], Directory.GetFiles(dest).Select(Path.GetFileName));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void NamesLeavingTheFolderAreRefusedAndNothingLandsOutside()
     {
         string dir = Directory.CreateTempSubdirectory("escape").FullName;
