@@ -55,9 +55,20 @@ public static class RarExtract
         return info;
     }
 
+    /// <summary>
+    /// 우리 읽개가 볼 바이트 — 옛 RAR 은 7-Zip 에 맡기므로 머리 7바이트만, RAR5 는 통째로 읽습니다.
+    /// </summary>
+    internal static byte[] ReadForUs(string path)
+    {
+        var head = new byte[7];
+        using (var file = File.OpenRead(path))
+            file.ReadAtLeast(head, head.Length, throwOnEndOfStream: false);
+        return Rar5Reader.IsRar4(head) ? head : File.ReadAllBytes(path);
+    }
+
     public static void Run(ExtractRequest request, ExtractResult r, OpProgress? progress, CancellationToken token)
     {
-        var bytes = File.ReadAllBytes(request.ArchivePath);
+        var bytes = ReadForUs(request.ArchivePath);
         RarArchiveInfo info;
         if (Rar5Reader.IsRar4(bytes))
         {

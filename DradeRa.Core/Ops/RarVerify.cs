@@ -86,12 +86,7 @@ public static class RarVerify
         byte[] bytes;
         try
         {
-            // 옛 RAR 은 7-Zip 에 맡기므로 머리만 읽어 보고, 통째로는 RAR5 일 때만 읽습니다.
-            bytes = new byte[7];
-            using (var head = File.OpenRead(archivePath))
-                head.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false);
-            if (!Rar5Reader.IsRar4(bytes))
-                bytes = File.ReadAllBytes(archivePath);
+            bytes = RarExtract.ReadForUs(archivePath);
         }
         catch (Exception ex)
         {
